@@ -1,0 +1,31 @@
+using System.Windows;
+using Rendario.Applications.Perseus.ViewModels;
+
+namespace Rendario.Applications.Perseus.MainWindow
+{
+    /// <summary>
+    /// Interaction logic for StitchingOptionsDialog.xaml
+    /// </summary>
+    public partial class StitchingOptionsDialog
+    {
+        #region Constructors
+        public StitchingOptionsDialog()
+        {
+            this.Topmost = ViewModelBase.UseTopMostDialogs;
+            InitializeComponent();
+        }
+        #endregion
+
+        #region Events
+        /// <summary>
+        /// Setting DialogResult to true marks acceptance for the ShowDialog caller, which then
+        /// reads the stitching options.
+        /// </summary>
+        private void OkButton_Click(object sender, RoutedEventArgs e)
+        {
+            this.DialogResult = true;
+            this.Close();
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,81 @@
+using System;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+
+namespace Rendario.Applications.Perseus.MainWindow.WinProc
+{
+	internal class WindowMessages
+	{
+		/// <summary>
+		/// 74 is the value of WM_COPYDATA.
+		/// </summary>
+		internal const int WM_COPYDATA = 74;
+
+		/// <summary>
+		/// The trailing space is part of the prefix, so the path starts right after it.
+		/// </summary>
+		internal const string projectArg = "-project ";
+
+		/// <summary>
+		/// Reads a project folder path sent by another instance through WM_COPYDATA. It returns
+		/// true only for a payload of exactly PerseusStruct's size that contains the prefix and has
+		/// a non-empty remainder. The path stays empty whenever it returns false.
+		/// </summary>
+		public static bool TryGetMessageFrom(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled, out string projectFolderPath)
+		{
+			projectFolderPath = string.Empty;
+			Message message = Message.Create(hwnd, msg, wParam, lParam);
+			if (message.Msg == WindowMessages.WM_COPYDATA)
+			{
+				COPYDATASTRUCT cOPYDATASTRUCT = (COPYDATASTRUCT)message.GetLParam(typeof(COPYDATASTRUCT));
+				if (cOPYDATASTRUCT.cbData == Marshal.SizeOf(typeof(PerseusStruct)))
+				{
+					PerseusStruct perseusStruct = (PerseusStruct)Marshal.PtrToStructure(cOPYDATASTRUCT.lpData, typeof(PerseusStruct));
+					// Removes the prefix length from the start before checking that the prefix is
+					// present. For "-project C:\data", the path is "C:\data".
+					projectFolderPath = perseusStruct.ProjectFolderArgument.Remove(0, WindowMessages.projectArg.Count<char>());
+					if (perseusStruct.ProjectFolderArgument.Contains(WindowMessages.projectArg) && !string.IsNullOrEmpty(projectFolderPath))
+					{
+						return true;
+					}
+				}
+			}
+			return false;
+		}
+
+		/// <summary>
+		/// Sends "-project " plus the path to a window of another instance. SendMessage blocks
+		/// until the target has handled the message, so the buffer can be freed right afterwards.
+		/// </summary>
+		public static bool TrySendProjectFolderPath(IntPtr hTargetWnd, string projectFolderPath)
+		{
+			PerseusStruct perseusStruct;
+			perseusStruct.ProjectFolderArgument = string.Format("{0}{1}", WindowMessages.projectArg, projectFolderPath);
+			int num = Marshal.SizeOf(perseusStruct);
+			// The unmanaged buffer is freed in finally, whether the send succeeds or throws.
+			IntPtr intPtr = Marshal.AllocHGlobal(num);
+			try
+			{
+				Marshal.StructureToPtr(perseusStruct, intPtr, true);
+				COPYDATASTRUCT cOPYDATASTRUCT;
+				cOPYDATASTRUCT = default(COPYDATASTRUCT);
+				cOPYDATASTRUCT.cbData = num;
+				cOPYDATASTRUCT.lpData = intPtr;
+				NativeMethod.SendMessage(hTargetWnd, 74, default(IntPtr), ref cOPYDATASTRUCT);
+				// Success depends only on the last Win32 error; SendMessage's return value is
+				// ignored.
+				int lastWin32Error = Marshal.GetLastWin32Error();
+				if (lastWin32Error != 0)
+				{
+					return false;
+				}
+			}
+			finally
+			{
+				Marshal.FreeHGlobal(intPtr);
+			}
+			return true;
+		}
+	}
+}
