@@ -1,0 +1,26 @@
+// Stand-in for the in-house UnifiedUI theme library: merges the palette's dictionary of shared styles.
+using System;
+using System.Windows;
+using UnifiedUI.Theme.Palettes;
+
+namespace UnifiedUI.Theme.Palettes
+{
+    public enum UnifiedUIPalettes
+    {
+        Metallic
+    }
+}
+
+namespace UnifiedUI.Theme
+{
+    public static class UnifiedUIStyle
+    {
+        public static void LoadStyle(Application application, UnifiedUIPalettes palette)
+        {
+            application.Resources.MergedDictionaries.Add(new ResourceDictionary
+            {
+                Source = new Uri("pack://application:,,,/WpfTranslationLibrary;component/Themes/UnifiedUI." + palette + ".xaml")
+            });
+        }
+    }
+}
