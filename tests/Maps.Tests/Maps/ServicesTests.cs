@@ -1,0 +1,118 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using Maps.Common.Services;
+using Maps.Plugins.Interfaces.Services;
+using Maps.Plugins.Interfaces.Workflow;
+using Maps.Plugins.Services;
+using Xunit;
+
+namespace Maps.Tests.Maps
+{
+    public class ServicesTests
+    {
+        private interface IProbe
+        {
+        }
+
+        private class Probe : IProbe
+        {
+        }
+
+        [Fact]
+        public void MapsServicesIsTheOneContainer()
+        {
+            var probe = new Probe();
+            MapsServices.Current.AddService(probe);
+            Assert.Same(probe, MapsServices.GetService<IProbe>());
+            Assert.Same(probe, MapsServices.GetService<Probe>());
+            Assert.Same(probe, MapsServices.Current.GetService<IProbe>());
+        }
+
+        private class Switcher : ILayoutPanelsSwitcher
+        {
+            public bool MainControlsIsExpanded { get; set; }
+            public bool MicroscopePanelIsExpanded { get; set; }
+            public bool ManualStitchAlignmentIsVisible { get; set; }
+            public bool MicroscopePanelIsVisible { get; set; }
+            public bool RangeEditPanelIsVisible { get; set; }
+            public bool ZStackViewerIsVisible { get; set; }
+            public bool PluginPanelIsVisible { get; set; }
+            public bool LiveImagingIsVisible { get; set; }
+            public bool MiniViewerIsVisible { get; set; }
+            public bool RightPanelIsVisible { get; set; }
+            public bool MainControlsIsVisible { get; set; }
+            public bool JobControlIsVisible { get; set; }
+            public bool MainViewerIsVisible { get; set; }
+            public bool WorkflowPanelAvailable { get; set; }
+            public bool MainControlsAvailable { get; set; }
+            public bool CanChangeProject { get; set; }
+            public bool SitePanelAllowed { get; set; }
+        }
+
+        private class Layout : ILayout
+        {
+            private readonly List<string> calls;
+
+            public Layout(string name, List<string> calls)
+            {
+                Name = name;
+                this.calls = calls;
+            }
+
+            public string Name { get; }
+
+            public void Begin(ILayoutPanelsSwitcher panelSwitcher) => calls.Add("Begin " + Name + " " + (panelSwitcher != null));
+
+            public void Finish(ILayoutPanelsSwitcher panelSwitcher) => calls.Add("Finish " + Name + " " + (panelSwitcher != null));
+        }
+
+        [Fact]
+        public void SwitchingFinishesTheOldLayoutAndBeginsTheNew()
+        {
+            var calls = new List<string>();
+            var service = new LayoutService(new Switcher());
+            var first = new Layout("A", calls);
+            var second = new Layout("B", calls);
+            service.SwitchToLayout(first);
+            service.SwitchToLayout(second);
+            Assert.Equal(new[] { "Begin A True", "Finish A True", "Begin B True" }, calls);
+            Assert.Same(second, service.CurrentLayout);
+        }
+
+        private class Workflow : IWorkflow
+        {
+            public event PropertyChangedEventHandler PropertyChanged;
+            public string Name => "W";
+            public string Description => "D";
+            public IList<IWorkflowStep> Steps { get; } = new List<IWorkflowStep>();
+            public IWorkflowStep CurrentStep => null;
+            public int Starts { get; private set; }
+            public void Start() => Starts++;
+        }
+
+        [Fact]
+        public void WorkflowServiceRaisesStartEndAndSizeEvents()
+        {
+            var service = new WorkflowService();
+            var workflow = new Workflow();
+            var events = new List<string>();
+            service.WorkflowStarted += (s, e) => events.Add("started");
+            service.WorkflowEnded += (s, e) => events.Add("ended");
+            service.ChangePanelSizeRequested += (s, e) => events.Add("panel " + e.Size);
+            service.ChangeSteppersSizeRequested += (s, e) => events.Add("stepper " + e.Size);
+
+            service.AddWorkflow(workflow);
+            service.StartWorkflow(workflow);
+            Assert.Same(workflow, service.CurrentWorkflow);
+            service.RequestPanelSize(RequestedWorkflowPanelSize.Full);
+            service.RequestSteppersSize(RequestedWorkflowStepperSize.Large);
+            service.EndWorkflow();
+
+            Assert.Single(service.GetWorkflows());
+            Assert.Equal(1, workflow.Starts);
+            Assert.Null(service.CurrentWorkflow);
+            Assert.Equal(new[] { "started", "panel Full", "stepper Large", "ended" }, events);
+        }
+    }
+}
