@@ -1,0 +1,205 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
+using System.Windows.Input;
+using Rendario.Applications.Perseus.Plugin.Interfaces;
+using Rendario.Applications.Perseus.Plugin.Services;
+using Rendario.Logging;
+
+[assembly: ThemeInfo(ResourceDictionaryLocation.None, ResourceDictionaryLocation.SourceAssembly)]
+
+namespace Rendario.Applications.Perseus.Common.Views
+{
+    /// <summary>
+    /// Window with the program's own chrome (Themes/Generic.xaml): caption with the title and
+    /// minimize, restore and close buttons. Owned windows hide minimize and restore unless asked;
+    /// a window nobody owns (the main window) shows them.
+    /// </summary>
+    public class WindowBase : Window
+    {
+        public static readonly DependencyProperty RestoreButtonVisibilityProperty = DependencyProperty.Register(
+            nameof(RestoreButtonVisibility), typeof(Visibility), typeof(WindowBase), new PropertyMetadata(Visibility.Collapsed));
+
+        public static readonly DependencyProperty MinimizeButtonVisibilityProperty = DependencyProperty.Register(
+            nameof(MinimizeButtonVisibility), typeof(Visibility), typeof(WindowBase), new PropertyMetadata(Visibility.Collapsed));
+
+        static WindowBase()
+        {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(WindowBase), new FrameworkPropertyMetadata(typeof(WindowBase)));
+        }
+
+        public WindowBase()
+        {
+            CommandBindings.Add(new CommandBinding(SystemCommands.CloseWindowCommand, (s, e) => SystemCommands.CloseWindow(this)));
+            CommandBindings.Add(new CommandBinding(SystemCommands.MinimizeWindowCommand, (s, e) => SystemCommands.MinimizeWindow(this)));
+            CommandBindings.Add(new CommandBinding(SystemCommands.RestoreWindowCommand, (s, e) =>
+            {
+                if (WindowState == WindowState.Maximized)
+                {
+                    SystemCommands.RestoreWindow(this);
+                }
+                else
+                {
+                    SystemCommands.MaximizeWindow(this);
+                }
+            }));
+        }
+
+        public Visibility RestoreButtonVisibility
+        {
+            get { return (Visibility)GetValue(RestoreButtonVisibilityProperty); }
+            set { SetValue(RestoreButtonVisibilityProperty, value); }
+        }
+
+        public Visibility MinimizeButtonVisibility
+        {
+            get { return (Visibility)GetValue(MinimizeButtonVisibilityProperty); }
+            set { SetValue(MinimizeButtonVisibilityProperty, value); }
+        }
+
+        protected override void OnSourceInitialized(EventArgs e)
+        {
+            if (Owner == null)
+            {
+                ShowUnlessSet(RestoreButtonVisibilityProperty);
+                ShowUnlessSet(MinimizeButtonVisibilityProperty);
+            }
+
+            base.OnSourceInitialized(e);
+        }
+
+        private void ShowUnlessSet(DependencyProperty property)
+        {
+            if (ReadLocalValue(property) == DependencyProperty.UnsetValue)
+            {
+                SetCurrentValue(property, Visibility.Visible);
+            }
+        }
+
+        internal static Window MainWindowIfShown()
+        {
+            var window = Application.Current?.MainWindow;
+            return window != null && window.IsVisible ? window : null;
+        }
+
+        internal void PlaceOver(Window owner)
+        {
+            Owner = owner;
+            WindowStartupLocation = owner != null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen;
+        }
+    }
+
+    /// <summary>
+    /// A ToolBar that takes keyboard focus: WPF's ToolBar is neither focusable nor outside its own
+    /// focus scope, so Focus() on it could not pull focus away from the viewer.
+    /// </summary>
+    public class WorkaroundToolBar : ToolBar
+    {
+        public WorkaroundToolBar()
+        {
+            Focusable = true;
+            FocusManager.SetIsFocusScope(this, false);
+        }
+    }
+
+    /// <summary>Asks for one line of text, bound to the DataContext's EnteredText; OK sets DialogResult true.</summary>
+    public class SimplePromptDialog : WindowBase
+    {
+        private readonly TextBlock prompt = new TextBlock { Margin = new Thickness(0, 0, 0, 6), MaxWidth = 400, TextWrapping = TextWrapping.Wrap };
+
+        public SimplePromptDialog()
+        {
+            SizeToContent = SizeToContent.WidthAndHeight;
+            ResizeMode = ResizeMode.NoResize;
+            ShowInTaskbar = false;
+            PlaceOver(MainWindowIfShown());
+
+            var text = new TextBox { MinWidth = 300 };
+            text.SetBinding(TextBox.TextProperty, new Binding("EnteredText") { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
+            var ok = new Button { Content = "OK", IsDefault = true, MinWidth = 75, Margin = new Thickness(0, 0, 6, 0) };
+            ok.Click += (s, e) => DialogResult = true;
+            var cancel = new Button { Content = "Cancel", IsCancel = true, MinWidth = 75 };
+            var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 10, 0, 0), Children = { ok, cancel } };
+            Content = new StackPanel { Margin = new Thickness(10), Children = { prompt, text, buttons } };
+            Loaded += (s, e) =>
+            {
+                text.Focus();
+                text.SelectAll();
+            };
+        }
+
+        public string PromptText
+        {
+            get { return prompt.Text; }
+            set { prompt.Text = value; }
+        }
+    }
+
+    /// <summary>
+    /// Merges the plug-ins' menu items into a menu: each item goes to the end of the section that
+    /// starts at the Separator named by its Tag ("PluginSection" when it has none).
+    /// </summary>
+    public static class PerseusMenuProcessor
+    {
+        private static IMenuPluginContainer menuPluginContainer;
+
+        public static void SetMenuPluginContainer(IMenuPluginContainer container)
+        {
+            menuPluginContainer = container;
+        }
+
+        public static void ProcessMenu(Menu menu)
+        {
+            var container = menuPluginContainer as MenuPluginContainer;
+            if (container == null)
+            {
+                return;
+            }
+
+            foreach (var item in container.GetMenuItems())
+            {
+                if (item.Parent != null)
+                {
+                    continue;
+                }
+
+                var anchor = item.Tag as string ?? "PluginSection";
+                var separator = FindSeparator(menu, anchor);
+                if (separator == null)
+                {
+                    Log.Write("Plug-in menu item " + item.Header + " names no separator " + anchor + ".", "Plugins", "PerseusMenuProcessor");
+                    continue;
+                }
+
+                var section = (ItemsControl)separator.Parent;
+                var index = section.Items.IndexOf(separator) + 1;
+                while (index < section.Items.Count && !(section.Items[index] is Separator))
+                {
+                    index++;
+                }
+
+                section.Items.Insert(index, item);
+            }
+        }
+
+        private static Separator FindSeparator(ItemsControl parent, string name)
+        {
+            foreach (var child in parent.Items)
+            {
+                if (child is Separator separator && separator.Name == name)
+                {
+                    return separator;
+                }
+
+                var found = child is ItemsControl items ? FindSeparator(items, name) : null;
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+
+            return null;
+        }
+    }
+}
