@@ -1,0 +1,234 @@
+using System;
+using System.ComponentModel;
+using System.Linq;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Input;
+using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
+using Maps.Plugins.ViewModels.Interfaces;
+using WpfTranslationLibrary;
+
+namespace Maps.Plugins.Views.Services.DialogFactoryService.Dialogs
+{
+    /// <summary>
+    /// The one modal window behind every dialog of the dialog services: a content above a row of buttons.
+    /// The result is the pressed button's; closing the window gives Cancel; a content that closes the dialog
+    /// itself gives its IDialogResultAware.DialogResult (Ok without it).
+    /// </summary>
+    internal class DialogHost : TranslationModal, ICloseableView
+    {
+        private const string AutomationPrefix = "MapsUIMapsUIIdentifiersDialog";
+        private readonly StackPanel buttonRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(8) };
+        private readonly bool canClose;
+        private bool closingAllowed;
+        private bool isClosed;
+
+        public DialogHost(string title, object content, object contentViewModel, bool canClose)
+        {
+            this.canClose = canClose;
+            ContentViewModel = contentViewModel;
+            Title = TitleText.FromKey(title);
+            SizeToContent = SizeToContent.WidthAndHeight;
+            MinWidth = 320;
+            MaxWidth = SystemParameters.WorkArea.Width;
+            MaxHeight = SystemParameters.WorkArea.Height;
+            ShowInTaskbar = false;
+            var panel = new DockPanel();
+            DockPanel.SetDock(buttonRow, Dock.Bottom);
+            panel.Children.Add(buttonRow);
+            panel.Children.Add(new ContentPresenter { Content = content, Margin = new Thickness(8) });
+            Content = panel;
+            Closing += OnClosing;
+            Closed += (s, e) => isClosed = true;
+        }
+
+        public object ContentViewModel { get; }
+        public Result Result { get; private set; } = Result.Cancel;
+
+        public HorizontalAlignment ButtonAlignment
+        {
+            get { return buttonRow.HorizontalAlignment; }
+            set { buttonRow.HorizontalAlignment = value; }
+        }
+
+        public void AddButton(string text, ICommand command, Result? result, bool isDefault, bool isCancel, bool closes, string toolTip, string automationId)
+        {
+            var button = new Button
+            {
+                Content = text,
+                IsDefault = isDefault,
+                IsCancel = isCancel,
+                MinWidth = 80,
+                Margin = new Thickness(4, 0, 4, 0),
+                ToolTip = toolTip,
+                Command = new DelegateCommand(
+                    p =>
+                    {
+                        command?.Execute(p);
+                        if (result.HasValue)
+                        {
+                            Result = result.Value;
+                        }
+
+                        if (closes)
+                        {
+                            CloseWithResult(null);
+                        }
+                    },
+                    p => command == null || command.CanExecute(p)),
+            };
+            if (!string.IsNullOrEmpty(automationId))
+            {
+                AutomationProperties.SetAutomationId(button, automationId);
+            }
+
+            buttonRow.Children.Add(button);
+        }
+
+        public void AddPresetButtons(ButtonPreset preset)
+        {
+            switch (preset)
+            {
+                case ButtonPreset.None:
+                case ButtonPreset.Custom:
+                    break;
+                case ButtonPreset.OkCancel:
+                    AddButton("OK", null, Result.Ok, true, false, true, null, AutomationPrefix + "OkButton");
+                    AddButton("Cancel", null, Result.Cancel, false, true, true, null, AutomationPrefix + "CancelButton");
+                    break;
+                case ButtonPreset.DecisionButtons:
+                case ButtonPreset.YesNo:
+                case ButtonPreset.YesNoCancel:
+                    AddButton("Yes", null, Result.Yes, true, false, true, null, AutomationPrefix + "YesButton");
+                    AddButton("No", null, Result.No, false, preset != ButtonPreset.YesNoCancel, true, null, AutomationPrefix + "NoButton");
+                    if (preset == ButtonPreset.YesNoCancel)
+                    {
+                        AddButton("Cancel", null, Result.Cancel, false, true, true, null, AutomationPrefix + "CancelButton");
+                    }
+
+                    break;
+                default:
+                    AddButton("OK", null, Result.Ok, true, true, true, null, AutomationPrefix + "OkButton");
+                    break;
+            }
+        }
+
+        public void CloseView()
+        {
+            CloseWithResult(ContentViewModel is IDialogResultAware aware ? aware.DialogResult : Result.Ok);
+        }
+
+        /// <summary>Closes with the given result (null keeps the current one); allowed even when the user may not close.</summary>
+        public void CloseWithResult(Result? result)
+        {
+            if (!CheckAccess())
+            {
+                Dispatcher.BeginInvoke((Action)(() => CloseWithResult(result)));
+                return;
+            }
+
+            if (result.HasValue)
+            {
+                Result = result.Value;
+            }
+
+            if (!isClosed)
+            {
+                closingAllowed = true;
+                Close();
+            }
+        }
+
+        /// <summary>Shows the dialog modally over the active window and returns its result.</summary>
+        public Result ShowModal(bool topmost)
+        {
+            var owner = ActiveWindow();
+            if (owner != null)
+            {
+                Owner = owner;
+                WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            }
+            else
+            {
+                WindowStartupLocation = WindowStartupLocation.CenterScreen;
+            }
+
+            Topmost = topmost || owner == null || owner.Topmost;
+            (ContentViewModel as IViewAware)?.RegisterCloseableView(this);
+            ShowDialog();
+            return Result;
+        }
+
+        public override void OnApplyTemplate()
+        {
+            base.OnApplyTemplate();
+            if (!canClose && GetTemplateChild("PART_WindowClose") is UIElement closeButton)
+            {
+                closeButton.Visibility = Visibility.Collapsed;
+            }
+        }
+
+        internal static Window ActiveWindow()
+        {
+            var app = Application.Current;
+            if (app == null)
+            {
+                return null;
+            }
+
+            var active = app.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive && w.IsVisible);
+            return active ?? (app.MainWindow != null && app.MainWindow.IsVisible ? app.MainWindow : null);
+        }
+
+        internal static void Post(Action action)
+        {
+            var dispatcher = Application.Current?.Dispatcher;
+            if (dispatcher == null || dispatcher.CheckAccess())
+            {
+                action();
+            }
+            else
+            {
+                dispatcher.BeginInvoke(action);
+            }
+        }
+
+        /// <summary>Runs a dialog on the application's UI thread, waiting for it from any other thread.</summary>
+        internal static T OnUiThread<T>(Func<T> show)
+        {
+            var dispatcher = Application.Current?.Dispatcher;
+            return dispatcher == null || dispatcher.CheckAccess() ? show() : dispatcher.Invoke(show);
+        }
+
+        private void OnClosing(object sender, CancelEventArgs e)
+        {
+            if (!canClose && !closingAllowed)
+            {
+                e.Cancel = true;
+            }
+        }
+    }
+
+    internal class DelegateCommand : ICommand
+    {
+        private readonly Action<object> execute;
+        private readonly Func<object, bool> canExecute;
+
+        public DelegateCommand(Action<object> execute, Func<object, bool> canExecute = null)
+        {
+            this.execute = execute;
+            this.canExecute = canExecute;
+        }
+
+        public event EventHandler CanExecuteChanged
+        {
+            add { CommandManager.RequerySuggested += value; }
+            remove { CommandManager.RequerySuggested -= value; }
+        }
+
+        public bool CanExecute(object parameter) => canExecute == null || canExecute(parameter);
+
+        public void Execute(object parameter) => execute(parameter);
+    }
+}

@@ -1,0 +1,233 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using Bitmap = System.Drawing.Bitmap;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Threading;
+using Maps.Plugins.Interfaces.Services;
+using Maps.Plugins.Views.Services.DialogFactoryService.Dialogs;
+using Rendario.Applications.Perseus.App;
+
+namespace Maps.Plugins.Views.Services
+{
+    /// <summary>Runs work on the dispatcher the main window hands over (the application's until then).</summary>
+    public class DispatcherService : IDispatcherService, IDispatcherContainer
+    {
+        private Dispatcher dispatcher;
+
+        public Dispatcher Dispatcher
+        {
+            get { return dispatcher ?? Application.Current?.Dispatcher; }
+            set { dispatcher = value; }
+        }
+
+        public void BeginInvoke(Delegate method, params object[] args)
+        {
+            var target = Dispatcher;
+            if (target == null)
+            {
+                Run(method, args);
+                return;
+            }
+
+            target.BeginInvoke(method, args);
+        }
+
+        public void Invoke(Delegate method, params object[] args)
+        {
+            var target = Dispatcher;
+            if (target == null || target.CheckAccess())
+            {
+                Run(method, args);
+                return;
+            }
+
+            target.Invoke(method, args);
+        }
+
+        private static void Run(Delegate method, object[] args)
+        {
+            if (method is Action action)
+            {
+                action();
+            }
+            else
+            {
+                method.DynamicInvoke(args);
+            }
+        }
+    }
+
+    /// <summary>A short notice at the bottom right of the screen's work area (beside the maximized main window's status bar), gone after 4 s or a click.</summary>
+    public class NotificationPopupService : INotificationPopupService
+    {
+        public void ShowNotification(string message)
+        {
+            DialogHost.Post(() => Show(message));
+        }
+
+        private static void Show(string message)
+        {
+            var popup = new Window
+            {
+                WindowStyle = WindowStyle.None,
+                ResizeMode = ResizeMode.NoResize,
+                ShowInTaskbar = false,
+                ShowActivated = false,
+                Topmost = true,
+                SizeToContent = SizeToContent.WidthAndHeight,
+                Background = SystemColors.InfoBrush,
+                BorderBrush = SystemColors.ActiveBorderBrush,
+                BorderThickness = new Thickness(1),
+                Content = new TextBlock { Text = message, Margin = new Thickness(12, 8, 12, 8), Foreground = SystemColors.InfoTextBrush },
+                WindowStartupLocation = WindowStartupLocation.Manual,
+            };
+            if (Application.Current?.MainWindow?.IsVisible == true)
+            {
+                popup.Owner = Application.Current.MainWindow;
+            }
+
+            popup.Loaded += (s, e) =>
+            {
+                popup.Left = SystemParameters.WorkArea.Right - popup.ActualWidth - 24;
+                popup.Top = SystemParameters.WorkArea.Bottom - popup.ActualHeight - 48;
+            };
+            var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(4) };
+            timer.Tick += (s, e) => popup.Close();
+            popup.Closed += (s, e) => timer.Stop();
+            popup.MouseDown += (s, e) => popup.Close();
+            popup.Show();
+            timer.Start();
+        }
+    }
+
+    public class ApplicationHotKeysService : IApplicationHotKeysService
+    {
+        public event EventHandler<KeyEventArgs> ApplicationKeyDown;
+        public event EventHandler<KeyEventArgs> ApplicationKeyUp;
+
+        public void NotifyApplicationKeyDown(KeyEventArgs e)
+        {
+            ApplicationKeyDown?.Invoke(this, e);
+        }
+
+        public void NotifyApplicationKeyUp(KeyEventArgs e)
+        {
+            ApplicationKeyUp?.Invoke(this, e);
+        }
+    }
+
+    /// <summary>Collects the settings tabs (Maps' own and the plug-ins') that the settings view shows.</summary>
+    public class UIPopulationService : IUIPopulationService
+    {
+        public ObservableCollection<SettingsTabControlPlugin> SettingsTabs { get; } = new ObservableCollection<SettingsTabControlPlugin>();
+
+        public void AddControl(SettingsTabControlPlugin control)
+        {
+            if (control != null && !SettingsTabs.Contains(control))
+            {
+                SettingsTabs.Add(control);
+            }
+        }
+    }
+
+    /// <summary>Carries plug-ins' image requests to the main window's viewer and area selections back to the plug-ins.</summary>
+    public class ViewerInteractionService : IViewerInteractionService
+    {
+        private readonly Queue<TaskCompletionSource<Bitmap>> pending = new Queue<TaskCompletionSource<Bitmap>>();
+
+        public event EventHandler<ViewerImageCreationEventArgs> CreateImageFromViewerRegionRequested;
+        public event EventHandler<AreaSelectionDetails> AreaSelectionCompleted;
+
+        public Task<Bitmap> CreateImageFromViewerRegionAsync(ViewerImageCreationEventArgs request)
+        {
+            var completion = new TaskCompletionSource<Bitmap>();
+            var handler = CreateImageFromViewerRegionRequested;
+            if (handler == null)
+            {
+                completion.SetResult(null);
+                return completion.Task;
+            }
+
+            lock (pending)
+            {
+                pending.Enqueue(completion);
+            }
+
+            try
+            {
+                handler(this, request);
+            }
+            catch (Exception ex)
+            {
+                lock (pending)
+                {
+                    var others = pending.Where(c => c != completion).ToList();
+                    pending.Clear();
+                    others.ForEach(pending.Enqueue);
+                }
+
+                completion.TrySetException(ex);
+            }
+
+            return completion.Task;
+        }
+
+        public void NotifyImageCreationComplete(Bitmap image)
+        {
+            TaskCompletionSource<Bitmap> completion = null;
+            lock (pending)
+            {
+                if (pending.Count > 0)
+                {
+                    completion = pending.Dequeue();
+                }
+            }
+
+            completion?.TrySetResult(image);
+        }
+
+        public void NotifyAreaSelectionComplete(AreaSelectionDetails details)
+        {
+            AreaSelectionCompleted?.Invoke(this, details);
+        }
+    }
+
+    /// <summary>The controls of the active plug-ins, picked by marker interface.</summary>
+    public class UIPluginContainer : IUIPluginContainer
+    {
+        private readonly PluginContainer plugins;
+
+        public UIPluginContainer(PluginContainer plugins)
+        {
+            this.plugins = plugins;
+        }
+
+        public IEnumerable<Control> GetControls<TMarker>()
+        {
+            return plugins.Plugins.Values.Where(p => p.Active && p.Controls != null)
+                .SelectMany(p => p.Controls).OfType<Control>().Where(c => c is TMarker).ToList();
+        }
+    }
+
+    /// <summary>The menu items of the active plug-ins, for PerseusMenuProcessor.</summary>
+    public class MenuPluginContainer : IMenuPluginContainer
+    {
+        private readonly PluginContainer plugins;
+
+        public MenuPluginContainer(PluginContainer plugins)
+        {
+            this.plugins = plugins;
+        }
+
+        public IEnumerable<MenuItem> GetMenuItems()
+        {
+            return plugins.Plugins.Values.Where(p => p.Active && p.MenuItems != null)
+                .SelectMany(p => p.MenuItems).OfType<MenuItem>().ToList();
+        }
+    }
+}
