@@ -28,7 +28,6 @@ namespace Rendario.Applications.Perseus.App
         }
 
         public bool IsOfflineViewer { get; }
-        public Version Version => PerseusApplicationVersionHelper.GetVersion();
     }
 
     /// <summary>

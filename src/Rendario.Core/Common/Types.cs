@@ -37,7 +37,7 @@ namespace Rendario.Types
         public double Height { get; set; }
         public LinearUnit Unit { get; set; }
 
-        public static double MetersPer(LinearUnit unit)
+        private static double MetersPer(LinearUnit unit)
         {
             switch (unit)
             {
