@@ -7,6 +7,8 @@ namespace Maps.Plugins.Interfaces.Services
     {
         bool IsConnected { get; }
 
+        event EventHandler IsConnectedChanged;
+
         /// <summary>Stage position in metres.</summary>
         double StageX { get; }
 
