@@ -1,0 +1,120 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+using System.Windows;
+using System.Windows.Input;
+using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Project;
+using Rendario.Stitching.Types;
+using Maps.Common.Services;
+using Maps.Plugins.Interfaces;
+using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
+using Maps.Plugins.Interfaces.Services.DialogService;
+using Maps.Plugins.Interfaces.Services.ViewLookupService;
+using Maps.Plugins.Interfaces.Workflow;
+using Maps.Plugins.Services;
+
+namespace Maps.UI.ViewModels.Dialogs;
+
+/// <summary>
+/// The EULA the user accepts once per program version (kept in the version's application settings).
+/// ShowDialog returns Yes only when the EULA file exists and the dialog returned true.
+/// </summary>
+public abstract class EulaViewModelBase
+{
+    protected abstract string EulaFileName { get; }
+
+    private string EulaFile => ViewModelBase.BesideExe("Eula", EulaFileName);
+
+    public string EulaText => File.ReadAllText(EulaFile);
+
+    private static IApplicationSettings Settings => MapsServices.GetService<IConfigurationService>().GetSettings<IApplicationSettings>();
+
+    public static bool IsCurrentVersionEulaConfirmed() => Settings.EulaConfirmed;
+
+    public Result ShowDialog()
+    {
+        var window = File.Exists(EulaFile) ? MapsServices.GetService<IViewLookupService>().CreateDialogView(this) : null;
+        if (window == null)
+        {
+            Log.Error("The EULA " + EulaFile + " or its dialog is missing.");
+            return Result.No;
+        }
+
+        window.Topmost = ViewModelBase.UseTopMostDialogs;
+        if (window.ShowDialog() != true)
+        {
+            return Result.No;
+        }
+
+        Settings.EulaConfirmed = true;
+        return Result.Yes;
+    }
+}
+
+public class EulaReleaseDialogViewModel : EulaViewModelBase
+{
+    protected override string EulaFileName => "Release.txt";
+}
+
+public class EulaPrereleaseDialogViewModel : EulaViewModelBase
+{
+    protected override string EulaFileName => "Prerelease.txt";
+}
+
+/// <summary>Asks which sample holder the project uses, among the holders the active plug-ins offer.</summary>
+public class HolderSelectDialogViewModel(Func<IHolderInfo, bool> holderFilter)
+{
+    public static IHolderInfo CurrentHolder { get; private set; }
+
+    public void ShowDialog()
+    {
+        var holders = MapsServices.GetService<IPerseusApplication>().PluginContainer.Plugins.Values.Where(p => p.Active)
+            .SelectMany(p => p.Controls.Append(p)).OfType<IHolderInfo>().Where(h => holderFilter == null || holderFilter(h)).Distinct().ToList();
+        var content = new HolderSelectViewModel(holders, CurrentHolder);
+        if (MapsServices.GetService<IDialogService>().ShowCustomContentDialog("Select Holder", content, ButtonPreset.OkCancel, HorizontalAlignment.Right) == Result.Ok)
+        {
+            CurrentHolder = content.SelectedHolder ?? CurrentHolder;
+        }
+    }
+}
+
+/// <summary>A registration to queue: channel and stitching profile, the defaults preselected.</summary>
+public class RegistrationDialogViewModel(string message, List<ChannelDef> channels, int currentChannelIndex, List<StitchingProfile> profiles,
+    StitchingProfile defaultProfile)
+{
+    public string Message { get; } = message;
+    public List<ChannelDef> Channels { get; } = channels;
+    public List<StitchingProfile> Profiles { get; } = profiles;
+    public ChannelDef SelectedChannel { get; set; } = channels.ElementAtOrDefault(currentChannelIndex) ?? channels.FirstOrDefault();
+    public StitchingProfile SelectedProfile { get; set; } = defaultProfile ?? profiles.FirstOrDefault();
+}
+
+/// <summary>Channels of a tile layer to choose from (for plug-ins working on several channels).</summary>
+public class MultiChannelDialogViewModel(TileLayer layer)
+{
+    public IList<ChannelDef> Channels { get; } = layer.ChannelDefinitions.ToList();
+    public ObservableCollection<ChannelDef> SelectedChannels { get; } = new ObservableCollection<ChannelDef>();
+}
+
+/// <summary>The workflows Maps and its plug-ins offer; the start command starts the parameter's or the selected one.</summary>
+public class WorkflowSelectionDialogViewModel : DialogViewModelBase
+{
+    public WorkflowSelectionDialogViewModel()
+    {
+        var service = MapsServices.GetService<IWorkflowService>();
+        Workflows = service.GetWorkflows().ToList();
+        SelectedWorkflow = Workflows.FirstOrDefault();
+        StartWorkflowCommand = new UiRelayCommand(p =>
+        {
+            Close(Result.Ok);
+            service.StartWorkflow(p as IWorkflow ?? SelectedWorkflow);
+        }, p => (p as IWorkflow ?? SelectedWorkflow) != null);
+    }
+
+    public IList<IWorkflow> Workflows { get; }
+    public IWorkflow SelectedWorkflow { get; set; }
+    public ICommand StartWorkflowCommand { get; }
+}

@@ -1,0 +1,566 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Configuration;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using Rendario.Applications.Common;
+using Rendario.Applications.Perseus.App;
+using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Project;
+using Rendario.Types;
+using Maps.Common.Services;
+using Maps.Licensing;
+using Maps.Plugins.Interfaces.Services;
+using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
+using Maps.Plugins.Interfaces.Services.DialogService;
+using Maps.Plugins.Interfaces.Types;
+using Maps.Plugins.Interfaces.Workflow;
+using Maps.Plugins.Services;
+using Maps.Plugins.Views.Services;
+using Maps.UI.ViewModels.Dialogs;
+
+namespace Maps.UI.ViewModels;
+
+/// <summary>Creates the application root, registers the services the window and layouts look up, holds the sub-view-models.</summary>
+public class MainWindowViewModel : ViewModelBase, IDisposable
+{
+    private readonly Action requestAppClose;
+    private readonly string projectFolderPath;
+    private bool workflowsAvailable;
+
+    public MainWindowViewModel(Action requestAppClose, bool startOfflineViewer, bool isLaunchedByUIAutomation, string projectFolderPath)
+    {
+        this.requestAppClose = requestAppClose;
+        this.projectFolderPath = projectFolderPath;
+        UseTopMostDialogs = isLaunchedByUIAutomation;
+        IsOfflineViewer = startOfflineViewer;
+        ReportStartup("Loading plug-ins...");
+        var services = MapsServices.Current;
+        PerseusApplication = new PerseusApplication(services, startOfflineViewer);
+        var projectService = new ProjectService(services.GetService<IProjectManager>());
+        var workflowService = new WorkflowService();
+        foreach (var service in new object[]
+                 {
+                     projectService, new LayersManagerService(projectService), new ViewerInteractionService(), new ViewerService(),
+                     new ViewerSuspendService(), workflowService, new UIPluginContainer(PerseusApplication.PluginContainer),
+                     new MenuPluginContainer(PerseusApplication.PluginContainer), new ApplicationHotKeysService(), new UIPopulationService(),
+                     new LicenseService()
+                 })
+        {
+            services.AddService(service);
+        }
+
+        ReportStartup("Preparing the main window...");
+        WindowVisibilityViewModel = new WindowVisibilityViewModel();
+        services.AddService(new LayoutService(WindowVisibilityViewModel));
+        LayerControlViewModel = new LayerControlViewModel();
+        LiveImagingViewModel = new LiveImagingViewModel();
+        ProjectPropertiesViewModel = new ProjectPropertiesViewModel();
+        ActionToolBoxViewModel = new ActionToolBoxViewModel(ViewerControlViewModel);
+        ViewerToolBoxViewModel = new ViewerToolBoxViewModel(ViewerControlViewModel);
+        MainMenuViewModel = new MainMenuViewModel(ViewerControlViewModel, WindowVisibilityViewModel);
+        LayerControlViewModel.AnnotationPosition = () =>
+        {
+            var fov = ViewerControlViewModel.ActualFieldOfView;
+            return fov.IsEmpty ? new PointD() : new PointD(fov.X + fov.Width / 2, fov.Y + fov.Height / 2);
+        };
+        ViewerControlViewModel.Annotations = LayerControlViewModel.Annotations;
+        workflowService.WorkflowStarted += (s, e) => OnPropertyChanged(nameof(CurrentWorkflow));
+        workflowService.WorkflowEnded += (s, e) => OnPropertyChanged(nameof(CurrentWorkflow));
+        LayerGroupsViewModel = new LayerGroupsViewModel(LayerControlViewModel);
+        CreateTileSetTemplateViewModel = new CreateTileSetTemplateViewModel(LayerControlViewModel.TileSetTemplatesViewModel);
+        ShowHelpCommand = new UiRelayCommand(() => RaiseShowUserHelp(this, this));
+        UpdateCommand = new UiRelayCommand(() =>
+        {
+            if (MainMenuViewModel.Quit())
+            {
+                Process.Start(new ProcessStartInfo(UpdateInstallerPath) { UseShellExecute = true });
+                requestAppClose();
+            }
+        }, () => IsUpdateReady);
+    }
+
+    public IPerseusApplication PerseusApplication { get; }
+    public bool IsOfflineViewer { get; }
+    public bool WorkflowsAvailable { get => workflowsAvailable; set => Set(ref workflowsAvailable, value); }
+    public ActionToolBoxViewModel ActionToolBoxViewModel { get; }
+    public MainMenuViewModel MainMenuViewModel { get; }
+    public LayerControlViewModel LayerControlViewModel { get; }
+    public ViewerControlViewModel ViewerControlViewModel { get; } = new ViewerControlViewModel();
+    public LiveImagingViewModel LiveImagingViewModel { get; }
+    public TileAlignmentViewModel TileAlignmentViewModel { get; } = new TileAlignmentViewModel();
+    public ViewerToolBoxViewModel ViewerToolBoxViewModel { get; }
+    public WindowVisibilityViewModel WindowVisibilityViewModel { get; }
+    public LayerGroupsViewModel LayerGroupsViewModel { get; }
+    public ProjectPropertiesViewModel ProjectPropertiesViewModel { get; }
+    public CreateTileSetTemplateViewModel CreateTileSetTemplateViewModel { get; }
+    public AboutViewModel AboutViewModel { get; } = new AboutViewModel();
+    public LicenseTermsViewModel LicenseTermsViewModel { get; } = new LicenseTermsViewModel();
+
+    public IWorkflow CurrentWorkflow => MapsServices.GetService<IWorkflowService>().CurrentWorkflow;
+
+    public ICommand ShowHelpCommand { get; }
+    public ICommand UpdateCommand { get; }
+
+    public string UserGuideAddress => new Uri(BesideExe("Help", "UserGuide.html")).AbsoluteUri;
+
+    private static IApplicationSettings Settings => MapsServices.GetService<IConfigurationService>().GetSettings<IApplicationSettings>();
+
+    public Point LastWindowPosition
+    {
+        get => new Point(Settings.LastWindowLeft, Settings.LastWindowTop);
+        set
+        {
+            Settings.LastWindowLeft = value.X;
+            Settings.LastWindowTop = value.Y;
+        }
+    }
+
+    /// <summary>The installer the UpdateInstaller app setting names, in the Updates folder beside the exe.</summary>
+    private static string UpdateInstallerPath => BesideExe("Updates", Path.GetFileName(ConfigurationManager.AppSettings["UpdateInstaller"] ?? ""));
+
+    public bool IsUpdateReady => File.Exists(UpdateInstallerPath);
+
+    /// <summary>Opens the project given at start; with none open, offers the open-project dialog.</summary>
+    public void MainWindowLoaded()
+    {
+        ReportStartup("Opening project...");
+        if (!string.IsNullOrEmpty(projectFolderPath))
+        {
+            ProjectHelperViewModel.LoadOrImport(projectFolderPath);
+        }
+
+        if (ProjectHelperViewModel.Project == null)
+        {
+            RaiseShowOpenProject(this, new OpenProjectViewModel());
+        }
+
+        OnPropertyChanged(nameof(IsUpdateReady));
+    }
+
+    public Task RequestForStopAsync() => JobMonitor.StopAllAsync();
+
+    /// <summary>May run more than once (the window disposes on closing and again on Dispose).</summary>
+    public void Dispose()
+    {
+        LiveImagingViewModel.Dispose();
+        ActionToolBoxViewModel.Dispose();
+        WindowVisibilityViewModel.Dispose();
+        JobMonitor.StopAllAsync();
+    }
+}
+
+/// <summary>The background jobs (registration, image saving); Maps asks before quitting while one runs.</summary>
+public static class JobMonitor
+{
+    private static readonly List<IBackgroundProcess> jobs = new List<IBackgroundProcess>();
+
+    public static event EventHandler JobsChanged;
+
+    public static bool IsAnyRunning => Jobs.Count > 0;
+
+    /// <summary>The jobs running now (added for the status bar's job control).</summary>
+    public static IList<IBackgroundProcess> Jobs
+    {
+        get
+        {
+            lock (jobs)
+            {
+                return jobs.ToList();
+            }
+        }
+    }
+
+    public static void Track(IBackgroundProcess job)
+    {
+        Change(() => jobs.Add(job));
+        job.Finished += (s, e) => Change(() => jobs.Remove(job));
+    }
+
+    private static void Change(Action change)
+    {
+        lock (jobs)
+        {
+            change();
+        }
+
+        JobsChanged?.Invoke(null, EventArgs.Empty);
+    }
+
+    public static async Task StopAllAsync()
+    {
+        Jobs.ToList().ForEach(j => j.Cancel());
+        while (IsAnyRunning)
+        {
+            await Task.Delay(100).ConfigureAwait(false);
+        }
+    }
+}
+
+public class MainMenuViewModel : ViewModelBase
+{
+    private readonly WindowVisibilityViewModel windowVisibility;
+
+    public MainMenuViewModel(ViewerControlViewModel viewer, WindowVisibilityViewModel windowVisibility)
+    {
+        ViewerControlViewModel = viewer;
+        this.windowVisibility = windowVisibility;
+        JobMonitor.JobsChanged += (s, e) => OnPropertyChanged(nameof(QuitEnabled));
+        SaveScreenshotCommand = new UiRelayCommand(SaveScreenshot);
+        OpenProjectFolderCommand = new UiRelayCommand(() => ProjectHelperViewModel.OpenInShell(ProjectFolder), () => ProjectFolder != null);
+        OpenProjectCommand = new UiRelayCommand(() => RaiseShowOpenProject(this, new OpenProjectViewModel()), CanChangeProject);
+        NewProjectCommand = new UiRelayCommand(() => RaiseShowNewProject(this, NewProjectViewModel.CreateNewProjectViewModel()), CanChangeProject);
+        ImportProjectCommand = new UiRelayCommand(() => RaiseShowImportProject(this, ImportProjectViewModel.CreateImportProjectViewModel()), CanChangeProject);
+        ProjectPropertiesCommand = new UiRelayCommand(() => RaiseProjectProperties(this), () => ProjectFolder != null);
+        SettingsCommand = new UiRelayCommand(() => Dialogs.ShowCustomContentDialog("Settings", new SettingsViewModel(), ButtonPreset.OkOnly,
+            HorizontalAlignment.Right));
+        SelectWorkflowCommand = new UiRelayCommand(() => Dialogs.ShowCustomContentDialog("Select Workflow",
+            new WorkflowSelectionDialogViewModel(), true), () => windowVisibility.WorkflowPanelAvailable);
+        ShowBugReportCommand = new UiRelayCommand(() => RaiseShowBugReport(this, new BugReportViewModel()));
+    }
+
+    public ICommand SaveScreenshotCommand { get; }
+    public ICommand OpenProjectFolderCommand { get; }
+    public ICommand OpenProjectCommand { get; }
+    public ICommand NewProjectCommand { get; }
+    public ICommand ImportProjectCommand { get; }
+    public ICommand ProjectPropertiesCommand { get; }
+    public ICommand SettingsCommand { get; }
+    public ICommand SelectWorkflowCommand { get; }
+    public ICommand ShowBugReportCommand { get; }
+
+    public ViewerControlViewModel ViewerControlViewModel { get; set; }
+
+    public bool QuitEnabled => !JobMonitor.IsAnyRunning;
+
+    private static IDialogService Dialogs => MapsServices.GetService<IDialogService>();
+
+    private static string ProjectFolder => ProjectHelperViewModel.Project?.FolderPath;
+
+    private bool CanChangeProject() => windowVisibility.CanChangeProject && QuitEnabled;
+
+    /// <summary>The viewer's image as PNG in the Screenshots folder of the project (or of Pictures).</summary>
+    private void SaveScreenshot()
+    {
+        using (var bitmap = RaiseScreenshot(this))
+        {
+            if (bitmap != null)
+            {
+                var folder = Path.Combine(ProjectFolder ?? Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "Screenshots");
+                Directory.CreateDirectory(folder);
+                var file = Path.Combine(folder, "Screenshot_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".png");
+                bitmap.Save(file, System.Drawing.Imaging.ImageFormat.Png);
+                ShowImageSavedNotification(file);
+            }
+        }
+    }
+
+    public void ShowImageSavedNotification(string filename) =>
+        MapsServices.GetService<INotificationPopupService>()?.ShowNotification("Image saved to " + filename);
+
+    /// <summary>True when Maps may close: no job runs, or the user agrees to stop them.</summary>
+    public bool Quit()
+    {
+        var quit = QuitEnabled || Dialogs.ShowMessage("Quit Maps", "Jobs are still running. Stop them and quit?", ButtonPreset.YesNo, DialogIcon.Warning) == Result.Yes;
+        if (quit)
+        {
+            JobMonitor.StopAllAsync();
+        }
+
+        return quit;
+    }
+}
+
+/// <summary>The panel switcher the layouts write to, with the visibilities the window binds; the workflow panel shows while a workflow runs.</summary>
+public class WindowVisibilityViewModel : ViewModelBase, ILayoutPanelsSwitcher, IDisposable
+{
+    private readonly Dictionary<string, bool> flags = new Dictionary<string, bool>();
+    private readonly IWorkflowService workflowService = MapsServices.GetService<IWorkflowService>();
+
+    public WindowVisibilityViewModel()
+    {
+        workflowService.WorkflowStarted += Workflow_Changed;
+        workflowService.WorkflowEnded += Workflow_Changed;
+    }
+
+    private bool Get([CallerMemberName] string name = null) => flags.TryGetValue(name, out var value) && value;
+
+    private void Put(bool value, [CallerMemberName] string name = null)
+    {
+        if (flags.TryGetValue(name, out var old) && old == value)
+        {
+            return;
+        }
+
+        flags[name] = value;
+        OnPropertyChanged(name);
+        OnPropertyChanged(name.Replace("IsVisible", "Visibility"));
+        if (name == nameof(WorkflowPanelAvailable))
+        {
+            OnPropertyChanged(nameof(WorkflowPanelVisibility));
+        }
+    }
+
+    private static Visibility Show(bool visible) => visible ? Visibility.Visible : Visibility.Collapsed;
+
+    public bool MainControlsIsExpanded { get => Get(); set => Put(value); }
+    public bool MicroscopePanelIsExpanded { get => Get(); set => Put(value); }
+    public bool ManualStitchAlignmentIsVisible { get => Get(); set => Put(value); }
+    public bool MicroscopePanelIsVisible { get => Get(); set => Put(value); }
+    public bool RangeEditPanelIsVisible { get => Get(); set => Put(value); }
+    public bool ZStackViewerIsVisible { get => Get(); set => Put(value); }
+    public bool PluginPanelIsVisible { get => Get(); set => Put(value); }
+    public bool LiveImagingIsVisible { get => Get(); set => Put(value); }
+    public bool MiniViewerIsVisible { get => Get(); set => Put(value); }
+    public bool RightPanelIsVisible { get => Get(); set => Put(value); }
+    public bool MainControlsIsVisible { get => Get(); set => Put(value); }
+    public bool JobControlIsVisible { get => Get(); set => Put(value); }
+    public bool MainViewerIsVisible { get => Get(); set => Put(value); }
+    public bool WorkflowPanelAvailable { get => Get(); set => Put(value); }
+    public bool MainControlsAvailable { get => Get(); set => Put(value); }
+    public bool CanChangeProject { get => Get(); set => Put(value); }
+    public bool SitePanelAllowed { get => Get(); set => Put(value); }
+
+    public Visibility ManualStitchAlignmentVisibility => Show(ManualStitchAlignmentIsVisible);
+    public Visibility MicroscopePanelVisibility => Show(MicroscopePanelIsVisible);
+    public Visibility RangeEditPanelVisibility => Show(RangeEditPanelIsVisible);
+    public Visibility ZStackViewerVisibility => Show(ZStackViewerIsVisible);
+    public Visibility PluginPanelVisibility => Show(PluginPanelIsVisible);
+    public Visibility LiveImagingVisibility => Show(LiveImagingIsVisible);
+    public Visibility MiniViewerVisibility => Show(MiniViewerIsVisible);
+    public Visibility RightPanelVisibility => Show(RightPanelIsVisible);
+    public Visibility MainControlsVisibility => Show(MainControlsIsVisible);
+    public Visibility JobControlVisibility => Show(JobControlIsVisible);
+    public Visibility MainViewerVisibility => Show(MainViewerIsVisible);
+
+    public Visibility WorkflowPanelVisibility => Show(WorkflowPanelAvailable && workflowService?.CurrentWorkflow != null);
+
+    private void Workflow_Changed(object sender, EventArgs e) => OnPropertyChanged(nameof(WorkflowPanelVisibility));
+
+    public void Dispose()
+    {
+        if (workflowService != null)
+        {
+            workflowService.WorkflowStarted -= Workflow_Changed;
+            workflowService.WorkflowEnded -= Workflow_Changed;
+        }
+    }
+}
+
+/// <summary>What a ViewerControl renders and reports; fields of view are stage rectangles in metres.</summary>
+public class ViewerControlViewModel : ViewModelBase
+{
+    private Rect currentFieldOfView = Rect.Empty;
+    private Rect actualFieldOfView = Rect.Empty;
+    private bool showGridLines;
+    private bool hideAllAnnotations;
+    private bool isRendering;
+
+    public event EventHandler ResetViewRequested;
+    public event EventHandler CenterViewRequested;
+
+    public ObservableCollection<AnnotationViewModel> Annotations { get; internal set; } = new ObservableCollection<AnnotationViewModel>();
+
+    public Rect CurrentFieldOfView { get => currentFieldOfView; set { currentFieldOfView = value; OnPropertyChanged(); } }
+    public Rect ActualFieldOfView { get => actualFieldOfView; set => Set(ref actualFieldOfView, value); }
+    public bool ShowGridLines { get => showGridLines; set => Set(ref showGridLines, value); }
+    public bool HideAllAnnotations { get => hideAllAnnotations; set => Set(ref hideAllAnnotations, value); }
+
+    /// <summary>Set by the view while it builds the images (pyramid levels) it draws.</summary>
+    public bool IsRendering { get => isRendering; set => Set(ref isRendering, value); }
+
+    public void ResetView() => ResetViewRequested?.Invoke(this, EventArgs.Empty);
+    public void CenterView() => CenterViewRequested?.Invoke(this, EventArgs.Empty);
+}
+
+public class ActionToolBoxViewModel : ViewModelBase, IDisposable
+{
+    private readonly IMicroscopeService microscope = MapsServices.GetService<IMicroscopeService>();
+    private ViewerControlViewModel viewerControlViewModel;
+
+    public ActionToolBoxViewModel(ViewerControlViewModel viewer)
+    {
+        ViewerControlViewModel = viewer;
+        if (microscope != null)
+        {
+            microscope.IsStageMovingChanged += Microscope_IsStageMovingChanged;
+        }
+
+        ResetViewCommand = new UiRelayCommand(() => ViewerControlViewModel.ResetView());
+        CenterViewCommand = new UiRelayCommand(() => ViewerControlViewModel.CenterView());
+        ToggleGridLinesCommand = new UiRelayCommand(() => ViewerControlViewModel.ShowGridLines = !ViewerControlViewModel.ShowGridLines);
+        ToggleHideAllAnnotationsCommand = new UiRelayCommand(() => ViewerControlViewModel.HideAllAnnotations = !ViewerControlViewModel.HideAllAnnotations);
+        LaunchLogViewerCommand = new UiRelayCommand(() => ProjectHelperViewModel.OpenInShell(Path.GetDirectoryName(Rendario.Logging.Log.LogFilePath)));
+    }
+
+    public ICommand ResetViewCommand { get; }
+    public ICommand CenterViewCommand { get; }
+    public ICommand ToggleGridLinesCommand { get; }
+    public ICommand ToggleHideAllAnnotationsCommand { get; }
+
+    public ICommand LaunchLogViewerCommand { get; }
+
+    public ViewerControlViewModel ViewerControlViewModel
+    {
+        get => viewerControlViewModel;
+        set
+        {
+            if (viewerControlViewModel != null)
+            {
+                viewerControlViewModel.PropertyChanged -= Viewer_PropertyChanged;
+            }
+
+            viewerControlViewModel = value;
+            value.PropertyChanged += Viewer_PropertyChanged;
+            OnPropertyChanged();
+            OnPropertyChanged(nameof(IsPyramidManagerBusy));
+        }
+    }
+
+    public bool IsPyramidManagerBusy => ViewerControlViewModel.IsRendering;
+    public bool IsStageMoving => microscope?.IsStageMoving == true;
+
+    private void Viewer_PropertyChanged(object sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(ViewerControlViewModel.IsRendering))
+        {
+            OnPropertyChanged(nameof(IsPyramidManagerBusy));
+        }
+    }
+
+    private void Microscope_IsStageMovingChanged(object sender, EventArgs e) => OnPropertyChanged(nameof(IsStageMoving));
+
+    public void Dispose()
+    {
+        if (microscope != null)
+        {
+            microscope.IsStageMovingChanged -= Microscope_IsStageMovingChanged;
+        }
+    }
+}
+
+public enum ViewerTool
+{
+    MoveAndResize,
+    SaveImageToFile,
+    ImageFromRegion
+}
+
+/// <summary>The viewer's region tools: a dragged region is saved to a file or handed to the plug-ins.</summary>
+public class ViewerToolBoxViewModel : ViewModelBase
+{
+    private ViewerTool selectedTool;
+
+    public ViewerToolBoxViewModel(ViewerControlViewModel viewer)
+    {
+        ViewerControlViewModel = viewer;
+        SelectToolCommand = new UiRelayCommand(p => SelectedTool = p as ViewerTool? ?? (ViewerTool)Enum.Parse(typeof(ViewerTool), p.ToString()), p => p != null);
+    }
+
+    /// <summary>Parameter: a ViewerTool or its name (a radio button's CommandParameter).</summary>
+    public ICommand SelectToolCommand { get; }
+
+    public ViewerTool SelectedTool { get => selectedTool; set => Set(ref selectedTool, value); }
+    public ViewerControlViewModel ViewerControlViewModel { get; set; }
+
+    /// <summary>A dragged region: corner and size in metres, the viewer's rotation in degrees, the region's size on screen.</summary>
+    public void RegionSelected(PointD corner, double widthMeters, double heightMeters, double rotationDegrees, System.Drawing.Size pixelSize)
+    {
+        var area = new SelectionArea(corner, new RegionSize(PluginLength.FromMeters(widthMeters), PluginLength.FromMeters(heightMeters)),
+            PluginAngle.FromDegrees(rotationDegrees));
+        if (SelectedTool == ViewerTool.ImageFromRegion)
+        {
+            RaiseImageFromRegion(this, new RequestImageFromRegionEventArgs(area, pixelSize));
+        }
+        else if (SelectedTool == ViewerTool.SaveImageToFile)
+        {
+            var options = new SaveImageSelectionViewModel(pixelSize);
+            if (MapsServices.GetService<IDialogService>().ShowCustomContentDialog("Save Image Selection", options, ButtonPreset.OkCancel,
+                    HorizontalAlignment.Right) == Result.Ok && !string.IsNullOrWhiteSpace(options.Filename))
+            {
+                RaiseSaveSelection(this, new SaveSelectionRequestEventArgs(area, options.TargetSize, options.FileFormat, options.Filename, options.AddScaleBar));
+            }
+        }
+    }
+}
+
+/// <summary>The viewer of the tile alignment and Z-stack layouts (the mini viewer).</summary>
+public class TileAlignmentViewModel
+{
+    public ViewerControlViewModel ViewerViewModel { get; } = new ViewerControlViewModel();
+}
+
+/// <summary>Live images from the registered microscope; without a connected one the live commands are disabled.</summary>
+public class LiveImagingViewModel : ViewModelBase, IDisposable
+{
+    private readonly IMicroscopeService microscope = MapsServices.GetService<IMicroscopeService>();
+    private bool isLive;
+    private BitmapSource liveImage;
+
+    public LiveImagingViewModel()
+    {
+        if (microscope != null)
+        {
+            microscope.LiveFrameReceived += Microscope_LiveFrameReceived;
+        }
+
+        StartLiveCommand = new UiRelayCommand(StartLiveImaging, () => CanStartLive);
+        StopLiveCommand = new UiRelayCommand(StopLiveImaging, () => IsLive);
+    }
+
+    public ICommand StartLiveCommand { get; }
+    public ICommand StopLiveCommand { get; }
+    public bool CanStartLive => microscope?.IsConnected == true && !IsLive;
+    public bool IsLive { get => isLive; private set => Set(ref isLive, value); }
+
+    public BitmapSource LiveImage { get => liveImage; private set => Set(ref liveImage, value); }
+
+    public PointD StagePosition => microscope == null ? new PointD() : new PointD(microscope.StageX, microscope.StageY);
+
+    public void StartLiveImaging()
+    {
+        if (CanStartLive)
+        {
+            microscope.StartLive();
+            IsLive = true;
+        }
+    }
+
+    public void StopLiveImaging()
+    {
+        if (IsLive)
+        {
+            microscope.StopLive();
+            IsLive = false;
+        }
+    }
+
+    private void Microscope_LiveFrameReceived(object sender, LiveFrameEventArgs e)
+    {
+        if (IsLive && e.Width > 0 && e.Height > 0)
+        {
+            var image = BitmapSource.Create(e.Width, e.Height, 96, 96, PixelFormats.Gray8, null, e.Pixels, e.Width);
+            image.Freeze();
+            LiveImage = image;
+            OnPropertyChanged(nameof(StagePosition));
+        }
+    }
+
+    public void Dispose()
+    {
+        StopLiveImaging();
+        if (microscope != null)
+        {
+            microscope.LiveFrameReceived -= Microscope_LiveFrameReceived;
+        }
+    }
+}

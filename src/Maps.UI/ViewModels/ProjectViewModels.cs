@@ -1,0 +1,230 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Windows;
+using System.Windows.Input;
+using Microsoft.Win32;
+using Rendario.Applications.Perseus.Common.Project;
+using Rendario.Applications.Perseus.Project;
+using Maps.Common.Services;
+using Maps.Plugins.Interfaces.Services;
+using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
+using Maps.Plugins.Interfaces.Services.DialogService;
+using Maps.Plugins.Services;
+using Maps.Plugins.ViewModels.Interfaces;
+
+namespace Maps.UI.ViewModels;
+
+/// <summary>Opening, creating and importing projects through the project manager.</summary>
+public static class ProjectHelperViewModel
+{
+    internal static IProjectManager Manager => MapsServices.GetService<IProjectManager>();
+    internal static PerseusProject Project => Manager?.CurrentProject;
+
+    internal static void Post(Action action) => Application.Current?.Dispatcher.BeginInvoke(action);
+
+    internal static void OpenInShell(string path)
+    {
+        Directory.CreateDirectory(path);
+        Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+    }
+
+    internal static void ShowError(string title, string message) =>
+        MapsServices.GetService<IDialogService>()?.ShowMessage(title, message, ButtonPreset.OkOnly, DialogIcon.Error);
+
+    /// <summary>With no project open, the open-project dialog comes back once the current dialog has closed.</summary>
+    internal static void OfferOpenWhenNone(object sender)
+    {
+        if (Project == null)
+        {
+            Post(() => ViewModelBase.RaiseShowOpenProject(sender, new OpenProjectViewModel()));
+        }
+    }
+
+    /// <summary>A project inside the projects root is opened; a project folder (or file) anywhere else is imported.</summary>
+    public static void LoadOrImport(string projectFolderPath)
+    {
+        var folder = Path.GetFullPath(File.Exists(projectFolderPath) ? Path.GetDirectoryName(projectFolderPath) : projectFolderPath);
+        if (folder.StartsWith(Path.GetFullPath(Manager.ProjectsRoot).TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+        {
+            Try("Open Project", () => Manager.OpenProject(folder));
+        }
+        else
+        {
+            Import(null, folder);
+        }
+    }
+
+    /// <summary>Imports a project folder; when the projects root already holds one of that name the user chooses what to do.</summary>
+    internal static bool Import(object sender, string source)
+    {
+        source = Path.GetFullPath(source).TrimEnd('\\', '/');
+        var target = Path.GetFullPath(Path.Combine(Manager.ProjectsRoot, Path.GetFileName(source)));
+        if (!ProjectLocations.IsProjectFolder(target))
+        {
+            return Try("Import Project", () => Manager.ImportProject(source));
+        }
+
+        switch (ViewModelBase.RaiseDuplicateProject(sender, string.Equals(target, source, StringComparison.OrdinalIgnoreCase)))
+        {
+            case DuplicateProjectSolution.OpenExisting:
+                return Try("Open Project", () => Manager.OpenProject(target));
+            case DuplicateProjectSolution.KeepBoth:
+                return Try("Import Project", () => Manager.ImportProject(source));
+            default:
+                return false;
+        }
+    }
+
+    internal static bool Try(string title, Action action)
+    {
+        try
+        {
+            action();
+            return true;
+        }
+        catch (Exception ex)
+        {
+            Log.Error(title + " failed.", ex);
+            ShowError(title, ex.Message);
+            return false;
+        }
+    }
+
+    internal static string BrowseProjectFolder()
+    {
+        var dialog = new OpenFileDialog { Filter = "Project|*" + ProjectLocations.ProjectFileExtension };
+        return dialog.ShowDialog() == true ? Path.GetDirectoryName(dialog.FileName) : null;
+    }
+}
+
+/// <summary>The projects of the projects root (latest first), a browse, and the way to New and Import.</summary>
+public class OpenProjectViewModel : DialogViewModelBase
+{
+    public OpenProjectViewModel()
+    {
+        var root = ProjectHelperViewModel.Manager.ProjectsRoot;
+        Projects = Directory.Exists(root)
+            ? Directory.GetDirectories(root).Where(ProjectLocations.IsProjectFolder).OrderByDescending(Directory.GetLastWriteTime).ToList()
+            : new List<string>();
+        SelectedProject = Projects.FirstOrDefault();
+        OpenCommand = new UiRelayCommand(() => Open(SelectedProject), () => SelectedProject != null);
+        BrowseCommand = new UiRelayCommand(() => Open(ProjectHelperViewModel.BrowseProjectFolder()));
+        NewCommand = new UiRelayCommand(() => Switch(() => RaiseShowNewProject(this, NewProjectViewModel.CreateNewProjectViewModel())));
+        ImportCommand = new UiRelayCommand(() => Switch(() => RaiseShowImportProject(this, ImportProjectViewModel.CreateImportProjectViewModel())));
+        CancelCommand = new UiRelayCommand(() => Close(Result.Cancel), () => ProjectHelperViewModel.Project != null);
+    }
+
+    public string WindowCaption => "Open Project";
+    public IList<string> Projects { get; }
+    public string SelectedProject { get; set; }
+    public ICommand OpenCommand { get; }
+    public ICommand BrowseCommand { get; }
+    public ICommand NewCommand { get; }
+    public ICommand ImportCommand { get; }
+    public ICommand CancelCommand { get; }
+
+    private void Open(string folder)
+    {
+        if (folder != null && ProjectHelperViewModel.Try("Open Project", () => ProjectHelperViewModel.Manager.OpenProject(folder)))
+        {
+            Close(Result.Ok);
+        }
+    }
+
+    private void Switch(Action showOther)
+    {
+        Close(Result.Cancel);
+        ProjectHelperViewModel.Post(showOther);
+    }
+}
+
+/// <summary>Creates a project (name, parent folder) and closes its window; a cancel with no project open offers Open again.</summary>
+public class NewProjectViewModel : ViewModelBase, IViewAware
+{
+    private ICloseableView view;
+
+    private NewProjectViewModel()
+    {
+        CreateCommand = new UiRelayCommand(() =>
+        {
+            if (ProjectHelperViewModel.Try("New Project", () => ProjectHelperViewModel.Manager.CreateProject(ParentFolder, ProjectName.Trim())))
+            {
+                view?.CloseView();
+            }
+        }, () => !string.IsNullOrWhiteSpace(ProjectName) && !string.IsNullOrWhiteSpace(ParentFolder));
+        CancelCommand = new UiRelayCommand(() =>
+        {
+            CancelNewProject();
+            view?.CloseView();
+        });
+    }
+
+    public static NewProjectViewModel CreateNewProjectViewModel() => new NewProjectViewModel();
+
+    public string ProjectName { get; set; }
+    public string ParentFolder { get; set; } = ProjectHelperViewModel.Manager.ProjectsRoot;
+    public ICommand CreateCommand { get; }
+    public ICommand CancelCommand { get; }
+
+    public void RegisterCloseableView(ICloseableView closeableView) => view = closeableView;
+
+    public void CancelNewProject() => ProjectHelperViewModel.OfferOpenWhenNone(this);
+}
+
+public class ImportProjectViewModel : DialogViewModelBase
+{
+    private string sourceFolder;
+
+    private ImportProjectViewModel()
+    {
+        BrowseCommand = new UiRelayCommand(() => SourceFolder = ProjectHelperViewModel.BrowseProjectFolder() ?? SourceFolder);
+        ImportCommand = new UiRelayCommand(() =>
+        {
+            if (ProjectHelperViewModel.Import(this, SourceFolder))
+            {
+                Close(Result.Ok);
+            }
+        }, () => SourceFolder != null && ProjectLocations.IsProjectFolder(SourceFolder));
+        CancelCommand = new UiRelayCommand(() =>
+        {
+            Close(Result.Cancel);
+            ProjectHelperViewModel.OfferOpenWhenNone(this);
+        });
+    }
+
+    public static ImportProjectViewModel CreateImportProjectViewModel() => new ImportProjectViewModel();
+
+    public string SourceFolder { get => sourceFolder; set => Set(ref sourceFolder, value); }
+    public ICommand BrowseCommand { get; }
+    public ICommand ImportCommand { get; }
+    public ICommand CancelCommand { get; }
+}
+
+/// <summary>The current project's properties (refreshed when a project loads).</summary>
+public class ProjectPropertiesViewModel : DialogViewModelBase
+{
+    public ProjectPropertiesViewModel()
+    {
+        CloseCommand = new UiRelayCommand(() => Close(Result.Ok));
+        MapsServices.GetService<IProjectService>().ProjectLoadEnd += (s, e) => OnPropertyChanged(string.Empty);
+    }
+
+    private static PerseusProject Project => ProjectHelperViewModel.Project;
+    public string Name => Project?.Name;
+    public string FolderPath => Project?.FolderPath;
+    public DateTime? Created => Project?.Created;
+    public int TileLayerCount => Project?.TileLayers.Count ?? 0;
+    public int ImageLayerCount => Project?.ImageLayers.Count ?? 0;
+    public ICommand CloseCommand { get; }
+}
+
+/// <summary>The choice offered when an imported project's name is taken: open the one there, or import a copy under a free name.</summary>
+public class DuplicateProjectViewModel(bool fromSameLocation)
+{
+    public string Message { get; } = (fromSameLocation ? "This project is" : "A project of this name is") + " already in the projects folder.";
+    public IList<DuplicateProjectSolution> Solutions { get; } = new[] { DuplicateProjectSolution.OpenExisting, DuplicateProjectSolution.KeepBoth };
+    public DuplicateProjectSolution Solution { get; set; } = DuplicateProjectSolution.OpenExisting;
+}
