@@ -16,6 +16,7 @@ using System.Windows.Threading;
 using Rendario.Applications.Perseus.Configuration.InputsProfiles;
 using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Interfaces.Registration;
+using Rendario.Applications.Perseus.MainWindow;
 using Rendario.Applications.Perseus.Project;
 using Rendario.Stitching.Types;
 using Rendario.Types;

@@ -3,10 +3,11 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using System.Xml.Serialization;
 using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Interfaces.Registration;
 using Rendario.Applications.Perseus.Project;
 using Rendario.Types;
 using Maps.Common.Services;
@@ -47,7 +48,6 @@ public class LayerItemViewModel(LayerControlViewModel owner, ILayer layer) : Vie
         }
     }
 
-    /// <summary>Bound two-way to the tree item; selecting makes the item the layer control's SelectedItem.</summary>
     public bool IsSelected
     {
         get => isSelected;
@@ -61,17 +61,13 @@ public class LayerItemViewModel(LayerControlViewModel owner, ILayer layer) : Vie
     }
 }
 
-/// <summary>A tab of the properties panel; the template selector picks its view by ContentViewModel.</summary>
 public class MainTabControlTabItemViewModel(string header, object contentViewModel)
 {
     public string Header { get; } = header;
     public object ContentViewModel { get; } = contentViewModel;
 }
 
-/// <summary>
-/// The layer tree of the current project and the commands on the selected layer. Groups and
-/// annotations are kept beside the project file, in MapsLayers.xml.
-/// </summary>
+/// <summary>The current project's layer tree and commands; groups and annotations are kept in MapsLayers.xml beside the project.</summary>
 public class LayerControlViewModel : ViewModelBase
 {
     private LayerItemViewModel selectedItem;
@@ -80,7 +76,11 @@ public class LayerControlViewModel : ViewModelBase
     public LayerControlViewModel()
     {
         DeselectItemsCommand = new UiRelayCommand(() => SelectedItem = null);
-        RegisterTilesCommand = new UiRelayCommand(() => RaiseShowRegistrationDialog(this, SelectedTileLayer), () => SelectedTileLayer != null);
+        RegisterTilesCommand = new UiRelayCommand(() =>
+        {
+            RaiseShowRegistrationDialog(this, SelectedTileLayer);
+            WatchRegistration(SelectedTileLayer);
+        }, () => SelectedTileLayer != null);
         ShowTemplatesCommand = new UiRelayCommand(() => RaiseShowTemplates(this));
         CreateTemplateCommand = new UiRelayCommand(() => RaiseCreateTemplate(this, TemplateFrom(SelectedTileLayer)), () => SelectedTileLayer != null);
         StitchCommand = new UiRelayCommand(() =>
@@ -89,6 +89,7 @@ public class LayerControlViewModel : ViewModelBase
             if (PromptStitchingOptions(this, options) == PromptResult.Accepted)
             {
                 options.Queue();
+                WatchRegistration(options.Layer);
             }
         }, () => SelectedTileLayer != null);
         MoveToGroupCommand = new UiRelayCommand(MoveToGroup, () => SelectedItem != null);
@@ -120,7 +121,6 @@ public class LayerControlViewModel : ViewModelBase
     public ObservableCollection<AnnotationViewModel> Annotations { get; } = new ObservableCollection<AnnotationViewModel>();
     public ObservableCollection<MainTabControlTabItemViewModel> TabItems { get; } = new ObservableCollection<MainTabControlTabItemViewModel>();
 
-    /// <summary>Where a new annotation goes (the main viewer's centre).</summary>
     public Func<PointD> AnnotationPosition { get; set; } = () => new PointD();
 
     public static PerseusProject Project => ProjectHelperViewModel.Project;
@@ -141,6 +141,7 @@ public class LayerControlViewModel : ViewModelBase
             if (Set(ref selectedItem, value))
             {
                 selectedGroup = Groups.FirstOrDefault(g => g.Layers.Contains(value));
+                OnPropertyChanged(nameof(SelectedStack));
                 UpdateTabs();
             }
         }
@@ -152,7 +153,6 @@ public class LayerControlViewModel : ViewModelBase
 
     private static string ExtrasFile(PerseusProject project) => Path.Combine(project.FolderPath, "MapsLayers.xml");
 
-    /// <summary>Rebuilds the tree: the saved groups, then default groups for the layers in none.</summary>
     public void Reload()
     {
         SelectedItem = null;
@@ -161,21 +161,7 @@ public class LayerControlViewModel : ViewModelBase
         var project = Project;
         if (project != null)
         {
-            var extras = new LayerExtras();
-            try
-            {
-                if (File.Exists(ExtrasFile(project)))
-                {
-                    using (var stream = File.OpenRead(ExtrasFile(project)))
-                    {
-                        extras = (LayerExtras)new XmlSerializer(typeof(LayerExtras)).Deserialize(stream);
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                Log.Error("Layer groups and annotations of " + project.Name + " could not be read.", ex);
-            }
+            var extras = ProjectHelperViewModel.LoadXml<LayerExtras>(ExtrasFile(project));
 
             var items = project.Layers.Select(l => new LayerItemViewModel(this, l)).ToList();
             foreach (var saved in extras.Groups.Concat(new[]
@@ -221,7 +207,7 @@ public class LayerControlViewModel : ViewModelBase
         }
         else
         {
-            TabItems.Add(new MainTabControlTabItemViewModel("Overview", Project == null ? null : new OverviewViewerControlViewModel(Project)));
+            TabItems.Add(new MainTabControlTabItemViewModel("Overview", Project == null ? null : new OverviewViewerControlViewModel()));
         }
     }
 
@@ -233,7 +219,6 @@ public class LayerControlViewModel : ViewModelBase
         TabItems.Add(new MainTabControlTabItemViewModel("Font", new FontFormatTabViewModel(annotation)));
     }
 
-    /// <summary>Writes the project file and, beside it, the groups and annotations.</summary>
     public void SaveProject()
     {
         var project = Project;
@@ -243,15 +228,11 @@ public class LayerControlViewModel : ViewModelBase
         }
 
         project.Save();
-        var extras = new LayerExtras
+        ProjectHelperViewModel.SaveXml(ExtrasFile(project), new LayerExtras
         {
             Groups = Groups.Select(g => new LayerExtras.Saved { Name = g.Name, Layers = g.Layers.Select(l => l.DisplayName).ToList() }).ToList(),
             Annotations = Annotations.Select(a => new LayerExtras.Saved { Name = a.Text, X = a.Position.X, Y = a.Position.Y, FontSize = a.FontSize }).ToList()
-        };
-        using (var stream = File.Create(ExtrasFile(project)))
-        {
-            new XmlSerializer(typeof(LayerExtras)).Serialize(stream, extras);
-        }
+        });
 
         LayersChanged?.Invoke(this, EventArgs.Empty);
     }
@@ -296,7 +277,6 @@ public class LayerControlViewModel : ViewModelBase
         }
     }
 
-    /// <summary>Shows only the chosen plane of the stack.</summary>
     private void SelectZPlane()
     {
         var stack = SelectedStack;
@@ -306,6 +286,40 @@ public class LayerControlViewModel : ViewModelBase
             stack.Layers.Where(l => l.Layer is ImageLayer).ToList().ForEach(l => l.Visible = l.Layer == vm.SelectedPlane);
             SaveProject();
         }
+    }
+
+    /// <summary>Follows the layer's queued registration as a tracked job and saves the project when it has run; false when none ran.</summary>
+    internal Task<bool> WatchRegistration(TileLayer layer)
+    {
+        var done = new TaskCompletionSource<bool>();
+        if ((MapsServices.GetService<IRegistrationService>() as RegistrationService)?.FindJob(layer) == null)
+        {
+            var registered = layer.Tiles.Count > 0 && layer.Tiles.All(t => t.Registered);
+            if (registered)
+            {
+                SaveProject();
+            }
+
+            done.SetResult(registered);
+            return done.Task;
+        }
+
+        var watcher = MapsServices.GetService<IPerseusApplication>().StitchManager.CreateRegistrationWatcher(layer);
+        watcher.Finished += (s, e) =>
+        {
+            watcher.Dispose();
+            SaveProject();
+            done.TrySetResult(!e.Cancelled && e.Error == null);
+        };
+        JobMonitor.Track(watcher);
+        watcher.Run();
+        return done.Task;
+    }
+
+    internal void RemoveAnnotation(AnnotationViewModel annotation)
+    {
+        Annotations.Remove(annotation);
+        SaveProject();
     }
 
     internal void AddImageLayer(ImageLayer layer, LayerGroup group)
@@ -320,7 +334,6 @@ public class LayerControlViewModel : ViewModelBase
         public List<Saved> Groups { get; set; } = new List<Saved>();
         public List<Saved> Annotations { get; set; } = new List<Saved>();
 
-        /// <summary>A group (name, layer names) or an annotation (text as name, position, font size).</summary>
         public class Saved
         {
             public string Name { get; set; }
@@ -332,7 +345,6 @@ public class LayerControlViewModel : ViewModelBase
     }
 }
 
-/// <summary>The layer groups a layer may move to; a new name adds a group.</summary>
 public class LayerGroupsViewModel : DialogViewModelBase
 {
     private readonly LayerControlViewModel layers;
@@ -378,7 +390,6 @@ public class LayerGroupItem(LayerGroup group)
     public string Name => LayerGroup.Name;
 }
 
-/// <summary>The tile-set templates, kept in TileSetTemplates.xml of the version's data folder.</summary>
 public class TileSetTemplatesViewModel : DialogViewModelBase
 {
     private TileSetTemplate currentTemplate;
@@ -420,30 +431,10 @@ public class TileSetTemplatesViewModel : DialogViewModelBase
     public void Load()
     {
         Templates.Clear();
-        try
-        {
-            if (File.Exists(FilePath))
-            {
-                using (var stream = File.OpenRead(FilePath))
-                {
-                    ((List<TileSetTemplate>)new XmlSerializer(typeof(List<TileSetTemplate>)).Deserialize(stream)).ForEach(Templates.Add);
-                }
-            }
-        }
-        catch (Exception ex)
-        {
-            Log.Error("Tile-set templates could not be read.", ex);
-        }
+        ProjectHelperViewModel.LoadXml<List<TileSetTemplate>>(FilePath).ForEach(Templates.Add);
     }
 
-    public void Save()
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-        using (var stream = File.Create(FilePath))
-        {
-            new XmlSerializer(typeof(List<TileSetTemplate>)).Serialize(stream, Templates.ToList());
-        }
-    }
+    public void Save() => ProjectHelperViewModel.SaveXml(FilePath, Templates.ToList());
 
     public void Add(TileSetTemplate template)
     {
@@ -453,7 +444,6 @@ public class TileSetTemplatesViewModel : DialogViewModelBase
 
 }
 
-/// <summary>Saves a template made from a tile set under the name the user gives.</summary>
 public class CreateTileSetTemplateViewModel : DialogViewModelBase
 {
     private TileSetTemplate template;

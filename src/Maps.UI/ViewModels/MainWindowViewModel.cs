@@ -59,7 +59,6 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
             services.AddService(service);
         }
 
-        ReportStartup("Preparing the main window...");
         WindowVisibilityViewModel = new WindowVisibilityViewModel();
         services.AddService(new LayoutService(WindowVisibilityViewModel));
         LayerControlViewModel = new LayerControlViewModel();
@@ -77,6 +76,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
         workflowService.WorkflowStarted += (s, e) => OnPropertyChanged(nameof(CurrentWorkflow));
         workflowService.WorkflowEnded += (s, e) => OnPropertyChanged(nameof(CurrentWorkflow));
         LayerGroupsViewModel = new LayerGroupsViewModel(LayerControlViewModel);
+        TileAlignmentViewModel = new TileAlignmentViewModel(LayerControlViewModel);
         CreateTileSetTemplateViewModel = new CreateTileSetTemplateViewModel(LayerControlViewModel.TileSetTemplatesViewModel);
         ShowHelpCommand = new UiRelayCommand(() => RaiseShowUserHelp(this, this));
         UpdateCommand = new UiRelayCommand(() =>
@@ -97,7 +97,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
     public LayerControlViewModel LayerControlViewModel { get; }
     public ViewerControlViewModel ViewerControlViewModel { get; } = new ViewerControlViewModel();
     public LiveImagingViewModel LiveImagingViewModel { get; }
-    public TileAlignmentViewModel TileAlignmentViewModel { get; } = new TileAlignmentViewModel();
+    public TileAlignmentViewModel TileAlignmentViewModel { get; }
     public ViewerToolBoxViewModel ViewerToolBoxViewModel { get; }
     public WindowVisibilityViewModel WindowVisibilityViewModel { get; }
     public LayerGroupsViewModel LayerGroupsViewModel { get; }
@@ -125,12 +125,10 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
         }
     }
 
-    /// <summary>The installer the UpdateInstaller app setting names, in the Updates folder beside the exe.</summary>
     private static string UpdateInstallerPath => BesideExe("Updates", Path.GetFileName(ConfigurationManager.AppSettings["UpdateInstaller"] ?? ""));
 
     public bool IsUpdateReady => File.Exists(UpdateInstallerPath);
 
-    /// <summary>Opens the project given at start; with none open, offers the open-project dialog.</summary>
     public void MainWindowLoaded()
     {
         ReportStartup("Opening project...");
@@ -149,12 +147,9 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
 
     public Task RequestForStopAsync() => JobMonitor.StopAllAsync();
 
-    /// <summary>May run more than once (the window disposes on closing and again on Dispose).</summary>
     public void Dispose()
     {
-        LiveImagingViewModel.Dispose();
-        ActionToolBoxViewModel.Dispose();
-        WindowVisibilityViewModel.Dispose();
+        LiveImagingViewModel.StopLiveImaging();
         JobMonitor.StopAllAsync();
     }
 }
@@ -248,7 +243,6 @@ public class MainMenuViewModel : ViewModelBase
 
     private bool CanChangeProject() => windowVisibility.CanChangeProject && QuitEnabled;
 
-    /// <summary>The viewer's image as PNG in the Screenshots folder of the project (or of Pictures).</summary>
     private void SaveScreenshot()
     {
         using (var bitmap = RaiseScreenshot(this))
@@ -280,16 +274,16 @@ public class MainMenuViewModel : ViewModelBase
     }
 }
 
-/// <summary>The panel switcher the layouts write to, with the visibilities the window binds; the workflow panel shows while a workflow runs.</summary>
-public class WindowVisibilityViewModel : ViewModelBase, ILayoutPanelsSwitcher, IDisposable
+/// <summary>The panel switcher the layouts write to; the workflow panel shows while a workflow runs and the layout allows it.</summary>
+public class WindowVisibilityViewModel : ViewModelBase, ILayoutPanelsSwitcher
 {
     private readonly Dictionary<string, bool> flags = new Dictionary<string, bool>();
     private readonly IWorkflowService workflowService = MapsServices.GetService<IWorkflowService>();
 
     public WindowVisibilityViewModel()
     {
-        workflowService.WorkflowStarted += Workflow_Changed;
-        workflowService.WorkflowEnded += Workflow_Changed;
+        workflowService.WorkflowStarted += (s, e) => OnPropertyChanged(nameof(WorkflowPanelVisibility));
+        workflowService.WorkflowEnded += (s, e) => OnPropertyChanged(nameof(WorkflowPanelVisibility));
     }
 
     private bool Get([CallerMemberName] string name = null) => flags.TryGetValue(name, out var value) && value;
@@ -303,11 +297,8 @@ public class WindowVisibilityViewModel : ViewModelBase, ILayoutPanelsSwitcher, I
 
         flags[name] = value;
         OnPropertyChanged(name);
-        OnPropertyChanged(name.Replace("IsVisible", "Visibility"));
-        if (name == nameof(WorkflowPanelAvailable))
-        {
-            OnPropertyChanged(nameof(WorkflowPanelVisibility));
-        }
+        OnPropertyChanged("Item[]");
+        OnPropertyChanged(nameof(WorkflowPanelVisibility));
     }
 
     private static Visibility Show(bool visible) => visible ? Visibility.Visible : Visibility.Collapsed;
@@ -330,30 +321,10 @@ public class WindowVisibilityViewModel : ViewModelBase, ILayoutPanelsSwitcher, I
     public bool CanChangeProject { get => Get(); set => Put(value); }
     public bool SitePanelAllowed { get => Get(); set => Put(value); }
 
-    public Visibility ManualStitchAlignmentVisibility => Show(ManualStitchAlignmentIsVisible);
-    public Visibility MicroscopePanelVisibility => Show(MicroscopePanelIsVisible);
-    public Visibility RangeEditPanelVisibility => Show(RangeEditPanelIsVisible);
-    public Visibility ZStackViewerVisibility => Show(ZStackViewerIsVisible);
-    public Visibility PluginPanelVisibility => Show(PluginPanelIsVisible);
-    public Visibility LiveImagingVisibility => Show(LiveImagingIsVisible);
-    public Visibility MiniViewerVisibility => Show(MiniViewerIsVisible);
-    public Visibility RightPanelVisibility => Show(RightPanelIsVisible);
-    public Visibility MainControlsVisibility => Show(MainControlsIsVisible);
-    public Visibility JobControlVisibility => Show(JobControlIsVisible);
-    public Visibility MainViewerVisibility => Show(MainViewerIsVisible);
+    /// <summary>A panel's visibility by the name its IsVisible flag starts with, e.g. [RightPanel] (bound as WindowVisibilityViewModel[RightPanel]).</summary>
+    public Visibility this[string panel] => Show(Get(panel + "IsVisible"));
 
-    public Visibility WorkflowPanelVisibility => Show(WorkflowPanelAvailable && workflowService?.CurrentWorkflow != null);
-
-    private void Workflow_Changed(object sender, EventArgs e) => OnPropertyChanged(nameof(WorkflowPanelVisibility));
-
-    public void Dispose()
-    {
-        if (workflowService != null)
-        {
-            workflowService.WorkflowStarted -= Workflow_Changed;
-            workflowService.WorkflowEnded -= Workflow_Changed;
-        }
-    }
+    public Visibility WorkflowPanelVisibility => Show(WorkflowPanelAvailable && workflowService.CurrentWorkflow != null);
 }
 
 /// <summary>What a ViewerControl renders and reports; fields of view are stage rectangles in metres.</summary>
@@ -382,7 +353,7 @@ public class ViewerControlViewModel : ViewModelBase
     public void CenterView() => CenterViewRequested?.Invoke(this, EventArgs.Empty);
 }
 
-public class ActionToolBoxViewModel : ViewModelBase, IDisposable
+public class ActionToolBoxViewModel : ViewModelBase
 {
     private readonly IMicroscopeService microscope = MapsServices.GetService<IMicroscopeService>();
     private ViewerControlViewModel viewerControlViewModel;
@@ -392,7 +363,7 @@ public class ActionToolBoxViewModel : ViewModelBase, IDisposable
         ViewerControlViewModel = viewer;
         if (microscope != null)
         {
-            microscope.IsStageMovingChanged += Microscope_IsStageMovingChanged;
+            microscope.IsStageMovingChanged += (s, e) => OnPropertyChanged(nameof(IsStageMoving));
         }
 
         ResetViewCommand = new UiRelayCommand(() => ViewerControlViewModel.ResetView());
@@ -436,16 +407,6 @@ public class ActionToolBoxViewModel : ViewModelBase, IDisposable
             OnPropertyChanged(nameof(IsPyramidManagerBusy));
         }
     }
-
-    private void Microscope_IsStageMovingChanged(object sender, EventArgs e) => OnPropertyChanged(nameof(IsStageMoving));
-
-    public void Dispose()
-    {
-        if (microscope != null)
-        {
-            microscope.IsStageMovingChanged -= Microscope_IsStageMovingChanged;
-        }
-    }
 }
 
 public enum ViewerTool
@@ -455,7 +416,6 @@ public enum ViewerTool
     ImageFromRegion
 }
 
-/// <summary>The viewer's region tools: a dragged region is saved to a file or handed to the plug-ins.</summary>
 public class ViewerToolBoxViewModel : ViewModelBase
 {
     private ViewerTool selectedTool;
@@ -466,7 +426,6 @@ public class ViewerToolBoxViewModel : ViewModelBase
         SelectToolCommand = new UiRelayCommand(p => SelectedTool = p as ViewerTool? ?? (ViewerTool)Enum.Parse(typeof(ViewerTool), p.ToString()), p => p != null);
     }
 
-    /// <summary>Parameter: a ViewerTool or its name (a radio button's CommandParameter).</summary>
     public ICommand SelectToolCommand { get; }
 
     public ViewerTool SelectedTool { get => selectedTool; set => Set(ref selectedTool, value); }
@@ -493,14 +452,28 @@ public class ViewerToolBoxViewModel : ViewModelBase
     }
 }
 
-/// <summary>The viewer of the tile alignment and Z-stack layouts (the mini viewer).</summary>
-public class TileAlignmentViewModel
+/// <summary>The manual alignment of a tile set in the mini viewer; the alignment layout shows while AlignedTileLayer is set.</summary>
+public class TileAlignmentViewModel : ViewModelBase
 {
+    private TileLayer alignedTileLayer;
+
+    public TileAlignmentViewModel(LayerControlViewModel layers)
+    {
+        BeginAlignmentCommand = new UiRelayCommand(() => AlignedTileLayer = layers.SelectedTileLayer, () => layers.SelectedTileLayer != null && AlignedTileLayer == null);
+        EndAlignmentCommand = new UiRelayCommand(() =>
+        {
+            layers.SaveProject();
+            AlignedTileLayer = null;
+        }, () => AlignedTileLayer != null);
+    }
+
     public ViewerControlViewModel ViewerViewModel { get; } = new ViewerControlViewModel();
+    public TileLayer AlignedTileLayer { get => alignedTileLayer; set => Set(ref alignedTileLayer, value); }
+    public ICommand BeginAlignmentCommand { get; }
+    public ICommand EndAlignmentCommand { get; }
 }
 
-/// <summary>Live images from the registered microscope; without a connected one the live commands are disabled.</summary>
-public class LiveImagingViewModel : ViewModelBase, IDisposable
+public class LiveImagingViewModel : ViewModelBase
 {
     private readonly IMicroscopeService microscope = MapsServices.GetService<IMicroscopeService>();
     private bool isLive;
@@ -552,15 +525,6 @@ public class LiveImagingViewModel : ViewModelBase, IDisposable
             image.Freeze();
             LiveImage = image;
             OnPropertyChanged(nameof(StagePosition));
-        }
-    }
-
-    public void Dispose()
-    {
-        StopLiveImaging();
-        if (microscope != null)
-        {
-            microscope.LiveFrameReceived -= Microscope_LiveFrameReceived;
         }
     }
 }

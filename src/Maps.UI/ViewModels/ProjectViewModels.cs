@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
+using System.Xml.Serialization;
 using Microsoft.Win32;
 using Rendario.Applications.Perseus.Common.Project;
 using Rendario.Applications.Perseus.Project;
@@ -17,7 +18,6 @@ using Maps.Plugins.ViewModels.Interfaces;
 
 namespace Maps.UI.ViewModels;
 
-/// <summary>Opening, creating and importing projects through the project manager.</summary>
 public static class ProjectHelperViewModel
 {
     internal static IProjectManager Manager => MapsServices.GetService<IProjectManager>();
@@ -34,7 +34,6 @@ public static class ProjectHelperViewModel
     internal static void ShowError(string title, string message) =>
         MapsServices.GetService<IDialogService>()?.ShowMessage(title, message, ButtonPreset.OkOnly, DialogIcon.Error);
 
-    /// <summary>With no project open, the open-project dialog comes back once the current dialog has closed.</summary>
     internal static void OfferOpenWhenNone(object sender)
     {
         if (Project == null)
@@ -93,6 +92,35 @@ public static class ProjectHelperViewModel
         }
     }
 
+    internal static T LoadXml<T>(string file) where T : new()
+    {
+        try
+        {
+            if (File.Exists(file))
+            {
+                using (var stream = File.OpenRead(file))
+                {
+                    return (T)new XmlSerializer(typeof(T)).Deserialize(stream);
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            Log.Error(file + " could not be read.", ex);
+        }
+
+        return new T();
+    }
+
+    internal static void SaveXml<T>(string file, T value)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(file));
+        using (var stream = File.Create(file))
+        {
+            new XmlSerializer(typeof(T)).Serialize(stream, value);
+        }
+    }
+
     internal static string BrowseProjectFolder()
     {
         var dialog = new OpenFileDialog { Filter = "Project|*" + ProjectLocations.ProjectFileExtension };
@@ -100,7 +128,6 @@ public static class ProjectHelperViewModel
     }
 }
 
-/// <summary>The projects of the projects root (latest first), a browse, and the way to New and Import.</summary>
 public class OpenProjectViewModel : DialogViewModelBase
 {
     public OpenProjectViewModel()
@@ -141,7 +168,6 @@ public class OpenProjectViewModel : DialogViewModelBase
     }
 }
 
-/// <summary>Creates a project (name, parent folder) and closes its window; a cancel with no project open offers Open again.</summary>
 public class NewProjectViewModel : ViewModelBase, IViewAware
 {
     private ICloseableView view;
@@ -203,14 +229,9 @@ public class ImportProjectViewModel : DialogViewModelBase
     public ICommand CancelCommand { get; }
 }
 
-/// <summary>The current project's properties (refreshed when a project loads).</summary>
 public class ProjectPropertiesViewModel : DialogViewModelBase
 {
-    public ProjectPropertiesViewModel()
-    {
-        CloseCommand = new UiRelayCommand(() => Close(Result.Ok));
-        MapsServices.GetService<IProjectService>().ProjectLoadEnd += (s, e) => OnPropertyChanged(string.Empty);
-    }
+    public ProjectPropertiesViewModel() => CloseCommand = new UiRelayCommand(() => Close(Result.Ok));
 
     private static PerseusProject Project => ProjectHelperViewModel.Project;
     public string Name => Project?.Name;
@@ -221,7 +242,6 @@ public class ProjectPropertiesViewModel : DialogViewModelBase
     public ICommand CloseCommand { get; }
 }
 
-/// <summary>The choice offered when an imported project's name is taken: open the one there, or import a copy under a free name.</summary>
 public class DuplicateProjectViewModel(bool fromSameLocation)
 {
     public string Message { get; } = (fromSameLocation ? "This project is" : "A project of this name is") + " already in the projects folder.";

@@ -32,8 +32,8 @@ public class GridSquaresViewModel(TileLayer layer)
 {
     public TileLayer Layer { get; } = layer;
     public string Name => Layer.DisplayName;
-    public int Rows => Layer.Tiles.Count == 0 ? 0 : Layer.Tiles.Max(t => t.Row) + 1;
-    public int Columns => Layer.Tiles.Count == 0 ? 0 : Layer.Tiles.Max(t => t.Column) + 1;
+    public int Rows => LayerControlViewModel.TemplateFrom(Layer).Rows;
+    public int Columns => LayerControlViewModel.TemplateFrom(Layer).Columns;
     public double HorizontalOverlapPercent => Layer.HorizontalOverlap * 100;
     public double VerticalOverlapPercent => Layer.VerticalOverlap * 100;
     public int RegisteredTiles => Layer.Tiles.Count(t => t.Registered);
@@ -55,7 +55,6 @@ public class MultiChannelCorrelationViewModel(TileLayer layer)
     }
 }
 
-/// <summary>Visibility (saved at once) and placement of an image layer.</summary>
 public class ImageEditControlViewModel(LayerControlViewModel owner, ImageLayer layer)
 {
     public ImageLayer Layer { get; } = layer;
@@ -71,42 +70,16 @@ public class GroupEditControlViewModel(LayerControlViewModel owner, LayerGroup g
     public LayerGroup Group { get; } = group;
     public int LayerCount => Group.Layers.Count;
 
-    public string Name
-    {
-        get => Group.Name;
-        set
-        {
-            if (!string.IsNullOrWhiteSpace(value))
-            {
-                Group.Name = value.Trim();
-                owner.SaveProject();
-            }
-        }
-    }
+    public string Name { get => Group.Name; set { Group.Name = value; owner.SaveProject(); } }
 }
 
-/// <summary>A text the viewer draws at a stage position (metres) unless all annotations are hidden.</summary>
-public class AnnotationViewModel : ViewModelBase
+public class AnnotationViewModel(LayerControlViewModel owner, string text, PointD position, double fontSize) : ViewModelBase
 {
-    private readonly LayerControlViewModel owner;
-    private string text;
-    private double fontSize;
+    private string text = text;
+    private double fontSize = fontSize > 0 ? fontSize : 12;
 
-    public AnnotationViewModel(LayerControlViewModel owner, string text, PointD position, double fontSize)
-    {
-        this.owner = owner;
-        this.text = text;
-        Position = position;
-        this.fontSize = fontSize > 0 ? fontSize : 12;
-        DeleteCommand = new UiRelayCommand(() =>
-        {
-            owner.Annotations.Remove(this);
-            owner.SaveProject();
-        });
-    }
-
-    public PointD Position { get; }
-    public ICommand DeleteCommand { get; }
+    public PointD Position { get; } = position;
+    public ICommand DeleteCommand => new UiRelayCommand(() => owner.RemoveAnnotation(this));
     public string Text { get => text; set { if (Set(ref text, value)) owner.SaveProject(); } }
     public double FontSize { get => fontSize; set { if (value > 0 && Set(ref fontSize, value)) owner.SaveProject(); } }
 }
@@ -117,19 +90,11 @@ public class FontFormatTabViewModel(AnnotationViewModel annotation)
     public double[] FontSizes { get; } = { 8, 10, 12, 14, 18, 24, 36, 48 };
 }
 
-public class OverviewViewerControlViewModel(PerseusProject project)
-{
-    public string Name => project.Name;
-    public string FolderPath => project.FolderPath;
-    public int TileLayerCount => project.TileLayers.Count;
-    public int ImageLayerCount => project.ImageLayers.Count;
-}
+public class OverviewViewerControlViewModel : ProjectPropertiesViewModel;
 
-/// <summary>A line or an angle measured on the stage: its points (metres) and value (metres or degrees).</summary>
 public class MeasurementLayer
 {
     public MeasurementType MeasurementType { get; set; }
-    public List<PointD> Points { get; set; } = new List<PointD>();
     public double Value { get; set; }
 }
 
@@ -143,14 +108,12 @@ public class HolderLayerViewModel(IHolderInfo holder)
     public IHolderInfo Holder { get; } = holder;
 }
 
-/// <summary>A layer a plug-in draws: the plug-in's name and edit control.</summary>
 public class PluginLayerEditControlViewModel(string pluginName, object editControl)
 {
     public string PluginName { get; } = pluginName;
     public object EditControl { get; } = editControl;
 }
 
-/// <summary>Stitching a tile set: the profile and channel its registration job runs with.</summary>
 public class StitchingOptionsViewModel : DialogViewModelBase
 {
     public StitchingOptionsViewModel(TileLayer layer)
@@ -172,21 +135,10 @@ public class StitchingOptionsViewModel : DialogViewModelBase
     public ICommand OkCommand { get; }
     public ICommand CancelCommand { get; }
 
-    public void Queue()
-    {
-        var registration = MapsServices.GetService<IRegistrationService>();
-        if (!registration.IsPositiveOverlaps(Layer))
-        {
-            ProjectHelperViewModel.ShowError("Stitching", Layer.DisplayName + " cannot be stitched: its overlaps are not positive.");
-            return;
-        }
-
-        registration.QueueRegistrationTiles(Layer, SelectedProfile, Channels.IndexOf(SelectedChannel));
-        Log.Info("Stitching queued for " + Layer.DisplayName + " with profile " + SelectedProfile);
-    }
+    public void Queue() => ProjectHelperViewModel.Try("Stitching",
+        () => MapsServices.GetService<IRegistrationService>().QueueRegistrationTiles(Layer, SelectedProfile, Channels.IndexOf(SelectedChannel)));
 }
 
-/// <summary>Maximum intensity projection of the images of a Z stack, added to the stack as a new image layer.</summary>
 public class MipViewModel(LayerGroup stack)
 {
     public LayerGroup Stack { get; } = stack;
@@ -196,14 +148,13 @@ public class MipViewModel(LayerGroup stack)
     internal void Run(LayerControlViewModel owner)
     {
         var planes = Stack.ImageLayers.Where(l => File.Exists(l.ImagePath)).ToList();
-        var project = LayerControlViewModel.Project;
-        if (planes.Count == 0 || project == null)
+        if (planes.Count == 0)
         {
             ProjectHelperViewModel.ShowError("MIP", "The stack holds no image files.");
             return;
         }
 
-        var file = Path.Combine(project.FolderPath, "MIP", string.Join("_", OutputName.Split(Path.GetInvalidFileNameChars())) + ".png");
+        var file = Path.Combine(LayerControlViewModel.Project.FolderPath, "MIP", string.Join("_", OutputName.Split(Path.GetInvalidFileNameChars())) + ".png");
         var job = new MipJob(planes.Select(p => p.ImagePath).ToList(), file);
         job.Finished += (s, e) =>
         {
@@ -220,7 +171,6 @@ public class MipViewModel(LayerGroup stack)
         job.Run();
     }
 
-    /// <summary>Per pixel and colour channel the brightest value of all planes (each plane scaled to the first's size).</summary>
     private class MipJob(List<string> images, string output) : BackgroundProcess
     {
         protected override void DoWork(IProgress<int> progress, CancellationToken token)
@@ -276,7 +226,6 @@ public class ZPlaneSelectViewModel
     public ImageLayer SelectedPlane { get; set; }
 }
 
-/// <summary>The text of a new annotation; OKCommand accepts it (the dialog's OK button then closes the dialog).</summary>
 public class CreateAnnotationViewModel : ViewModelBase
 {
     public CreateAnnotationViewModel() =>
@@ -288,7 +237,6 @@ public class CreateAnnotationViewModel : ViewModelBase
     public Result Result { get; private set; } = Result.Cancel;
 }
 
-/// <summary>Where and how a viewer region is saved: file, format, output size (the region's aspect kept) and scale bar.</summary>
 public class SaveImageSelectionViewModel : ViewModelBase
 {
     private readonly double aspect;
@@ -351,13 +299,11 @@ public class PresentationModeViewModel
     public bool HideControls { get; set; } = true;
 }
 
-/// <summary>The settings tabs Maps and the plug-ins added to the UI population service.</summary>
 public class SettingsViewModel
 {
     public ObservableCollection<SettingsTabControlPlugin> Tabs { get; } = MapsServices.GetService<IUIPopulationService>().SettingsTabs;
 }
 
-/// <summary>Language, hot keys and input profile. The language applies at start, so changing it offers a restart.</summary>
 public class ApplicationSettingsViewModel : ViewModelBase
 {
     private readonly ILanguageSettings language;
@@ -390,7 +336,6 @@ public class StitchingSettingsViewModel
     public StitchingProfile StitchingPreset { get => settings.StitchingPreset; set => settings.StitchingPreset = value; }
 }
 
-/// <summary>Internal-licence settings: the version's data folder and the translation editor.</summary>
 public class InternalSettingsViewModel(string currentVersionAppDataFullPath, IConfigurationService configuration)
 {
     private readonly ILanguageSettings language = configuration.GetSettings<ILanguageSettings>();
@@ -409,7 +354,6 @@ public class AboutViewModel
     public string Copyright => Entry.GetCustomAttribute<AssemblyCopyrightAttribute>()?.Copyright;
 }
 
-/// <summary>The EULA shipped beside the exe: Eula/Prerelease.txt for a prerelease build, else Eula/Release.txt.</summary>
 public class LicenseTermsViewModel
 {
     public static string EulaFilePath => ViewModelBase.BesideExe("Eula", PrereleaseTrial.IsPrereleaseVersion ? "Prerelease.txt" : "Release.txt");

@@ -13,10 +13,7 @@ using Maps.Plugins.ViewModels.Interfaces;
 
 namespace Maps.UI.ViewModels;
 
-/// <summary>
-/// Base of the Maps view models and the static hub through which they ask the main window for
-/// dialogs, prompts and viewer work (raise methods are internal, for the views of Maps.UI too).
-/// </summary>
+/// <summary>Base of the view models and the hub through which they ask the main window for dialogs and viewer work.</summary>
 public abstract class ViewModelBase : INotifyPropertyChanged
 {
     public event PropertyChangedEventHandler PropertyChanged;
@@ -36,7 +33,6 @@ public abstract class ViewModelBase : INotifyPropertyChanged
         return true;
     }
 
-    /// <summary>True when launched by UI automation: dialogs then stay on top.</summary>
     public static bool UseTopMostDialogs { get; internal set; }
 
     public static SplashScreenViewModel SplashScreen { get; set; }
@@ -140,7 +136,6 @@ public enum PromptResult
     Accepted
 }
 
-/// <summary>ICommand over delegates, re-queried through WPF's CommandManager.</summary>
 public class UiRelayCommand(Action<object> execute, Func<object, bool> canExecute = null) : ICommand
 {
     public UiRelayCommand(Action execute, Func<bool> canExecute = null)
@@ -241,10 +236,7 @@ public class MessageBoxViewButton(string text, Result result, bool isDefault, bo
     public ICommand Command { get; internal set; }
 }
 
-/// <summary>
-/// A message with preset buttons or custom ones placed right to left in the order added; a button
-/// sets DialogResult and raises CloseRequested (the view then raises ViewDone).
-/// </summary>
+/// <summary>Preset buttons, or custom ones placed right to left in the order added; a button sets DialogResult and raises CloseRequested.</summary>
 public class MessageBoxViewModel : ViewModelBase
 {
     private readonly List<MessageBoxViewButton> custom = new List<MessageBoxViewButton>();
@@ -264,7 +256,6 @@ public class MessageBoxViewModel : ViewModelBase
 
     public void AddCustomButton(MessageBoxViewButton button) => custom.Add(button);
 
-    /// <summary>The buttons left to right, as the view shows them.</summary>
     public IList<MessageBoxViewButton> ButtonList
     {
         get
@@ -280,7 +271,6 @@ public class MessageBoxViewModel : ViewModelBase
         }
     }
 
-    /// <summary>In the order added: the first is the cancel button, the last the default one.</summary>
     private static List<MessageBoxViewButton> Preset(ButtonPreset preset)
     {
         var results = preset switch

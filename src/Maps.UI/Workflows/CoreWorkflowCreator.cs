@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using Rendario.Applications.Perseus.Interfaces;
-using Rendario.Applications.Perseus.Interfaces.Registration;
 using Rendario.Applications.Perseus.Project;
 using Maps.Common.Services;
 using Maps.Plugins.Interfaces.Services;
@@ -15,7 +13,6 @@ using Maps.UI.ViewModels;
 
 namespace Maps.UI.Workflows;
 
-/// <summary>The workflows Maps itself offers: tile registration, and fiducial alignment when a microscope is registered.</summary>
 public class CoreWorkflowCreator(IPerseusApplication application, MainWindowViewModel mainWindowViewModel)
 {
     public IEnumerable<IWorkflow> GetWorkflows()
@@ -28,11 +25,10 @@ public class CoreWorkflowCreator(IPerseusApplication application, MainWindowView
         }
     }
 
-    /// <summary>Select a tile set, choose channel and profile (the registration dialog queues the job), wait for the job.</summary>
     private IWorkflow TileRegistration()
     {
         TileLayer layer = null;
-        var workflow = new CoreWorkflow("Tile Registration", "Registers the tiles of the selected tile set with a chosen channel and profile.");
+        var workflow = new CoreWorkflow("Tile Registration", "Registers the selected tile set.");
         workflow.AddStep("Select tile set", () =>
         {
             layer = mainWindowViewModel.LayerControlViewModel.SelectedTileLayer ?? LayerControlViewModel.Project?.TileLayers.FirstOrDefault();
@@ -43,24 +39,12 @@ public class CoreWorkflowCreator(IPerseusApplication application, MainWindowView
 
             return layer != null;
         });
-        workflow.AddStep("Choose channel and profile", () =>
+        workflow.AddStep("Choose channel and profile and register", async () =>
         {
             workflow.ShowRegistrationDialog(layer);
-            return (application.ServiceContainer.GetService<IRegistrationService>() as RegistrationService)?.FindJob(layer) != null ||
-                   layer.Tiles.Count > 0 && layer.Tiles.All(t => t.Registered);
-        });
-        workflow.AddStep("Register tiles", async () =>
-        {
-            var watcher = application.StitchManager.CreateRegistrationWatcher(layer);
-            var done = new TaskCompletionSource<bool>();
-            watcher.Finished += (s, e) => done.TrySetResult(!e.Cancelled && e.Error == null);
-            JobMonitor.Track(watcher);
-            watcher.Run();
-            var ok = await done.Task;
-            watcher.Dispose();
+            var ok = await mainWindowViewModel.LayerControlViewModel.WatchRegistration(layer);
             if (ok)
             {
-                mainWindowViewModel.LayerControlViewModel.SaveProject();
                 MapsServices.GetService<INotificationPopupService>()?.ShowNotification(layer.DisplayName + " is registered.");
             }
 
@@ -69,10 +53,10 @@ public class CoreWorkflowCreator(IPerseusApplication application, MainWindowView
         return workflow;
     }
 
-    /// <summary>Prepare the microscope, find the fiducial (a bright mark) in a live image, centre the viewer on the stage position.</summary>
+    /// <summary>The fiducial is a bright mark in the live image; once found the viewer centres on the stage position.</summary>
     private IWorkflow FiducialAlignment(IMicroscopeService microscope)
     {
-        var workflow = new CoreWorkflow("Fiducial Alignment", "Finds the holder's fiducial with the microscope and centres the viewer on it.");
+        var workflow = new CoreWorkflow("Fiducial Alignment", "Finds the holder's fiducial with the microscope.");
         workflow.AddStep("Prepare microscope", () => Task.Run(() =>
         {
             workflow.PromptFiducial(false, null);
@@ -97,31 +81,21 @@ public class CoreWorkflowCreator(IPerseusApplication application, MainWindowView
             var viewer = mainWindowViewModel.ViewerControlViewModel;
             var size = viewer.ActualFieldOfView.IsEmpty ? new Size(1e-3, 1e-3) : viewer.ActualFieldOfView.Size;
             viewer.CurrentFieldOfView = new Rect(microscope.StageX - size.Width / 2, microscope.StageY - size.Height / 2, size.Width, size.Height);
-            Log.Info("Fiducial found at stage " + microscope.StageX + ", " + microscope.StageY + " m.");
             return true;
         });
         return workflow;
     }
 
-    /// <summary>One live frame (5 s at most); the fiducial shows as pixels near full brightness.</summary>
     private static bool FiducialVisible(IMicroscopeService microscope)
     {
-        LiveFrameEventArgs frame = null;
-        using (var received = new ManualResetEventSlim())
-        {
-            EventHandler<LiveFrameEventArgs> handler = (s, e) =>
-            {
-                frame = e;
-                received.Set();
-            };
-            microscope.LiveFrameReceived += handler;
-            microscope.StartLive();
-            received.Wait(TimeSpan.FromSeconds(5));
-            microscope.StopLive();
-            microscope.LiveFrameReceived -= handler;
-        }
-
-        return frame?.Pixels?.Length > 0 && frame.Pixels.Max() >= 200;
+        var frame = new TaskCompletionSource<LiveFrameEventArgs>();
+        EventHandler<LiveFrameEventArgs> handler = (s, e) => frame.TrySetResult(e);
+        microscope.LiveFrameReceived += handler;
+        microscope.StartLive();
+        var received = frame.Task.Wait(TimeSpan.FromSeconds(5));
+        microscope.StopLive();
+        microscope.LiveFrameReceived -= handler;
+        return received && frame.Task.Result.Pixels?.Length > 0 && frame.Task.Result.Pixels.Max() >= 200;
     }
 }
 
@@ -131,7 +105,6 @@ internal class WorkflowStep(string name, Func<Task<bool>> run) : IWorkflowStep
     public Func<Task<bool>> Run { get; } = run;
 }
 
-/// <summary>Runs its steps in order from Start; a step returning false (or failing) ends the workflow early.</summary>
 internal class CoreWorkflow(string name, string description) : ViewModelBase, IWorkflow
 {
     private IWorkflowStep currentStep;

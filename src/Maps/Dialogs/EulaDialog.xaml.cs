@@ -47,8 +47,9 @@ namespace Maps.Dialogs
 
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            // The OK button is enabled only after both checkboxes are ticked.
-            this.Close();
+            // The OK button is enabled only after both checkboxes are ticked; the true result closes
+            // the modal dialog and tells the view model the terms were accepted.
+            this.DialogResult = true;
         }
     }
 }

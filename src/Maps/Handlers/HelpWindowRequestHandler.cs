@@ -12,7 +12,7 @@ namespace Maps.Handlers
     /// Request handler for the help browser: hands mail links and PDF documents to the system shell
     /// instead of loading them, and closes the popup windows opened for PDFs.
     /// </summary>
-    public class HelpWindowRequestHandler : IRequestHandler
+    public class HelpWindowRequestHandler : IRequestHandler, IResourceRequestHandler
     {
         /// <summary>
         /// Window handles of browsers opened only to fetch a PDF; entries are removed once closed.
@@ -27,7 +27,7 @@ namespace Maps.Handlers
 
         public IResourceRequestHandler GetResourceRequestHandler(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame, IRequest request, bool isNavigation, bool isDownload, string requestInitiator, ref bool disableDefaultHandling)
         {
-            return null;
+            return this;
         }
 
         public bool OnBeforeBrowse(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame, IRequest request, bool userGesture, bool isRedirect)

@@ -64,7 +64,6 @@ public class EulaPrereleaseDialogViewModel : EulaViewModelBase
     protected override string EulaFileName => "Prerelease.txt";
 }
 
-/// <summary>Asks which sample holder the project uses, among the holders the active plug-ins offer.</summary>
 public class HolderSelectDialogViewModel(Func<IHolderInfo, bool> holderFilter)
 {
     public static IHolderInfo CurrentHolder { get; private set; }
@@ -81,7 +80,6 @@ public class HolderSelectDialogViewModel(Func<IHolderInfo, bool> holderFilter)
     }
 }
 
-/// <summary>A registration to queue: channel and stitching profile, the defaults preselected.</summary>
 public class RegistrationDialogViewModel(string message, List<ChannelDef> channels, int currentChannelIndex, List<StitchingProfile> profiles,
     StitchingProfile defaultProfile)
 {
@@ -92,14 +90,12 @@ public class RegistrationDialogViewModel(string message, List<ChannelDef> channe
     public StitchingProfile SelectedProfile { get; set; } = defaultProfile ?? profiles.FirstOrDefault();
 }
 
-/// <summary>Channels of a tile layer to choose from (for plug-ins working on several channels).</summary>
 public class MultiChannelDialogViewModel(TileLayer layer)
 {
     public IList<ChannelDef> Channels { get; } = layer.ChannelDefinitions.ToList();
     public ObservableCollection<ChannelDef> SelectedChannels { get; } = new ObservableCollection<ChannelDef>();
 }
 
-/// <summary>The workflows Maps and its plug-ins offer; the start command starts the parameter's or the selected one.</summary>
 public class WorkflowSelectionDialogViewModel : DialogViewModelBase
 {
     public WorkflowSelectionDialogViewModel()
@@ -107,11 +103,11 @@ public class WorkflowSelectionDialogViewModel : DialogViewModelBase
         var service = MapsServices.GetService<IWorkflowService>();
         Workflows = service.GetWorkflows().ToList();
         SelectedWorkflow = Workflows.FirstOrDefault();
-        StartWorkflowCommand = new UiRelayCommand(p =>
+        StartWorkflowCommand = new UiRelayCommand(() =>
         {
             Close(Result.Ok);
-            service.StartWorkflow(p as IWorkflow ?? SelectedWorkflow);
-        }, p => (p as IWorkflow ?? SelectedWorkflow) != null);
+            service.StartWorkflow(SelectedWorkflow);
+        }, () => SelectedWorkflow != null);
     }
 
     public IList<IWorkflow> Workflows { get; }

@@ -1,0 +1,208 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows;
+using System.Windows.Input;
+using Maps.Common.Services;
+using Rendario.Applications.Perseus.App;
+using Rendario.Applications.Perseus.Configuration;
+using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
+using Rendario.Applications.Perseus.Plugin.Services;
+using Rendario.Applications.Perseus.Project;
+using Rendario.Applications.Perseus.ViewModels.LayerControlViewModels;
+using Rendario.Types;
+using MapsServicesNs = Maps.Plugins.Services;
+using MapsVM = Maps.UI.ViewModels;
+
+namespace Rendario.Applications.Perseus.ViewModels
+{
+    public partial class MainWindowViewModel : ViewModelBase, ILayoutPanelsSwitcher, IDisposable
+    {
+        private readonly ConfigurationService configuration;
+        private readonly LayoutService layoutService;
+        private bool alignmentInProgress;
+
+        public MainWindowViewModel()
+        {
+            var services = MapsServices.Current;
+            PerseusApplication = new PerseusApplication(services, false);
+            ProjectManager = services.GetService<IProjectManager>();
+            configuration = new ConfigurationService(PerseusApplicationVersionHelper.GetVersion());
+            layoutService = new LayoutService(this);
+            MessageService = new MessageService();
+            var projectService = new MapsServicesNs.ProjectService(ProjectManager);
+            foreach (var service in new object[] { configuration, layoutService, new DispatcherService(), MessageService, new ViewerService(),
+                new UIPluginContainer(PerseusApplication.PluginContainer), new MenuPluginContainer(PerseusApplication.PluginContainer),
+                new TileLayerCreationService(), projectService, new LayersOnStage(ProjectManager), new MapsServicesNs.ViewerSuspendService() })
+            {
+                services.AddService(service);
+            }
+
+            LiveImagingViewModel = new LiveImagingViewModel();
+            ViewerControlViewModel = new ViewerControlViewModel();
+            FileMenuViewModel = new FileMenuViewModel(this) { ViewerControlViewModel = ViewerControlViewModel };
+            ViewerToolBoxViewModel = new MapsVM.ViewerToolBoxViewModel(ViewerControlViewModel);
+            ProjectHistoryViewModel = new ProjectHistoryViewModel(ProjectManager);
+            ProjectPropertiesViewModel = new ProjectPropertiesViewModel(ProjectManager);
+            services.AddService(TileSetTemplatesViewModel);
+            CreateTileSetTemplateViewModel = new MapsVM.CreateTileSetTemplateViewModel(TileSetTemplatesViewModel);
+            LayersViewModel = new LayersViewModel(ProjectManager, ViewerControlViewModel);
+            ActionToolBoxViewModel = new ActionToolBoxViewModel(ViewerControlViewModel, LayersViewModel);
+            LayerGroupsViewModel = new LayerGroupsViewModel(LayersViewModel);
+            TileSetControlViewModel = new TileSetControlViewModel(PerseusApplication, LayersViewModel);
+            LayerAlignmentControlViewModel = new LayerAlignmentControlViewModel(LayersViewModel);
+            GlobalAlignmentViewModel = new GlobalAlignmentViewModel(LayersViewModel);
+            FineAlignmentViewModel = new FineAlignmentViewModel(LayersViewModel);
+            HolderAlignmentViewModel = new HolderAlignmentViewModel(ProjectPropertiesViewModel);
+            ZStackBrowserViewModel = new ZStackBrowserViewModel(LayersViewModel);
+            TileAlignmentViewModel = new TileAlignmentViewModel(LayersViewModel);
+            MainWindowLoadedCommand = Command(OnMainWindowLoaded);
+            ShowHelpCommand = Command(ShowHelp);
+            ViewerControlViewModel.PointPicked += (s, p) => PickPoint(p);
+            services.GetService<ApplicationService>().StateEntered += (s, e) => OnUIThread(() => SwitchToFirstLayout(e.Data));
+        }
+
+        public IPerseusApplication PerseusApplication { get; }
+        public IProjectManager ProjectManager { get; }
+        public IMessageService MessageService { get; }
+        public ICommand MainWindowLoadedCommand { get; }
+        public ICommand ShowHelpCommand { get; }
+        public FileMenuViewModel FileMenuViewModel { get; }
+        public ActionToolBoxViewModel ActionToolBoxViewModel { get; }
+        public MapsVM.ViewerToolBoxViewModel ViewerToolBoxViewModel { get; }
+        public ViewerControlViewModel ViewerControlViewModel { get; }
+        public ProjectHistoryViewModel ProjectHistoryViewModel { get; }
+        public ProjectPropertiesViewModel ProjectPropertiesViewModel { get; }
+        public MapsVM.TileSetTemplatesViewModel TileSetTemplatesViewModel { get; } = new MapsVM.TileSetTemplatesViewModel();
+        public MapsVM.CreateTileSetTemplateViewModel CreateTileSetTemplateViewModel { get; }
+        public LayersViewModel LayersViewModel { get; }
+        public LayerGroupsViewModel LayerGroupsViewModel { get; }
+        public TileSetControlViewModel TileSetControlViewModel { get; }
+        public LayerAlignmentControlViewModel LayerAlignmentControlViewModel { get; }
+        public GlobalAlignmentViewModel GlobalAlignmentViewModel { get; }
+        public FineAlignmentViewModel FineAlignmentViewModel { get; }
+        public HolderAlignmentViewModel HolderAlignmentViewModel { get; }
+        public ZStackBrowserViewModel ZStackBrowserViewModel { get; }
+        public TileAlignmentViewModel TileAlignmentViewModel { get; }
+        public LiveImagingViewModel LiveImagingViewModel { get; }
+        public MapsVM.AboutViewModel AboutViewModel { get; } = new MapsVM.AboutViewModel();
+
+        public T GetService<T>() where T : class => PerseusApplication.ServiceContainer.GetService<T>();
+
+        public bool AlignmentInProgress
+        {
+            get => alignmentInProgress;
+            set
+            {
+                if (Set(ref alignmentInProgress, value))
+                {
+                    FileMenuViewModel.QuitEnabled = !value;
+                }
+            }
+        }
+
+        public Point LastWindowPosition
+        {
+            get
+            {
+                var settings = configuration.GetSettings<IApplicationSettings>();
+                return new Point(settings.LastWindowLeft, settings.LastWindowTop);
+            }
+            set
+            {
+                var settings = configuration.GetSettings<IApplicationSettings>();
+                settings.LastWindowLeft = value.X;
+                settings.LastWindowTop = value.Y;
+            }
+        }
+
+        /// <summary>The states are the exe's own class; no interface carries their Layouts, so it is read by name.</summary>
+        private void SwitchToFirstLayout(IApplicationState state)
+        {
+            var layouts = state?.GetType().GetProperty("Layouts", BindingFlags.Public | BindingFlags.Instance)?.GetValue(state) as IList<ILayout>;
+            if (layouts != null && layouts.Count > 0)
+            {
+                layoutService.SwitchToLayout(layouts[0]);
+            }
+        }
+
+        private void PickPoint(Point stage)
+        {
+            if (AlignmentViewerVisibility == Visibility.Visible)
+            {
+                LayerAlignmentControlViewModel.PickPoint(stage);
+            }
+            else if (GlobalAlignmentViewerVisibility == Visibility.Visible)
+            {
+                GlobalAlignmentViewModel.PickPoint(stage);
+            }
+            else if (HolderAlignmentPaneVisibility == Visibility.Visible)
+            {
+                HolderAlignmentViewModel.PickPoint(stage);
+            }
+        }
+
+        private void OnMainWindowLoaded()
+        {
+            TileSetTemplatesViewModel.InitializeCurrentTemplate();
+            if (ProjectManager.CurrentProject == null)
+            {
+                Raise(nameof(RequestShowProjectHistory), ProjectHistoryViewModel, new ShowEventArgs { RequestingViewModel = ProjectHistoryViewModel });
+            }
+        }
+
+        private void ShowHelp()
+        {
+            var guide = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Help", "UserGuide.html");
+            if (File.Exists(guide))
+            {
+                Process.Start(guide);
+            }
+            else
+            {
+                ShowMessage("The user guide is not installed (" + guide + ").", "Help", ShowMessageButtons.OK, ShowMessageImage.Warning);
+            }
+        }
+
+        public void Dispose()
+        {
+            LiveImagingViewModel.StopLiveImaging();
+            configuration.Save();
+        }
+    }
+
+    /// <summary>What the viewers draw: the project's visible image layers and every tile that has an image, at its place.</summary>
+    public class LayersOnStage : Maps.Plugins.Interfaces.Services.ILayersManagerService
+    {
+        private readonly IProjectManager projectManager;
+
+        public LayersOnStage(IProjectManager projectManager)
+        {
+            this.projectManager = projectManager;
+        }
+
+        public IEnumerable<IVisibleLayer> VisibleLayers
+        {
+            get
+            {
+                var project = projectManager.CurrentProject;
+                if (project == null)
+                {
+                    return new List<IVisibleLayer>();
+                }
+
+                var tiles = project.TileLayers.SelectMany(layer => layer.Tiles.Where(t => t.ImagePath != null).Select(t =>
+                {
+                    var r = LayerGeometry.TileBounds(layer, t);
+                    return new ImageLayer { ImagePath = t.ImagePath,
+                        Position = new PointD(r.X + r.Width / 2, r.Y + r.Height / 2), Size = new SizeLength(r.Width, r.Height, LinearUnit.Meters) };
+                }));
+                return project.ImageLayers.Where(l => l.Visible).Concat(tiles).ToList();
+            }
+        }
+    }
+}
