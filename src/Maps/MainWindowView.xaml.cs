@@ -275,6 +275,7 @@ namespace Maps
       };
       ViewModelBase.DuplicateProjectPrompt += (o, e) => ShowDuplicateProjectDialog(e);
       ViewModelBase.RequestShowBugReport += (o, e) => ShowBugReport(e.RequestingViewModel);
+      ViewModelBase.RequestSelectLayerGroup += ViewModelBase_RequestSelectLayerGroup;
 
       // The view model must exist before the toolbox property-changed subscription and the
       // workflow creators below, which all read it.

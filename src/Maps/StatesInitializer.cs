@@ -15,7 +15,7 @@ namespace Maps
     /// <summary>
     /// Sets the application service's default state and the sequences that enter Maps' layouts:
     /// live imaging while the microscope streams, manual stitch alignment while a tile set is aligned,
-    /// the Z-stack viewer while a stack is selected. A plug-in's default state rests in the plug-in
+    /// the Z-stack viewer while the stack browser is open. A plug-in's default state rests in the plug-in
     /// (volume scope) layout; Maps' own rests in the right panel layout when a microscope is there,
     /// else in the default layout.
     /// </summary>
@@ -47,7 +47,7 @@ namespace Maps
 
                 var layers = mainWindowViewModel.LayerControlViewModel;
                 appService.AddStateSequence(new WhileSequence(new LayoutState(application, layoutService.ZStackViewerLayout),
-                    layers, nameof(LayerControlViewModel.SelectedStack), () => layers.SelectedStack != null));
+                    layers, nameof(LayerControlViewModel.IsZStackBrowserOpen), () => layers.IsZStackBrowserOpen));
 
                 var alignment = mainWindowViewModel.TileAlignmentViewModel;
                 appService.AddStateSequence(new WhileSequence(new LayoutState(application, layoutService.ManualStitchAlignmentLayout),

@@ -30,6 +30,7 @@ namespace Microscope.Simulator
 
         public event EventHandler IsConnectedChanged;
         public event EventHandler IsStageMovingChanged;
+        public event EventHandler IsLiveChanged;
         public event EventHandler<LiveFrameEventArgs> LiveFrameReceived;
 
         public bool IsConnected => true;
@@ -68,6 +69,8 @@ namespace Microscope.Simulator
                     liveTimer.Change(0, FramePeriod);
                 }
             }
+
+            IsLiveChanged?.Invoke(this, EventArgs.Empty);
         }
 
         public void StopLive()
@@ -77,6 +80,8 @@ namespace Microscope.Simulator
                 isLive = false;
                 liveTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
+
+            IsLiveChanged?.Invoke(this, EventArgs.Empty);
         }
 
         private void StepStage()

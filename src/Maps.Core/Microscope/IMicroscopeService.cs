@@ -18,6 +18,10 @@ namespace Maps.Plugins.Interfaces.Services
 
         event EventHandler IsStageMovingChanged;
 
+        bool IsLive { get; }
+
+        event EventHandler IsLiveChanged;
+
         void StartLive();
 
         void StopLive();

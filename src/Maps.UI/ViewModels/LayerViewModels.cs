@@ -72,6 +72,7 @@ public class LayerControlViewModel : ViewModelBase
 {
     private LayerItemViewModel selectedItem;
     private LayerGroup selectedGroup;
+    private bool isZStackBrowserOpen;
 
     public LayerControlViewModel()
     {
@@ -103,6 +104,7 @@ public class LayerControlViewModel : ViewModelBase
             }
         }, () => SelectedStack != null);
         SelectZPlaneCommand = new UiRelayCommand(SelectZPlane, () => SelectedStack != null);
+        ShowZStackBrowserCommand = new UiRelayCommand(() => IsZStackBrowserOpen = true, () => SelectedStack != null);
         MapsServices.GetService<IProjectService>().ProjectLoadEnd += (s, e) => Application.Current?.Dispatcher.Invoke(Reload);
     }
 
@@ -115,6 +117,10 @@ public class LayerControlViewModel : ViewModelBase
     public ICommand AddAnnotationCommand { get; }
     public ICommand CreateMipCommand { get; }
     public ICommand SelectZPlaneCommand { get; }
+    public ICommand ShowZStackBrowserCommand { get; }
+
+    /// <summary>The Z-stack browser (and its layout) shows while this is set; deselecting the stack closes it.</summary>
+    public bool IsZStackBrowserOpen { get => isZStackBrowserOpen; set => Set(ref isZStackBrowserOpen, value); }
 
     public TileSetTemplatesViewModel TileSetTemplatesViewModel { get; } = new TileSetTemplatesViewModel();
     public ObservableCollection<LayerGroup> Groups { get; } = new ObservableCollection<LayerGroup>();
@@ -142,6 +148,10 @@ public class LayerControlViewModel : ViewModelBase
             {
                 selectedGroup = Groups.FirstOrDefault(g => g.Layers.Contains(value));
                 OnPropertyChanged(nameof(SelectedStack));
+                if (SelectedStack == null)
+                {
+                    IsZStackBrowserOpen = false;
+                }
                 UpdateTabs();
             }
         }

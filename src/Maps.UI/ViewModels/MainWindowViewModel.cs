@@ -484,6 +484,8 @@ public class LiveImagingViewModel : ViewModelBase
         if (microscope != null)
         {
             microscope.LiveFrameReceived += Microscope_LiveFrameReceived;
+            // Live imaging may also be started or stopped from the microscope's own panel.
+            microscope.IsLiveChanged += (s, e) => MapsServices.GetService<IDispatcherService>().BeginInvoke((Action)(() => IsLive = microscope.IsLive));
         }
 
         StartLiveCommand = new UiRelayCommand(StartLiveImaging, () => CanStartLive);
