@@ -25,6 +25,7 @@ namespace Rendario.Applications.Perseus.ViewModels
         private readonly ConfigurationService configuration;
         private readonly LayoutService layoutService;
         private bool alignmentInProgress;
+        private bool switchingLayout;
 
         public MainWindowViewModel()
         {
@@ -37,7 +38,8 @@ namespace Rendario.Applications.Perseus.ViewModels
             var projectService = new MapsServicesNs.ProjectService(ProjectManager);
             foreach (var service in new object[] { configuration, layoutService, new DispatcherService(), MessageService, new ViewerService(),
                 new UIPluginContainer(PerseusApplication.PluginContainer), new MenuPluginContainer(PerseusApplication.PluginContainer),
-                new TileLayerCreationService(), projectService, new LayersOnStage(ProjectManager), new MapsServicesNs.ViewerSuspendService() })
+                new TileLayerCreationService(), projectService, new LayersOnStage(ProjectManager), new MapsServicesNs.ViewerSuspendService(),
+                new Maps.Plugins.Views.Services.DispatcherService() })
             {
                 services.AddService(service);
             }
@@ -63,7 +65,15 @@ namespace Rendario.Applications.Perseus.ViewModels
             MainWindowLoadedCommand = Command(OnMainWindowLoaded);
             ShowHelpCommand = Command(ShowHelp);
             ViewerControlViewModel.PointPicked += (s, p) => PickPoint(p);
-            services.GetService<ApplicationService>().StateEntered += (s, e) => OnUIThread(() => SwitchToFirstLayout(e.Data));
+            var applicationService = services.GetService<ApplicationService>();
+            applicationService.StateEntered += (s, e) => OnUIThread(() => SwitchToLayout(e.Data, 0));
+            LiveImagingViewModel.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == nameof(LiveImagingViewModel.IsLive))
+                {
+                    SwitchToLayout(applicationService.CurrentState, LiveImagingViewModel.IsLive ? 1 : 0);
+                }
+            };
         }
 
         public IPerseusApplication PerseusApplication { get; }
@@ -120,13 +130,25 @@ namespace Rendario.Applications.Perseus.ViewModels
             }
         }
 
-        /// <summary>The states are the exe's own class; no interface carries their Layouts, so it is read by name.</summary>
-        private void SwitchToFirstLayout(IApplicationState state)
+        /// <summary>
+        /// A state shows its first layout, and its second (live imaging) while the microscope is live. The states are the
+        /// exe's own class; no interface carries their Layouts, so it is read by name. A layout that stops live imaging as
+        /// it finishes does not switch again.
+        /// </summary>
+        private void SwitchToLayout(IApplicationState state, int index)
         {
             var layouts = state?.GetType().GetProperty("Layouts", BindingFlags.Public | BindingFlags.Instance)?.GetValue(state) as IList<ILayout>;
-            if (layouts != null && layouts.Count > 0)
+            if (layouts != null && layouts.Count > index && !switchingLayout)
             {
-                layoutService.SwitchToLayout(layouts[0]);
+                switchingLayout = true;
+                try
+                {
+                    layoutService.SwitchToLayout(layouts[index]);
+                }
+                finally
+                {
+                    switchingLayout = false;
+                }
             }
         }
 
@@ -149,7 +171,8 @@ namespace Rendario.Applications.Perseus.ViewModels
         private void OnMainWindowLoaded()
         {
             TileSetTemplatesViewModel.InitializeCurrentTemplate();
-            if (ProjectManager.CurrentProject == null)
+            // A project handed over at start-up (-project) is being imported: no project history over it.
+            if (ProjectManager.CurrentProject == null && string.IsNullOrEmpty(ProjectHistoryViewModel.ImportProjectFolder))
             {
                 Raise(nameof(RequestShowProjectHistory), ProjectHistoryViewModel, new ShowEventArgs { RequestingViewModel = ProjectHistoryViewModel });
             }

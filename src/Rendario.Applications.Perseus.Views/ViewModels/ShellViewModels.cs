@@ -62,7 +62,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             TemplatesCommand = Command(() => Raise(nameof(ShowTemplates), this, EventArgs.Empty));
             SaveSelectionCommand = Command(() => ViewerControlViewModel.SaveSelection(), () => ViewerControlViewModel?.VisibleArea != null);
             BugReportCommand = Command(() => Raise(nameof(RequestShowBugReport), this, new ShowEventArgs { RequestingViewModel = new MapsVM.BugReportViewModel() }));
-            RestartCommand = Command(() => Raise(nameof(RequestRestart), this, new RestartEventArgs()), () => QuitEnabled);
+            RestartCommand = Command(() => Raise(nameof(RequestRestart), this, new RestartEventArgs { CommandLineArgs = new[] { "-waitforotherprocess" } }), () => QuitEnabled);
             QuitCommand = Command(() => Quit(), () => QuitEnabled);
         }
 

@@ -23,7 +23,7 @@ namespace Rendario.Applications.Perseus.Views
                 Ui.Row(Ui.Button("Left", "LeftCommand"), Ui.Button("Right", "RightCommand"), Ui.Button("Up", "UpCommand"), Ui.Button("Down", "DownCommand")),
                 Ui.Row(Ui.Button("Turn left", "TurnLeftCommand"), Ui.Button("Turn right", "TurnRightCommand")),
                 Ui.Row(Ui.Button("Back", "CancelCommand"), Ui.Button("Done", "AcceptCommand")))
-                .Bind(DataContextProperty, "FineAlignmentViewModel").Bind(VisibilityProperty, "FineAlignmentControlsVisibility");
+                .Bind(DataContextProperty, "FineAlignmentViewModel");
             Content = Ui.Stack(list,
                 Ui.Row(Ui.Button("Add images...", "LayersViewModel.AddImagesCommand"), Ui.Button("Rename...", "LayersViewModel.RenameCommand"), edit),
                 Ui.Row(Ui.Button("Colour...", "LayersViewModel.ColorCommand"), Ui.Button("Group...", "LayersViewModel.MoveToGroupCommand"), Ui.Button("Z stack", "ZStackBrowserViewModel.ShowCommand")),
@@ -34,7 +34,7 @@ namespace Rendario.Applications.Perseus.Views
                 Ui.Row(Ui.Button("New...", "TileSetControlViewModel.NewTileSetCommand"), Ui.Button("Images...", "TileSetControlViewModel.AssignImagesCommand"), Ui.Button("Stitch...", "TileSetControlViewModel.StitchCommand")),
                 Ui.Row(Ui.Button("Manual stitch...", "TileSetControlViewModel.ManualStitchCommand"), Ui.Button("MIP...", "TileSetControlViewModel.MipCommand")),
                 Ui.Row(Ui.Button("New template...", "TileSetControlViewModel.NewTemplateCommand"), Ui.Button("Templates...", "FileMenuViewModel.TemplatesCommand")),
-                fine);
+                Ui.Row(fine).Bind(VisibilityProperty, "FineAlignmentControlsVisibility"));
         }
     }
 

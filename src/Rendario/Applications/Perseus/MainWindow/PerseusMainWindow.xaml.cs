@@ -399,6 +399,7 @@ namespace Rendario.Applications.Perseus.MainWindow
             }
             //Plugin - extended menu
             PerseusMenuProcessor.SetMenuPluginContainer(viewModel.GetService<IMenuPluginContainer>());
+            PerseusMenuProcessor.ProcessMenu(menuBar);
 
             // With more than one monitor, the saved position is restored in Normal state so the
             // window reopens on the monitor it was last used on.
@@ -1252,6 +1253,7 @@ namespace Rendario.Applications.Perseus.MainWindow
 
         public void ShowFiducialList()
         {
+            CustomDialog.ShowModeless(this, "Fiducials", new FiducialListView { DataContext = viewModel });
         }
 
         public void ShowBugReport(object requestingViewModel)
