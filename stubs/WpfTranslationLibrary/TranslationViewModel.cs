@@ -28,6 +28,11 @@ namespace WpfTranslationLibrary
             var uiCulture = CultureInfo.GetCultureInfo(culture);
             CultureInfo.DefaultThreadCurrentUICulture = uiCulture;
             Thread.CurrentThread.CurrentUICulture = uiCulture;
+            // Windows already open (the main window sets its language when loaded) take the new one too.
+            foreach (Window window in Application.Current.Windows)
+            {
+                window.Language = System.Windows.Markup.XmlLanguage.GetLanguage(uiCulture.IetfLanguageTag);
+            }
         }
     }
 

@@ -282,6 +282,8 @@ public class WindowVisibilityViewModel : ViewModelBase, ILayoutPanelsSwitcher
 
     public WindowVisibilityViewModel()
     {
+        // The left panel starts expanded; the layouts save and restore it from here.
+        MainControlsIsExpanded = true;
         workflowService.WorkflowStarted += (s, e) => OnPropertyChanged(nameof(WorkflowPanelVisibility));
         workflowService.WorkflowEnded += (s, e) => OnPropertyChanged(nameof(WorkflowPanelVisibility));
     }

@@ -315,7 +315,7 @@ public class ApplicationSettingsViewModel : ViewModelBase
         language = configuration.GetSettings<ILanguageSettings>();
         viewer = configuration.GetSettings<IViewerSettings>();
         startLanguage = language.Language;
-        RestartCommand = new UiRelayCommand(() => RaiseRestart(this, null), () => language.Language != startLanguage);
+        RestartCommand = new UiRelayCommand(() => RaiseRestart(this, new[] { "-waitforotherprocess" }), () => language.Language != startLanguage);
     }
 
     public static ApplicationSettingsViewModel Create(IPerseusApplication app) => new ApplicationSettingsViewModel(app.ServiceContainer.GetService<IConfigurationService>());

@@ -34,7 +34,14 @@ namespace Maps.UI.Views
     public partial class TileAlignmentView : UserControl { public TileAlignmentView() { InitializeComponent(); } }
     public partial class TileSetTemplatesEditControl : UserControl { public TileSetTemplatesEditControl() { InitializeComponent(); } }
     public partial class CreateTileSetTemplateControl : UserControl { public CreateTileSetTemplateControl() { InitializeComponent(); } }
-    public partial class SettingsView : UserControl { public SettingsView() { InitializeComponent(); } }
+    public partial class SettingsView : UserControl
+    {
+        public SettingsView() { InitializeComponent(); }
+
+        // A tab's view outlives the dialog; releasing it lets the next settings dialog host it.
+        private void TabContent_Unloaded(object sender, RoutedEventArgs e) => ((ContentPresenter)sender).Content = null;
+    }
+
     public partial class ApplicationSettingsView : UserControl { public ApplicationSettingsView() { InitializeComponent(); } }
     public partial class StitchingSettingsView : UserControl { public StitchingSettingsView() { InitializeComponent(); } }
     public partial class InternalSettingsView : UserControl { public InternalSettingsView() { InitializeComponent(); } }
@@ -54,7 +61,8 @@ namespace Maps.UI.Views
         private void Update()
         {
             var jobs = JobMonitor.Jobs;
-            Visibility = jobs.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
+            // The content, not the control: the window binds the control's Visibility to the layout.
+            ((UIElement)Content).Visibility = jobs.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
             JobsText.Text = jobs.Count == 1 ? "1 job" : jobs.Count + " jobs";
             JobsPanel.Children.Clear();
             foreach (var job in jobs)

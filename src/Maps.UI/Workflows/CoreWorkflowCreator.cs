@@ -121,6 +121,9 @@ internal class CoreWorkflow(string name, string description) : ViewModelBase, IW
 
     public async void Start()
     {
+        // The stepper row shows the steps only at a size other than its initial one.
+        var workflows = MapsServices.GetService<IWorkflowService>();
+        workflows.RequestSteppersSize(RequestedWorkflowStepperSize.Minimal);
         try
         {
             foreach (WorkflowStep step in Steps)
@@ -140,7 +143,8 @@ internal class CoreWorkflow(string name, string description) : ViewModelBase, IW
         finally
         {
             CurrentStep = null;
-            MapsServices.GetService<IWorkflowService>().EndWorkflow();
+            workflows.RequestSteppersSize(RequestedWorkflowStepperSize.InitialState);
+            workflows.EndWorkflow();
         }
     }
 
