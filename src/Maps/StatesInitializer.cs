@@ -73,6 +73,7 @@ namespace Maps
             public event EventHandler Prev;
             public event EventHandler Cancel;
 
+            // The state's whole work is its layout, switched on StateEntered; it keeps no data.
             public void OnBegin(IApplicationData data, bool hasPrev, bool hasNext, bool isUndo)
             {
             }
