@@ -4,8 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using Rendario.Applications.Perseus.Plugin.Interfaces;
-using Rendario.Applications.Perseus.Plugin.Services;
-using Rendario.Logging;
 
 [assembly: ThemeInfo(ResourceDictionaryLocation.None, ResourceDictionaryLocation.SourceAssembly)]
 
@@ -136,70 +134,17 @@ namespace Rendario.Applications.Perseus.Common.Views
         }
     }
 
-    /// <summary>
-    /// Merges the plug-ins' menu items into a menu: each item goes to the end of the section that
-    /// starts at the Separator named by its Tag ("PluginSection" when it has none).
-    /// </summary>
+    /// <summary>Merges the plug-ins' menu items into a menu after the Separator named by each item's Tag (Maps' processor does it).</summary>
     public static class PerseusMenuProcessor
     {
-        private static IMenuPluginContainer menuPluginContainer;
-
         public static void SetMenuPluginContainer(IMenuPluginContainer container)
         {
-            menuPluginContainer = container;
+            Maps.Plugins.Views.Utilities.PerseusMenuProcessor.SetMenuPluginContainer(container as Maps.Plugins.Interfaces.Services.IMenuPluginContainer);
         }
 
         public static void ProcessMenu(Menu menu)
         {
-            var container = menuPluginContainer as MenuPluginContainer;
-            if (container == null)
-            {
-                return;
-            }
-
-            foreach (var item in container.GetMenuItems())
-            {
-                if (item.Parent != null)
-                {
-                    continue;
-                }
-
-                var anchor = item.Tag as string ?? "PluginSection";
-                var separator = FindSeparator(menu, anchor);
-                if (separator == null)
-                {
-                    Log.Write("Plug-in menu item " + item.Header + " names no separator " + anchor + ".", "Plugins", "PerseusMenuProcessor");
-                    continue;
-                }
-
-                var section = (ItemsControl)separator.Parent;
-                var index = section.Items.IndexOf(separator) + 1;
-                while (index < section.Items.Count && !(section.Items[index] is Separator))
-                {
-                    index++;
-                }
-
-                section.Items.Insert(index, item);
-            }
-        }
-
-        private static Separator FindSeparator(ItemsControl parent, string name)
-        {
-            foreach (var child in parent.Items)
-            {
-                if (child is Separator separator && separator.Name == name)
-                {
-                    return separator;
-                }
-
-                var found = child is ItemsControl items ? FindSeparator(items, name) : null;
-                if (found != null)
-                {
-                    return found;
-                }
-            }
-
-            return null;
+            Maps.Plugins.Views.Utilities.PerseusMenuProcessor.ProcessMenu(menu);
         }
     }
 }

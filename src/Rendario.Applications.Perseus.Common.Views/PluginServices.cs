@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.ComponentModel;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
@@ -9,7 +7,6 @@ using Rendario.Applications.Perseus.App;
 using Rendario.Applications.Perseus.Common.Views;
 using Rendario.Applications.Perseus.Plugin.Interfaces;
 using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
-using Rendario.Applications.Perseus.Views.Interfaces;
 
 namespace Rendario.Applications.Perseus.Plugin.Services
 {
@@ -72,49 +69,23 @@ namespace Rendario.Applications.Perseus.Plugin.Services
     }
 
     /// <summary>Holds the main viewer for plug-ins.</summary>
-    public class ViewerService
+    public class ViewerService : Maps.Plugins.Services.ViewerService
     {
-        public IViewer Viewer { get; private set; }
-
-        public void SetViewer(IViewer viewer)
-        {
-            Viewer = viewer;
-        }
     }
 
     /// <summary>The controls of the active plug-ins, picked by marker interface.</summary>
-    public class UIPluginContainer : IUIPluginContainer
+    public class UIPluginContainer : Maps.Plugins.Views.Services.UIPluginContainer, IUIPluginContainer
     {
-        private readonly PluginContainer pluginContainer;
-
-        public UIPluginContainer(PluginContainer pluginContainer)
+        public UIPluginContainer(PluginContainer pluginContainer) : base(pluginContainer)
         {
-            this.pluginContainer = pluginContainer;
-        }
-
-        public IEnumerable<Control> GetControls<T>()
-        {
-            return pluginContainer.Plugins.Values.Where(p => p.Active)
-                .SelectMany(p => p.Controls ?? Enumerable.Empty<object>())
-                .OfType<Control>().Where(c => c is T).ToList();
         }
     }
 
-    /// <summary>The menu items of the active plug-ins; each item's Tag names the Separator of its section.</summary>
-    public class MenuPluginContainer : IMenuPluginContainer
+    /// <summary>The menu items of the active plug-ins, for PerseusMenuProcessor.</summary>
+    public class MenuPluginContainer : Maps.Plugins.Views.Services.MenuPluginContainer, IMenuPluginContainer
     {
-        private readonly PluginContainer pluginContainer;
-
-        public MenuPluginContainer(PluginContainer pluginContainer)
+        public MenuPluginContainer(PluginContainer pluginContainer) : base(pluginContainer)
         {
-            this.pluginContainer = pluginContainer;
-        }
-
-        public IEnumerable<MenuItem> GetMenuItems()
-        {
-            return pluginContainer.Plugins.Values.Where(p => p.Active)
-                .SelectMany(p => p.MenuItems ?? Enumerable.Empty<object>())
-                .OfType<MenuItem>().ToList();
         }
     }
 
@@ -147,11 +118,6 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                 window.PlaceOver(WindowBase.MainWindowIfShown());
                 var viewDone = view.GetType().GetEvent("ViewDone");
                 EventHandler close = (s, e) => window.Close();
-                if (viewDone?.EventHandlerType != typeof(EventHandler))
-                {
-                    viewDone = null;
-                }
-
                 viewDone?.AddEventHandler(view, close);
                 window.ShowDialog();
                 viewDone?.RemoveEventHandler(view, close);

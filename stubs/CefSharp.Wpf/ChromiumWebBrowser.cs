@@ -6,8 +6,16 @@ using System.Windows.Navigation;
 
 namespace CefSharp.Wpf
 {
-    public class CefSettings : CefSettingsBase
+    public class CefSettings
     {
+        internal bool GpuRendering = true;
+
+        public bool WindowlessRenderingEnabled { get; set; }
+
+        public void SetOffScreenRenderingBestPerformanceArgs()
+        {
+            GpuRendering = false;
+        }
     }
 
     public class ChromiumWebBrowser : ContentControl, IWebBrowser, IBrowser, IBrowserHost
@@ -17,13 +25,13 @@ namespace CefSharp.Wpf
             new PropertyMetadata(null, (d, e) => ((ChromiumWebBrowser)d).Load((string)e.NewValue)));
 
         private readonly WebBrowser browser = new WebBrowser();
-        private bool renderViewReady;
 
         public ChromiumWebBrowser()
         {
             Content = browser;
             browser.Navigating += Browser_Navigating;
-            browser.LoadCompleted += Browser_LoadCompleted;
+            browser.LoadCompleted += (s, e) =>
+                LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(browser.CanGoBack, browser.CanGoForward));
         }
 
         public event EventHandler<LoadingStateChangedEventArgs> LoadingStateChanged;
@@ -40,6 +48,18 @@ namespace CefSharp.Wpf
 
         public bool CanGoForward => browser.CanGoForward;
 
+        public void Back() => browser.GoBack();
+
+        public void Forward() => browser.GoForward();
+
+        public void Print()
+        {
+            if (browser.Document != null)
+            {
+                browser.InvokeScript("print");
+            }
+        }
+
         private void Load(string url)
         {
             if (!string.IsNullOrEmpty(url))
@@ -48,6 +68,7 @@ namespace CefSharp.Wpf
             }
         }
 
+        // Each page or document the browser is about to load is first offered to the request handler.
         private void Browser_Navigating(object sender, NavigatingCancelEventArgs e)
         {
             var handler = RequestHandler;
@@ -55,49 +76,14 @@ namespace CefSharp.Wpf
             {
                 var request = new Request(e.Uri.AbsoluteUri);
                 var disableDefaultHandling = false;
-                e.Cancel = handler.OnBeforeBrowse(this, this, null, request, false, false)
-                    || handler.GetResourceRequestHandler(this, this, null, request, true, false, null, ref disableDefaultHandling)
-                        ?.OnBeforeResourceLoad(this, this, null, request, null) == CefReturnValue.Cancel;
-            }
-            if (!e.Cancel)
-            {
-                RaiseLoadingStateChanged();
+                e.Cancel = handler.GetResourceRequestHandler(this, this, null, request, true, false, null, ref disableDefaultHandling)
+                    ?.OnBeforeResourceLoad(this, this, null, request, null) == CefReturnValue.Cancel;
             }
         }
-
-        private void Browser_LoadCompleted(object sender, NavigationEventArgs e)
-        {
-            RaiseLoadingStateChanged();
-            // The render view is created once per browser, so it is reported after the first page only.
-            if (!renderViewReady)
-            {
-                renderViewReady = true;
-                RequestHandler?.OnRenderViewReady(this, this);
-            }
-        }
-
-        private void RaiseLoadingStateChanged()
-        {
-            LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(browser.CanGoBack, browser.CanGoForward));
-        }
-
-        IBrowser IWebBrowser.GetBrowser() => this;
 
         IBrowserHost IBrowser.GetHost() => this;
 
-        void IBrowser.GoBack() => browser.GoBack();
-
-        void IBrowser.GoForward() => browser.GoForward();
-
         IntPtr IBrowserHost.GetWindowHandle() => browser.Handle;
-
-        void IBrowserHost.Print()
-        {
-            if (browser.Document != null)
-            {
-                browser.InvokeScript("print");
-            }
-        }
 
         private class Request : IRequest
         {

@@ -4,11 +4,9 @@ namespace LicenseServer
 {
     public static class LicenseServerClient
     {
-        public const string RefusalReason = "The licence server refused the licence.";
-
         public static bool Verify(string licence, out string reason)
         {
-            reason = RefusalReason;
+            reason = "The licence server refused the licence.";
             return false;
         }
     }

@@ -8,20 +8,9 @@ namespace WpfTranslationLibrary
 {
     public class TranslationViewModel
     {
-        private static bool hotKeysEnabled;
-        private static bool editTranslationsEnabled;
+        public bool HotKeysEnabled { get; set; }
 
-        public bool HotKeysEnabled
-        {
-            get { return hotKeysEnabled; }
-            set { hotKeysEnabled = value; }
-        }
-
-        public bool EditTranslationsEnabled
-        {
-            get { return editTranslationsEnabled; }
-            set { editTranslationsEnabled = value; }
-        }
+        public bool EditTranslationsEnabled { get; set; }
 
         public void SetLanguage(string culture)
         {
@@ -38,11 +27,14 @@ namespace WpfTranslationLibrary
 
     public static class TranslationStyles
     {
-        public static void LoadStyle(Application application)
+        public static void LoadStyle(Application application) => Merge(application, "TranslationStyles");
+
+        // Merges a dictionary of this library's Themes folder into the application's resources.
+        internal static void Merge(Application application, string theme)
         {
             application.Resources.MergedDictionaries.Add(new ResourceDictionary
             {
-                Source = new Uri("pack://application:,,,/WpfTranslationLibrary;component/Themes/TranslationStyles.xaml")
+                Source = new Uri("pack://application:,,,/WpfTranslationLibrary;component/Themes/" + theme + ".xaml")
             });
         }
     }

@@ -1,5 +1,4 @@
 // Stand-in for the in-house UnifiedUI theme library: merges the palette's dictionary of shared styles.
-using System;
 using System.Windows;
 using UnifiedUI.Theme.Palettes;
 
@@ -17,10 +16,7 @@ namespace UnifiedUI.Theme
     {
         public static void LoadStyle(Application application, UnifiedUIPalettes palette)
         {
-            application.Resources.MergedDictionaries.Add(new ResourceDictionary
-            {
-                Source = new Uri("pack://application:,,,/WpfTranslationLibrary;component/Themes/UnifiedUI." + palette + ".xaml")
-            });
+            WpfTranslationLibrary.TranslationStyles.Merge(application, "UnifiedUI." + palette);
         }
     }
 }

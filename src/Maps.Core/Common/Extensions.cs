@@ -21,10 +21,5 @@ namespace Maps.Common.Extensions
         {
             return angle.Degrees;
         }
-
-        public static double ToBaseType(this Rendario.Types.Angle angle)
-        {
-            return angle.Degrees;
-        }
     }
 }

@@ -20,9 +20,6 @@ namespace Maps.Common.Services.Logging
 {
     public enum Originator
     {
-        View,
-        ViewModel,
-        Service,
-        Plugin
+        View
     }
 }

@@ -77,7 +77,7 @@ namespace Maps.Licensing.Providers
 {
     public static class CommandLineInternalLicenseOptionProvider
     {
-        public const string Option = "-internallicense:";
+        private const string Option = "-internallicense:";
 
         /// <summary>
         /// Consumes "-internallicense:&lt;licence file or key&gt;" and has the licence server verify it;

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Linq;
 using Maps.Common.Services;
 using Maps.Common.Services.Logging;
 using Maps.Plugins.Interfaces.Services;
@@ -35,20 +34,13 @@ namespace Maps.LoggingService
 
         public void Write(string level, string message, Exception exception = null)
         {
-            try
+            if (exception == null)
             {
-                if (exception == null)
-                {
-                    Rendario.Logging.Log.Write(message, level, Source);
-                }
-                else
-                {
-                    Rendario.Logging.Log.WriteException(message, level, Source, exception);
-                }
+                Rendario.Logging.Log.Write(message, level, Source);
             }
-            catch
+            else
             {
-                // Logging must never take the program down.
+                Rendario.Logging.Log.WriteException(message, level, Source, exception);
             }
         }
     }
@@ -81,13 +73,7 @@ namespace Maps.Plugins.Services
 
         private static void Write(string level, string message, Exception exception)
         {
-            try
-            {
-                MapsServices.GetService<ILogService>()?.Write(level, message, exception);
-            }
-            catch
-            {
-            }
+            MapsServices.GetService<ILogService>()?.Write(level, message, exception);
         }
     }
 }
@@ -120,7 +106,6 @@ namespace Maps.Plugins.Services.PerformanceLoggingService
         {
             private readonly Stopwatch stopwatch = Stopwatch.StartNew();
             private readonly string entry;
-            private int disposed;
 
             public PerformanceLog(string tag, Originator originator, string[] param)
             {
@@ -130,12 +115,8 @@ namespace Maps.Plugins.Services.PerformanceLoggingService
 
             public void Dispose()
             {
-                if (System.Threading.Interlocked.Exchange(ref disposed, 1) == 0)
-                {
-                    stopwatch.Stop();
-                    global::Maps.LoggingService.LoggingService.Instance.Write(
-                        "Performance", entry + " took " + stopwatch.ElapsedMilliseconds + " ms");
-                }
+                global::Maps.LoggingService.LoggingService.Instance.Write(
+                    "Performance", entry + " took " + stopwatch.ElapsedMilliseconds + " ms");
             }
         }
     }

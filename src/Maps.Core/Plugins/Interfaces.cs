@@ -79,11 +79,11 @@ namespace Maps.Plugins.Interfaces.Services
         bool SitePanelAllowed { get; set; }
     }
 
+    /// <summary>
+    /// The key the layout service is found by; Maps casts it to LayoutService.
+    /// </summary>
     public interface ILayoutService
     {
-        ILayout CurrentLayout { get; }
-
-        void SwitchToLayout(ILayout layout);
     }
 
     /// <summary>

@@ -14,12 +14,12 @@ namespace Maps.Plugins.Services
     /// </summary>
     public class LayoutService : ILayoutService
     {
+        private readonly ILayoutPanelsSwitcher panelsSwitcher;
+
         public LayoutService(ILayoutPanelsSwitcher panelsSwitcher)
         {
-            PanelsSwitcher = panelsSwitcher;
+            this.panelsSwitcher = panelsSwitcher;
         }
-
-        public ILayoutPanelsSwitcher PanelsSwitcher { get; set; }
 
         public ILayout DefaultLayout { get; set; }
         public ILayout RightPanelLayout { get; set; }
@@ -32,20 +32,10 @@ namespace Maps.Plugins.Services
 
         public void SwitchToLayout(ILayout layout)
         {
-            if (layout == null)
-            {
-                throw new ArgumentNullException(nameof(layout));
-            }
-
-            if (PanelsSwitcher == null)
-            {
-                throw new InvalidOperationException("LayoutService has no panel switcher.");
-            }
-
-            CurrentLayout?.Finish(PanelsSwitcher);
+            CurrentLayout?.Finish(panelsSwitcher);
             CurrentLayout = layout;
             Log.Trace("Switching to layout " + layout.Name);
-            layout.Begin(PanelsSwitcher);
+            layout.Begin(panelsSwitcher);
         }
     }
 
@@ -58,7 +48,7 @@ namespace Maps.Plugins.Services
 
         public ProjectService(IProjectManager projectManager)
         {
-            this.projectManager = projectManager ?? throw new ArgumentNullException(nameof(projectManager));
+            this.projectManager = projectManager;
             projectManager.ProjectLoadEnd += OnProjectLoadEnd;
         }
 
@@ -78,7 +68,7 @@ namespace Maps.Plugins.Services
 
         public LayersManagerService(IProjectService projectService)
         {
-            this.projectService = projectService ?? throw new ArgumentNullException(nameof(projectService));
+            this.projectService = projectService;
         }
 
         public IEnumerable<IVisibleLayer> VisibleLayers =>

@@ -52,8 +52,6 @@ namespace Maps.Plugins.Interfaces.Workflow
     {
         string Name { get; }
 
-        string Description { get; }
-
         IList<IWorkflowStep> Steps { get; }
 
         IWorkflowStep CurrentStep { get; }
@@ -113,10 +111,7 @@ namespace Maps.Plugins.Services
 
         public void AddWorkflow(IWorkflow workflow)
         {
-            if (workflow != null && !workflows.Contains(workflow))
-            {
-                workflows.Add(workflow);
-            }
+            workflows.Add(workflow);
         }
 
         public IReadOnlyCollection<IWorkflow> GetWorkflows()
@@ -129,11 +124,6 @@ namespace Maps.Plugins.Services
         /// </summary>
         public void StartWorkflow(IWorkflow workflow)
         {
-            if (workflow == null)
-            {
-                throw new ArgumentNullException(nameof(workflow));
-            }
-
             EndWorkflow();
             CurrentWorkflow = workflow;
             WorkflowStarted?.Invoke(this, EventArgs.Empty);

@@ -6,6 +6,7 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
+using Maps.Plugins.ViewModels;
 using Maps.Plugins.ViewModels.Interfaces;
 using WpfTranslationLibrary;
 
@@ -62,7 +63,7 @@ namespace Maps.Plugins.Views.Services.DialogFactoryService.Dialogs
                 MinWidth = 80,
                 Margin = new Thickness(4, 0, 4, 0),
                 ToolTip = toolTip,
-                Command = new DelegateCommand(
+                Command = new UiRelayCommand(
                     p =>
                     {
                         command?.Execute(p);
@@ -88,29 +89,12 @@ namespace Maps.Plugins.Views.Services.DialogFactoryService.Dialogs
 
         public void AddPresetButtons(ButtonPreset preset)
         {
-            switch (preset)
+            var results = PresetButtons.Of(preset);
+            for (var i = 0; i < results.Length; i++)
             {
-                case ButtonPreset.None:
-                case ButtonPreset.Custom:
-                    break;
-                case ButtonPreset.OkCancel:
-                    AddButton("OK", null, Result.Ok, true, false, true, null, AutomationPrefix + "OkButton");
-                    AddButton("Cancel", null, Result.Cancel, false, true, true, null, AutomationPrefix + "CancelButton");
-                    break;
-                case ButtonPreset.DecisionButtons:
-                case ButtonPreset.YesNo:
-                case ButtonPreset.YesNoCancel:
-                    AddButton("Yes", null, Result.Yes, true, false, true, null, AutomationPrefix + "YesButton");
-                    AddButton("No", null, Result.No, false, preset != ButtonPreset.YesNoCancel, true, null, AutomationPrefix + "NoButton");
-                    if (preset == ButtonPreset.YesNoCancel)
-                    {
-                        AddButton("Cancel", null, Result.Cancel, false, true, true, null, AutomationPrefix + "CancelButton");
-                    }
-
-                    break;
-                default:
-                    AddButton("OK", null, Result.Ok, true, true, true, null, AutomationPrefix + "OkButton");
-                    break;
+                var text = PresetButtons.Text(results[i]);
+                AddButton(text, null, results[i], i == 0, i == results.Length - 1, true, null,
+                    AutomationPrefix + (results[i] == Result.Ok ? "Ok" : text) + "Button");
             }
         }
 
@@ -210,25 +194,28 @@ namespace Maps.Plugins.Views.Services.DialogFactoryService.Dialogs
         }
     }
 
-    internal class DelegateCommand : ICommand
+    /// <summary>A preset's buttons from left to right: the first is the default button, the last the cancel button.</summary>
+    public static class PresetButtons
     {
-        private readonly Action<object> execute;
-        private readonly Func<object, bool> canExecute;
-
-        public DelegateCommand(Action<object> execute, Func<object, bool> canExecute = null)
+        public static Result[] Of(ButtonPreset preset)
         {
-            this.execute = execute;
-            this.canExecute = canExecute;
+            switch (preset)
+            {
+                case ButtonPreset.OkCancel:
+                    return new[] { Result.Ok, Result.Cancel };
+                case ButtonPreset.DecisionButtons:
+                case ButtonPreset.YesNo:
+                    return new[] { Result.Yes, Result.No };
+                case ButtonPreset.YesNoCancel:
+                    return new[] { Result.Yes, Result.No, Result.Cancel };
+                case ButtonPreset.None:
+                case ButtonPreset.Custom:
+                    return new Result[0];
+                default:
+                    return new[] { Result.Ok };
+            }
         }
 
-        public event EventHandler CanExecuteChanged
-        {
-            add { CommandManager.RequerySuggested += value; }
-            remove { CommandManager.RequerySuggested -= value; }
-        }
-
-        public bool CanExecute(object parameter) => canExecute == null || canExecute(parameter);
-
-        public void Execute(object parameter) => execute(parameter);
+        public static string Text(Result result) => result == Result.Ok ? "OK" : result.ToString();
     }
 }

@@ -49,14 +49,10 @@ namespace Maps.Plugins.Views.Services.DialogService
             return Show(title, () => ContentView(contentViewModel), contentViewModel, true, buttons, buttonAlignment, false);
         }
 
+        /// <summary>Shows a dialog made by the dialog factory service.</summary>
         public void ShowCustomDialog(ICustomContentDialog dialog)
         {
-            if (!(dialog is CustomContentDialog customDialog))
-            {
-                throw new ArgumentException("Only dialogs made by the dialog factory service can be shown.", nameof(dialog));
-            }
-
-            DialogHost.OnUiThread(customDialog.Show);
+            DialogHost.OnUiThread(((CustomContentDialog)dialog).Show);
         }
 
         // The content is built inside, on the UI thread.
@@ -74,7 +70,7 @@ namespace Maps.Plugins.Views.Services.DialogService
         internal static object ContentView(object viewModel)
         {
             var view = MapsServices.GetService<IViewLookupService>()?.CreateView(viewModel);
-            if (view == null && viewModel != null)
+            if (view == null)
             {
                 Log.Warning("No view registered for " + viewModel.GetType().FullName + ".");
             }
@@ -137,8 +133,8 @@ namespace Maps.Plugins.Views.Services.DialogFactoryService.Dialogs
             ContentViewModel = contentViewModel;
             Buttons = buttons;
             ButtonAlignment = buttonAlignment;
-            OkCommand = new DelegateCommand(p => Finish(Result.Ok));
-            CancelCommand = new DelegateCommand(p => Finish(Result.Cancel));
+            OkCommand = new UiRelayCommand(() => Finish(Result.Ok));
+            CancelCommand = new UiRelayCommand(() => Finish(Result.Cancel));
         }
 
         public string Title { get; }
@@ -185,7 +181,7 @@ namespace Maps.Plugins.Views.Services.DialogFactoryService.Dialogs
         public int Progress
         {
             get { return progress; }
-            set { Set(ref progress, Math.Max(0, Math.Min(100, value))); }
+            set { Set(ref progress, value); }
         }
     }
 

@@ -66,7 +66,7 @@ namespace Maps.Plugins.Interfaces.Services
         event EventHandler<ViewerImageCreationEventArgs> CreateImageFromViewerRegionRequested;
         event EventHandler<AreaSelectionDetails> AreaSelectionCompleted;
 
-        /// <summary>Asks the main window for an image of a viewer region; completes when it calls NotifyImageCreationComplete.</summary>
+        /// <summary>Asks the main window for an image of a viewer region; its handler answers through NotifyImageCreationComplete.</summary>
         Task<Bitmap> CreateImageFromViewerRegionAsync(ViewerImageCreationEventArgs request);
         void NotifyImageCreationComplete(Bitmap image);
         void NotifyAreaSelectionComplete(AreaSelectionDetails details);
@@ -136,7 +136,7 @@ namespace Maps.Plugins.Interfaces.Services.ViewLookupService
         void RegisterView<TViewModel>(Func<FrameworkElement> factory);
         void RegisterDialogView<TViewModel>(Func<Window> factory);
 
-        /// <summary>The view registered for the view model's class or its nearest base class, DataContext set; null if none.</summary>
+        /// <summary>The view registered for the view model's class, DataContext set; null if none.</summary>
         FrameworkElement CreateView(object viewModel);
         Window CreateDialogView(object viewModel);
     }

@@ -27,38 +27,13 @@ namespace Maps.Plugins.Views.Services
 
         public void BeginInvoke(Delegate method, params object[] args)
         {
-            var target = Dispatcher;
-            if (target == null)
-            {
-                Run(method, args);
-                return;
-            }
-
-            target.BeginInvoke(method, args);
+            Dispatcher.BeginInvoke(method, args);
         }
 
+        // On the dispatcher's own thread this runs the method at once.
         public void Invoke(Delegate method, params object[] args)
         {
-            var target = Dispatcher;
-            if (target == null || target.CheckAccess())
-            {
-                Run(method, args);
-                return;
-            }
-
-            target.Invoke(method, args);
-        }
-
-        private static void Run(Delegate method, object[] args)
-        {
-            if (method is Action action)
-            {
-                action();
-            }
-            else
-            {
-                method.DynamicInvoke(args);
-            }
+            Dispatcher.Invoke(method, args);
         }
     }
 
@@ -128,67 +103,45 @@ namespace Maps.Plugins.Views.Services
 
         public void AddControl(SettingsTabControlPlugin control)
         {
-            if (control != null && !SettingsTabs.Contains(control))
-            {
-                SettingsTabs.Add(control);
-            }
+            SettingsTabs.Add(control);
         }
     }
 
     /// <summary>Carries plug-ins' image requests to the main window's viewer and area selections back to the plug-ins.</summary>
     public class ViewerInteractionService : IViewerInteractionService
     {
-        private readonly Queue<TaskCompletionSource<Bitmap>> pending = new Queue<TaskCompletionSource<Bitmap>>();
+        // The main window answers a request within its handler, on the requesting thread, so each
+        // thread's request is the one its NotifyImageCreationComplete completes.
+        [ThreadStatic]
+        private static TaskCompletionSource<Bitmap> pending;
 
         public event EventHandler<ViewerImageCreationEventArgs> CreateImageFromViewerRegionRequested;
         public event EventHandler<AreaSelectionDetails> AreaSelectionCompleted;
 
         public Task<Bitmap> CreateImageFromViewerRegionAsync(ViewerImageCreationEventArgs request)
         {
-            var completion = new TaskCompletionSource<Bitmap>();
-            var handler = CreateImageFromViewerRegionRequested;
-            if (handler == null)
-            {
-                completion.SetResult(null);
-                return completion.Task;
-            }
-
-            lock (pending)
-            {
-                pending.Enqueue(completion);
-            }
-
+            var completion = pending = new TaskCompletionSource<Bitmap>();
             try
             {
-                handler(this, request);
+                CreateImageFromViewerRegionRequested?.Invoke(this, request);
             }
             catch (Exception ex)
             {
-                lock (pending)
-                {
-                    var others = pending.Where(c => c != completion).ToList();
-                    pending.Clear();
-                    others.ForEach(pending.Enqueue);
-                }
-
                 completion.TrySetException(ex);
             }
+            finally
+            {
+                pending = null;
+            }
 
+            // No window (or one that did not answer) gives no image.
+            completion.TrySetResult(null);
             return completion.Task;
         }
 
         public void NotifyImageCreationComplete(Bitmap image)
         {
-            TaskCompletionSource<Bitmap> completion = null;
-            lock (pending)
-            {
-                if (pending.Count > 0)
-                {
-                    completion = pending.Dequeue();
-                }
-            }
-
-            completion?.TrySetResult(image);
+            pending?.TrySetResult(image);
         }
 
         public void NotifyAreaSelectionComplete(AreaSelectionDetails details)
@@ -209,7 +162,7 @@ namespace Maps.Plugins.Views.Services
 
         public IEnumerable<Control> GetControls<TMarker>()
         {
-            return plugins.Plugins.Values.Where(p => p.Active && p.Controls != null)
+            return plugins.Plugins.Values.Where(p => p.Active)
                 .SelectMany(p => p.Controls).OfType<Control>().Where(c => c is TMarker).ToList();
         }
     }
@@ -226,7 +179,7 @@ namespace Maps.Plugins.Views.Services
 
         public IEnumerable<MenuItem> GetMenuItems()
         {
-            return plugins.Plugins.Values.Where(p => p.Active && p.MenuItems != null)
+            return plugins.Plugins.Values.Where(p => p.Active)
                 .SelectMany(p => p.MenuItems).OfType<MenuItem>().ToList();
         }
     }

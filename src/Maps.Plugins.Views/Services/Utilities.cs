@@ -113,19 +113,9 @@ namespace Rendario.Applications.Perseus.Configuration.InputsProfiles
             return InputsSettings.Load();
         }
 
-        /// <summary>Replaces any binding of the command by one for the gesture ("Ctrl+G"); an empty gesture only removes.</summary>
+        /// <summary>Binds the command to the gesture ("Ctrl+G"); an empty gesture binds nothing.</summary>
         public static void BindCommandGesture(InputBindingCollection bindings, ICommand command, string gesture)
         {
-            if (bindings == null || command == null)
-            {
-                return;
-            }
-
-            foreach (var old in bindings.OfType<InputBinding>().Where(b => b.Command == command).ToList())
-            {
-                bindings.Remove(old);
-            }
-
             if (string.IsNullOrWhiteSpace(gesture))
             {
                 return;

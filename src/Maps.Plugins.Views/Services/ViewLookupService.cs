@@ -13,12 +13,12 @@ namespace Maps.Plugins.Views.Services.ViewLookupService
 
         public void RegisterView<TViewModel>(Func<FrameworkElement> factory)
         {
-            Register(views, typeof(TViewModel), factory);
+            views[typeof(TViewModel)] = factory;
         }
 
         public void RegisterDialogView<TViewModel>(Func<Window> factory)
         {
-            Register(dialogViews, typeof(TViewModel), factory);
+            dialogViews[typeof(TViewModel)] = factory;
         }
 
         public FrameworkElement CreateView(object viewModel)
@@ -31,41 +31,15 @@ namespace Maps.Plugins.Views.Services.ViewLookupService
             return Create(dialogViews, viewModel);
         }
 
-        private static void Register<T>(Dictionary<Type, Func<T>> map, Type viewModelType, Func<T> factory)
-        {
-            if (factory == null)
-            {
-                throw new ArgumentNullException(nameof(factory));
-            }
-
-            lock (map)
-            {
-                map[viewModelType] = factory;
-            }
-        }
-
         private static T Create<T>(Dictionary<Type, Func<T>> map, object viewModel) where T : FrameworkElement
         {
-            if (viewModel == null)
+            if (!map.TryGetValue(viewModel.GetType(), out var factory))
             {
                 return null;
             }
 
-            Func<T> factory = null;
-            lock (map)
-            {
-                for (var type = viewModel.GetType(); type != null && factory == null; type = type.BaseType)
-                {
-                    map.TryGetValue(type, out factory);
-                }
-            }
-
-            var view = factory?.Invoke();
-            if (view != null)
-            {
-                view.DataContext = viewModel;
-            }
-
+            var view = factory();
+            view.DataContext = viewModel;
             return view;
         }
     }

@@ -51,9 +51,7 @@ namespace Maps.Plugins.Views
         // Content elements (Run, Hyperlink) are not visuals: they climb through the logical tree.
         private static DependencyObject Parent(DependencyObject element)
         {
-            return element is Visual || element is System.Windows.Media.Media3D.Visual3D
-                ? VisualTreeHelper.GetParent(element)
-                : LogicalTreeHelper.GetParent(element);
+            return element is Visual ? VisualTreeHelper.GetParent(element) : LogicalTreeHelper.GetParent(element);
         }
     }
 
@@ -95,24 +93,19 @@ namespace Maps.Plugins.Views
         }
     }
 
-    /// <summary>A settings tab given to IUIPopulationService: its view, owner plug-in (Guid.Empty for Maps itself) and header key.</summary>
+    /// <summary>A settings tab given to IUIPopulationService: its view and header (the plug-in id and view model are the caller's).</summary>
     public class SettingsTabControlPlugin
     {
         public SettingsTabControlPlugin(FrameworkElement view, Guid pluginId, string headerTranslationKey, object viewModel)
         {
             View = view;
-            PluginId = pluginId;
-            HeaderTranslationKey = headerTranslationKey;
-            ViewModel = viewModel;
+            Header = TitleText.FromKey(headerTranslationKey);
         }
 
         public FrameworkElement View { get; }
-        public Guid PluginId { get; }
-        public string HeaderTranslationKey { get; }
-        public object ViewModel { get; }
 
         /// <summary>"SettingsTab.Application" reads "Application".</summary>
-        public string Header => TitleText.FromKey(HeaderTranslationKey);
+        public string Header { get; }
     }
 
     /// <summary>Turns translation keys into readable text; plain text stays as it is.</summary>

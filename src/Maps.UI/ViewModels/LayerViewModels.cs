@@ -13,6 +13,7 @@ using Rendario.Types;
 using Maps.Common.Services;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Services;
+using Maps.Plugins.ViewModels;
 using Result = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog.Result;
 
 namespace Maps.UI.ViewModels;

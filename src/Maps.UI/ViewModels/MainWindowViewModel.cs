@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Configuration;
 using System.Diagnostics;
@@ -26,6 +25,7 @@ using Maps.Plugins.Interfaces.Types;
 using Maps.Plugins.Interfaces.Workflow;
 using Maps.Plugins.Services;
 using Maps.Plugins.Views.Services;
+using Maps.Plugins.ViewModels;
 using Maps.UI.ViewModels.Dialogs;
 
 namespace Maps.UI.ViewModels;
@@ -66,13 +66,12 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
         ProjectPropertiesViewModel = new ProjectPropertiesViewModel();
         ActionToolBoxViewModel = new ActionToolBoxViewModel(ViewerControlViewModel);
         ViewerToolBoxViewModel = new ViewerToolBoxViewModel(ViewerControlViewModel);
-        MainMenuViewModel = new MainMenuViewModel(ViewerControlViewModel, WindowVisibilityViewModel);
+        MainMenuViewModel = new MainMenuViewModel(WindowVisibilityViewModel);
         LayerControlViewModel.AnnotationPosition = () =>
         {
             var fov = ViewerControlViewModel.ActualFieldOfView;
             return fov.IsEmpty ? new PointD() : new PointD(fov.X + fov.Width / 2, fov.Y + fov.Height / 2);
         };
-        ViewerControlViewModel.Annotations = LayerControlViewModel.Annotations;
         workflowService.WorkflowStarted += (s, e) => OnPropertyChanged(nameof(CurrentWorkflow));
         workflowService.WorkflowEnded += (s, e) => OnPropertyChanged(nameof(CurrentWorkflow));
         LayerGroupsViewModel = new LayerGroupsViewModel(LayerControlViewModel);
@@ -205,9 +204,8 @@ public class MainMenuViewModel : ViewModelBase
 {
     private readonly WindowVisibilityViewModel windowVisibility;
 
-    public MainMenuViewModel(ViewerControlViewModel viewer, WindowVisibilityViewModel windowVisibility)
+    public MainMenuViewModel(WindowVisibilityViewModel windowVisibility)
     {
-        ViewerControlViewModel = viewer;
         this.windowVisibility = windowVisibility;
         JobMonitor.JobsChanged += (s, e) => OnPropertyChanged(nameof(QuitEnabled));
         SaveScreenshotCommand = new UiRelayCommand(SaveScreenshot);
@@ -233,6 +231,7 @@ public class MainMenuViewModel : ViewModelBase
     public ICommand SelectWorkflowCommand { get; }
     public ICommand ShowBugReportCommand { get; }
 
+    /// <summary>Set by the layouts; the screenshot is always the main viewer's.</summary>
     public ViewerControlViewModel ViewerControlViewModel { get; set; }
 
     public bool QuitEnabled => !JobMonitor.IsAnyRunning;
@@ -341,8 +340,6 @@ public class ViewerControlViewModel : ViewModelBase
     public event EventHandler ResetViewRequested;
     public event EventHandler CenterViewRequested;
 
-    public ObservableCollection<AnnotationViewModel> Annotations { get; internal set; } = new ObservableCollection<AnnotationViewModel>();
-
     public Rect CurrentFieldOfView { get => currentFieldOfView; set { currentFieldOfView = value; OnPropertyChanged(); } }
     public Rect ActualFieldOfView { get => actualFieldOfView; set => Set(ref actualFieldOfView, value); }
     public bool ShowGridLines { get => showGridLines; set => Set(ref showGridLines, value); }
@@ -425,7 +422,7 @@ public class ViewerToolBoxViewModel : ViewModelBase
     public ViewerToolBoxViewModel(ViewerControlViewModel viewer)
     {
         ViewerControlViewModel = viewer;
-        SelectToolCommand = new UiRelayCommand(p => SelectedTool = p as ViewerTool? ?? (ViewerTool)Enum.Parse(typeof(ViewerTool), p.ToString()), p => p != null);
+        SelectToolCommand = new UiRelayCommand(p => SelectedTool = (ViewerTool)Enum.Parse(typeof(ViewerTool), (string)p));
     }
 
     public ICommand SelectToolCommand { get; }

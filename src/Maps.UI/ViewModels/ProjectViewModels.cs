@@ -14,7 +14,7 @@ using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 using Maps.Plugins.Interfaces.Services.DialogService;
 using Maps.Plugins.Services;
-using Maps.Plugins.ViewModels.Interfaces;
+using Maps.Plugins.ViewModels;
 
 namespace Maps.UI.ViewModels;
 
@@ -168,23 +168,21 @@ public class OpenProjectViewModel : DialogViewModelBase
     }
 }
 
-public class NewProjectViewModel : ViewModelBase, IViewAware
+public class NewProjectViewModel : DialogViewModelBase
 {
-    private ICloseableView view;
-
     private NewProjectViewModel()
     {
         CreateCommand = new UiRelayCommand(() =>
         {
             if (ProjectHelperViewModel.Try("New Project", () => ProjectHelperViewModel.Manager.CreateProject(ParentFolder, ProjectName.Trim())))
             {
-                view?.CloseView();
+                Close(Result.Ok);
             }
         }, () => !string.IsNullOrWhiteSpace(ProjectName) && !string.IsNullOrWhiteSpace(ParentFolder));
         CancelCommand = new UiRelayCommand(() =>
         {
             CancelNewProject();
-            view?.CloseView();
+            Close(Result.Cancel);
         });
     }
 
@@ -194,8 +192,6 @@ public class NewProjectViewModel : ViewModelBase, IViewAware
     public string ParentFolder { get; set; } = ProjectHelperViewModel.Manager.ProjectsRoot;
     public ICommand CreateCommand { get; }
     public ICommand CancelCommand { get; }
-
-    public void RegisterCloseableView(ICloseableView closeableView) => view = closeableView;
 
     public void CancelNewProject() => ProjectHelperViewModel.OfferOpenWhenNone(this);
 }

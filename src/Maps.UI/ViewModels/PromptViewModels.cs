@@ -22,6 +22,7 @@ using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Services;
 using Maps.Plugins.Views;
+using Maps.Plugins.ViewModels;
 using ProjectImageFormat = Rendario.Applications.Perseus.Project.ImageFormat;
 using Result = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog.Result;
 using Size = System.Drawing.Size;
@@ -108,9 +109,8 @@ public class HolderLayerViewModel(IHolderInfo holder)
     public IHolderInfo Holder { get; } = holder;
 }
 
-public class PluginLayerEditControlViewModel(string pluginName, object editControl)
+public class PluginLayerEditControlViewModel(object editControl)
 {
-    public string PluginName { get; } = pluginName;
     public object EditControl { get; } = editControl;
 }
 

@@ -1,38 +1,21 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using Rendario.Applications.Perseus.Project;
 using Rendario.Common;
 using Rendario.Types;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 using Maps.Plugins.Interfaces.Types;
+using Maps.Plugins.ViewModels;
 using Maps.Plugins.ViewModels.Interfaces;
+using Maps.Plugins.Views.Services.DialogFactoryService.Dialogs;
 
 namespace Maps.UI.ViewModels;
 
 /// <summary>Base of the view models and the hub through which they ask the main window for dialogs and viewer work.</summary>
-public abstract class ViewModelBase : INotifyPropertyChanged
+public abstract class ViewModelBase : Notifier
 {
-    public event PropertyChangedEventHandler PropertyChanged;
-
-    protected void OnPropertyChanged([CallerMemberName] string propertyName = null) =>
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-
-    protected bool Set<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
-    {
-        if (EqualityComparer<T>.Default.Equals(field, value))
-        {
-            return false;
-        }
-
-        field = value;
-        OnPropertyChanged(propertyName);
-        return true;
-    }
-
     public static bool UseTopMostDialogs { get; internal set; }
 
     public static SplashScreenViewModel SplashScreen { get; set; }
@@ -136,30 +119,6 @@ public enum PromptResult
     Accepted
 }
 
-public class UiRelayCommand(Action<object> execute, Func<object, bool> canExecute = null) : ICommand
-{
-    public UiRelayCommand(Action execute, Func<bool> canExecute = null)
-        : this(_ => execute(), canExecute == null ? null : _ => canExecute())
-    {
-    }
-
-    public event EventHandler CanExecuteChanged
-    {
-        add { CommandManager.RequerySuggested += value; }
-        remove { CommandManager.RequerySuggested -= value; }
-    }
-
-    public bool CanExecute(object parameter) => canExecute == null || canExecute(parameter);
-
-    public void Execute(object parameter)
-    {
-        if (CanExecute(parameter))
-        {
-            execute(parameter);
-        }
-    }
-}
-
 public class RestartRequestEventArgs(IEnumerable<string> commandLineArgs) : EventArgs
 {
     public IEnumerable<string> CommandLineArgs { get; } = commandLineArgs;
@@ -260,8 +219,9 @@ public class MessageBoxViewModel : ViewModelBase
     {
         get
         {
-            var added = custom.Count > 0 || Buttons == ButtonPreset.Custom ? custom.ToList() : Preset(Buttons);
-            added.Reverse();
+            var results = PresetButtons.Of(Buttons);
+            var added = custom.Count > 0 ? Enumerable.Reverse(custom).ToList()
+                : results.Select((r, i) => new MessageBoxViewButton(PresetButtons.Text(r), r, i == 0, i == results.Length - 1)).ToList();
             added.ForEach(b => b.Command = new UiRelayCommand(() =>
             {
                 DialogResult = b.Result;
@@ -269,18 +229,5 @@ public class MessageBoxViewModel : ViewModelBase
             }));
             return added;
         }
-    }
-
-    private static List<MessageBoxViewButton> Preset(ButtonPreset preset)
-    {
-        var results = preset switch
-        {
-            ButtonPreset.OkCancel => new[] { Result.Cancel, Result.Ok },
-            ButtonPreset.YesNo or ButtonPreset.DecisionButtons => new[] { Result.No, Result.Yes },
-            ButtonPreset.YesNoCancel => new[] { Result.Cancel, Result.No, Result.Yes },
-            ButtonPreset.None => new Result[0],
-            _ => new[] { Result.Ok }
-        };
-        return results.Select((r, i) => new MessageBoxViewButton(r == Result.Ok ? "OK" : r.ToString(), r, i == results.Length - 1, i == 0)).ToList();
     }
 }

@@ -53,8 +53,10 @@ namespace Maps.UI.Views
                 {
                     ResetView();
                 }
-
-                ViewChanged();
+                else
+                {
+                    ViewChanged();
+                }
             };
         }
 
@@ -118,8 +120,7 @@ namespace Maps.UI.Views
                 return null;
             }
 
-            var size = regionSize.To(LinearUnit.Meters);
-            var transform = ViewportTransform.CreateFromStageArea(new Point(stagePosMeters.X, stagePosMeters.Y), size.Width, size.Height,
+            var transform = ViewportTransform.CreateFromStageArea(new Point(stagePosMeters.X, stagePosMeters.Y), regionSize.Width, regionSize.Height,
                 rotation.Degrees, ViewportTransform.StageR, targetImageSize);
             return RenderSelection(transform, new System.Drawing.Rectangle(System.Drawing.Point.Empty, targetImageSize), !hideScaleBar);
         }
@@ -151,7 +152,7 @@ namespace Maps.UI.Views
             using (var dc = visual.RenderOpen())
             {
                 dc.PushTransform(new TranslateTransform(-rect.X, -rect.Y));
-                Draw(dc, transform, transform.ViewSize, scaleBar, true);
+                Draw(dc, transform, scaleBar, true);
             }
 
             var source = new RenderTargetBitmap(rect.Width, rect.Height, 96, 96, PixelFormats.Pbgra32);
@@ -168,16 +169,17 @@ namespace Maps.UI.Views
         /// The one drawing routine: layers, grid lines, annotations, scale bar. Off screen (complete)
         /// images are decoded at once; on screen they are decoded in the background, then drawn.
         /// </summary>
-        private void Draw(DrawingContext dc, ViewportTransform transform, Size size, bool scaleBar, bool complete)
+        private void Draw(DrawingContext dc, ViewportTransform transform, bool scaleBar, bool complete)
         {
+            var size = transform.ViewSize;
             dc.DrawRectangle(Brushes.Black, null, new Rect(size));
             var stageToView = transform.StageToView;
             var axes = transform.StageR;
             axes.Invert();
-            foreach (var layer in MapsServices.GetService<ILayersManagerService>()?.VisibleLayers ?? Enumerable.Empty<IVisibleLayer>())
+            foreach (var layer in VisibleLayers)
             {
                 var image = string.IsNullOrEmpty(layer.ImagePath) ? null : LoadImage(layer.ImagePath, complete);
-                var s = layer.Size.To(LinearUnit.Meters);
+                var s = layer.Size;
                 if (image != null && s.Width > 0 && s.Height > 0)
                 {
                     // Image pixels to view in doubles; the image stays upright whatever the stage axes.
@@ -296,12 +298,15 @@ namespace Maps.UI.Views
             }
         }
 
+        private static IEnumerable<IVisibleLayer> VisibleLayers =>
+            MapsServices.GetService<ILayersManagerService>()?.VisibleLayers ?? Enumerable.Empty<IVisibleLayer>();
+
         private Rect LayersBounds()
         {
             var bounds = Rect.Empty;
-            foreach (var layer in MapsServices.GetService<ILayersManagerService>()?.VisibleLayers ?? Enumerable.Empty<IVisibleLayer>())
+            foreach (var layer in VisibleLayers)
             {
-                var s = layer.Size.To(LinearUnit.Meters);
+                var s = layer.Size;
                 var r = Math.Sqrt(s.Width * s.Width + s.Height * s.Height) / 2;
                 bounds.Union(new Rect(layer.Position.X - r, layer.Position.Y - r, 2 * r, 2 * r));
             }
@@ -317,6 +322,8 @@ namespace Maps.UI.Views
             {
                 ViewportTransform = ViewportTransform.Fit(bounds, ViewportTransform.Rotation, ViewportTransform.StageR, RenderSize, 0.9);
             }
+
+            ViewChanged();
         }
 
         private void CenterView()
@@ -327,6 +334,8 @@ namespace Maps.UI.Views
             {
                 ViewportTransform = new ViewportTransform(new Point(b.X + b.Width / 2, b.Y + b.Height / 2), t.Scale, t.Rotation, t.StageR, t.ViewSize);
             }
+
+            ViewChanged();
         }
 
         private void Attach(ViewerControlViewModel newViewModel)
@@ -348,25 +357,18 @@ namespace Maps.UI.Views
             Redraw();
         }
 
-        private void OnResetViewRequested(object sender, EventArgs e) => Dispatcher.BeginInvoke((Action)(() =>
-        {
-            ResetView();
-            ViewChanged();
-        }));
+        private void OnResetViewRequested(object sender, EventArgs e) => Dispatcher.BeginInvoke((Action)ResetView);
 
-        private void OnCenterViewRequested(object sender, EventArgs e) => Dispatcher.BeginInvoke((Action)(() =>
-        {
-            CenterView();
-            ViewChanged();
-        }));
+        private void OnCenterViewRequested(object sender, EventArgs e) => Dispatcher.BeginInvoke((Action)CenterView);
 
         private void OnViewModelPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             if (e.PropertyName == nameof(ViewerControlViewModel.CurrentFieldOfView))
             {
+                // Read now: the view model may be detached (null) by the time the dispatcher runs this.
+                var area = ((ViewerControlViewModel)sender).CurrentFieldOfView;
                 Dispatcher.BeginInvoke((Action)(() =>
                 {
-                    var area = viewModel.CurrentFieldOfView;
                     if (!area.IsEmpty && area.Width > 0)
                     {
                         ViewportTransform = ViewportTransform.Fit(area, ViewportTransform.Rotation, ViewportTransform.StageR, RenderSize, 1);
@@ -384,7 +386,6 @@ namespace Maps.UI.Views
         {
             images.Clear();
             ResetView();
-            ViewChanged();
         }));
 
         private void OnRedraw(object sender, EventArgs e) => Redraw();
@@ -486,7 +487,7 @@ namespace Maps.UI.Views
             {
                 if (ActualWidth > 0 && ActualHeight > 0)
                 {
-                    owner.Draw(dc, owner.ViewportTransform.WithViewSize(RenderSize), RenderSize, !owner.HideAnnotations, false);
+                    owner.Draw(dc, owner.ViewportTransform.WithViewSize(RenderSize), !owner.HideAnnotations, false);
                     if (owner.region.HasValue)
                     {
                         dc.DrawRectangle(null, new Pen(Brushes.Cyan, 1), owner.region.Value);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -102,6 +103,7 @@ namespace Maps.UI.Views
 
             var group = new LayerGroup(System.IO.Path.GetFileName(System.IO.Path.GetDirectoryName(series.Files[0])));
             layers.Groups.Add(group);
+            var failed = new List<string>();
             foreach (var file in series.Files)
             {
                 try
@@ -115,7 +117,19 @@ namespace Maps.UI.Views
                 catch (Exception ex)
                 {
                     Maps.Plugins.Services.Log.Error("The image " + file + " could not be imported.", ex);
+                    failed.Add(System.IO.Path.GetFileName(file));
                 }
+            }
+
+            if (group.Layers.Count == 0)
+            {
+                layers.Groups.Remove(group);
+            }
+
+            if (failed.Count > 0)
+            {
+                dialogs.ShowMessage("Import Images", "These images could not be imported: " + string.Join(", ", failed),
+                    MessageDialog.ButtonPreset.OkOnly, MessageDialog.DialogIcon.Warning);
             }
         }
     }
@@ -156,8 +170,6 @@ namespace Maps.UI.Views
         public event EventHandler ViewDone;
 
         private void OnDone(object sender, EventArgs e) => ViewDone?.Invoke(this, EventArgs.Empty);
-
-        private void Cancel_Click(object sender, RoutedEventArgs e) => OnDone(this, e);
     }
 
     /// <summary>The MessageBoxViewModel's text, icon and buttons; ViewDone when a button closes it.</summary>
@@ -218,20 +230,27 @@ namespace Maps.UI.Views
 
         private void Update()
         {
-            stack = layers?.SelectedStack;
-            BrowserPanel.Visibility = stack == null ? Visibility.Collapsed : Visibility.Visible;
-            if (stack != null)
+            stack = null;
+            var selected = layers?.SelectedStack;
+            BrowserPanel.Visibility = selected == null ? Visibility.Collapsed : Visibility.Visible;
+            if (selected != null)
             {
-                var planes = stack.ImageLayers;
+                // Set up while no stack is shown: a value the new maximum coerces hides no plane, and the
+                // plane is shown and named below even when the value does not change.
+                var planes = selected.ImageLayers;
                 PlaneSlider.Maximum = planes.Count - 1;
                 PlaneSlider.Value = Math.Max(0, planes.IndexOf(planes.FirstOrDefault(p => p.Visible)));
+                stack = selected;
+                ShowPlane((int)PlaneSlider.Value);
             }
         }
 
-        private void PlaneSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        private void PlaneSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e) => ShowPlane((int)e.NewValue);
+
+        /// <summary>Shows only the plane at index (a layer whose visibility does not change is not saved again) and names it.</summary>
+        private void ShowPlane(int index)
         {
             var planes = stack?.ImageLayers;
-            var index = (int)e.NewValue;
             if (planes == null || index >= planes.Count)
             {
                 return;

@@ -64,17 +64,18 @@ public class CoreWorkflowCreator(IPerseusApplication application, MainWindowView
         }));
         workflow.AddStep("Find fiducial", () => Task.Run(() =>
         {
-            for (var attempt = 0; attempt < 3; attempt++)
+            // Three looks; the user is asked to adjust the microscope only before another one.
+            for (var attempt = 1; !FiducialVisible(microscope); attempt++)
             {
-                if (FiducialVisible(microscope))
+                if (attempt == 3)
                 {
-                    return true;
+                    return false;
                 }
 
                 workflow.PromptFiducial(true, "The fiducial was not found in the live image. Adjust focus, brightness or stage position and try again.");
             }
 
-            return false;
+            return true;
         }));
         workflow.AddStep("Centre on fiducial", () =>
         {

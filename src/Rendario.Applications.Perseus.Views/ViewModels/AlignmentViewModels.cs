@@ -24,7 +24,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                 if (layer is IVisibleLayer visible)
                 {
                     var p = m.Transform(new Point(visible.Position.X, visible.Position.Y));
-                    var size = visible.Size.To(LinearUnit.Meters);
+                    var size = visible.Size;
                     visible.Position = new PointD(p.X, p.Y);
                     visible.Size = new SizeLength(size.Width * scale, size.Height * scale, LinearUnit.Meters);
                     visible.Rotation = Angle.FromDegrees(visible.Rotation.Degrees + degrees);
@@ -219,16 +219,13 @@ namespace Rendario.Applications.Perseus.ViewModels
         }
 
         public double AngleStep { get; set; } = 0.1;
-        public bool HasPrev { get; private set; }
         public ICommand TurnLeftCommand { get; }
         public ICommand TurnRightCommand { get; }
 
         public void BeginFineAlignment(IList<ILayer> layers, bool hasPrev)
         {
             aligned = layers ?? new List<ILayer>();
-            HasPrev = hasPrev;
             done = Matrix.Identity;
-            OnPropertyChanged(nameof(HasPrev));
         }
 
         protected override void Step(double dx, double dy, double degrees)

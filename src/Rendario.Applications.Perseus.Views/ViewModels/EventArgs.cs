@@ -19,8 +19,6 @@ namespace Rendario.Applications.Perseus.ViewModels
     public enum ShowMessageButtons
     {
         OK = ButtonPreset.OkOnly,
-        OKCancel = ButtonPreset.OkCancel,
-        YesNo = ButtonPreset.YesNo,
         YesNoCancel = ButtonPreset.YesNoCancel,
         None = ButtonPreset.None
     }
@@ -71,28 +69,26 @@ namespace Rendario.Applications.Perseus.ViewModels
         public string SelectedPath { get; set; }
     }
 
-    public class OpenFilePromptEventArgs : PromptEventArgs
+    public abstract class FilePromptEventArgs : PromptEventArgs
     {
         public string InitialDirectory { get; set; }
         public string Filter { get; set; }
         public string DefaultExt { get; set; }
         public string DefaultFilename { get; set; }
         public string Title { get; set; }
-        public bool Multiselect { get; set; }
-        public string[] SelectedFilenames { get; set; }
         public string SelectedFilename { get; set; }
     }
 
-    public class SaveFilePromptEventArgs : PromptEventArgs
+    public class OpenFilePromptEventArgs : FilePromptEventArgs
     {
-        public string InitialDirectory { get; set; }
-        public string Filter { get; set; }
-        public string DefaultExt { get; set; }
-        public string DefaultFilename { get; set; }
-        public string Title { get; set; }
+        public bool Multiselect { get; set; }
+        public string[] SelectedFilenames { get; set; }
+    }
+
+    public class SaveFilePromptEventArgs : FilePromptEventArgs
+    {
         public bool AddExtension { get; set; } = true;
         public int FilterIndex { get; set; }
-        public string SelectedFilename { get; set; }
     }
 
     public class ColorPromptEventArgs : PromptEventArgs

@@ -14,45 +14,26 @@ using Rendario.Types;
 
 namespace Rendario.Applications.Perseus.ViewModels.LayerControlViewModels
 {
-    public abstract class LayerEditViewModel : ViewModelBase
-    {
-        protected LayerEditViewModel(LayerItemViewModel item)
-        {
-            Item = item;
-        }
+    /// <summary>The template selector's layer kinds that Perseus has no editor for.</summary>
+    public class AnnotationViewModel : ViewModelBase { }
 
-        public LayerItemViewModel Item { get; }
-    }
+    public class GroupEditControlViewModel : ViewModelBase { }
 
-    public class AnnotationViewModel : LayerEditViewModel
-    {
-        public AnnotationViewModel(LayerItemViewModel item) : base(item) { }
-    }
+    public class HolderLayerViewModel : ViewModelBase { }
 
-    public class GroupEditControlViewModel : LayerEditViewModel
-    {
-        public GroupEditControlViewModel(LayerItemViewModel item) : base(item) { }
-    }
+    public class HolderFiducialLayerViewModel : ViewModelBase { }
 
-    public class HolderLayerViewModel : LayerEditViewModel
-    {
-        public HolderLayerViewModel(LayerItemViewModel item) : base(item) { }
-    }
-
-    public class HolderFiducialLayerViewModel : LayerEditViewModel
-    {
-        public HolderFiducialLayerViewModel(LayerItemViewModel item) : base(item) { }
-    }
-
-    public class ImageEditControlViewModel : LayerEditViewModel
+    public class ImageEditControlViewModel : ViewModelBase
     {
         private readonly LayersViewModel layers;
 
-        public ImageEditControlViewModel(LayerItemViewModel item, LayersViewModel layers) : base(item)
+        public ImageEditControlViewModel(LayerItemViewModel item, LayersViewModel layers)
         {
+            Item = item;
             this.layers = layers;
         }
 
+        public LayerItemViewModel Item { get; }
         private IVisibleLayer Layer => (IVisibleLayer)Item.Layer;
         public double X { get => Layer.Position.X * 1e6; set => Change(() => Layer.Position = new PointD(value * 1e-6, Layer.Position.Y)); }
         public double Y { get => Layer.Position.Y * 1e6; set => Change(() => Layer.Position = new PointD(Layer.Position.X, value * 1e-6)); }

@@ -19,7 +19,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             var bounds = Rect.Empty;
             if (layer is IVisibleLayer visible)
             {
-                var size = visible.Size.To(LinearUnit.Meters);
+                var size = visible.Size;
                 bounds = new Rect(visible.Position.X - size.Width / 2, visible.Position.Y - size.Height / 2, size.Width, size.Height);
             }
 
@@ -63,7 +63,6 @@ namespace Rendario.Applications.Perseus.ViewModels
     public class LayerGroup
     {
         public string Name { get; set; }
-        public override string ToString() => Name;
     }
 
     public class LayerGroupItem

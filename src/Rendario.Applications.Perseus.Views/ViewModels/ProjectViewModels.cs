@@ -68,14 +68,15 @@ namespace Rendario.Applications.Perseus.ViewModels
 
         /// <summary>
         /// Imports ImportProjectFolder on a worker thread behind a working notice. A project already in the projects folder,
-        /// or whose name is taken there, asks first. A quiet import (a project handed over at start-up) only logs failures.
+        /// or whose name is taken there, asks first. A failure is shown also when the folder was handed over (by the command
+        /// line or another instance).
         /// </summary>
-        public void ImportProject(bool quiet)
+        public void ImportProject(bool handedOver)
         {
             var source = ImportProjectFolder;
             if (!ProjectLocations.IsProjectFolder(source ?? string.Empty))
             {
-                Finish(quiet, new InvalidOperationException("'" + source + "' holds no project."));
+                Finish(new InvalidOperationException("'" + source + "' holds no project."));
                 return;
             }
 
@@ -85,23 +86,19 @@ namespace Rendario.Applications.Perseus.ViewModels
             var solution = sameLocation || Directory.Exists(existing) ? Raise(nameof(DuplicateProjectPrompt), this, new DuplicateProjectEventArgs { FromSameLocation = sameLocation }).Solution : DuplicateProjectSolution.ImportCopy;
             if (solution == DuplicateProjectSolution.Cancel)
             {
-                Finish(true, null);
+                Finish(null);
                 return;
             }
 
             RunWithNotice(new WorkingAndProgressViewModel("Import Project", "Importing " + Path.GetFileName(full) + "...", false),
                 () => solution == DuplicateProjectSolution.OpenExisting ? projectManager.OpenProject(sameLocation ? full : existing) : projectManager.ImportProject(full),
-                project => Finish(quiet, null), error => Finish(quiet, error));
+                project => Finish(null), Finish);
         }
 
-        private void Finish(bool quiet, Exception error)
+        private void Finish(Exception error)
         {
             RefreshDefaults();
-            if (error != null && quiet)
-            {
-                Logging.Log.WriteException("Import failed.", "Error", "ProjectHistoryViewModel", error);
-            }
-            else if (error != null)
+            if (error != null)
             {
                 ShowError("Import Project", error);
             }
@@ -155,9 +152,9 @@ namespace Rendario.Applications.Perseus.ViewModels
         public TileSetCreateViewModel(IPerseusApplication application, object initialTileLayerManager, string initialTileLayerName)
         {
             var templates = application.ServiceContainer.GetService<Maps.UI.ViewModels.TileSetTemplatesViewModel>();
-            templates?.InitializeCurrentTemplate();
-            Templates = templates?.Templates ?? new ObservableCollection<TileSetTemplate>();
-            selectedTileSetTemplate = templates?.CurrentTemplate;
+            templates.InitializeCurrentTemplate();
+            Templates = templates.Templates;
+            selectedTileSetTemplate = templates.CurrentTemplate;
             SelectedTileLayerManager = initialTileLayerManager;
             tileLayerName = initialTileLayerName;
         }

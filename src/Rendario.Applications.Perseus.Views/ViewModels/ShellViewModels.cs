@@ -63,7 +63,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             SaveSelectionCommand = Command(() => ViewerControlViewModel.SaveSelection(), () => ViewerControlViewModel?.VisibleArea != null);
             BugReportCommand = Command(() => Raise(nameof(RequestShowBugReport), this, new ShowEventArgs { RequestingViewModel = new MapsVM.BugReportViewModel() }));
             RestartCommand = Command(() => Raise(nameof(RequestRestart), this, new RestartEventArgs { CommandLineArgs = new[] { "-waitforotherprocess" } }), () => QuitEnabled);
-            QuitCommand = Command(() => Quit(), () => QuitEnabled);
+            QuitCommand = Command(Quit, () => QuitEnabled);
         }
 
         public ICommand OpenProjectFolderCommand { get; }
@@ -78,16 +78,10 @@ namespace Rendario.Applications.Perseus.ViewModels
         public ViewerControlViewModel ViewerControlViewModel { get; set; }
         public bool QuitEnabled { get => quitEnabled; set => Set(ref quitEnabled, value); }
 
-        public bool Quit()
+        public void Quit()
         {
-            if (!QuitEnabled)
-            {
-                return false;
-            }
-
             main.ProjectManager.CloseProject();
             Raise(nameof(RequestClose), this, EventArgs.Empty);
-            return true;
         }
 
         private void SaveScreenshot()

@@ -128,10 +128,10 @@ namespace Rendario.Applications.Perseus.ViewModels
             }));
         }
 
-        internal static ICommand Command(Action execute, Func<bool> canExecute = null) => new RelayCommand(execute, canExecute);
+        internal static ICommand Command(Action execute, Func<bool> canExecute = null) => new Maps.Plugins.ViewModels.UiRelayCommand(execute, canExecute);
 
-        internal static ShowMessageResult ShowMessage(string message, string caption, ShowMessageButtons buttons = ShowMessageButtons.OK, ShowMessageImage image = ShowMessageImage.Info, double seconds = 0) =>
-            Raise(nameof(MessagePrompted), null, new ShowMessageEventArgs { Message = message, Caption = caption, Buttons = buttons, Image = image, TimeSpan = TimeSpan.FromSeconds(seconds) }).Result;
+        internal static void ShowMessage(string message, string caption, ShowMessageButtons buttons, ShowMessageImage image, double seconds = 0) =>
+            Raise(nameof(MessagePrompted), null, new ShowMessageEventArgs { Message = message, Caption = caption, Buttons = buttons, Image = image, TimeSpan = TimeSpan.FromSeconds(seconds) });
 
         internal static void ShowError(string caption, Exception ex)
         {
@@ -159,9 +159,9 @@ namespace Rendario.Applications.Perseus.ViewModels
 
         internal static bool PromptOptions(string request, OptionsPromptEventArgs args) => Raise(request, null, args).PromptResult == PromptResult.Ok;
 
-        /// <summary>Hosts a view in a modal window, or in a modeless one (returned) at a position relative to the main window.</summary>
-        public static Window ShowCustomDialog(string caption, System.Windows.Controls.Control view, bool modeless, Point? position = null, Size? size = null) =>
-            Raise(nameof(CustomDialogPrompted), null, new ShowCustomDialogEventArgs { Caption = caption, View = view, Modeless = modeless, Position = position, Size = size }).Window;
+        /// <summary>Hosts a view in a modeless window at a position relative to the main window.</summary>
+        internal static void ShowModelessDialog(string caption, System.Windows.Controls.Control view, Point position) =>
+            Raise(nameof(CustomDialogPrompted), null, new ShowCustomDialogEventArgs { Caption = caption, View = view, Modeless = true, Position = position });
 
         public static void Synchronize(bool async, Delegate method, params object[] args)
         {
@@ -200,34 +200,6 @@ namespace Rendario.Applications.Perseus.ViewModels
         {
             public AlignmentQuestionViewModel ViewModel { get; set; }
             public AlignmentQuestionResult QuestionResult { get; set; } = AlignmentQuestionResult.Cancel;
-        }
-    }
-
-    public class RelayCommand : ICommand
-    {
-        private readonly Action execute;
-        private readonly Func<bool> canExecute;
-
-        public RelayCommand(Action execute, Func<bool> canExecute = null)
-        {
-            this.execute = execute;
-            this.canExecute = canExecute;
-        }
-
-        public event EventHandler CanExecuteChanged
-        {
-            add { CommandManager.RequerySuggested += value; }
-            remove { CommandManager.RequerySuggested -= value; }
-        }
-
-        public bool CanExecute(object parameter) => canExecute == null || canExecute();
-
-        public void Execute(object parameter)
-        {
-            if (CanExecute(parameter))
-            {
-                execute();
-            }
         }
     }
 }

@@ -16,8 +16,8 @@ namespace Rendario.Applications.Perseus.Views
             list.ItemTemplate = (DataTemplate)XamlReader.Parse("<DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'><StackPanel Orientation='Horizontal'>" +
                 "<CheckBox IsChecked='{Binding Visible}' IsEnabled='{Binding IsVisibleLayer}'/><Border Width='10' Height='10' Margin='4,0' Background='{Binding Brush}'/>" +
                 "<TextBlock Text='{Binding Name}'/><TextBlock Text='{Binding Group, StringFormat=\" ({0})\"}' Foreground='Gray'/></StackPanel></DataTemplate>");
-            var edit = Ui.Button("Edit...", () => ViewModelBase.ShowCustomDialog("Layer " + ((MainWindowViewModel)DataContext).LayersViewModel.SelectedItem.Name,
-                new ImageEditView { DataContext = ((MainWindowViewModel)DataContext).LayersViewModel.SelectedEditControl }, true, new Point(60, 120)));
+            var edit = Ui.Button("Edit...", () => ViewModelBase.ShowModelessDialog("Layer " + ((MainWindowViewModel)DataContext).LayersViewModel.SelectedItem.Name,
+                new ImageEditView { DataContext = ((MainWindowViewModel)DataContext).LayersViewModel.SelectedEditControl }, new Point(60, 120)));
             edit.Bind(IsEnabledProperty, "LayersViewModel.SelectedItem.IsVisibleLayer");
             var fine = Ui.Stack(Ui.Label("Fine alignment (micrometres, degrees)"), Ui.Row(Ui.Edit("StepSize"), Ui.Edit("AngleStep")),
                 Ui.Row(Ui.Button("Left", "LeftCommand"), Ui.Button("Right", "RightCommand"), Ui.Button("Up", "UpCommand"), Ui.Button("Down", "DownCommand")),

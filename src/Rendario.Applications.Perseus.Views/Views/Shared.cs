@@ -66,7 +66,11 @@ namespace Rendario.Applications.Perseus.Views
         private void OnViewModelChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             var t = ViewportTransform;
-            if (e.PropertyName == nameof(viewModel.ActualFieldOfView) && sender == viewModel && ActualWidth > 0)
+            if (e.PropertyName == "Layers")
+            {
+                Dispatcher.BeginInvoke((Action)((UIElement)Content).InvalidateVisual);
+            }
+            else if (e.PropertyName == nameof(viewModel.ActualFieldOfView) && sender == viewModel && ActualWidth > 0)
             {
                 var corner = t.ToStage(new Point());
                 viewModel.VisibleArea = new SelectionArea(new PointD(corner.X, corner.Y), new RegionSize(PluginLength.FromMeters(ActualWidth / t.Scale),

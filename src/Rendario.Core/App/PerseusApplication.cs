@@ -59,7 +59,7 @@ namespace Rendario.Applications.Perseus.App
     /// <summary>
     /// Loads every assembly of a folder and creates each public concrete IPlugin type, through a
     /// constructor taking the application when it has one. A missing or empty folder means no
-    /// plug-ins; a plug-in that fails to load is logged and skipped.
+    /// plug-ins; a plug-in that fails to load, or whose name is taken, is logged and skipped.
     /// </summary>
     public class PluginContainer
     {
@@ -92,12 +92,6 @@ namespace Rendario.Applications.Perseus.App
                         var plugin = (IPlugin)(type.GetConstructor(new[] { typeof(IPerseusApplication) }) != null
                             ? Activator.CreateInstance(type, application)
                             : Activator.CreateInstance(type));
-                        if (Plugins.ContainsKey(plugin.Name))
-                        {
-                            Log.Write("Plug-in " + plugin.Name + " from " + file + " skipped: the name is taken.", "Plugins", "PluginContainer");
-                            continue;
-                        }
-
                         Plugins.Add(plugin.Name, plugin);
                     }
                     catch (Exception ex)

@@ -90,19 +90,7 @@ namespace Rendario.Applications.Common
             }
         }
 
-        public void Dispose()
-        {
-            Dispose(true);
-            GC.SuppressFinalize(this);
-        }
-
-        protected virtual void Dispose(bool disposing)
-        {
-            if (disposing)
-            {
-                Cancel();
-            }
-        }
+        public void Dispose() => Cancel();
 
         private void Work(object state)
         {
@@ -128,6 +116,8 @@ namespace Rendario.Applications.Common
             {
                 Cancelled = args.Cancelled;
                 IsRunning = false;
+                cancellation.Dispose();
+                cancellation = null;
             }
 
             Raise(() => Finished?.Invoke(this, args));

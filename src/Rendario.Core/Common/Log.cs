@@ -15,15 +15,8 @@ namespace Rendario.Logging
             {
                 if (logFilePath == null)
                 {
-                    try
-                    {
-                        var product = Rendario.Common.AppDataFolder.Product;
-                        logFilePath = Path.Combine(product, "Logs", Path.GetFileName(product) + ".log");
-                    }
-                    catch (Exception)
-                    {
-                        logFilePath = Path.Combine(Path.GetTempPath(), "Rendario.log");
-                    }
+                    var product = Rendario.Common.AppDataFolder.Product;
+                    logFilePath = Path.Combine(product, "Logs", Path.GetFileName(product) + ".log");
                 }
 
                 return logFilePath;

@@ -4,10 +4,7 @@ namespace Rendario.Types
 {
     public enum LinearUnit
     {
-        Meters,
-        Millimeters,
-        Micrometers,
-        Nanometers
+        Meters
     }
 
     public struct PointD
@@ -36,44 +33,13 @@ namespace Rendario.Types
         public double Width { get; set; }
         public double Height { get; set; }
         public LinearUnit Unit { get; set; }
-
-        private static double MetersPer(LinearUnit unit)
-        {
-            switch (unit)
-            {
-                case LinearUnit.Millimeters: return 1e-3;
-                case LinearUnit.Micrometers: return 1e-6;
-                case LinearUnit.Nanometers: return 1e-9;
-                default: return 1.0;
-            }
-        }
-
-        public SizeLength To(LinearUnit unit)
-        {
-            var factor = MetersPer(Unit) / MetersPer(unit);
-            return new SizeLength(Width * factor, Height * factor, unit);
-        }
     }
 
     public struct Angle
     {
-        private Angle(double radians)
-        {
-            Radians = radians;
-        }
+        public double Degrees { get; set; }
 
-        public double Radians { get; set; }
-
-        [System.Xml.Serialization.XmlIgnore]
-        public double Degrees
-        {
-            get { return Radians * 180.0 / Math.PI; }
-            set { Radians = value * Math.PI / 180.0; }
-        }
-
-        public static Angle FromRadians(double radians) => new Angle(radians);
-
-        public static Angle FromDegrees(double degrees) => new Angle(degrees * Math.PI / 180.0);
+        public static Angle FromDegrees(double degrees) => new Angle { Degrees = degrees };
     }
 }
 

@@ -61,7 +61,6 @@ namespace Rendario.Applications.Perseus.Configuration
     /// </summary>
     public class ConfigurationService : IConfigurationService, IConfigurationProvider
     {
-        public const string SettingsFileName = "Settings.xml";
         private static readonly XmlSerializer serializer = new XmlSerializer(typeof(PerseusSettings));
         private readonly object sync = new object();
         private readonly PerseusSettings settings;
@@ -80,7 +79,7 @@ namespace Rendario.Applications.Perseus.Configuration
 
         public string CurrentVersionAppDataFullPath { get; }
 
-        public string SettingsFilePath => Path.Combine(CurrentVersionAppDataFullPath, SettingsFileName);
+        public string SettingsFilePath => Path.Combine(CurrentVersionAppDataFullPath, "Settings.xml");
 
         public T GetSettings<T>()
         {

@@ -24,13 +24,11 @@ namespace Rendario.Applications.Perseus.Configuration.InputsProfiles
     /// <summary>The input profiles shipped beside the exe in InputsProfiles.xml, by name.</summary>
     public class InputsSettings
     {
-        public const string FileName = "InputsProfiles.xml";
-
         public IDictionary<string, InputsProfil> StandardInputs { get; } = new Dictionary<string, InputsProfil>();
 
         public static InputsSettings Load()
         {
-            return Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, FileName));
+            return Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "InputsProfiles.xml"));
         }
 
         /// <summary>Reads a profile file; null when it is missing or unreadable.</summary>
@@ -49,13 +47,7 @@ namespace Rendario.Applications.Perseus.Configuration.InputsProfiles
                     var profile = new InputsProfil();
                     foreach (var attribute in element.Attributes())
                     {
-                        var property = typeof(InputsProfil).GetProperty(attribute.Name.LocalName);
-                        if (property == null)
-                        {
-                            throw new InvalidDataException("Unknown input '" + attribute.Name + "' in " + path);
-                        }
-
-                        property.SetValue(profile, attribute.Value);
+                        typeof(InputsProfil).GetProperty(attribute.Name.LocalName)?.SetValue(profile, attribute.Value);
                     }
 
                     result.StandardInputs[profile.Name] = profile;

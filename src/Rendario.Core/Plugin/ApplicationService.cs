@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
 using Rendario.Common;
 
@@ -46,8 +45,6 @@ namespace Rendario.Applications.Perseus.Plugin.Interfaces.Services
 
     public interface IApplicationState
     {
-        IPerseusApplication Application { get; }
-
         void OnBegin(IApplicationData data, bool hasPrev, bool hasNext, bool isUndo);
 
         void OnFinish(bool isUndo);
@@ -105,13 +102,8 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             stateSequence.WantsToStart += (s, e) => Start(stateSequence, e.Data);
         }
 
-        public void Start(IApplicationStateSequence stateSequence, IApplicationData applicationData)
+        private void Start(IApplicationStateSequence stateSequence, IApplicationData applicationData)
         {
-            if (stateSequence.States == null || stateSequence.States.Count == 0)
-            {
-                return;
-            }
-
             Leave(false);
             sequence = stateSequence;
             data = applicationData;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Xml.Serialization;
 using Rendario.Types;
 
 namespace Rendario.Applications.Perseus.Project
@@ -72,15 +71,7 @@ namespace Rendario.Applications.Perseus.Project
     {
         public string DisplayName { get; set; }
 
-        [XmlIgnore]
-        public IList<ChannelDef> ChannelDefinitions { get; set; } = new List<ChannelDef>();
-
-        [XmlArray("ChannelDefinitions")]
-        public ChannelDef[] ChannelDefinitionsXml
-        {
-            get { return ChannelDefinitions.ToArray(); }
-            set { ChannelDefinitions = new List<ChannelDef>(value ?? new ChannelDef[0]); }
-        }
+        public List<ChannelDef> ChannelDefinitions { get; set; } = new List<ChannelDef>();
 
         public int ReferenceChannelIndex { get; set; }
         public double HorizontalOverlap { get; set; }

@@ -23,11 +23,6 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 
         public void AddService(object service)
         {
-            if (service == null)
-            {
-                throw new ArgumentNullException(nameof(service));
-            }
-
             lock (services)
             {
                 services[service.GetType()] = service;
@@ -47,7 +42,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             }
         }
 
-        public T GetService<T>(params object[] args) where T : class
+        T IServiceFactory.GetService<T>(params object[] args)
         {
             return GetService<T>();
         }

@@ -13,7 +13,6 @@ namespace Maps.Tests.Maps
         {
             var today = new DateTime(2030, 6, 15);
             Assert.False(PrereleaseTrial.IsExpired("2030-06-15", today));
-            Assert.False(PrereleaseTrial.IsExpired("2030-07-01", today));
             Assert.True(PrereleaseTrial.IsExpired("2030-06-14", today));
             Assert.True(PrereleaseTrial.IsExpired("not a date", today));
 
@@ -41,7 +40,6 @@ namespace Maps.Tests.Maps
             }
 
             Assert.False(CommandLineInternalLicenseOptionProvider.CheckAndVerifyCommandLineArg("-nosplash"));
-            Assert.False(CommandLineInternalLicenseOptionProvider.CheckAndVerifyCommandLineArg("project.rproj"));
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using Maps.Common.Services;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Interfaces.Workflow;
 using Maps.Plugins.Services;
@@ -11,24 +10,6 @@ namespace Maps.Tests.Maps
 {
     public class ServicesTests
     {
-        private interface IProbe
-        {
-        }
-
-        private class Probe : IProbe
-        {
-        }
-
-        [Fact]
-        public void MapsServicesIsTheOneContainer()
-        {
-            var probe = new Probe();
-            MapsServices.Current.AddService(probe);
-            Assert.Same(probe, MapsServices.GetService<IProbe>());
-            Assert.Same(probe, MapsServices.GetService<Probe>());
-            Assert.Same(probe, MapsServices.Current.GetService<IProbe>());
-        }
-
         private class Switcher : ILayoutPanelsSwitcher
         {
             public bool MainControlsIsExpanded { get; set; }
@@ -84,7 +65,6 @@ namespace Maps.Tests.Maps
         {
             public event PropertyChangedEventHandler PropertyChanged;
             public string Name => "W";
-            public string Description => "D";
             public IList<IWorkflowStep> Steps { get; } = new List<IWorkflowStep>();
             public IWorkflowStep CurrentStep => null;
             public int Starts { get; private set; }

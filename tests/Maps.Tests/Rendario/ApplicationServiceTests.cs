@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using Rendario.Applications.Perseus.App;
 using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Plugin.Interfaces;
 using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
 using Rendario.Applications.Perseus.Plugin.Services;
 using Xunit;
@@ -26,7 +27,6 @@ namespace Maps.Tests.Rendario
                 this.log = log;
             }
 
-            public IPerseusApplication Application => null;
             public IApplicationData LastData { get; private set; }
             public event EventHandler Next;
             public event EventHandler Prev;
@@ -113,14 +113,31 @@ namespace Maps.Tests.Rendario
 
     public class PluginContainerTests
     {
-        [Fact]
-        public void MissingOrEmptyFolderMeansNoPlugins()
+        public class ProbePlugin : IPlugin
         {
+            public ProbePlugin(IPerseusApplication application) => Application = application;
+
+            public IPerseusApplication Application { get; }
+            public string Name => "Probe";
+            public bool Active => true;
+            public IApplicationState DefaultState => null;
+            public IEnumerable<object> Controls => null;
+            public IEnumerable<object> MenuItems => null;
+        }
+
+        [Fact]
+        public void PluginsAreCreatedWithTheApplicationAndUnloadableFilesSkipped()
+        {
+            // The test's own folder holds this assembly and its probe plug-in among other assemblies.
+            var application = new PerseusApplication(new ServiceContainer(), false);
+            var plugin = (ProbePlugin)new PluginContainer(AppContext.BaseDirectory, application).Plugins["Probe"];
+            Assert.Same(application, plugin.Application);
+
             using (var temp = new TempFolder())
             {
-                Assert.Empty(new PluginContainer(temp.Combine("missing"), null).Plugins);
+                Assert.Empty(new PluginContainer(temp.Combine("missing"), application).Plugins);
                 File.WriteAllText(temp.Combine("broken.dll"), "not an assembly");
-                Assert.Empty(new PluginContainer(temp.Path, null).Plugins);
+                Assert.Empty(new PluginContainer(temp.Path, application).Plugins);
             }
         }
     }

@@ -15,9 +15,15 @@ namespace Maps.Tests.Rendario
         private class Steps : BackgroundProcess
         {
             public readonly ManualResetEventSlim Gate = new ManualResetEventSlim(true);
+            public bool Fail;
 
             protected override void DoWork(IProgress<int> progress, CancellationToken cancellationToken)
             {
+                if (Fail)
+                {
+                    throw new InvalidOperationException("broken");
+                }
+
                 for (var i = 1; i <= 4; i++)
                 {
                     Gate.Wait();
@@ -35,7 +41,7 @@ namespace Maps.Tests.Rendario
             process.ProgressChanged += (s, e) => events.Add(e.ProgressPercentage + (e.EstimatedTimeLeft >= TimeSpan.Zero ? "" : "?"));
             process.Finished += (s, e) =>
             {
-                events.Add(e.Cancelled ? "cancelled" : "finished");
+                events.Add(e.Error != null ? "failed" : e.Cancelled ? "cancelled" : "finished");
                 done.Set();
             };
             return events;
@@ -96,7 +102,7 @@ namespace Maps.Tests.Rendario
         }
 
         [Fact]
-        public void CancelledProcessFinishesAsCancelled()
+        public void CancelledOrFailedProcessFinishesAsCancelledOrWithItsError()
         {
             var process = new Steps();
             var done = new ManualResetEventSlim();
@@ -110,6 +116,13 @@ namespace Maps.Tests.Rendario
             Assert.True(done.Wait(5000));
             Assert.Equal(new[] { "started", "cancelled" }, events);
             Assert.True(process.Cancelled);
+
+            events.Clear();
+            done.Reset();
+            process.Fail = true;
+            process.Run();
+            Assert.True(done.Wait(5000));
+            Assert.Equal(new[] { "started", "failed" }, events);
         }
 
         [Fact]

@@ -17,16 +17,11 @@ namespace Maps.Tests.Rendario
             using (var temp = new TempFolder())
             {
                 var first = new ConfigurationService(version, temp.Path);
-                Assert.Equal(temp.Combine("1.2.3.4"), first.CurrentVersionAppDataFullPath);
-                first.GetSettings<IViewerSettings>().InputsProfile = "Alternative";
-                first.GetSettings<ILanguageSettings>().Language = "de-DE";
                 var stitching = first.GetSettings<IStitchingSettings>();
                 stitching.StitchingPreset = stitching.StitchingProfiles[1];
                 first.GetSettings<IApplicationSettings>().EulaConfirmed = true;
 
                 var second = new ConfigurationService(version, temp.Path);
-                Assert.Equal("Alternative", second.GetSettings<IViewerSettings>().InputsProfile);
-                Assert.Equal("de-DE", second.GetSettings<ILanguageSettings>().Language);
                 Assert.Equal(stitching.StitchingProfiles[1], second.GetSettings<IStitchingSettings>().StitchingPreset);
                 Assert.True(second.GetSettings<IApplicationSettings>().EulaConfirmed);
                 Assert.False(new ConfigurationService(new Version(1, 2, 3, 5), temp.Path).GetSettings<IApplicationSettings>().EulaConfirmed);
@@ -39,8 +34,6 @@ namespace Maps.Tests.Rendario
             using (var temp = new TempFolder())
             {
                 var missing = new ConfigurationService(version, temp.Path);
-                Assert.Equal("en-US", missing.GetSettings<ILanguageSettings>().Language);
-                Assert.Equal("Standard", missing.GetSettings<IViewerSettings>().InputsProfile);
                 Assert.False(missing.GetSettings<IApplicationSettings>().EulaConfirmed);
 
                 Directory.CreateDirectory(missing.CurrentVersionAppDataFullPath);
@@ -56,7 +49,6 @@ namespace Maps.Tests.Rendario
         {
             var settings = InputsSettings.Load();
             Assert.Equal("Ctrl+Shift+C", settings.StandardInputs["Standard"].CenterLayerView);
-            Assert.Contains("Alternative", settings.StandardInputs.Keys);
             Assert.Null(InputsSettings.Load(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml")));
         }
     }

@@ -15,6 +15,7 @@ using Maps.Plugins.Interfaces.Services.DialogService;
 using Maps.Plugins.Interfaces.Services.ViewLookupService;
 using Maps.Plugins.Interfaces.Workflow;
 using Maps.Plugins.Services;
+using Maps.Plugins.ViewModels;
 
 namespace Maps.UI.ViewModels.Dialogs;
 

@@ -112,7 +112,6 @@ namespace Maps.UI.Views.Utilities
                     tiff.SetField(TiffTag.XRESOLUTION, dpi);
                     tiff.SetField(TiffTag.YRESOLUTION, dpi);
                     tiff.SetField(TiffTag.RESOLUTIONUNIT, ResUnit.INCH);
-                    tiff.SetField(TiffTag.SOFTWARE, "Maps");
                     if (description != null)
                     {
                         tiff.SetField(TiffTag.IMAGEDESCRIPTION, description);

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Input;
@@ -24,7 +23,7 @@ namespace Maps.UI.Views.Utilities
     }
 
     /// <summary>A low-level (WH_MOUSE_LL) mouse hook on the desktop; MouseDown comes on the thread that called SetHook.</summary>
-    public class GlobalMouseHook : IDisposable
+    public class GlobalMouseHook
     {
         private readonly HookProc proc;
         private IntPtr hook;
@@ -40,19 +39,7 @@ namespace Maps.UI.Views.Utilities
         {
             if (hook == IntPtr.Zero)
             {
-                using (var module = Process.GetCurrentProcess().MainModule)
-                {
-                    hook = SetWindowsHookEx(14, proc, GetModuleHandle(module.ModuleName), 0);
-                }
-            }
-        }
-
-        public void Dispose()
-        {
-            if (hook != IntPtr.Zero)
-            {
-                UnhookWindowsHookEx(hook);
-                hook = IntPtr.Zero;
+                hook = SetWindowsHookEx(14, proc, GetModuleHandle(null), 0);
             }
         }
 
@@ -80,9 +67,6 @@ namespace Maps.UI.Views.Utilities
 
         [DllImport("user32.dll")]
         private static extern IntPtr SetWindowsHookEx(int idHook, HookProc proc, IntPtr module, uint threadId);
-
-        [DllImport("user32.dll")]
-        private static extern bool UnhookWindowsHookEx(IntPtr hook);
 
         [DllImport("user32.dll")]
         private static extern IntPtr CallNextHookEx(IntPtr hook, int code, IntPtr message, IntPtr data);
