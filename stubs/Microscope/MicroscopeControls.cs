@@ -80,7 +80,7 @@ namespace Microscope.Simulator
         }
     }
 
-    public class MicroscopeConnectionControl : UserControl, IStatusBarMicroscopeConnectionControl
+    public class MicroscopeConnectionControl : UserControl, IStatusBarMicroscopeConnectionControl, Rendario.Applications.Perseus.Plugin.Interfaces.IStatusBarControl
     {
         // The simulator is connected from its creation on and never loses the connection.
         public MicroscopeConnectionControl()

@@ -39,7 +39,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             foreach (var service in new object[] { configuration, layoutService, new DispatcherService(), MessageService, new ViewerService(),
                 new UIPluginContainer(PerseusApplication.PluginContainer), new MenuPluginContainer(PerseusApplication.PluginContainer),
                 new TileLayerCreationService(), projectService, new LayersOnStage(ProjectManager), new MapsServicesNs.ViewerSuspendService(),
-                new Maps.Plugins.Views.Services.DispatcherService() })
+                new Maps.Plugins.Views.Services.DispatcherService(), new Maps.LoggingService.LoggingServiceAdapter() })
             {
                 services.AddService(service);
             }

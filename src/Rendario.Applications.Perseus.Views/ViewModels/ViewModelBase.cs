@@ -157,7 +157,8 @@ namespace Rendario.Applications.Perseus.ViewModels
             return args.PromptResult == PromptResult.Ok ? args.Value : null;
         }
 
-        internal static bool PromptOptions(string request, OptionsPromptEventArgs args) => Raise(request, null, args).PromptResult == PromptResult.Ok;
+        /// <remarks>Generic: Raise needs the handler's exact EventHandler type.</remarks>
+        internal static bool PromptOptions<T>(string request, T args) where T : OptionsPromptEventArgs => Raise(request, null, args).PromptResult == PromptResult.Ok;
 
         /// <summary>Hosts a view in a modeless window at a position relative to the main window.</summary>
         internal static void ShowModelessDialog(string caption, System.Windows.Controls.Control view, Point position) =>

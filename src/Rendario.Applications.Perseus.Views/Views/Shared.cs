@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 using Maps.Plugins.Interfaces.Types;
 using Maps.Plugins.ViewModels.Interfaces;
 using Maps.UI.Views.ViewerControlComponents;
@@ -80,22 +81,57 @@ namespace Rendario.Applications.Perseus.Views
         }
     }
 
-    public class SplashScreen : MapsViews.SplashScreen
+    /// <remarks>Built here, and the views below host Maps' views: a XAML class of another assembly cannot be a base class.</remarks>
+    public class SplashScreen : Window
     {
+        public SplashScreen()
+        {
+            WindowStyle = WindowStyle.None;
+            ResizeMode = ResizeMode.NoResize;
+            ShowInTaskbar = false;
+            Topmost = true;
+            WindowStartupLocation = WindowStartupLocation.CenterScreen;
+            SizeToContent = SizeToContent.WidthAndHeight;
+            Background = new SolidColorBrush(Color.FromRgb(0x2D, 0x35, 0x40));
+            Foreground = Brushes.White;
+            var title = Ui.Text("Title");
+            title.FontSize = 32;
+            var content = Ui.Stack(title, Ui.Text("Version"), Ui.Text("Message"), new ProgressBar { IsIndeterminate = true, Height = 4, Margin = new Thickness(0, 6, 0, 0) });
+            content.Margin = new Thickness(30);
+            content.MinWidth = 360;
+            Content = content;
+        }
     }
 
-    public class MessageBoxView : MapsViews.MessageBoxView
+    public class MessageBoxView : UserControl
     {
+        public MessageBoxView()
+        {
+            var view = new MapsViews.MessageBoxView();
+            view.ViewDone += (s, e) => ViewDone?.Invoke(this, e);
+            Content = view;
+        }
+
+        public event EventHandler ViewDone;
     }
 
-    public class BugReportView : MapsViews.BugReportView
+    public class BugReportView : UserControl
     {
+        public BugReportView()
+        {
+            var view = new MapsViews.BugReportView();
+            view.ViewDone += (s, e) => ViewDone?.Invoke(this, e);
+            Content = view;
+        }
+
+        public event EventHandler ViewDone;
     }
 
-    public class TileSetTemplatesEditControl : MapsViews.TileSetTemplatesEditControl, ICloseableView
+    public class TileSetTemplatesEditControl : UserControl, ICloseableView
     {
         public TileSetTemplatesEditControl()
         {
+            Content = new MapsViews.TileSetTemplatesEditControl();
             DataContextChanged += (s, e) => (DataContext as IViewAware)?.RegisterCloseableView(this);
         }
 
@@ -104,10 +140,11 @@ namespace Rendario.Applications.Perseus.Views
         public void CloseView() => ViewDone?.Invoke(this, EventArgs.Empty);
     }
 
-    public class CreateTileSetTemplateControl : MapsViews.CreateTileSetTemplateControl, ICloseableView
+    public class CreateTileSetTemplateControl : UserControl, ICloseableView
     {
         public CreateTileSetTemplateControl()
         {
+            Content = new MapsViews.CreateTileSetTemplateControl();
             DataContextChanged += (s, e) => (DataContext as IViewAware)?.RegisterCloseableView(this);
         }
 
