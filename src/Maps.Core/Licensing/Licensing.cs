@@ -67,9 +67,9 @@ namespace Maps.Licensing
     /// </summary>
     public class LicenseService : ILicenseService
     {
-        internal static volatile bool InternalLicenceVerified;
+        internal static volatile bool InternalLicenseVerified;
 
-        public bool IsInternal => InternalLicenceVerified;
+        public bool IsInternal => InternalLicenseVerified;
     }
 }
 
@@ -107,7 +107,7 @@ namespace Maps.Licensing.Providers
             string reason = "No licence given.";
             if (licence.Length > 0 && LicenseServerClient.Verify(licence, out reason))
             {
-                LicenseService.InternalLicenceVerified = true;
+                LicenseService.InternalLicenseVerified = true;
                 Log.Info("Internal licence verified.");
             }
             else

@@ -109,8 +109,8 @@ namespace Maps.UI.Views
                 try
                 {
                     var frame = BitmapDecoder.Create(new Uri(file), BitmapCreateOptions.DelayCreation, BitmapCacheOption.None).Frames[0];
-                    var metresPerPixel = 0.0254 / (frame.DpiX > 0 ? frame.DpiX : 96);
-                    var size = new SizeLength(frame.PixelWidth * metresPerPixel, frame.PixelHeight * metresPerPixel, LinearUnit.Meters);
+                    var metersPerPixel = 0.0254 / (frame.DpiX > 0 ? frame.DpiX : 96);
+                    var size = new SizeLength(frame.PixelWidth * metersPerPixel, frame.PixelHeight * metersPerPixel, LinearUnit.Meters);
                     layers.AddImageLayer(new ImageLayer
                         { DisplayName = System.IO.Path.GetFileNameWithoutExtension(file), ImagePath = file, Position = layers.AnnotationPosition(), Size = size }, group);
                 }

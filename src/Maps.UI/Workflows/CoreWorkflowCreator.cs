@@ -11,143 +11,144 @@ using Maps.Plugins.Interfaces.Workflow;
 using Maps.Plugins.Services;
 using Maps.UI.ViewModels;
 
-namespace Maps.UI.Workflows;
-
-public class CoreWorkflowCreator(IPerseusApplication application, MainWindowViewModel mainWindowViewModel)
+namespace Maps.UI.Workflows
 {
-    public IEnumerable<IWorkflow> GetWorkflows()
+    public class CoreWorkflowCreator(IPerseusApplication application, MainWindowViewModel mainWindowViewModel)
     {
-        yield return TileRegistration();
-        var microscope = application.ServiceContainer.GetService<IMicroscopeService>();
-        if (microscope != null && !application.PerseusApplicationInfo.IsOfflineViewer)
+        public IEnumerable<IWorkflow> GetWorkflows()
         {
-            yield return FiducialAlignment(microscope);
+            yield return TileRegistration();
+            var microscope = application.ServiceContainer.GetService<IMicroscopeService>();
+            if (microscope != null && !application.PerseusApplicationInfo.IsOfflineViewer)
+            {
+                yield return FiducialAlignment(microscope);
+            }
         }
-    }
 
-    private IWorkflow TileRegistration()
-    {
-        TileLayer layer = null;
-        var workflow = new CoreWorkflow("Tile Registration", "Registers the selected tile set.");
-        workflow.AddStep("Select tile set", () =>
+        private IWorkflow TileRegistration()
         {
-            layer = mainWindowViewModel.LayerControlViewModel.SelectedTileLayer ?? LayerControlViewModel.Project?.TileLayers.FirstOrDefault();
-            if (layer == null)
+            TileLayer layer = null;
+            var workflow = new CoreWorkflow("Tile Registration", "Registers the selected tile set.");
+            workflow.AddStep("Select tile set", () =>
             {
-                ProjectHelperViewModel.ShowError("Tile Registration", "The project holds no tile set.");
-            }
-
-            return layer != null;
-        });
-        workflow.AddStep("Choose channel and profile and register", async () =>
-        {
-            workflow.ShowRegistrationDialog(layer);
-            var ok = await mainWindowViewModel.LayerControlViewModel.WatchRegistration(layer);
-            if (ok)
-            {
-                MapsServices.GetService<INotificationPopupService>()?.ShowNotification(layer.DisplayName + " is registered.");
-            }
-
-            return ok;
-        });
-        return workflow;
-    }
-
-    /// <summary>The fiducial is a bright mark in the live image; once found the viewer centres on the stage position.</summary>
-    private IWorkflow FiducialAlignment(IMicroscopeService microscope)
-    {
-        var workflow = new CoreWorkflow("Fiducial Alignment", "Finds the holder's fiducial with the microscope.");
-        workflow.AddStep("Prepare microscope", () => Task.Run(() =>
-        {
-            workflow.PromptFiducial(false, null);
-            return microscope.IsConnected;
-        }));
-        workflow.AddStep("Find fiducial", () => Task.Run(() =>
-        {
-            // Three looks; the user is asked to adjust the microscope only before another one.
-            for (var attempt = 1; !FiducialVisible(microscope); attempt++)
-            {
-                if (attempt == 3)
+                layer = mainWindowViewModel.LayerControlViewModel.SelectedTileLayer ?? LayerControlViewModel.Project?.TileLayers.FirstOrDefault();
+                if (layer == null)
                 {
-                    return false;
+                    ProjectHelperViewModel.ShowError("Tile Registration", "The project holds no tile set.");
                 }
 
-                workflow.PromptFiducial(true, "The fiducial was not found in the live image. Adjust focus, brightness or stage position and try again.");
-            }
-
-            return true;
-        }));
-        workflow.AddStep("Centre on fiducial", () =>
-        {
-            var viewer = mainWindowViewModel.ViewerControlViewModel;
-            var size = viewer.ActualFieldOfView.IsEmpty ? new Size(1e-3, 1e-3) : viewer.ActualFieldOfView.Size;
-            viewer.CurrentFieldOfView = new Rect(microscope.StageX - size.Width / 2, microscope.StageY - size.Height / 2, size.Width, size.Height);
-            return true;
-        });
-        return workflow;
-    }
-
-    private static bool FiducialVisible(IMicroscopeService microscope)
-    {
-        var frame = new TaskCompletionSource<LiveFrameEventArgs>();
-        EventHandler<LiveFrameEventArgs> handler = (s, e) => frame.TrySetResult(e);
-        microscope.LiveFrameReceived += handler;
-        microscope.StartLive();
-        var received = frame.Task.Wait(TimeSpan.FromSeconds(5));
-        microscope.StopLive();
-        microscope.LiveFrameReceived -= handler;
-        return received && frame.Task.Result.Pixels?.Length > 0 && frame.Task.Result.Pixels.Max() >= 200;
-    }
-}
-
-internal class WorkflowStep(string name, Func<Task<bool>> run) : IWorkflowStep
-{
-    public string Name { get; } = name;
-    public Func<Task<bool>> Run { get; } = run;
-}
-
-internal class CoreWorkflow(string name, string description) : ViewModelBase, IWorkflow
-{
-    private IWorkflowStep currentStep;
-
-    public string Name { get; } = name;
-    public string Description { get; } = description;
-    public IList<IWorkflowStep> Steps { get; } = new List<IWorkflowStep>();
-    public IWorkflowStep CurrentStep { get => currentStep; private set => Set(ref currentStep, value); }
-
-    public void AddStep(string stepName, Func<Task<bool>> run) => Steps.Add(new WorkflowStep(stepName, run));
-    public void AddStep(string stepName, Func<bool> run) => AddStep(stepName, () => Task.FromResult(run()));
-    internal void ShowRegistrationDialog(TileLayer layer) => RaiseShowRegistrationDialog(this, layer);
-    internal void PromptFiducial(bool retry, string info) => RaiseFiducialPrompt(this, new FiducialPromptEventArgs(retry, info, this));
-
-    public async void Start()
-    {
-        // The stepper row shows the steps only at a size other than its initial one.
-        var workflows = MapsServices.GetService<IWorkflowService>();
-        workflows.RequestSteppersSize(RequestedWorkflowStepperSize.Minimal);
-        try
-        {
-            foreach (WorkflowStep step in Steps)
+                return layer != null;
+            });
+            workflow.AddStep("Choose channel and profile and register", async () =>
             {
-                CurrentStep = step;
-                if (!await step.Run())
+                workflow.ShowRegistrationDialog(layer);
+                var ok = await mainWindowViewModel.LayerControlViewModel.WatchRegistration(layer);
+                if (ok)
                 {
-                    break;
+                    MapsServices.GetService<INotificationPopupService>()?.ShowNotification(layer.DisplayName + " is registered.");
+                }
+
+                return ok;
+            });
+            return workflow;
+        }
+
+        /// <summary>The fiducial is a bright mark in the live image; once found the viewer centres on the stage position.</summary>
+        private IWorkflow FiducialAlignment(IMicroscopeService microscope)
+        {
+            var workflow = new CoreWorkflow("Fiducial Alignment", "Finds the holder's fiducial with the microscope.");
+            workflow.AddStep("Prepare microscope", () => Task.Run(() =>
+            {
+                workflow.PromptFiducial(false, null);
+                return microscope.IsConnected;
+            }));
+            workflow.AddStep("Find fiducial", () => Task.Run(() =>
+            {
+                // Three looks; the user is asked to adjust the microscope only before another one.
+                for (var attempt = 1; !FiducialVisible(microscope); attempt++)
+                {
+                    if (attempt == 3)
+                    {
+                        return false;
+                    }
+
+                    workflow.PromptFiducial(true, "The fiducial was not found in the live image. Adjust focus, brightness or stage position and try again.");
+                }
+
+                return true;
+            }));
+            workflow.AddStep("Center on fiducial", () =>
+            {
+                var viewer = mainWindowViewModel.ViewerControlViewModel;
+                var size = viewer.ActualFieldOfView.IsEmpty ? new Size(1e-3, 1e-3) : viewer.ActualFieldOfView.Size;
+                viewer.CurrentFieldOfView = new Rect(microscope.StageX - size.Width / 2, microscope.StageY - size.Height / 2, size.Width, size.Height);
+                return true;
+            });
+            return workflow;
+        }
+
+        private static bool FiducialVisible(IMicroscopeService microscope)
+        {
+            var frame = new TaskCompletionSource<LiveFrameEventArgs>();
+            EventHandler<LiveFrameEventArgs> handler = (s, e) => frame.TrySetResult(e);
+            microscope.LiveFrameReceived += handler;
+            microscope.StartLive();
+            var received = frame.Task.Wait(TimeSpan.FromSeconds(5));
+            microscope.StopLive();
+            microscope.LiveFrameReceived -= handler;
+            return received && frame.Task.Result.Pixels?.Length > 0 && frame.Task.Result.Pixels.Max() >= 200;
+        }
+    }
+
+    internal class WorkflowStep(string name, Func<Task<bool>> run) : IWorkflowStep
+    {
+        public string Name { get; } = name;
+        public Func<Task<bool>> Run { get; } = run;
+    }
+
+    internal class CoreWorkflow(string name, string description) : ViewModelBase, IWorkflow
+    {
+        private IWorkflowStep currentStep;
+
+        public string Name { get; } = name;
+        public string Description { get; } = description;
+        public IList<IWorkflowStep> Steps { get; } = new List<IWorkflowStep>();
+        public IWorkflowStep CurrentStep { get => currentStep; private set => Set(ref currentStep, value); }
+
+        public void AddStep(string stepName, Func<Task<bool>> run) => Steps.Add(new WorkflowStep(stepName, run));
+        public void AddStep(string stepName, Func<bool> run) => AddStep(stepName, () => Task.FromResult(run()));
+        internal void ShowRegistrationDialog(TileLayer layer) => RaiseShowRegistrationDialog(this, layer);
+        internal void PromptFiducial(bool retry, string info) => RaiseFiducialPrompt(this, new FiducialPromptEventArgs(retry, info, this));
+
+        public async void Start()
+        {
+            // The stepper row shows the steps only at a size other than its initial one.
+            var workflows = MapsServices.GetService<IWorkflowService>();
+            workflows.RequestSteppersSize(RequestedWorkflowStepperSize.Minimal);
+            try
+            {
+                foreach (WorkflowStep step in Steps)
+                {
+                    CurrentStep = step;
+                    if (!await step.Run())
+                    {
+                        break;
+                    }
                 }
             }
+            catch (Exception ex)
+            {
+                Log.Error("Workflow " + Name + " failed.", ex);
+                ProjectHelperViewModel.ShowError(Name, ex.Message);
+            }
+            finally
+            {
+                CurrentStep = null;
+                workflows.RequestSteppersSize(RequestedWorkflowStepperSize.InitialState);
+                workflows.EndWorkflow();
+            }
         }
-        catch (Exception ex)
-        {
-            Log.Error("Workflow " + Name + " failed.", ex);
-            ProjectHelperViewModel.ShowError(Name, ex.Message);
-        }
-        finally
-        {
-            CurrentStep = null;
-            workflows.RequestSteppersSize(RequestedWorkflowStepperSize.InitialState);
-            workflows.EndWorkflow();
-        }
-    }
 
-    public override string ToString() => Name;
+        public override string ToString() => Name;
+    }
 }

@@ -308,7 +308,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                     return;
                 }
 
-                properties.HolderCentre = new Point(Fiducials.Average(f => f.X), Fiducials.Average(f => f.Y));
+                properties.HolderCenter = new Point(Fiducials.Average(f => f.X), Fiducials.Average(f => f.Y));
                 Finished?.Invoke(this, EventArgs.Empty);
             });
         }

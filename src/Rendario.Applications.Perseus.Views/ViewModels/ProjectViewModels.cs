@@ -141,7 +141,7 @@ namespace Rendario.Applications.Perseus.ViewModels
         public string Holder { get => holder ?? Holders[0]; set => Set(ref holder, value); }
 
         /// <summary>Where the holder's centre lies on the stage, micrometres (found by holder alignment).</summary>
-        public Point? HolderCentre { get; set; }
+        public Point? HolderCenter { get; set; }
     }
 
     public class TileSetCreateViewModel : ViewModelBase

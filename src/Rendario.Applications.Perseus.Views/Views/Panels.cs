@@ -26,7 +26,7 @@ namespace Rendario.Applications.Perseus.Views
                 .Bind(DataContextProperty, "FineAlignmentViewModel");
             Content = Ui.Stack(list,
                 Ui.Row(Ui.Button("Add images...", "LayersViewModel.AddImagesCommand"), Ui.Button("Rename...", "LayersViewModel.RenameCommand"), edit),
-                Ui.Row(Ui.Button("Colour...", "LayersViewModel.ColorCommand"), Ui.Button("Group...", "LayersViewModel.MoveToGroupCommand"), Ui.Button("Z stack", "ZStackBrowserViewModel.ShowCommand")),
+                Ui.Row(Ui.Button("Color...", "LayersViewModel.ColorCommand"), Ui.Button("Group...", "LayersViewModel.MoveToGroupCommand"), Ui.Button("Z stack", "ZStackBrowserViewModel.ShowCommand")),
                 Ui.Row(Ui.Button("Align...", "LayersViewModel.AlignCommand"), Ui.Button("Align all", "LayersViewModel.GlobalAlignCommand"), Ui.Button("Fine align", "LayersViewModel.FineAlignCommand")),
                 Ui.Row(Ui.Button("Holder alignment", "LayersViewModel.HolderAlignmentCommand"), Ui.Button("Fiducials", "HolderAlignmentViewModel.ShowFiducialListCommand"), Ui.Button("Rotate to...", "ActionToolBoxViewModel.RotateToCommand"),
                     Ui.Button("Save view...", "FileMenuViewModel.SaveSelectionCommand")),
@@ -42,7 +42,7 @@ namespace Rendario.Applications.Perseus.Views
     {
         public ImageEditView()
         {
-            Content = Ui.Stack(Ui.Label("Centre X, Y (micrometres)"), Ui.Row(Ui.Edit("X"), Ui.Edit("Y")), Ui.Label("Rotation (degrees)"), Ui.Edit("Rotation"));
+            Content = Ui.Stack(Ui.Label("Center X, Y (micrometres)"), Ui.Row(Ui.Edit("X"), Ui.Edit("Y")), Ui.Label("Rotation (degrees)"), Ui.Edit("Rotation"));
         }
     }
 

@@ -24,7 +24,7 @@ namespace Maps.Tests.Maps
         }
 
         [Fact]
-        public void LicenceArgumentsAreConsumedAndRefusedOthersAreLeft()
+        public void LicenseArgumentsAreConsumedAndRefusedOthersAreLeft()
         {
             var file = Path.GetTempFileName();
             try

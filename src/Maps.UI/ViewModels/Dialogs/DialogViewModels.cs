@@ -17,101 +17,102 @@ using Maps.Plugins.Interfaces.Workflow;
 using Maps.Plugins.Services;
 using Maps.Plugins.ViewModels;
 
-namespace Maps.UI.ViewModels.Dialogs;
-
-/// <summary>
-/// The EULA the user accepts once per program version (kept in the version's application settings).
-/// ShowDialog returns Yes only when the EULA file exists and the dialog returned true.
-/// </summary>
-public abstract class EulaViewModelBase
+namespace Maps.UI.ViewModels.Dialogs
 {
-    protected abstract string EulaFileName { get; }
-
-    private string EulaFile => ViewModelBase.BesideExe("Eula", EulaFileName);
-
-    public string EulaText => File.ReadAllText(EulaFile);
-
-    private static IApplicationSettings Settings => MapsServices.GetService<IConfigurationService>().GetSettings<IApplicationSettings>();
-
-    public static bool IsCurrentVersionEulaConfirmed() => Settings.EulaConfirmed;
-
-    public Result ShowDialog()
+    /// <summary>
+    /// The EULA the user accepts once per program version (kept in the version's application settings).
+    /// ShowDialog returns Yes only when the EULA file exists and the dialog returned true.
+    /// </summary>
+    public abstract class EulaViewModelBase
     {
-        var window = File.Exists(EulaFile) ? MapsServices.GetService<IViewLookupService>().CreateDialogView(this) : null;
-        if (window == null)
+        protected abstract string EulaFileName { get; }
+
+        private string EulaFile => ViewModelBase.BesideExe("Eula", EulaFileName);
+
+        public string EulaText => File.ReadAllText(EulaFile);
+
+        private static IApplicationSettings Settings => MapsServices.GetService<IConfigurationService>().GetSettings<IApplicationSettings>();
+
+        public static bool IsCurrentVersionEulaConfirmed() => Settings.EulaConfirmed;
+
+        public Result ShowDialog()
         {
-            Log.Error("The EULA " + EulaFile + " or its dialog is missing.");
-            return Result.No;
-        }
+            var window = File.Exists(EulaFile) ? MapsServices.GetService<IViewLookupService>().CreateDialogView(this) : null;
+            if (window == null)
+            {
+                Log.Error("The EULA " + EulaFile + " or its dialog is missing.");
+                return Result.No;
+            }
 
-        window.Topmost = ViewModelBase.UseTopMostDialogs;
-        if (window.ShowDialog() != true)
-        {
-            return Result.No;
-        }
+            window.Topmost = ViewModelBase.UseTopMostDialogs;
+            if (window.ShowDialog() != true)
+            {
+                return Result.No;
+            }
 
-        Settings.EulaConfirmed = true;
-        return Result.Yes;
-    }
-}
-
-public class EulaReleaseDialogViewModel : EulaViewModelBase
-{
-    protected override string EulaFileName => "Release.txt";
-}
-
-public class EulaPrereleaseDialogViewModel : EulaViewModelBase
-{
-    protected override string EulaFileName => "Prerelease.txt";
-}
-
-public class HolderSelectDialogViewModel(Func<IHolderInfo, bool> holderFilter)
-{
-    public static IHolderInfo CurrentHolder { get; private set; }
-
-    public void ShowDialog()
-    {
-        var holders = MapsServices.GetService<IPerseusApplication>().PluginContainer.Plugins.Values.Where(p => p.Active)
-            .SelectMany(p => p.Controls.Append(p)).OfType<IHolderInfo>().Where(h => holderFilter == null || holderFilter(h)).Distinct().ToList();
-        var content = new HolderSelectViewModel(holders, CurrentHolder);
-        if (MapsServices.GetService<IDialogService>().ShowCustomContentDialog("Select Holder", content, ButtonPreset.OkCancel, HorizontalAlignment.Right) == Result.Ok)
-        {
-            CurrentHolder = content.SelectedHolder ?? CurrentHolder;
+            Settings.EulaConfirmed = true;
+            return Result.Yes;
         }
     }
-}
 
-public class RegistrationDialogViewModel(string message, List<ChannelDef> channels, int currentChannelIndex, List<StitchingProfile> profiles,
-    StitchingProfile defaultProfile)
-{
-    public string Message { get; } = message;
-    public List<ChannelDef> Channels { get; } = channels;
-    public List<StitchingProfile> Profiles { get; } = profiles;
-    public ChannelDef SelectedChannel { get; set; } = channels.ElementAtOrDefault(currentChannelIndex) ?? channels.FirstOrDefault();
-    public StitchingProfile SelectedProfile { get; set; } = defaultProfile ?? profiles.FirstOrDefault();
-}
-
-public class MultiChannelDialogViewModel(TileLayer layer)
-{
-    public IList<ChannelDef> Channels { get; } = layer.ChannelDefinitions.ToList();
-    public ObservableCollection<ChannelDef> SelectedChannels { get; } = new ObservableCollection<ChannelDef>();
-}
-
-public class WorkflowSelectionDialogViewModel : DialogViewModelBase
-{
-    public WorkflowSelectionDialogViewModel()
+    public class EulaReleaseDialogViewModel : EulaViewModelBase
     {
-        var service = MapsServices.GetService<IWorkflowService>();
-        Workflows = service.GetWorkflows().ToList();
-        SelectedWorkflow = Workflows.FirstOrDefault();
-        StartWorkflowCommand = new UiRelayCommand(() =>
-        {
-            Close(Result.Ok);
-            service.StartWorkflow(SelectedWorkflow);
-        }, () => SelectedWorkflow != null);
+        protected override string EulaFileName => "Release.txt";
     }
 
-    public IList<IWorkflow> Workflows { get; }
-    public IWorkflow SelectedWorkflow { get; set; }
-    public ICommand StartWorkflowCommand { get; }
+    public class EulaPrereleaseDialogViewModel : EulaViewModelBase
+    {
+        protected override string EulaFileName => "Prerelease.txt";
+    }
+
+    public class HolderSelectDialogViewModel(Func<IHolderInfo, bool> holderFilter)
+    {
+        public static IHolderInfo CurrentHolder { get; private set; }
+
+        public void ShowDialog()
+        {
+            var holders = MapsServices.GetService<IPerseusApplication>().PluginContainer.Plugins.Values.Where(p => p.Active)
+                .SelectMany(p => p.Controls.Append(p)).OfType<IHolderInfo>().Where(h => holderFilter == null || holderFilter(h)).Distinct().ToList();
+            var content = new HolderSelectViewModel(holders, CurrentHolder);
+            if (MapsServices.GetService<IDialogService>().ShowCustomContentDialog("Select Holder", content, ButtonPreset.OkCancel, HorizontalAlignment.Right) == Result.Ok)
+            {
+                CurrentHolder = content.SelectedHolder ?? CurrentHolder;
+            }
+        }
+    }
+
+    public class RegistrationDialogViewModel(string message, List<ChannelDef> channels, int currentChannelIndex, List<StitchingProfile> profiles,
+        StitchingProfile defaultProfile)
+    {
+        public string Message { get; } = message;
+        public List<ChannelDef> Channels { get; } = channels;
+        public List<StitchingProfile> Profiles { get; } = profiles;
+        public ChannelDef SelectedChannel { get; set; } = channels.ElementAtOrDefault(currentChannelIndex) ?? channels.FirstOrDefault();
+        public StitchingProfile SelectedProfile { get; set; } = defaultProfile ?? profiles.FirstOrDefault();
+    }
+
+    public class MultiChannelDialogViewModel(TileLayer layer)
+    {
+        public IList<ChannelDef> Channels { get; } = layer.ChannelDefinitions.ToList();
+        public ObservableCollection<ChannelDef> SelectedChannels { get; } = new ObservableCollection<ChannelDef>();
+    }
+
+    public class WorkflowSelectionDialogViewModel : DialogViewModelBase
+    {
+        public WorkflowSelectionDialogViewModel()
+        {
+            var service = MapsServices.GetService<IWorkflowService>();
+            Workflows = service.GetWorkflows().ToList();
+            SelectedWorkflow = Workflows.FirstOrDefault();
+            StartWorkflowCommand = new UiRelayCommand(() =>
+            {
+                Close(Result.Ok);
+                service.StartWorkflow(SelectedWorkflow);
+            }, () => SelectedWorkflow != null);
+        }
+
+        public IList<IWorkflow> Workflows { get; }
+        public IWorkflow SelectedWorkflow { get; set; }
+        public ICommand StartWorkflowCommand { get; }
+    }
 }
