@@ -19,20 +19,32 @@ using Result = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.Mes
 namespace Maps.UI.ViewModels
 {
     /// <summary>A named group of layers in the layer tree; a group of two or more images is a Z stack.</summary>
-    public class LayerGroup(string name) : ViewModelBase
+    public class LayerGroup : ViewModelBase
     {
-        private string name = name;
+        private string name;
+
+        public LayerGroup(string name)
+        {
+            this.name = name;
+        }
 
         public string Name { get => name; set => Set(ref name, value); }
         public ObservableCollection<LayerItemViewModel> Layers { get; } = new ObservableCollection<LayerItemViewModel>();
         public IList<ImageLayer> ImageLayers => Layers.Select(l => l.Layer).OfType<ImageLayer>().ToList();
     }
 
-    public class LayerItemViewModel(LayerControlViewModel owner, ILayer layer) : ViewModelBase
+    public class LayerItemViewModel : ViewModelBase
     {
+        private readonly LayerControlViewModel owner;
         private bool isSelected;
 
-        public ILayer Layer { get; } = layer;
+        public LayerItemViewModel(LayerControlViewModel owner, ILayer layer)
+        {
+            this.owner = owner;
+            Layer = layer;
+        }
+
+        public ILayer Layer { get; }
         public string DisplayName => Layer.DisplayName;
 
         public bool Visible
@@ -62,10 +74,16 @@ namespace Maps.UI.ViewModels
         }
     }
 
-    public class MainTabControlTabItemViewModel(string header, object contentViewModel)
+    public class MainTabControlTabItemViewModel
     {
-        public string Header { get; } = header;
-        public object ContentViewModel { get; } = contentViewModel;
+        public MainTabControlTabItemViewModel(string header, object contentViewModel)
+        {
+            Header = header;
+            ContentViewModel = contentViewModel;
+        }
+
+        public string Header { get; }
+        public object ContentViewModel { get; }
     }
 
     /// <summary>The current project's layer tree and commands; groups and annotations are kept in MapsLayers.xml beside the project.</summary>
@@ -395,9 +413,14 @@ namespace Maps.UI.ViewModels
         }
     }
 
-    public class LayerGroupItem(LayerGroup group)
+    public class LayerGroupItem
     {
-        public LayerGroup LayerGroup { get; } = group;
+        public LayerGroupItem(LayerGroup group)
+        {
+            LayerGroup = group;
+        }
+
+        public LayerGroup LayerGroup { get; }
         public string Name => LayerGroup.Name;
     }
 

@@ -238,9 +238,14 @@ namespace Maps.UI.ViewModels
         public ICommand CloseCommand { get; }
     }
 
-    public class DuplicateProjectViewModel(bool fromSameLocation)
+    public class DuplicateProjectViewModel
     {
-        public string Message { get; } = (fromSameLocation ? "This project is" : "A project of this name is") + " already in the projects folder.";
+        public DuplicateProjectViewModel(bool fromSameLocation)
+        {
+            Message = (fromSameLocation ? "This project is" : "A project of this name is") + " already in the projects folder.";
+        }
+
+        public string Message { get; }
         public IList<DuplicateProjectSolution> Solutions { get; } = new[] { DuplicateProjectSolution.OpenExisting, DuplicateProjectSolution.KeepBoth };
         public DuplicateProjectSolution Solution { get; set; } = DuplicateProjectSolution.OpenExisting;
     }

@@ -29,9 +29,14 @@ using Size = System.Drawing.Size;
 
 namespace Maps.UI.ViewModels
 {
-    public class GridSquaresViewModel(TileLayer layer)
+    public class GridSquaresViewModel
     {
-        public TileLayer Layer { get; } = layer;
+        public GridSquaresViewModel(TileLayer layer)
+        {
+            Layer = layer;
+        }
+
+        public TileLayer Layer { get; }
         public string Name => Layer.DisplayName;
         public int Rows => LayerControlViewModel.TemplateFrom(Layer).Rows;
         public int Columns => LayerControlViewModel.TemplateFrom(Layer).Columns;
@@ -40,9 +45,14 @@ namespace Maps.UI.ViewModels
         public int RegisteredTiles => Layer.Tiles.Count(t => t.Registered);
     }
 
-    public class MultiChannelCorrelationViewModel(TileLayer layer)
+    public class MultiChannelCorrelationViewModel
     {
-        public TileLayer Layer { get; } = layer;
+        public MultiChannelCorrelationViewModel(TileLayer layer)
+        {
+            Layer = layer;
+        }
+
+        public TileLayer Layer { get; }
         public IList<ChannelDef> Channels => Layer.ChannelDefinitions;
 
         public ChannelDef ReferenceChannel
@@ -56,9 +66,17 @@ namespace Maps.UI.ViewModels
         }
     }
 
-    public class ImageEditControlViewModel(LayerControlViewModel owner, ImageLayer layer)
+    public class ImageEditControlViewModel
     {
-        public ImageLayer Layer { get; } = layer;
+        private readonly LayerControlViewModel owner;
+
+        public ImageEditControlViewModel(LayerControlViewModel owner, ImageLayer layer)
+        {
+            this.owner = owner;
+            Layer = layer;
+        }
+
+        public ImageLayer Layer { get; }
         public string ImagePath => Layer.ImagePath;
         public bool Visible { get => Layer.Visible; set { Layer.Visible = value; owner.SaveProject(); } }
         public double PositionXMicrometers => Layer.Position.X * 1e6;
@@ -66,32 +84,56 @@ namespace Maps.UI.ViewModels
         public double RotationDegrees => Layer.Rotation.Degrees;
     }
 
-    public class GroupEditControlViewModel(LayerControlViewModel owner, LayerGroup group)
+    public class GroupEditControlViewModel
     {
-        public LayerGroup Group { get; } = group;
+        private readonly LayerControlViewModel owner;
+
+        public GroupEditControlViewModel(LayerControlViewModel owner, LayerGroup group)
+        {
+            this.owner = owner;
+            Group = group;
+        }
+
+        public LayerGroup Group { get; }
         public int LayerCount => Group.Layers.Count;
 
         public string Name { get => Group.Name; set { Group.Name = value; owner.SaveProject(); } }
     }
 
-    public class AnnotationViewModel(LayerControlViewModel owner, string text, PointD position, double fontSize) : ViewModelBase
+    public class AnnotationViewModel : ViewModelBase
     {
-        private string text = text;
-        private double fontSize = fontSize > 0 ? fontSize : 12;
+        private readonly LayerControlViewModel owner;
+        private string text;
+        private double fontSize;
 
-        public PointD Position { get; } = position;
+        public AnnotationViewModel(LayerControlViewModel owner, string text, PointD position, double fontSize)
+        {
+            this.owner = owner;
+            this.text = text;
+            this.fontSize = fontSize > 0 ? fontSize : 12;
+            Position = position;
+        }
+
+        public PointD Position { get; }
         public ICommand DeleteCommand => new UiRelayCommand(() => owner.RemoveAnnotation(this));
         public string Text { get => text; set { if (Set(ref text, value)) owner.SaveProject(); } }
         public double FontSize { get => fontSize; set { if (value > 0 && Set(ref fontSize, value)) owner.SaveProject(); } }
     }
 
-    public class FontFormatTabViewModel(AnnotationViewModel annotation)
+    public class FontFormatTabViewModel
     {
-        public AnnotationViewModel Annotation { get; } = annotation;
+        public FontFormatTabViewModel(AnnotationViewModel annotation)
+        {
+            Annotation = annotation;
+        }
+
+        public AnnotationViewModel Annotation { get; }
         public double[] FontSizes { get; } = { 8, 10, 12, 14, 18, 24, 36, 48 };
     }
 
-    public class OverviewViewerControlViewModel : ProjectPropertiesViewModel;
+    public class OverviewViewerControlViewModel : ProjectPropertiesViewModel
+    {
+    }
 
     public class MeasurementLayer
     {
@@ -99,19 +141,34 @@ namespace Maps.UI.ViewModels
         public double Value { get; set; }
     }
 
-    public class MeasurementViewModel(MeasurementLayer layer)
+    public class MeasurementViewModel
     {
-        public MeasurementLayer CurrentMeasurementLayer { get; } = layer;
+        public MeasurementViewModel(MeasurementLayer layer)
+        {
+            CurrentMeasurementLayer = layer;
+        }
+
+        public MeasurementLayer CurrentMeasurementLayer { get; }
     }
 
-    public class HolderLayerViewModel(IHolderInfo holder)
+    public class HolderLayerViewModel
     {
-        public IHolderInfo Holder { get; } = holder;
+        public HolderLayerViewModel(IHolderInfo holder)
+        {
+            Holder = holder;
+        }
+
+        public IHolderInfo Holder { get; }
     }
 
-    public class PluginLayerEditControlViewModel(object editControl)
+    public class PluginLayerEditControlViewModel
     {
-        public object EditControl { get; } = editControl;
+        public PluginLayerEditControlViewModel(object editControl)
+        {
+            EditControl = editControl;
+        }
+
+        public object EditControl { get; }
     }
 
     public class StitchingOptionsViewModel : DialogViewModelBase
@@ -139,11 +196,17 @@ namespace Maps.UI.ViewModels
             () => MapsServices.GetService<IRegistrationService>().QueueRegistrationTiles(Layer, SelectedProfile, Channels.IndexOf(SelectedChannel)));
     }
 
-    public class MipViewModel(LayerGroup stack)
+    public class MipViewModel
     {
-        public LayerGroup Stack { get; } = stack;
+        public MipViewModel(LayerGroup stack)
+        {
+            Stack = stack;
+            OutputName = stack.Name + " MIP";
+        }
+
+        public LayerGroup Stack { get; }
         public int PlaneCount => Stack.ImageLayers.Count;
-        public string OutputName { get; set; } = stack.Name + " MIP";
+        public string OutputName { get; set; }
 
         internal void Run(LayerControlViewModel owner)
         {
@@ -171,8 +234,17 @@ namespace Maps.UI.ViewModels
             job.Run();
         }
 
-        private class MipJob(List<string> images, string output) : BackgroundProcess
+        private class MipJob : BackgroundProcess
         {
+            private readonly List<string> images;
+            private readonly string output;
+
+            public MipJob(List<string> images, string output)
+            {
+                this.images = images;
+                this.output = output;
+            }
+
             protected override void DoWork(IProgress<int> progress, CancellationToken token)
             {
                 byte[] max = null;
@@ -269,9 +341,14 @@ namespace Maps.UI.ViewModels
         public Size TargetSize => new Size(Width, Height);
     }
 
-    public class AlignmentQuestionViewModel(string question)
+    public class AlignmentQuestionViewModel
     {
-        public string Question { get; } = question;
+        public AlignmentQuestionViewModel(string question)
+        {
+            Question = question;
+        }
+
+        public string Question { get; }
     }
 
     public class SelectImageSeriesViewModel : ViewModelBase
@@ -288,10 +365,16 @@ namespace Maps.UI.ViewModels
         public ICommand BrowseCommand { get; }
     }
 
-    public class HolderSelectViewModel(IList<IHolderInfo> holders, IHolderInfo current)
+    public class HolderSelectViewModel
     {
-        public IList<IHolderInfo> Holders { get; } = holders;
-        public IHolderInfo SelectedHolder { get; set; } = holders.Contains(current) ? current : holders.FirstOrDefault();
+        public HolderSelectViewModel(IList<IHolderInfo> holders, IHolderInfo current)
+        {
+            Holders = holders;
+            SelectedHolder = holders.Contains(current) ? current : holders.FirstOrDefault();
+        }
+
+        public IList<IHolderInfo> Holders { get; }
+        public IHolderInfo SelectedHolder { get; set; }
     }
 
     public class PresentationModeViewModel
@@ -336,12 +419,20 @@ namespace Maps.UI.ViewModels
         public StitchingProfile StitchingPreset { get => settings.StitchingPreset; set => settings.StitchingPreset = value; }
     }
 
-    public class InternalSettingsViewModel(string currentVersionAppDataFullPath, IConfigurationService configuration)
+    public class InternalSettingsViewModel
     {
-        private readonly ILanguageSettings language = configuration.GetSettings<ILanguageSettings>();
+        private readonly string currentVersionAppDataFullPath;
+        private readonly ILanguageSettings language;
+
+        public InternalSettingsViewModel(string currentVersionAppDataFullPath, IConfigurationService configuration)
+        {
+            this.currentVersionAppDataFullPath = currentVersionAppDataFullPath;
+            language = configuration.GetSettings<ILanguageSettings>();
+            OpenAppDataFolderCommand = new UiRelayCommand(() => ProjectHelperViewModel.OpenInShell(currentVersionAppDataFullPath));
+        }
 
         public string AppDataPath => currentVersionAppDataFullPath;
-        public ICommand OpenAppDataFolderCommand { get; } = new UiRelayCommand(() => ProjectHelperViewModel.OpenInShell(currentVersionAppDataFullPath));
+        public ICommand OpenAppDataFolderCommand { get; }
         public bool EditTranslationsEnabled { get => language.EditTranslationsEnabled; set => language.EditTranslationsEnabled = value; }
     }
 
@@ -363,11 +454,16 @@ namespace Maps.UI.ViewModels
     }
 
     /// <summary>The splash screen's text; Message may be set from any thread.</summary>
-    public class SplashScreenViewModel(bool offlineViewer) : ViewModelBase
+    public class SplashScreenViewModel : ViewModelBase
     {
         private volatile string message = "Starting...";
 
-        public string Title { get; } = offlineViewer ? "Maps Offline Viewer" : "Maps";
+        public SplashScreenViewModel(bool offlineViewer)
+        {
+            Title = offlineViewer ? "Maps Offline Viewer" : "Maps";
+        }
+
+        public string Title { get; }
         public string Version => new AboutViewModel().Version;
 
         public string Message

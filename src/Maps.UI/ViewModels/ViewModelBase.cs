@@ -85,16 +85,48 @@ namespace Maps.UI.ViewModels
             return e;
         }
 
-        public abstract class PromptEventArgs<TViewModel>(TViewModel viewModel) : EventArgs
+        public abstract class PromptEventArgs<TViewModel> : EventArgs
         {
-            public TViewModel ViewModel { get; } = viewModel;
+            protected PromptEventArgs(TViewModel viewModel)
+            {
+                ViewModel = viewModel;
+            }
+
+            public TViewModel ViewModel { get; }
             public PromptResult PromptResult { get; set; } = PromptResult.Cancel;
         }
 
-        public class ShowStitchingOptionsEventArgs(StitchingOptionsViewModel vm) : PromptEventArgs<StitchingOptionsViewModel>(vm);
-        public class CreateAnnotationEventArgs(CreateAnnotationViewModel vm) : PromptEventArgs<CreateAnnotationViewModel>(vm);
-        public class MipOptionssEventArgs(MipViewModel vm) : PromptEventArgs<MipViewModel>(vm);
-        public class ZPlaneSelectEventArgs(ZPlaneSelectViewModel vm) : PromptEventArgs<ZPlaneSelectViewModel>(vm);
+        public class ShowStitchingOptionsEventArgs : PromptEventArgs<StitchingOptionsViewModel>
+        {
+            public ShowStitchingOptionsEventArgs(StitchingOptionsViewModel vm)
+                : base(vm)
+            {
+            }
+        }
+
+        public class CreateAnnotationEventArgs : PromptEventArgs<CreateAnnotationViewModel>
+        {
+            public CreateAnnotationEventArgs(CreateAnnotationViewModel vm)
+                : base(vm)
+            {
+            }
+        }
+
+        public class MipOptionssEventArgs : PromptEventArgs<MipViewModel>
+        {
+            public MipOptionssEventArgs(MipViewModel vm)
+                : base(vm)
+            {
+            }
+        }
+
+        public class ZPlaneSelectEventArgs : PromptEventArgs<ZPlaneSelectViewModel>
+        {
+            public ZPlaneSelectEventArgs(ZPlaneSelectViewModel vm)
+                : base(vm)
+            {
+            }
+        }
     }
 
     /// <summary>Content of a dialog that closes itself: Close sets the result the dialog returns.</summary>
@@ -119,26 +151,48 @@ namespace Maps.UI.ViewModels
         Accepted
     }
 
-    public class RestartRequestEventArgs(IEnumerable<string> commandLineArgs) : EventArgs
+    public class RestartRequestEventArgs : EventArgs
     {
-        public IEnumerable<string> CommandLineArgs { get; } = commandLineArgs;
+        public RestartRequestEventArgs(IEnumerable<string> commandLineArgs)
+        {
+            CommandLineArgs = commandLineArgs;
+        }
+
+        public IEnumerable<string> CommandLineArgs { get; }
     }
 
-    public class ShowRegistrationDialogEventArgs(TileLayer currentTileLayer) : EventArgs
+    public class ShowRegistrationDialogEventArgs : EventArgs
     {
-        public TileLayer CurrentTileLayer { get; } = currentTileLayer;
+        public ShowRegistrationDialogEventArgs(TileLayer currentTileLayer)
+        {
+            CurrentTileLayer = currentTileLayer;
+        }
+
+        public TileLayer CurrentTileLayer { get; }
     }
 
-    public class ViewModelRequestEventArgs(object requestingViewModel) : EventArgs
+    public class ViewModelRequestEventArgs : EventArgs
     {
-        public object RequestingViewModel { get; } = requestingViewModel;
+        public ViewModelRequestEventArgs(object requestingViewModel)
+        {
+            RequestingViewModel = requestingViewModel;
+        }
+
+        public object RequestingViewModel { get; }
     }
 
-    public class FiducialPromptEventArgs(bool retryPrompt, string infoText, object fiducialViewModel) : EventArgs
+    public class FiducialPromptEventArgs : EventArgs
     {
-        public bool RetryPrompt { get; } = retryPrompt;
-        public string InfoText { get; } = infoText;
-        public object FiducialViewModel { get; } = fiducialViewModel;
+        public FiducialPromptEventArgs(bool retryPrompt, string infoText, object fiducialViewModel)
+        {
+            RetryPrompt = retryPrompt;
+            InfoText = infoText;
+            FiducialViewModel = fiducialViewModel;
+        }
+
+        public bool RetryPrompt { get; }
+        public string InfoText { get; }
+        public object FiducialViewModel { get; }
     }
 
     public class ScreenshotRequestEventArgs : EventArgs
@@ -147,25 +201,45 @@ namespace Maps.UI.ViewModels
     }
 
     /// <summary>A viewer region: stage position of its corner (metres), size and the viewer's rotation.</summary>
-    public class SelectionArea(PointD location, RegionSize size, PluginAngle viewerRotation)
+    public class SelectionArea
     {
-        public PointD Location { get; } = location;
-        public RegionSize Size { get; } = size;
-        public PluginAngle ViewerRotation { get; } = viewerRotation;
+        public SelectionArea(PointD location, RegionSize size, PluginAngle viewerRotation)
+        {
+            Location = location;
+            Size = size;
+            ViewerRotation = viewerRotation;
+        }
+
+        public PointD Location { get; }
+        public RegionSize Size { get; }
+        public PluginAngle ViewerRotation { get; }
     }
 
-    public class RequestImageFromRegionEventArgs(SelectionArea area, System.Drawing.Size targetSize) : EventArgs
+    public class RequestImageFromRegionEventArgs : EventArgs
     {
-        public SelectionArea Area { get; } = area;
-        public System.Drawing.Size TargetSize { get; } = targetSize;
+        public RequestImageFromRegionEventArgs(SelectionArea area, System.Drawing.Size targetSize)
+        {
+            Area = area;
+            TargetSize = targetSize;
+        }
+
+        public SelectionArea Area { get; }
+        public System.Drawing.Size TargetSize { get; }
     }
 
-    public class SaveSelectionRequestEventArgs(SelectionArea area, System.Drawing.Size targetSize, ImageFormat fileFormat, string filename, bool addScaleBar)
-        : RequestImageFromRegionEventArgs(area, targetSize)
+    public class SaveSelectionRequestEventArgs : RequestImageFromRegionEventArgs
     {
-        public ImageFormat FileFormat { get; } = fileFormat;
-        public string Filename { get; } = filename;
-        public bool AddScaleBar { get; } = addScaleBar;
+        public SaveSelectionRequestEventArgs(SelectionArea area, System.Drawing.Size targetSize, ImageFormat fileFormat, string filename, bool addScaleBar)
+            : base(area, targetSize)
+        {
+            FileFormat = fileFormat;
+            Filename = filename;
+            AddScaleBar = addScaleBar;
+        }
+
+        public ImageFormat FileFormat { get; }
+        public string Filename { get; }
+        public bool AddScaleBar { get; }
     }
 
     public enum DuplicateProjectSolution
@@ -175,9 +249,14 @@ namespace Maps.UI.ViewModels
         KeepBoth
     }
 
-    public class DuplicateProjectEventArgs(bool fromSameLocation) : EventArgs
+    public class DuplicateProjectEventArgs : EventArgs
     {
-        public bool FromSameLocation { get; } = fromSameLocation;
+        public DuplicateProjectEventArgs(bool fromSameLocation)
+        {
+            FromSameLocation = fromSameLocation;
+        }
+
+        public bool FromSameLocation { get; }
         public DuplicateProjectSolution Solution { get; set; } = DuplicateProjectSolution.Ignore;
     }
 
@@ -186,12 +265,20 @@ namespace Maps.UI.ViewModels
         public LayerGroup SelectedLayerGroup { get; set; }
     }
 
-    public class MessageBoxViewButton(string text, Result result, bool isDefault, bool isCancel)
+    public class MessageBoxViewButton
     {
-        public string Text { get; } = text;
-        public Result Result { get; } = result;
-        public bool IsDefault { get; } = isDefault;
-        public bool IsCancel { get; } = isCancel;
+        public MessageBoxViewButton(string text, Result result, bool isDefault, bool isCancel)
+        {
+            Text = text;
+            Result = result;
+            IsDefault = isDefault;
+            IsCancel = isCancel;
+        }
+
+        public string Text { get; }
+        public Result Result { get; }
+        public bool IsDefault { get; }
+        public bool IsCancel { get; }
         public ICommand Command { get; internal set; }
     }
 

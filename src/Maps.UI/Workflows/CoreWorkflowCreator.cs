@@ -13,8 +13,17 @@ using Maps.UI.ViewModels;
 
 namespace Maps.UI.Workflows
 {
-    public class CoreWorkflowCreator(IPerseusApplication application, MainWindowViewModel mainWindowViewModel)
+    public class CoreWorkflowCreator
     {
+        private readonly IPerseusApplication application;
+        private readonly MainWindowViewModel mainWindowViewModel;
+
+        public CoreWorkflowCreator(IPerseusApplication application, MainWindowViewModel mainWindowViewModel)
+        {
+            this.application = application;
+            this.mainWindowViewModel = mainWindowViewModel;
+        }
+
         public IEnumerable<IWorkflow> GetWorkflows()
         {
             yield return TileRegistration();
@@ -100,18 +109,30 @@ namespace Maps.UI.Workflows
         }
     }
 
-    internal class WorkflowStep(string name, Func<Task<bool>> run) : IWorkflowStep
+    internal class WorkflowStep : IWorkflowStep
     {
-        public string Name { get; } = name;
-        public Func<Task<bool>> Run { get; } = run;
+        public WorkflowStep(string name, Func<Task<bool>> run)
+        {
+            Name = name;
+            Run = run;
+        }
+
+        public string Name { get; }
+        public Func<Task<bool>> Run { get; }
     }
 
-    internal class CoreWorkflow(string name, string description) : ViewModelBase, IWorkflow
+    internal class CoreWorkflow : ViewModelBase, IWorkflow
     {
         private IWorkflowStep currentStep;
 
-        public string Name { get; } = name;
-        public string Description { get; } = description;
+        public CoreWorkflow(string name, string description)
+        {
+            Name = name;
+            Description = description;
+        }
+
+        public string Name { get; }
+        public string Description { get; }
         public IList<IWorkflowStep> Steps { get; } = new List<IWorkflowStep>();
         public IWorkflowStep CurrentStep { get => currentStep; private set => Set(ref currentStep, value); }
 

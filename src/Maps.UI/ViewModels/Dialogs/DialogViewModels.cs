@@ -65,8 +65,15 @@ namespace Maps.UI.ViewModels.Dialogs
         protected override string EulaFileName => "Prerelease.txt";
     }
 
-    public class HolderSelectDialogViewModel(Func<IHolderInfo, bool> holderFilter)
+    public class HolderSelectDialogViewModel
     {
+        private readonly Func<IHolderInfo, bool> holderFilter;
+
+        public HolderSelectDialogViewModel(Func<IHolderInfo, bool> holderFilter)
+        {
+            this.holderFilter = holderFilter;
+        }
+
         public static IHolderInfo CurrentHolder { get; private set; }
 
         public void ShowDialog()
@@ -81,19 +88,33 @@ namespace Maps.UI.ViewModels.Dialogs
         }
     }
 
-    public class RegistrationDialogViewModel(string message, List<ChannelDef> channels, int currentChannelIndex, List<StitchingProfile> profiles,
-        StitchingProfile defaultProfile)
+    public class RegistrationDialogViewModel
     {
-        public string Message { get; } = message;
-        public List<ChannelDef> Channels { get; } = channels;
-        public List<StitchingProfile> Profiles { get; } = profiles;
-        public ChannelDef SelectedChannel { get; set; } = channels.ElementAtOrDefault(currentChannelIndex) ?? channels.FirstOrDefault();
-        public StitchingProfile SelectedProfile { get; set; } = defaultProfile ?? profiles.FirstOrDefault();
+        public RegistrationDialogViewModel(string message, List<ChannelDef> channels, int currentChannelIndex, List<StitchingProfile> profiles,
+            StitchingProfile defaultProfile)
+        {
+            Message = message;
+            Channels = channels;
+            Profiles = profiles;
+            SelectedChannel = channels.ElementAtOrDefault(currentChannelIndex) ?? channels.FirstOrDefault();
+            SelectedProfile = defaultProfile ?? profiles.FirstOrDefault();
+        }
+
+        public string Message { get; }
+        public List<ChannelDef> Channels { get; }
+        public List<StitchingProfile> Profiles { get; }
+        public ChannelDef SelectedChannel { get; set; }
+        public StitchingProfile SelectedProfile { get; set; }
     }
 
-    public class MultiChannelDialogViewModel(TileLayer layer)
+    public class MultiChannelDialogViewModel
     {
-        public IList<ChannelDef> Channels { get; } = layer.ChannelDefinitions.ToList();
+        public MultiChannelDialogViewModel(TileLayer layer)
+        {
+            Channels = layer.ChannelDefinitions.ToList();
+        }
+
+        public IList<ChannelDef> Channels { get; }
         public ObservableCollection<ChannelDef> SelectedChannels { get; } = new ObservableCollection<ChannelDef>();
     }
 
