@@ -390,7 +390,8 @@ namespace Maps.UI.ViewModels
             {
                 var folder = Path.GetDirectoryName(Rendario.Logging.Log.LogFilePath);
                 var about = new AboutViewModel();
-                if (ProjectHelperViewModel.Try("Bug Report", () => File.WriteAllText(Path.Combine(folder, "BugReport_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".txt"),
+                if (ProjectHelperViewModel.Try("Bug Report", () => File.WriteAllText(
+                        Path.Combine(Directory.CreateDirectory(folder).FullName, "BugReport_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".txt"),
                         about.ProductName + " " + about.Version + ", " + Environment.OSVersion + Environment.NewLine + Description)))
                 {
                     ProjectHelperViewModel.OpenInShell(folder);

@@ -180,17 +180,26 @@ namespace Maps.UI.Views
             {
                 var image = string.IsNullOrEmpty(layer.ImagePath) ? null : LoadImage(layer.ImagePath, complete);
                 var s = layer.Size;
-                if (image != null && s.Width > 0 && s.Height > 0)
+                if (s.Width > 0 && s.Height > 0)
                 {
-                    // Image pixels to view in doubles; the image stays upright whatever the stage axes.
-                    var m = new Matrix(s.Width / image.PixelWidth, 0, 0, s.Height / image.PixelHeight, -s.Width / 2, -s.Height / 2);
+                    // The layer's unit square to view in doubles; the image stays upright whatever the stage axes.
+                    var m = new Matrix(s.Width, 0, 0, s.Height, -s.Width / 2, -s.Height / 2);
                     m.Rotate(layer.Rotation.Degrees);
                     m.Append(axes);
                     m.Translate(layer.Position.X, layer.Position.Y);
                     m.Append(stageToView);
-                    dc.PushTransform(new MatrixTransform(m));
-                    dc.DrawImage(image, new Rect(0, 0, image.PixelWidth, image.PixelHeight));
-                    dc.Pop();
+                    if (image != null)
+                    {
+                        dc.PushTransform(new MatrixTransform(m));
+                        dc.DrawImage(image, new Rect(0, 0, 1, 1));
+                        dc.Pop();
+                    }
+
+                    if (layer.Color != null)
+                    {
+                        var pen = new Pen(new SolidColorBrush((Color)ColorConverter.ConvertFromString(layer.Color)), 2);
+                        dc.DrawGeometry(null, pen, new RectangleGeometry(new Rect(0, 0, 1, 1), 0, 0, new MatrixTransform(m)));
+                    }
                 }
             }
 
@@ -268,6 +277,12 @@ namespace Maps.UI.Views
             return null;
         }
 
+        protected void ReloadImages()
+        {
+            images.Clear();
+            Redraw();
+        }
+
         /// <summary>While images decode the view model's IsRendering is set (the window shows the busy cursor).</summary>
         private void SetDecoding(int change)
         {
@@ -283,11 +298,14 @@ namespace Maps.UI.Views
             }
         }
 
-        private static BitmapSource Decode(string path)
+        /// <summary>The image drawn of a file's frames (planes); called on a worker thread.</summary>
+        protected virtual BitmapSource Plane(IList<BitmapFrame> frames) => frames[0];
+
+        private BitmapSource Decode(string path)
         {
             try
             {
-                var image = BitmapDecoder.Create(new Uri(path, UriKind.Absolute), BitmapCreateOptions.None, BitmapCacheOption.OnLoad).Frames[0];
+                var image = Plane(BitmapDecoder.Create(new Uri(path, UriKind.Absolute), BitmapCreateOptions.None, BitmapCacheOption.OnLoad).Frames);
                 image.Freeze();
                 return image;
             }

@@ -93,15 +93,19 @@ namespace Rendario.Applications.Perseus.ViewModels
     /// <summary>Aligns layers by pairs of reference points, entered or picked in the viewer (Ctrl+click: first where, then where to).</summary>
     public abstract class PointAlignmentViewModel : ViewModelBase
     {
+        private readonly LayersViewModel layers;
         private AlignmentPointViewModel selectedPoint;
         private bool pickTo;
+        private Matrix applied = Matrix.Identity;
 
         protected PointAlignmentViewModel(LayersViewModel layers)
         {
+            this.layers = layers;
             AcceptCommand = Command(() =>
             {
-                LayerTransform.Apply(Layers, LayerTransform.Solve(Points.Select(p => new Point(p.FromX * 1e-6, p.FromY * 1e-6)).ToList(),
-                    Points.Select(p => new Point(p.ToX * 1e-6, p.ToY * 1e-6)).ToList()));
+                applied = LayerTransform.Solve(Points.Select(p => new Point(p.FromX * 1e-6, p.FromY * 1e-6)).ToList(),
+                    Points.Select(p => new Point(p.ToX * 1e-6, p.ToY * 1e-6)).ToList());
+                LayerTransform.Apply(Layers, applied);
                 layers.Changed();
                 Finished?.Invoke(this, EventArgs.Empty);
             });
@@ -135,7 +139,15 @@ namespace Rendario.Applications.Perseus.ViewModels
             }
         }
 
-        public void ReturnFromFine(IList<ILayer> returned) => Layers = returned;
+        /// <summary>Going back from fine alignment undoes the last Accept, so the next Accept moves the layers once.</summary>
+        public void ReturnFromFine(IList<ILayer> returned)
+        {
+            Layers = returned;
+            applied.Invert();
+            LayerTransform.Apply(Layers, applied);
+            applied = Matrix.Identity;
+            layers.Changed();
+        }
 
         protected void Begin(IList<ILayer> aligned, IList<PointMapping> points, int numPoints)
         {
@@ -270,6 +282,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             original = layer.Tiles.ToDictionary(t => t, t => Tuple.Create(t.Position, t.Registered));
             SelectedTile = Tiles.FirstOrDefault();
             OnPropertyChanged(nameof(SelectedTile));
+            ViewerViewModel.Plane = useAllPlanes ? -1 : planeIndex;
             ViewerViewModel.CurrentFieldOfView = LayerGeometry.Bounds(layer);
         }
 

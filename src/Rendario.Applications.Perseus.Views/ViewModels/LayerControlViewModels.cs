@@ -223,10 +223,19 @@ namespace Rendario.Applications.Perseus.ViewModels.LayerControlViewModels
 
         public static int Count(string path) => path == null ? 1 : Load(path).Count;
 
-        /// <summary>Per pixel and colour channel the brightest value over the planes first..last, written as PNG.</summary>
         public static void MaximumProjection(string path, int first, int last, string target)
         {
-            var frames = Load(path);
+            var encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(Maximum(Load(path), first, last)));
+            using (var stream = File.Create(target))
+            {
+                encoder.Save(stream);
+            }
+        }
+
+        /// <summary>Per pixel and colour channel the brightest value over the planes first..last.</summary>
+        public static BitmapSource Maximum(IList<BitmapFrame> frames, int first, int last)
+        {
             byte[] max = null;
             int width = 0, height = 0;
             for (var i = Math.Max(0, first); i <= Math.Min(frames.Count - 1, last); i++)
@@ -244,12 +253,7 @@ namespace Rendario.Applications.Perseus.ViewModels.LayerControlViewModels
                 max = pixels;
             }
 
-            var encoder = new PngBitmapEncoder();
-            encoder.Frames.Add(BitmapFrame.Create(BitmapSource.Create(width, height, 96, 96, PixelFormats.Bgra32, null, max, width * 4)));
-            using (var stream = File.Create(target))
-            {
-                encoder.Save(stream);
-            }
+            return BitmapSource.Create(width, height, 96, 96, PixelFormats.Bgra32, null, max, width * 4);
         }
     }
 }

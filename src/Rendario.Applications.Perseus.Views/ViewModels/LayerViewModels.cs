@@ -42,9 +42,6 @@ namespace Rendario.Applications.Perseus.ViewModels
 
     public class LayerItemViewModel : ViewModelBase
     {
-        private string group;
-        private System.Windows.Media.Color color = System.Windows.Media.Colors.White;
-
         public LayerItemViewModel(ILayer layer)
         {
             Layer = layer;
@@ -54,9 +51,14 @@ namespace Rendario.Applications.Perseus.ViewModels
         public string Name { get => Layer.DisplayName; set { Layer.DisplayName = value; OnPropertyChanged(); } }
         public bool IsVisibleLayer => Layer is IVisibleLayer;
         public bool Visible { get => (Layer as IVisibleLayer)?.Visible ?? true; set { if (Layer is IVisibleLayer v) v.Visible = value; OnPropertyChanged(); } }
-        public string Group { get => group; set => Set(ref group, value); }
+        public string Group { get => Layer.Group; set { Layer.Group = value; OnPropertyChanged(); } }
 
-        public System.Windows.Media.Color Color { get => color; set { Set(ref color, value); OnPropertyChanged(nameof(Brush)); } }
+        public System.Windows.Media.Color Color
+        {
+            get => Layer.Color == null ? System.Windows.Media.Colors.White : (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(Layer.Color);
+            set { Layer.Color = value.ToString(); OnPropertyChanged(); OnPropertyChanged(nameof(Brush)); }
+        }
+
         public System.Windows.Media.Brush Brush => new System.Windows.Media.SolidColorBrush(Color);
     }
 
@@ -88,7 +90,10 @@ namespace Rendario.Applications.Perseus.ViewModels
             ColorCommand = Command(() =>
             {
                 var args = Raise(nameof(ColorPrompted), this, new ColorPromptEventArgs { Color = SelectedItem.Color });
-                SelectedItem.Color = args.Result == PromptResult.Ok ? args.Color : SelectedItem.Color;
+                if (args.Result == PromptResult.Ok)
+                {
+                    SelectedItem.Color = args.Color;
+                }
             }, () => SelectedItem != null);
             AlignCommand = Command(Align, visibleSelected);
             GlobalAlignCommand = Command(() => Raise(nameof(RequestGlobalAlignment), this, new GlobalAlignmentEventArgs { Layers = Items.Where(i => i.IsVisibleLayer && i.Visible).Select(i => i.Layer).ToList(),
@@ -180,7 +185,7 @@ namespace Rendario.Applications.Perseus.ViewModels
         {
             item.PropertyChanged += (s, e) =>
             {
-                if (e.PropertyName == nameof(item.Visible))
+                if (e.PropertyName == nameof(item.Visible) || e.PropertyName == nameof(item.Color) || e.PropertyName == nameof(item.Group))
                 {
                     Changed();
                 }

@@ -39,7 +39,8 @@ namespace Rendario.Applications.Perseus.ViewModels
             foreach (var service in new object[] { configuration, layoutService, new DispatcherService(), MessageService, new ViewerService(),
                 new UIPluginContainer(PerseusApplication.PluginContainer), new MenuPluginContainer(PerseusApplication.PluginContainer),
                 new TileLayerCreationService(), projectService, new LayersOnStage(ProjectManager), new MapsServicesNs.ViewerSuspendService(),
-                new Maps.Plugins.Views.Services.DispatcherService(), new Maps.LoggingService.LoggingServiceAdapter() })
+                new Maps.Plugins.Views.Services.DispatcherService(), new Maps.LoggingService.LoggingServiceAdapter(),
+                new Maps.Plugins.Views.Services.DialogService.DialogService() })
             {
                 services.AddService(service);
             }
@@ -221,7 +222,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                 var tiles = project.TileLayers.SelectMany(layer => layer.Tiles.Where(t => t.ImagePath != null).Select(t =>
                 {
                     var r = LayerGeometry.TileBounds(layer, t);
-                    return new ImageLayer { ImagePath = t.ImagePath,
+                    return new ImageLayer { ImagePath = t.ImagePath, Color = layer.Color,
                         Position = new PointD(r.X + r.Width / 2, r.Y + r.Height / 2), Size = new SizeLength(r.Width, r.Height, LinearUnit.Meters) };
                 }));
                 return project.ImageLayers.Where(l => l.Visible).Concat(tiles).ToList();

@@ -7,6 +7,7 @@ using System.Windows.Input;
 using Rendario.Applications.Perseus.Common.Project;
 using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Project;
+using Rendario.Types;
 
 namespace Rendario.Applications.Perseus.ViewModels
 {
@@ -140,8 +141,17 @@ namespace Rendario.Applications.Perseus.ViewModels
         public string[] Holders { get; } = { "Single stub", "Multi stub", "Slide" };
         public string Holder { get => holder ?? Holders[0]; set => Set(ref holder, value); }
 
-        /// <summary>Where the holder's centre lies on the stage, micrometres (found by holder alignment).</summary>
-        public Point? HolderCenter { get; set; }
+        /// <summary>Where the holder's center lies on the stage, micrometres (found by holder alignment, kept with the project).</summary>
+        public Point? HolderCenter
+        {
+            get => Project?.HolderCenter is PointD c ? new Point(c.X * 1e6, c.Y * 1e6) : (Point?)null;
+            set
+            {
+                Project.HolderCenter = new PointD(value.Value.X * 1e-6, value.Value.Y * 1e-6);
+                Project.Save();
+                OnPropertyChanged();
+            }
+        }
     }
 
     public class TileSetCreateViewModel : ViewModelBase

@@ -18,7 +18,12 @@ namespace Rendario.Applications.Perseus.ViewModels
 {
     public class ViewerControlViewModel : MapsVM.ViewerControlViewModel
     {
+        private int plane;
+
         public event EventHandler<Point> PointPicked;
+
+        /// <summary>The plane of each image the view draws (from 0); -1 draws the brightest of all planes.</summary>
+        public int Plane { get => plane; set => Set(ref plane, value); }
 
         /// <summary>The stage area the view shows and its size in pixels, reported by the view.</summary>
         public MapsVM.SelectionArea VisibleArea { get; set; }

@@ -1,12 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using Maps.Plugins.Interfaces.Types;
 using Maps.Plugins.ViewModels.Interfaces;
 using Maps.UI.Views.ViewerControlComponents;
 using Rendario.Applications.Perseus.ViewModels;
+using Rendario.Applications.Perseus.ViewModels.LayerControlViewModels;
 using Rendario.Applications.Perseus.Views.Utilities;
 using Rendario.Types;
 using MapsViews = Maps.UI.Views;
@@ -64,12 +67,22 @@ namespace Rendario.Applications.Perseus.Views
             return new DpiSelectionTiles(targetSize, maxTileSize, rect => RenderSelection(transform, rect, !hideScaleBar), ConvertViewToStageDpi(targetSize, transform));
         }
 
+        protected override BitmapSource Plane(IList<BitmapFrame> frames)
+        {
+            var plane = viewModel?.Plane ?? 0;
+            return plane < 0 ? ImagePlanes.Maximum(frames, 0, frames.Count - 1) : frames[Math.Min(plane, frames.Count - 1)];
+        }
+
         private void OnViewModelChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             var t = ViewportTransform;
             if (e.PropertyName == "Layers")
             {
                 Dispatcher.BeginInvoke((Action)((UIElement)Content).InvalidateVisual);
+            }
+            else if (e.PropertyName == nameof(viewModel.Plane))
+            {
+                Dispatcher.BeginInvoke((Action)ReloadImages);
             }
             else if (e.PropertyName == nameof(viewModel.ActualFieldOfView) && sender == viewModel && ActualWidth > 0)
             {

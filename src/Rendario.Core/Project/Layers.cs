@@ -21,6 +21,11 @@ namespace Rendario.Applications.Perseus.Project
     public interface ILayer
     {
         string DisplayName { get; set; }
+
+        /// <summary>The color the viewer outlines the layer in, as #AARRGGBB; null for none.</summary>
+        string Color { get; set; }
+
+        string Group { get; set; }
     }
 
     /// <summary>A layer the viewer draws: an image placed on the stage.</summary>
@@ -39,6 +44,8 @@ namespace Rendario.Applications.Perseus.Project
     public class ImageLayer : IVisibleLayer
     {
         public string DisplayName { get; set; }
+        public string Color { get; set; }
+        public string Group { get; set; }
         public bool Visible { get; set; } = true;
         public PointD Position { get; set; }
         public SizeLength Size { get; set; }
@@ -70,6 +77,8 @@ namespace Rendario.Applications.Perseus.Project
     public class TileLayer : ILayer
     {
         public string DisplayName { get; set; }
+        public string Color { get; set; }
+        public string Group { get; set; }
 
         public List<ChannelDef> ChannelDefinitions { get; set; } = new List<ChannelDef>();
 

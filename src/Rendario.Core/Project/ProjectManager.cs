@@ -5,6 +5,7 @@ using System.Linq;
 using System.Xml.Serialization;
 using Rendario.Applications.Perseus.Common.Project;
 using Rendario.Common;
+using Rendario.Types;
 
 namespace Rendario.Applications.Perseus.Common.Project
 {
@@ -39,6 +40,9 @@ namespace Rendario.Applications.Perseus.Project
         public DateTime Created { get; set; }
         public List<TileLayer> TileLayers { get; set; } = new List<TileLayer>();
         public List<ImageLayer> ImageLayers { get; set; } = new List<ImageLayer>();
+
+        /// <summary>The holder's center on the stage in metres, once holder alignment has located it.</summary>
+        public PointD? HolderCenter { get; set; }
 
         [XmlIgnore]
         public string FolderPath { get; private set; }

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using Rendario.Applications.Perseus.Project;
+using Rendario.Types;
 using Xunit;
 
 namespace Maps.Tests.Rendario
@@ -28,6 +30,24 @@ namespace Maps.Tests.Rendario
                 Assert.Equal("DAPI", opened.TileLayers[0].ChannelDefinitions[0].Name);
                 Assert.Equal(2, loaded);
                 Assert.Throws<InvalidOperationException>(() => manager.CreateProject("Sample"));
+            }
+        }
+
+        [Fact]
+        public void ReopenedProjectKeepsHolderCenterAndLayerColorAndGroup()
+        {
+            using (var temp = new TempFolder())
+            {
+                var manager = new ProjectManager(temp.Path);
+                var project = manager.CreateProject("Held");
+                project.HolderCenter = new PointD(1e-3, -2e-3);
+                project.ImageLayers.Add(new ImageLayer { DisplayName = "Overview", Color = "#FFFF0000", Group = "Stubs" });
+                project.TileLayers.Add(new TileLayer { DisplayName = "Tiles", Color = "#FF00FF00", Group = "Stubs" });
+                project.Save();
+
+                var opened = manager.OpenProject(project.FolderPath);
+                Assert.Equal(-2e-3, opened.HolderCenter.Value.Y);
+                Assert.Equal(new[] { "#FF00FF00 Stubs", "#FFFF0000 Stubs" }, opened.Layers.Select(l => l.Color + " " + l.Group));
             }
         }
 

@@ -1005,31 +1005,34 @@ namespace Rendario.Applications.Perseus.MainWindow
             }
         }
 
+        /// <summary>The main viewer, or the tile-alignment viewer where a layout (manual stitch, Z stack) shows it instead.</summary>
+        private Rendario.Applications.Perseus.Views.ViewerControl ShownViewer => ViewerControl.IsVisible ? ViewerControl : MiniViewerControl;
+
         private void ViewModelBase_ScreenshotRequested(object sender, ScreenshotRequestEventArgs e)
         {
             // A viewer with no size cannot be rendered, so the user is told and e.Bitmap stays
             // unset.
-            if (ViewerControl.ActualWidth <= 0 || ViewerControl.ActualHeight <= 0)
+            if (ShownViewer.ActualWidth <= 0 || ShownViewer.ActualHeight <= 0)
             {
                 MessageBoxDialog.Show(this, "The canvas is not viewable so no screenshot will be taken.", "No Screenshot", ShowMessageButtons.OK, ShowMessageImage.Info);
                 return;
             }
 
             // this will fail if called when window is closing
-            if (ViewerControl.IsVisible)
-                e.Bitmap = ViewerControl.TakeScreenshot();
+            if (ShownViewer.IsVisible)
+                e.Bitmap = ShownViewer.TakeScreenshot();
         }
 
         private void ViewModelBase_RequestSaveSelection(object sender, SaveSelectionRequestEventArgs args)
         {
             // this will fail if called when window is closing
-            if (ViewerControl.IsVisible)
+            if (ShownViewer.IsVisible)
             {
                 // A TIFF selection is rendered as one bitmap and saved synchronously. The file
                 // extension, not the chosen format, decides the encoder.
                 if (args.FileFormat == Rendario.Applications.Perseus.Project.ImageFormat.Tiff)
                 {
-                    using (Bitmap selection = ViewerControl.GetSelection(args.Area, args.TargetSize, !args.AddScaleBar))
+                    using (Bitmap selection = ShownViewer.GetSelection(args.Area, args.TargetSize, !args.AddScaleBar))
                     {
                         string filename = args.Filename;
                         filename = filename.Trim();
@@ -1069,7 +1072,7 @@ namespace Rendario.Applications.Perseus.MainWindow
                     const int largeTileHeight = 512;
                     BackgroundProcess saver;
                     System.Drawing.Size maxTileSize = new System.Drawing.Size(largeTileWidth, largeTileHeight);
-                    var enumerator = ViewerControl.EnumerateSelection(args.Area, args.Filename, args.TargetSize, maxTileSize, !args.AddScaleBar);
+                    var enumerator = ShownViewer.EnumerateSelection(args.Area, args.Filename, args.TargetSize, maxTileSize, !args.AddScaleBar);
                     string ext = System.IO.Path.GetExtension(args.Filename).ToLower();
                     // Non-TIFF selections are streamed in 512x512 tiles by a background saver, so
                     // large areas are never held as one bitmap.
