@@ -68,7 +68,7 @@ namespace Maps.UI.ViewModels
         public object ContentViewModel { get; } = contentViewModel;
     }
 
-    /// <summary>The current project's layer tree and commands; groups and annotations are kept in MapsLayers.xml beside the project.</summary>
+    /// <summary>The current project's layer tree and commands; groups, annotations and measurements are kept in MapsLayers.xml beside the project.</summary>
     public class LayerControlViewModel : ViewModelBase
     {
         private LayerItemViewModel selectedItem;
@@ -126,6 +126,7 @@ namespace Maps.UI.ViewModels
         public TileSetTemplatesViewModel TileSetTemplatesViewModel { get; } = new TileSetTemplatesViewModel();
         public ObservableCollection<LayerGroup> Groups { get; } = new ObservableCollection<LayerGroup>();
         public ObservableCollection<AnnotationViewModel> Annotations { get; } = new ObservableCollection<AnnotationViewModel>();
+        public ObservableCollection<MeasurementViewModel> Measurements { get; } = new ObservableCollection<MeasurementViewModel>();
         public ObservableCollection<MainTabControlTabItemViewModel> TabItems { get; } = new ObservableCollection<MainTabControlTabItemViewModel>();
 
         public Func<PointD> AnnotationPosition { get; set; } = () => new PointD();
@@ -169,6 +170,7 @@ namespace Maps.UI.ViewModels
             SelectedItem = null;
             Groups.Clear();
             Annotations.Clear();
+            Measurements.Clear();
             var project = Project;
             if (project != null)
             {
@@ -195,6 +197,7 @@ namespace Maps.UI.ViewModels
                 }
 
                 extras.Annotations.ForEach(a => Annotations.Add(new AnnotationViewModel(this, a.Name, new PointD(a.X, a.Y), a.FontSize)));
+                extras.Measurements.ForEach(m => Measurements.Add(new MeasurementViewModel(m)));
             }
 
             TileSetTemplatesViewModel.Load();
@@ -230,6 +233,13 @@ namespace Maps.UI.ViewModels
             TabItems.Add(new MainTabControlTabItemViewModel("Font", new FontFormatTabViewModel(annotation)));
         }
 
+        public void SelectMeasurement(MeasurementViewModel measurement)
+        {
+            SelectedItem = null;
+            TabItems.Clear();
+            TabItems.Add(new MainTabControlTabItemViewModel("Measurement", measurement));
+        }
+
         public void SaveProject()
         {
             var project = Project;
@@ -242,7 +252,8 @@ namespace Maps.UI.ViewModels
             ProjectHelperViewModel.SaveXml(ExtrasFile(project), new LayerExtras
             {
                 Groups = Groups.Select(g => new LayerExtras.Saved { Name = g.Name, Layers = g.Layers.Select(l => l.DisplayName).ToList() }).ToList(),
-                Annotations = Annotations.Select(a => new LayerExtras.Saved { Name = a.Text, X = a.Position.X, Y = a.Position.Y, FontSize = a.FontSize }).ToList()
+                Annotations = Annotations.Select(a => new LayerExtras.Saved { Name = a.Text, X = a.Position.X, Y = a.Position.Y, FontSize = a.FontSize }).ToList(),
+                Measurements = Measurements.Select(m => m.CurrentMeasurementLayer).ToList()
             });
 
             LayersChanged?.Invoke(this, EventArgs.Empty);
@@ -327,6 +338,14 @@ namespace Maps.UI.ViewModels
             return done.Task;
         }
 
+        internal void AddMeasurement(MeasurementLayer layer)
+        {
+            var measurement = new MeasurementViewModel(layer);
+            Measurements.Add(measurement);
+            SaveProject();
+            SelectMeasurement(measurement);
+        }
+
         internal void RemoveAnnotation(AnnotationViewModel annotation)
         {
             Annotations.Remove(annotation);
@@ -344,6 +363,7 @@ namespace Maps.UI.ViewModels
         {
             public List<Saved> Groups { get; set; } = new List<Saved>();
             public List<Saved> Annotations { get; set; } = new List<Saved>();
+            public List<MeasurementLayer> Measurements { get; set; } = new List<MeasurementLayer>();
 
             public class Saved
             {

@@ -412,7 +412,9 @@ namespace Maps.UI.ViewModels
     {
         MoveAndResize,
         SaveImageToFile,
-        ImageFromRegion
+        ImageFromRegion,
+        LineMeasurement,
+        AngleMeasurement
     }
 
     public class ViewerToolBoxViewModel : ViewModelBase
@@ -427,8 +429,41 @@ namespace Maps.UI.ViewModels
 
         public ICommand SelectToolCommand { get; }
 
-        public ViewerTool SelectedTool { get => selectedTool; set => Set(ref selectedTool, value); }
+        public ViewerTool SelectedTool { get => selectedTool; set { if (Set(ref selectedTool, value)) Measuring = null; } }
         public ViewerControlViewModel ViewerControlViewModel { get; set; }
+
+        /// <summary>The line or angle being made, drawn by the viewer until it is complete.</summary>
+        public MeasurementLayer Measuring { get; private set; }
+
+        public bool IsMeasuring => SelectedTool == ViewerTool.LineMeasurement || SelectedTool == ViewerTool.AngleMeasurement;
+
+        /// <summary>
+        /// A drag (released false) or a release from the stage point pressed to the current one: a line runs from
+        /// the press to the release; an angle takes three clicks, its vertex, then a point on each arm. Returns the
+        /// measurement completed (null if none or of no size).
+        /// </summary>
+        public MeasurementLayer Measure(Point from, Point to, bool released)
+        {
+            var line = SelectedTool == ViewerTool.LineMeasurement;
+            if (line)
+            {
+                Measuring = new MeasurementLayer { MeasurementType = MeasurementType.Line, Points = { new PointD(from.X, from.Y), new PointD(to.X, to.Y) } };
+            }
+            else if (released && SelectedTool == ViewerTool.AngleMeasurement)
+            {
+                Measuring = Measuring?.MeasurementType == MeasurementType.Angle ? Measuring : new MeasurementLayer { MeasurementType = MeasurementType.Angle };
+                Measuring.Points.Add(new PointD(to.X, to.Y));
+            }
+
+            if (!released || Measuring?.Points.Count != (line ? 2 : 3))
+            {
+                return null;
+            }
+
+            var done = Measuring;
+            Measuring = null;
+            return done.Value > 0 ? done : null;
+        }
 
         /// <summary>A dragged region: corner and size in metres, the viewer's rotation in degrees, the region's size on screen.</summary>
         public void RegionSelected(PointD corner, double widthMeters, double heightMeters, double rotationDegrees, System.Drawing.Size pixelSize)

@@ -93,12 +93,6 @@ namespace Maps.UI.ViewModels
 
     public class OverviewViewerControlViewModel : ProjectPropertiesViewModel;
 
-    public class MeasurementLayer
-    {
-        public MeasurementType MeasurementType { get; set; }
-        public double Value { get; set; }
-    }
-
     public class MeasurementViewModel(MeasurementLayer layer)
     {
         public MeasurementLayer CurrentMeasurementLayer { get; } = layer;

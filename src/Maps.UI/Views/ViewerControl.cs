@@ -23,7 +23,7 @@ namespace Maps.UI.Views
 {
     /// <summary>
     /// Draws the current project's visible layers at their stage positions and the layer control's
-    /// annotations. The screen, the screenshot, the selection and its tiles all come from Draw under
+    /// annotations and measurements. The screen, the screenshot, the selection and its tiles all come from Draw under
     /// a ViewportTransform. DataContext: a ViewerControlViewModel, or the main window view model.
     /// </summary>
     public class ViewerControl : UserControl, IViewer, IDisposable
@@ -166,7 +166,7 @@ namespace Maps.UI.Views
         }
 
         /// <summary>
-        /// The one drawing routine: layers, grid lines, annotations, scale bar. Off screen (complete)
+        /// The one drawing routine: layers, grid lines, annotations, measurements, scale bar. Off screen (complete)
         /// images are decoded at once; on screen they are decoded in the background, then drawn.
         /// </summary>
         private void Draw(DrawingContext dc, ViewportTransform transform, bool scaleBar, bool complete)
@@ -216,6 +216,21 @@ namespace Maps.UI.Views
                 foreach (var a in annotations)
                 {
                     dc.DrawText(Text(a.Text ?? string.Empty, Math.Max(1, a.FontSize)), stageToView.Transform(new Point(a.Position.X, a.Position.Y)));
+                }
+            }
+
+            // A measurement's lines run from its first point (a line's start, an angle's vertex, circled) to the others.
+            var measurements = Main?.LayerControlViewModel.Measurements.Select(m => m.CurrentMeasurementLayer).ToList() ?? new List<MeasurementLayer>();
+            var measuring = ToolBox?.Measuring;
+            foreach (var m in measurements.Concat(new[] { measuring }).Where(m => m != null))
+            {
+                var points = m.Points.Select(p => stageToView.Transform(new Point(p.X, p.Y))).ToList();
+                var pen = new Pen(Brushes.Yellow, 1);
+                dc.DrawEllipse(null, pen, points[0], 3, 3);
+                points.Skip(1).ToList().ForEach(p => dc.DrawLine(pen, points[0], p));
+                if (m != measuring)
+                {
+                    dc.DrawText(Text(m.ToString(), 12), points[0]);
                 }
             }
 
@@ -436,6 +451,7 @@ namespace Maps.UI.Views
                 if (region.HasValue)
                 {
                     region = new Rect(dragStart.Value, position);
+                    ToolBox?.Measure(ViewportTransform.ToStage(dragStart.Value), ViewportTransform.ToStage(position), false);
                     surface.InvalidateVisual();
                     return;
                 }
@@ -453,6 +469,12 @@ namespace Maps.UI.Views
             base.OnMouseLeftButtonUp(e);
             ReleaseMouseCapture();
             var r = region ?? Rect.Empty;
+            var measured = region.HasValue ? ToolBox?.Measure(ViewportTransform.ToStage(dragStart.Value), ViewportTransform.ToStage(e.GetPosition(this)), true) : null;
+            if (measured != null)
+            {
+                Main.LayerControlViewModel.AddMeasurement(measured);
+            }
+
             dragStart = null;
             region = null;
             surface.InvalidateVisual();
@@ -488,7 +510,7 @@ namespace Maps.UI.Views
                 if (ActualWidth > 0 && ActualHeight > 0)
                 {
                     owner.Draw(dc, owner.ViewportTransform.WithViewSize(RenderSize), !owner.HideAnnotations, false);
-                    if (owner.region.HasValue)
+                    if (owner.region.HasValue && owner.ToolBox?.IsMeasuring != true)
                     {
                         dc.DrawRectangle(null, new Pen(Brushes.Cyan, 1), owner.region.Value);
                     }

@@ -270,7 +270,7 @@ namespace Maps.UI.Views
 
     /// <summary>
     /// The layer tree of the LayerControlViewModel (DataContext): groups with their layers, then the
-    /// annotations; selecting a node selects it in the view model.
+    /// annotations and measurements; selecting a node selects it in the view model.
     /// </summary>
     public partial class LayerControl : UserControl
     {
@@ -282,6 +282,7 @@ namespace Maps.UI.Views
                 var vm = DataContext as LayerControlViewModel;
                 GroupsContainer.Collection = vm?.Groups;
                 AnnotationsItem.ItemsSource = vm?.Annotations;
+                MeasurementsItem.ItemsSource = vm?.Measurements;
             };
         }
 
@@ -290,6 +291,10 @@ namespace Maps.UI.Views
             if (DataContext is LayerControlViewModel vm && e.NewValue is AnnotationViewModel annotation)
             {
                 vm.SelectAnnotation(annotation);
+            }
+            else if (e.NewValue is MeasurementViewModel measurement)
+            {
+                (DataContext as LayerControlViewModel)?.SelectMeasurement(measurement);
             }
         }
     }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Rendario.Types;
@@ -16,6 +17,31 @@ namespace Rendario.Applications.Perseus.Project
     {
         Angle,
         Line
+    }
+
+    /// <summary>A line (its two ends) or an angle (its vertex, then a point on each arm); stage points in metres.</summary>
+    public class MeasurementLayer
+    {
+        public MeasurementType MeasurementType { get; set; }
+        public List<PointD> Points { get; set; } = new List<PointD>();
+
+        /// <summary>A line's length in micrometres, an angle in degrees (0 to 180).</summary>
+        public double Value
+        {
+            get
+            {
+                var u = new PointD(Points[1].X - Points[0].X, Points[1].Y - Points[0].Y);
+                if (MeasurementType == MeasurementType.Line)
+                {
+                    return Math.Sqrt(u.X * u.X + u.Y * u.Y) * 1e6;
+                }
+
+                var v = new PointD(Points[2].X - Points[0].X, Points[2].Y - Points[0].Y);
+                return Math.Abs(Math.Atan2(u.X * v.Y - u.Y * v.X, u.X * v.X + u.Y * v.Y)) * 180 / Math.PI;
+            }
+        }
+
+        public override string ToString() => Math.Round(Value, 2) + (MeasurementType == MeasurementType.Line ? " µm" : "°");
     }
 
     public interface ILayer
