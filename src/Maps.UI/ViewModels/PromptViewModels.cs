@@ -135,12 +135,6 @@ namespace Maps.UI.ViewModels
     {
     }
 
-    public class MeasurementLayer
-    {
-        public MeasurementType MeasurementType { get; set; }
-        public double Value { get; set; }
-    }
-
     public class MeasurementViewModel
     {
         public MeasurementViewModel(MeasurementLayer layer)
