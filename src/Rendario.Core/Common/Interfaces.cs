@@ -44,10 +44,10 @@ namespace Rendario.Applications.Perseus.Interfaces
         List<StitchingProfile> StitchingProfiles { get; }
     }
 
-    /// <summary>Per-version application state: the EULA acceptance and the last main-window position.</summary>
+    /// <summary>Per-version application state: the accepted EULA's file name and the last main-window position.</summary>
     public interface IApplicationSettings : INotifyPropertyChanged
     {
-        bool EulaConfirmed { get; set; }
+        string AcceptedEula { get; set; }
         double LastWindowLeft { get; set; }
         double LastWindowTop { get; set; }
     }

@@ -19,7 +19,7 @@ namespace Rendario.Applications.Perseus.Configuration
         private bool hotKeysEnabled;
         private bool editTranslationsEnabled;
         private StitchingProfile stitchingPreset;
-        private bool eulaConfirmed;
+        private string acceptedEula;
         private double lastWindowLeft;
         private double lastWindowTop;
 
@@ -31,7 +31,7 @@ namespace Rendario.Applications.Perseus.Configuration
         public bool EditTranslationsEnabled { get => editTranslationsEnabled; set => Set(ref editTranslationsEnabled, value); }
         public StitchingProfile StitchingPreset { get => stitchingPreset; set => Set(ref stitchingPreset, value); }
         public List<StitchingProfile> StitchingProfiles { get; set; } = new List<StitchingProfile>();
-        public bool EulaConfirmed { get => eulaConfirmed; set => Set(ref eulaConfirmed, value); }
+        public string AcceptedEula { get => acceptedEula; set => Set(ref acceptedEula, value); }
         public double LastWindowLeft { get => lastWindowLeft; set => Set(ref lastWindowLeft, value); }
         public double LastWindowTop { get => lastWindowTop; set => Set(ref lastWindowTop, value); }
 

@@ -19,12 +19,12 @@ namespace Maps.Tests.Rendario
                 var first = new ConfigurationService(version, temp.Path);
                 var stitching = first.GetSettings<IStitchingSettings>();
                 stitching.StitchingPreset = stitching.StitchingProfiles[1];
-                first.GetSettings<IApplicationSettings>().EulaConfirmed = true;
+                first.GetSettings<IApplicationSettings>().AcceptedEula = "Prerelease.txt";
 
                 var second = new ConfigurationService(version, temp.Path);
                 Assert.Equal(stitching.StitchingProfiles[1], second.GetSettings<IStitchingSettings>().StitchingPreset);
-                Assert.True(second.GetSettings<IApplicationSettings>().EulaConfirmed);
-                Assert.False(new ConfigurationService(new Version(1, 2, 3, 5), temp.Path).GetSettings<IApplicationSettings>().EulaConfirmed);
+                Assert.Equal("Prerelease.txt", second.GetSettings<IApplicationSettings>().AcceptedEula);
+                Assert.Null(new ConfigurationService(new Version(1, 2, 3, 5), temp.Path).GetSettings<IApplicationSettings>().AcceptedEula);
             }
         }
 
@@ -34,7 +34,7 @@ namespace Maps.Tests.Rendario
             using (var temp = new TempFolder())
             {
                 var missing = new ConfigurationService(version, temp.Path);
-                Assert.False(missing.GetSettings<IApplicationSettings>().EulaConfirmed);
+                Assert.Null(missing.GetSettings<IApplicationSettings>().AcceptedEula);
 
                 Directory.CreateDirectory(missing.CurrentVersionAppDataFullPath);
                 File.WriteAllText(missing.SettingsFilePath, "<PerseusSettings><Language>xx");

@@ -20,7 +20,8 @@ using Maps.Plugins.ViewModels;
 namespace Maps.UI.ViewModels.Dialogs
 {
     /// <summary>
-    /// The EULA the user accepts once per program version (kept in the version's application settings).
+    /// The EULA the user accepts once per program version; its file name is kept in the version's
+    /// application settings, so accepting the release EULA does not pass the prerelease one.
     /// ShowDialog returns Yes only when the EULA file exists and the dialog returned true.
     /// </summary>
     public abstract class EulaViewModelBase
@@ -33,7 +34,7 @@ namespace Maps.UI.ViewModels.Dialogs
 
         private static IApplicationSettings Settings => MapsServices.GetService<IConfigurationService>().GetSettings<IApplicationSettings>();
 
-        public static bool IsCurrentVersionEulaConfirmed() => Settings.EulaConfirmed;
+        public static bool IsCurrentVersionEulaConfirmed() => Settings.AcceptedEula == Path.GetFileName(LicenseTermsViewModel.EulaFilePath);
 
         public Result ShowDialog()
         {
@@ -50,7 +51,7 @@ namespace Maps.UI.ViewModels.Dialogs
                 return Result.No;
             }
 
-            Settings.EulaConfirmed = true;
+            Settings.AcceptedEula = EulaFileName;
             return Result.Yes;
         }
     }
