@@ -72,6 +72,7 @@ using WpfTranslationLibrary;
             Common.Services.MapsServices.Current.AddService(LoggingService.LoggingService.Instance);
             Common.Services.MapsServices.Current.AddService(new LoggingServiceAdapter());
             Log.Trace("App Start. Registering Core Services...");
+            PrereleaseTrial.ReadExpirationText(typeof(App).Assembly);
 
             //ViewLookupService
             var viewLookupService = new ViewLookupService();

@@ -18,14 +18,14 @@ namespace Maps.Licensing.Interfaces
 namespace Maps.Licensing
 {
     /// <summary>
-    /// A build is a prerelease when its entry assembly carries AssemblyMetadata("PrereleaseExpiration",
-    /// "yyyy-MM-dd"), fixed when it was built; it expires after that day. An unreadable date counts
-    /// as expired.
+    /// A build is a prerelease when the Maps assembly (handed in by its App, however Maps is started)
+    /// carries AssemblyMetadata("PrereleaseExpiration", "yyyy-MM-dd"), fixed when it was built; it
+    /// expires after that day. An unreadable date counts as expired.
     /// </summary>
     public static class PrereleaseTrial
     {
         internal const string ExpirationKey = "PrereleaseExpiration";
-        private static readonly string expirationText = ReadExpirationText(Assembly.GetEntryAssembly());
+        private static string expirationText;
         private static volatile bool forcedExpiration;
 
         public static bool IsPrereleaseVersion => expirationText != null;
@@ -54,9 +54,9 @@ namespace Maps.Licensing
             return today.Date > lastDay.Date;
         }
 
-        internal static string ReadExpirationText(Assembly assembly)
+        internal static void ReadExpirationText(Assembly program)
         {
-            return assembly?.GetCustomAttributes<AssemblyMetadataAttribute>()
+            expirationText = program.GetCustomAttributes<AssemblyMetadataAttribute>()
                 .FirstOrDefault(a => a.Key == ExpirationKey)?.Value;
         }
     }

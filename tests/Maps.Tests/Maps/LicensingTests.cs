@@ -4,6 +4,9 @@ using Maps.Licensing;
 using Maps.Licensing.Providers;
 using Xunit;
 
+// Stamped as a prerelease Maps build is; the test host, not this assembly, is the entry assembly.
+[assembly: System.Reflection.AssemblyMetadata("PrereleaseExpiration", "9999-12-31")]
+
 namespace Maps.Tests.Maps
 {
     public class LicensingTests
@@ -16,8 +19,11 @@ namespace Maps.Tests.Maps
             Assert.True(PrereleaseTrial.IsExpired("2030-06-14", today));
             Assert.True(PrereleaseTrial.IsExpired("not a date", today));
 
-            // The test host carries no expiry date: not a prerelease, so not expired until forced.
+            // Nothing handed in: not a prerelease. Handed in like Maps' App, the stamp counts
+            // whatever the entry assembly is; not expired until forced.
             Assert.False(PrereleaseTrial.IsPrereleaseVersion);
+            PrereleaseTrial.ReadExpirationText(typeof(LicensingTests).Assembly);
+            Assert.True(PrereleaseTrial.IsPrereleaseVersion);
             Assert.False(PrereleaseTrial.AreWeAnExpiredPrereleaseVersion());
             PrereleaseTrial.ForceExpiration();
             Assert.True(PrereleaseTrial.AreWeAnExpiredPrereleaseVersion());
