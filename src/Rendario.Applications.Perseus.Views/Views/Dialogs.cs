@@ -1,50 +1,64 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Data;
+using System.Windows.Input;
 using Rendario.Applications.Perseus.ViewModels;
 
 namespace Rendario.Applications.Perseus.Views
 {
-    public class AlignmentQuestionView : DialogView
+    public class DialogView : UserControl
+    {
+        public event EventHandler ViewDone;
+
+        protected void Done() => ViewDone?.Invoke(this, EventArgs.Empty);
+
+        protected void Done(object sender, RoutedEventArgs e) => Done();
+
+        protected void DoneIf(bool ok)
+        {
+            if (ok)
+            {
+                Done();
+            }
+        }
+    }
+
+    public partial class AlignmentQuestionView
     {
         public AlignmentQuestionView()
         {
-            Show(Ui.Text("Question"), Answer("1 point", AlignmentQuestionResult.OnePoint), Answer("2 points", AlignmentQuestionResult.TwoPoints),
-                Answer("3 points", AlignmentQuestionResult.ThreePoints), Answer("Cancel", AlignmentQuestionResult.Cancel));
+            InitializeComponent();
         }
 
-        private Button Answer(string text, AlignmentQuestionResult result) => Ui.Button(text, () =>
+        private void Answer_Click(object sender, RoutedEventArgs e)
         {
-            ((AlignmentQuestionViewModel)DataContext).Result = result;
+            ((AlignmentQuestionViewModel)DataContext).Result = (AlignmentQuestionResult)((Button)sender).Tag;
             Done();
-        }, result == AlignmentQuestionResult.TwoPoints, result == AlignmentQuestionResult.Cancel);
+        }
     }
 
-    public class HolderSelectView : DialogView
+    public partial class HolderSelectView
     {
         public HolderSelectView()
         {
-            Show(Ui.Stack(Ui.Label("Sample holder"), Ui.Combo("Holders", "Holder")), Ui.Button("OK", Done, true, true));
+            InitializeComponent();
         }
     }
 
     /// <summary>Imports the chosen project folder; its window is disabled (and cannot close) while the import runs.</summary>
-    public class ImportProjectView : DialogView
+    public partial class ImportProjectView
     {
         public ImportProjectView()
         {
-            Show(Ui.Stack(Ui.Label("Project folder"), Ui.Row(Ui.Edit("ImportProjectFolder"), Ui.Button("Browse...", "BrowseImportFolderCommand"))),
-                Ui.Button("Import", Import, true), Ui.Button("Cancel", Done, false, true));
+            InitializeComponent();
         }
 
-        private void Import()
+        private void Import_Click(object sender, RoutedEventArgs e)
         {
             var viewModel = (ProjectHistoryViewModel)DataContext;
             var window = Window.GetWindow(this);
             EventHandler finished = null;
-            finished = (s, e) =>
+            finished = (s, a) =>
             {
                 viewModel.ImportFinished -= finished;
                 window.IsEnabled = true;
@@ -56,110 +70,109 @@ namespace Rendario.Applications.Perseus.Views
         }
     }
 
-    public class LayerGroupsView : DialogView
+    public partial class LayerGroupsView
     {
         public LayerGroupsView()
         {
-            Show(Ui.List("Items", "SelectedItem"), Ui.Button("New...", "NewGroupCommand"), Ui.Button("OK", "AcceptCommand"), Ui.Button("Cancel", "CancelCommand"));
+            InitializeComponent();
         }
     }
 
-    public class NewProjectView : DialogView
+    public partial class NewProjectView
     {
         public NewProjectView()
         {
-            Show(Ui.Stack(Ui.Label("Project name"), Ui.Edit("NewProjectName")), Ui.Button("Create", () => DoneIf(((ProjectHistoryViewModel)DataContext).CreateProject()), true),
-                Ui.Button("Cancel", Done, false, true));
+            InitializeComponent();
         }
+
+        private void Create_Click(object sender, RoutedEventArgs e) => DoneIf(((ProjectHistoryViewModel)DataContext).CreateProject());
     }
 
-    public class ProjectHistoryView : DialogView
+    public partial class ProjectHistoryView
     {
         public ProjectHistoryView()
         {
-            Show(Ui.Stack(Ui.Label("Projects"), Ui.List("Projects", "SelectedProject")), Ui.Button("Open", () => DoneIf(ViewModel.OpenSelected()), true),
-                Ui.Button("Open file...", () => DoneIf(ViewModel.OpenFile())), Ui.Button("New...", () => DoneThen(ViewModel.NewProjectCommand)),
-                Ui.Button("Import...", () => DoneThen(ViewModel.ImportCommand)), Ui.Button("Close", Done, false, true));
+            InitializeComponent();
         }
 
         private ProjectHistoryViewModel ViewModel => (ProjectHistoryViewModel)DataContext;
 
-        private void DoneThen(System.Windows.Input.ICommand command)
+        private void Open_Click(object sender, RoutedEventArgs e) => DoneIf(ViewModel.OpenSelected());
+
+        private void OpenFile_Click(object sender, RoutedEventArgs e) => DoneIf(ViewModel.OpenFile());
+
+        private void New_Click(object sender, RoutedEventArgs e) => DoneThen(ViewModel.NewProjectCommand);
+
+        private void Import_Click(object sender, RoutedEventArgs e) => DoneThen(ViewModel.ImportCommand);
+
+        private void DoneThen(ICommand command)
         {
             Done();
             command.Execute(null);
         }
     }
 
-    public class ProjectPropertiesView : DialogView
+    public partial class ProjectPropertiesView
     {
         public ProjectPropertiesView()
         {
-            Show(Ui.Stack(Ui.Text("Project.Name"), Ui.Text("Project.FolderPath"), Ui.Text("Project.Created"), Ui.Row(Ui.Label("Layers: "), Ui.Text("LayerCount")),
-                Ui.Row(Ui.Label("Holder: "), Ui.Text("Holder"))), Ui.Button("Holder...", "SelectHolderCommand"), Ui.Button("Close", Done, true, true));
+            InitializeComponent();
         }
     }
 
-    public class TileLayerCreateView : DialogView
+    public partial class TileLayerCreateView
     {
         public TileLayerCreateView()
         {
-            var templates = Ui.Combo("Templates", "SelectedTileSetTemplate");
-            templates.DisplayMemberPath = "Name";
-            Show(Ui.Stack(Ui.Label("Tile set name"), Ui.Edit("TileLayerName"), Ui.Label("Template"), templates),
-                Ui.Button("OK", () => DoneIf(((TileSetCreateViewModel)DataContext).Accept()), true), Ui.Button("Cancel", Done, false, true));
+            InitializeComponent();
         }
+
+        private void Accept_Click(object sender, RoutedEventArgs e) => DoneIf(((TileSetCreateViewModel)DataContext).Accept());
     }
 
-    public class DuplicateProjectView : DialogView
+    public partial class DuplicateProjectView
     {
         public DuplicateProjectView()
         {
-            var copy = Answer("Import a copy", DuplicateProjectSolution.ImportCopy);
-            copy.Bind(IsEnabledProperty, "CanImportCopy", BindingMode.OneWay);
-            Show(Ui.Label("A project of this name is already in the projects folder."), Answer("Open it", DuplicateProjectSolution.OpenExisting), copy,
-                Answer("Cancel", DuplicateProjectSolution.Cancel));
+            InitializeComponent();
         }
 
-        private Button Answer(string text, DuplicateProjectSolution solution) => Ui.Button(text, () =>
+        private void Answer_Click(object sender, RoutedEventArgs e)
         {
-            ((DuplicateProjectViewModel)DataContext).Solution = solution;
+            ((DuplicateProjectViewModel)DataContext).Solution = (DuplicateProjectSolution)((Button)sender).Tag;
             Done();
-        });
+        }
     }
 
-    public class StitchingOptionsView : UserControl
+    public partial class StitchingOptionsView
     {
         public StitchingOptionsView()
         {
-            Content = Ui.Stack(Ui.Label("Stitching profile"), Ui.Combo("Profiles", "Profile"), Ui.Label("Channel"),
-                new ComboBox().Bind(ItemsControl.ItemsSourceProperty, "Channels").Bind(Selector.SelectedIndexProperty, "ChannelIndex", BindingMode.TwoWay));
+            InitializeComponent();
         }
     }
 
-    public class MipOptionsView : UserControl
+    public partial class MipOptionsView
     {
         public MipOptionsView()
         {
-            Content = Ui.Stack(Ui.Row(Ui.Label("Planes: "), Ui.Text("PlaneCount")), Ui.Label("First and last plane"), Ui.Row(Ui.Edit("FirstPlane"), Ui.Edit("LastPlane")),
-                Ui.Label("Name of the new tile set"), Ui.Edit("Name"));
+            InitializeComponent();
         }
     }
 
-    public class ZPlaneSelectView : UserControl
+    public partial class ZPlaneSelectView
     {
         public ZPlaneSelectView()
         {
-            Content = Ui.Stack(Ui.Row(Ui.Label("Planes: "), Ui.Text("PlaneCount")), Ui.Label("Plane (from 0)"), Ui.Edit("PlaneIndex"), Ui.Check("Use all planes", "UseAllPlanes"));
+            InitializeComponent();
         }
     }
 
-    public class SaveImageSelectionView : UserControl
+    public partial class SaveImageSelectionView
     {
         public SaveImageSelectionView()
         {
-            Content = Ui.Stack(Ui.Label("Format"), Ui.Combo("Formats", "Format"), Ui.Label("Width and height (pixels)"), Ui.Row(Ui.Edit("Width"), Ui.Edit("Height")),
-                Ui.Check("Scale bar", "AddScaleBar"));
+            InitializeComponent();
         }
     }
 }
