@@ -4,6 +4,7 @@ using System.Linq;
 using Maps.Plugins.Interfaces.Services;
 using Rendario.Applications.Perseus.Project;
 using Rendario.Common;
+using Rendario.Types;
 using Rendario.Applications.Perseus.Views.Interfaces;
 
 namespace Maps.Plugins.Services
@@ -71,9 +72,21 @@ namespace Maps.Plugins.Services
             this.projectService = projectService;
         }
 
-        public IEnumerable<IVisibleLayer> VisibleLayers =>
-            projectService.CurrentProject?.Layers.OfType<IVisibleLayer>().Where(l => l.Visible).ToList()
-            ?? new List<IVisibleLayer>();
+        /// <summary>What the viewers draw: the visible image layers and every tile that has an image, at its place.</summary>
+        public IEnumerable<IVisibleLayer> VisibleLayers
+        {
+            get
+            {
+                var project = projectService.CurrentProject;
+                var tiles = project?.TileLayers.SelectMany(layer => layer.Tiles.Where(t => t.ImagePath != null).Select(t => new ImageLayer
+                {
+                    ImagePath = t.ImagePath, Position = layer.TileCenter(t),
+                    Size = new SizeLength(layer.TileWidth, layer.TileHeight, LinearUnit.Meters)
+                }));
+                return project?.Layers.OfType<IVisibleLayer>().Where(l => l.Visible).Concat(tiles).ToList()
+                    ?? new List<IVisibleLayer>();
+            }
+        }
     }
 
     public class ViewerService : IViewerService

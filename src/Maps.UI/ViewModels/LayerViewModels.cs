@@ -272,7 +272,8 @@ namespace Maps.UI.ViewModels
 
                 group.Layers.Add(item);
                 SaveProject();
-                SelectedItem = item;
+                SelectedItem = null;
+                item.IsSelected = true;
             }
         }
 

@@ -67,7 +67,7 @@ namespace Maps.UI.Workflows
                 // Three looks; the user is asked to adjust the microscope only before another one.
                 for (var attempt = 1; !FiducialVisible(microscope); attempt++)
                 {
-                    if (attempt == 3)
+                    if (attempt == 3 || !workflow.Running)
                     {
                         return false;
                     }
@@ -120,15 +120,27 @@ namespace Maps.UI.Workflows
         internal void ShowRegistrationDialog(TileLayer layer) => RaiseShowRegistrationDialog(this, layer);
         internal void PromptFiducial(bool retry, string info) => RaiseFiducialPrompt(this, new FiducialPromptEventArgs(retry, info, this));
 
+        // Each start is a run of its own; a run is over once the workflow is ended or started again.
+        private readonly System.Threading.AsyncLocal<int> run = new System.Threading.AsyncLocal<int>();
+        private int runs;
+
+        internal bool Running => run.Value == runs && MapsServices.GetService<IWorkflowService>().CurrentWorkflow == this;
+
         public async void Start()
         {
             // The stepper row shows the steps only at a size other than its initial one.
             var workflows = MapsServices.GetService<IWorkflowService>();
+            run.Value = ++runs;
             workflows.RequestSteppersSize(RequestedWorkflowStepperSize.Minimal);
             try
             {
                 foreach (WorkflowStep step in Steps)
                 {
+                    if (!Running)
+                    {
+                        break;
+                    }
+
                     CurrentStep = step;
                     if (!await step.Run())
                     {
@@ -143,9 +155,12 @@ namespace Maps.UI.Workflows
             }
             finally
             {
-                CurrentStep = null;
-                workflows.RequestSteppersSize(RequestedWorkflowStepperSize.InitialState);
-                workflows.EndWorkflow();
+                if (Running || run.Value == runs && workflows.CurrentWorkflow == null)
+                {
+                    CurrentStep = null;
+                    workflows.RequestSteppersSize(RequestedWorkflowStepperSize.InitialState);
+                    workflows.EndWorkflow();
+                }
             }
         }
 

@@ -38,8 +38,9 @@ namespace Rendario.Applications.Perseus.ViewModels
             var projectService = new MapsServicesNs.ProjectService(ProjectManager);
             foreach (var service in new object[] { configuration, layoutService, new DispatcherService(), MessageService, new ViewerService(),
                 new UIPluginContainer(PerseusApplication.PluginContainer), new MenuPluginContainer(PerseusApplication.PluginContainer),
-                new TileLayerCreationService(), projectService, new LayersOnStage(ProjectManager), new MapsServicesNs.ViewerSuspendService(),
-                new Maps.Plugins.Views.Services.DispatcherService(), new Maps.LoggingService.LoggingServiceAdapter() })
+                new TileLayerCreationService(), projectService, new MapsServicesNs.LayersManagerService(projectService),
+                new MapsServicesNs.ViewerSuspendService(), new Maps.Plugins.Views.Services.DispatcherService(),
+                new Maps.LoggingService.LoggingServiceAdapter() })
             {
                 services.AddService(service);
             }
@@ -195,37 +196,6 @@ namespace Rendario.Applications.Perseus.ViewModels
         {
             LiveImagingViewModel.StopLiveImaging();
             configuration.Save();
-        }
-    }
-
-    /// <summary>What the viewers draw: the project's visible image layers and every tile that has an image, at its place.</summary>
-    public class LayersOnStage : Maps.Plugins.Interfaces.Services.ILayersManagerService
-    {
-        private readonly IProjectManager projectManager;
-
-        public LayersOnStage(IProjectManager projectManager)
-        {
-            this.projectManager = projectManager;
-        }
-
-        public IEnumerable<IVisibleLayer> VisibleLayers
-        {
-            get
-            {
-                var project = projectManager.CurrentProject;
-                if (project == null)
-                {
-                    return new List<IVisibleLayer>();
-                }
-
-                var tiles = project.TileLayers.SelectMany(layer => layer.Tiles.Where(t => t.ImagePath != null).Select(t =>
-                {
-                    var r = LayerGeometry.TileBounds(layer, t);
-                    return new ImageLayer { ImagePath = t.ImagePath,
-                        Position = new PointD(r.X + r.Width / 2, r.Y + r.Height / 2), Size = new SizeLength(r.Width, r.Height, LinearUnit.Meters) };
-                }));
-                return project.ImageLayers.Where(l => l.Visible).Concat(tiles).ToList();
-            }
         }
     }
 }

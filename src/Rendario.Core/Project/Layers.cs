@@ -85,6 +85,10 @@ namespace Rendario.Applications.Perseus.Project
         public string RegistrationProfile { get; set; }
 
         public int RegistrationChannelIndex { get; set; } = -1;
+
+        /// <summary>A registered tile sits at its position, any other at its grid cell (the origin is the centre of tile 0,0).</summary>
+        public PointD TileCenter(Tile tile) => tile.Registered ? tile.Position
+            : new PointD(Origin.X + tile.Column * TileWidth * (1 - HorizontalOverlap), Origin.Y + tile.Row * TileHeight * (1 - VerticalOverlap));
     }
 
     public class TileLayerSelection

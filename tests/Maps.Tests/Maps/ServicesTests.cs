@@ -4,6 +4,9 @@ using System.ComponentModel;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Interfaces.Workflow;
 using Maps.Plugins.Services;
+using Maps.Tests.Rendario;
+using Rendario.Applications.Perseus.Project;
+using Rendario.Types;
 using Xunit;
 
 namespace Maps.Tests.Maps
@@ -93,6 +96,22 @@ namespace Maps.Tests.Maps
             Assert.Equal(1, workflow.Starts);
             Assert.Null(service.CurrentWorkflow);
             Assert.Equal(new[] { "started", "panel Full", "stepper Large", "ended" }, events);
+        }
+
+        [Fact]
+        public void ViewersDrawEachTileThatHasAnImageAtItsBounds()
+        {
+            using (var temp = new TempFolder())
+            {
+                var manager = new ProjectManager(temp.Path);
+                var tiles = new TileLayer { TileWidth = 2, TileHeight = 1, HorizontalOverlap = 0.1, Origin = new PointD(5, 7) };
+                tiles.Tiles.Add(new Tile { Row = 0, Column = 1, ImagePath = "t.tif" });
+                tiles.Tiles.Add(new Tile { Row = 1, Column = 0 });
+                manager.CreateProject("P").TileLayers.Add(tiles);
+
+                var layer = Assert.Single(new LayersManagerService(new ProjectService(manager)).VisibleLayers);
+                Assert.Equal(("t.tif", 6.8, 7.0, 2.0, 1.0), (layer.ImagePath, layer.Position.X, layer.Position.Y, layer.Size.Width, layer.Size.Height));
+            }
         }
     }
 }
