@@ -515,6 +515,7 @@ namespace Maps
     private void ProjectManager_ProjectLoadEnd(object sender, ProjectLoadEndEventArgs e)
     {
       dispatcherService.BeginInvoke((Action) (() => UpdateViewerDockPanel()));
+      dispatcherService.BeginInvoke((Action) (() => ProjectName.Text = e.Project?.Name));
     }
 
     private void ShowDuplicateProjectDialog(DuplicateProjectEventArgs e)
@@ -844,33 +845,36 @@ namespace Maps
       UpdateLayout();
     }
 
+    // The Z-stack and manual-alignment layouts hide the main viewer and show the mini viewer.
+    private ViewerControl ShownViewer => ViewerControl.IsVisible ? ViewerControl : MiniViewerControl;
+
     private void ViewModelBase_ScreenshotRequested(object sender, ScreenshotRequestEventArgs e)
     {
       // A zero-sized viewer gets a warning. A viewer with a size that is not visible returns
       // without a bitmap and without a message.
-      if (ViewerControl.ActualWidth <= 0 || ViewerControl.ActualHeight <= 0)
+      if (ShownViewer.ActualWidth <= 0 || ShownViewer.ActualHeight <= 0)
       {
         MessageBoxDialog.Show(this, "The canvas is not viewable so no screenshot will be taken.", "No Screenshot",
           ButtonPreset.OkOnly, DialogIcon.Warning);
         return;
       }
 
-      if (ViewerControl.IsVisible)
+      if (ShownViewer.IsVisible)
       {
-        e.Bitmap = ViewerControl.TakeScreenshot();
+        e.Bitmap = ShownViewer.TakeScreenshot();
       }
     }
 
     private void ViewModelBase_RequestSaveSelection(object sender, SaveSelectionRequestEventArgs args)
     {
-      if (ViewerControl.IsVisible)
+      if (ShownViewer.IsVisible)
       {
         BackgroundProcess saver;
         // PflScaleTiff uses the area saver directly on the viewer; every other format is written
         // tile by tile.
         if (args.FileFormat == ImageFormat.PflScaleTiff)
         {
-          saver = new AreaSelectionTiffSaver(ViewerControl, args);
+          saver = new AreaSelectionTiffSaver(ShownViewer, args);
         }
         else
         {
@@ -880,7 +884,7 @@ namespace Maps
         var saveDialog = MapsServices.GetService<IDialogFactoryService>().CreateProgressDialog("Save",
           "Saving to " + Path.GetFileName(args.Filename));
         // Cancelling the progress dialog cancels the saver. The dialog opens when the saver starts
-        // and closes when it finishes, and the notification is shown even after a cancel.
+        // and closes when it finishes; the file is reported saved only when it was written.
         saveDialog.CancellationToken.Register(() => saver.Cancel());
 
         saver.Started += (e, o) => { saveDialog.ShowDialog(); };
@@ -889,7 +893,15 @@ namespace Maps
         saver.Finished += (e, o) =>
         {
           saveDialog.Close();
-          viewModel.MainMenuViewModel.ShowImageSavedNotification(args.Filename);
+          if (o.Error != null)
+          {
+            dialogService.ShowMessage("Save", "The image could not be saved: " + o.Error.Message, ButtonPreset.OkOnly,
+              DialogIcon.Error);
+          }
+          else if (!o.Cancelled)
+          {
+            viewModel.MainMenuViewModel.ShowImageSavedNotification(args.Filename);
+          }
         };
 
         saver.Run();
@@ -900,12 +912,12 @@ namespace Maps
     {
       // Fixed tiles of 512 by 512 pixels. The scale bar flag is passed inverted to the enumerator.
       var tileSize = new System.Drawing.Size(512, 512);
-      var enumerator = ViewerControl.EnumerateSelection(args.Area, args.Filename, args.TargetSize, tileSize,
+      var enumerator = ShownViewer.EnumerateSelection(args.Area, args.Filename, args.TargetSize, tileSize,
         !args.AddScaleBar);
       var newTransform =
         ViewportTransform.CreateFromStageArea(args.Area.Location, args.Area.Size, args.Area.ViewerRotation,
-          ViewerControl.ViewportTransform.StageR, args.TargetSize);
-      var finalDpi = ViewerControl.ConvertViewToStageDpi(args.TargetSize, newTransform);
+          ShownViewer.ViewportTransform.StageR, args.TargetSize);
+      var finalDpi = ShownViewer.ConvertViewToStageDpi(args.TargetSize, newTransform);
       return new AreaSelectionTiledTiffSaver(enumerator, tileSize, args.TargetSize, finalDpi, args.Filename);
     }
 
@@ -1060,9 +1072,10 @@ namespace Maps
           }
           finally
           {
-            // The stop request runs in finally, so jobs are stopped whether or not the message box
-            // could be shown.
+            // The stop request runs in finally, so jobs are stopped and Maps closes whether or not
+            // the message box could be shown.
             await viewModel.RequestForStopAsync();
+            AppClose();
           }
         }
         else
