@@ -301,7 +301,8 @@ namespace Maps.UI.ViewModels
 
                 group.Layers.Add(item);
                 SaveProject();
-                SelectedItem = item;
+                SelectedItem = null;
+                item.IsSelected = true;
             }
         }
 
