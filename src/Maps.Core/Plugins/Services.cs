@@ -72,7 +72,8 @@ namespace Maps.Plugins.Services
         }
 
         public IEnumerable<IVisibleLayer> VisibleLayers =>
-            projectService.CurrentProject?.Layers.OfType<IVisibleLayer>().Where(l => l.Visible).ToList()
+            projectService.CurrentProject?.Layers.OfType<IVisibleLayer>().Where(l => l.Visible)
+                .Concat(projectService.CurrentProject.TileLayers.SelectMany(l => l.TileImages())).ToList()
             ?? new List<IVisibleLayer>();
     }
 

@@ -14,6 +14,7 @@ using System.Windows.Media.Imaging;
 using Rendario.Applications.Common;
 using Rendario.Applications.Perseus.App;
 using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Interfaces.Registration;
 using Rendario.Applications.Perseus.Project;
 using Rendario.Types;
 using Maps.Common.Services;
@@ -46,6 +47,7 @@ namespace Maps.UI.ViewModels
             ReportStartup("Loading plug-ins...");
             var services = MapsServices.Current;
             PerseusApplication = new PerseusApplication(services, startOfflineViewer);
+            services.GetService<RegistrationService>().ReadPixels = Views.Utilities.TilePixels.Read;
             var projectService = new ProjectService(services.GetService<IProjectManager>());
             var workflowService = new WorkflowService();
             foreach (var service in new object[]

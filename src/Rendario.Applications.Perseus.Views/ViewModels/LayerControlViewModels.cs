@@ -88,14 +88,14 @@ namespace Rendario.Applications.Perseus.ViewModels.LayerControlViewModels
 
         public void EnqueueForStitching(TileLayer tileLayer, int planeIndex, TileLayerSelection selection, bool useAllPlanes)
         {
-            Queue(tileLayer, Settings?.StitchingPreset, -1);
+            Queue(tileLayer, Settings?.StitchingPreset, -1, useAllPlanes ? -1 : planeIndex, selection?.Tiles);
         }
 
-        private void Queue(TileLayer tileLayer, StitchingProfile profile, int channelIndex)
+        private void Queue(TileLayer tileLayer, StitchingProfile profile, int channelIndex, int planeIndex = 0, IList<Tile> tiles = null)
         {
             try
             {
-                application.ServiceContainer.GetService<IRegistrationService>().QueueRegistrationTiles(tileLayer, profile, channelIndex);
+                application.ServiceContainer.GetService<IRegistrationService>().QueueRegistrationTiles(tileLayer, profile, channelIndex, planeIndex, tiles);
             }
             catch (InvalidOperationException ex)
             {

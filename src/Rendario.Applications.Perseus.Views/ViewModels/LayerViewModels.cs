@@ -34,8 +34,7 @@ namespace Rendario.Applications.Perseus.ViewModels
         /// <summary>A registered tile sits at its position, any other at its grid cell (the origin is the centre of tile 0,0).</summary>
         public static Rect TileBounds(TileLayer layer, Tile tile)
         {
-            var centre = tile.Registered ? tile.Position : new PointD(layer.Origin.X + tile.Column * layer.TileWidth * (1 - layer.HorizontalOverlap),
-                layer.Origin.Y + tile.Row * layer.TileHeight * (1 - layer.VerticalOverlap));
+            var centre = layer.CenterOf(tile);
             return new Rect(centre.X - layer.TileWidth / 2, centre.Y - layer.TileHeight / 2, layer.TileWidth, layer.TileHeight);
         }
     }

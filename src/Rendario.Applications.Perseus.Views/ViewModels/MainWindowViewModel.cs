@@ -10,6 +10,7 @@ using Maps.Common.Services;
 using Rendario.Applications.Perseus.App;
 using Rendario.Applications.Perseus.Configuration;
 using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Interfaces.Registration;
 using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
 using Rendario.Applications.Perseus.Plugin.Services;
 using Rendario.Applications.Perseus.Project;
@@ -31,6 +32,7 @@ namespace Rendario.Applications.Perseus.ViewModels
         {
             var services = MapsServices.Current;
             PerseusApplication = new PerseusApplication(services, false);
+            services.GetService<RegistrationService>().ReadPixels = Maps.UI.Views.Utilities.TilePixels.Read;
             ProjectManager = services.GetService<IProjectManager>();
             configuration = new ConfigurationService(PerseusApplicationVersionHelper.GetVersion());
             layoutService = new LayoutService(this);
@@ -38,7 +40,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             var projectService = new MapsServicesNs.ProjectService(ProjectManager);
             foreach (var service in new object[] { configuration, layoutService, new DispatcherService(), MessageService, new ViewerService(),
                 new UIPluginContainer(PerseusApplication.PluginContainer), new MenuPluginContainer(PerseusApplication.PluginContainer),
-                new TileLayerCreationService(), projectService, new LayersOnStage(ProjectManager), new MapsServicesNs.ViewerSuspendService(),
+                new TileLayerCreationService(), projectService, new MapsServicesNs.LayersManagerService(projectService), new MapsServicesNs.ViewerSuspendService(),
                 new Maps.Plugins.Views.Services.DispatcherService(), new Maps.LoggingService.LoggingServiceAdapter() })
             {
                 services.AddService(service);
@@ -195,37 +197,6 @@ namespace Rendario.Applications.Perseus.ViewModels
         {
             LiveImagingViewModel.StopLiveImaging();
             configuration.Save();
-        }
-    }
-
-    /// <summary>What the viewers draw: the project's visible image layers and every tile that has an image, at its place.</summary>
-    public class LayersOnStage : Maps.Plugins.Interfaces.Services.ILayersManagerService
-    {
-        private readonly IProjectManager projectManager;
-
-        public LayersOnStage(IProjectManager projectManager)
-        {
-            this.projectManager = projectManager;
-        }
-
-        public IEnumerable<IVisibleLayer> VisibleLayers
-        {
-            get
-            {
-                var project = projectManager.CurrentProject;
-                if (project == null)
-                {
-                    return new List<IVisibleLayer>();
-                }
-
-                var tiles = project.TileLayers.SelectMany(layer => layer.Tiles.Where(t => t.ImagePath != null).Select(t =>
-                {
-                    var r = LayerGeometry.TileBounds(layer, t);
-                    return new ImageLayer { ImagePath = t.ImagePath,
-                        Position = new PointD(r.X + r.Width / 2, r.Y + r.Height / 2), Size = new SizeLength(r.Width, r.Height, LinearUnit.Meters) };
-                }));
-                return project.ImageLayers.Where(l => l.Visible).Concat(tiles).ToList();
-            }
         }
     }
 }

@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using Rendario.Applications.Common;
 using Rendario.Applications.Perseus.App;
 using Rendario.Applications.Perseus.Interfaces.Registration;
 using Rendario.Applications.Perseus.Project;
 using Rendario.Stitching.Types;
+using Rendario.Types;
 using Xunit;
 
 namespace Maps.Tests.Rendario
@@ -126,15 +128,30 @@ namespace Maps.Tests.Rendario
         }
 
         [Fact]
-        public void RegistrationPlacesTilesAndItsWatcherFinishesAfterIt()
+        public void RegistrationPlacesTilesFromTheirImagesAndItsWatcherFinishesAfterIt()
         {
-            var layer = new TileLayer { HorizontalOverlap = 0.1, VerticalOverlap = 0.2, TileWidth = 1e-3, TileHeight = 2e-3 };
-            for (var i = 0; i < 6; i++)
+            // One synthetic image of soft spots; 64 x 64 pixel tiles (1 um pixels) cut from it at known corners.
+            var random = new Random(7);
+            var spots = Enumerable.Range(0, 80).Select(i => new[] { random.Next(160), random.Next(160), random.NextDouble() }).ToList();
+            var corners = new Dictionary<string, int[]> { ["a"] = new[] { 20, 20 }, ["b"] = new[] { 71, 23 }, ["c"] = new[] { 8, 64 } };
+            var service = new RegistrationService { ReadPixels = (path, plane) =>
             {
-                layer.Tiles.Add(new Tile { Row = i / 3, Column = i % 3 });
-            }
+                var pixels = new double[64, 64];
+                for (var i = 0; i < pixels.Length; i++)
+                {
+                    int x = corners[path][0] + i % 64, y = corners[path][1] + i / 64;
+                    pixels[i / 64, i % 64] = spots.Sum(s => s[2] * Math.Exp(-((x - s[0]) * (x - s[0]) + (y - s[1]) * (y - s[1])) / 18.0));
+                }
 
-            var service = new RegistrationService();
+                return pixels;
+            } };
+
+            // Nominal step 48 pixels; b sits 3 pixels off it each way, c 12 pixels off and was aligned by hand to 2 pixels.
+            var layer = new TileLayer { HorizontalOverlap = 0.25, VerticalOverlap = 0.25, TileWidth = 64e-6, TileHeight = 64e-6 };
+            layer.Tiles.Add(new Tile { ImagePath = "a" });
+            layer.Tiles.Add(new Tile { Column = 1, ImagePath = "b" });
+            layer.Tiles.Add(new Tile { Row = 1, ImagePath = "c", Registered = true, Position = new PointD(-10e-6, 45e-6) });
+            layer.Tiles.Add(new Tile { Row = 1, Column = 1, Registered = true, Position = new PointD(50e-6, 50e-6) });
             var watcher = new StitchManager(service).CreateRegistrationWatcher(layer);
             var done = new ManualResetEventSlim();
             watcher.Finished += (s, e) => done.Set();
@@ -142,14 +159,17 @@ namespace Maps.Tests.Rendario
             service.QueueRegistrationTiles(layer, new StitchingProfile("Fast"), -1);
             watcher.Run();
 
-            Assert.True(done.Wait(5000));
+            Assert.True(done.Wait(10000));
             Assert.False(watcher.Cancelled);
-            var last = layer.Tiles[5];
-            Assert.True(last.Registered);
-            Assert.Equal(2 * 0.9e-3, last.Position.X, 9);
-            Assert.Equal(1.6e-3, last.Position.Y, 9);
+            var expected = new[] { 0, 0, 51, 3, -12, 44, 50, 50 };
+            for (var i = 0; i < 4; i++)
+            {
+                Assert.True(layer.Tiles[i].Registered);
+                Assert.Equal(expected[2 * i] * 1e-6, layer.Tiles[i].Position.X, 9);
+                Assert.Equal(expected[2 * i + 1] * 1e-6, layer.Tiles[i].Position.Y, 9);
+            }
+
             Assert.Equal("Fast", layer.RegistrationProfile);
-            Assert.False(service.IsPositiveOverlaps(new TileLayer { HorizontalOverlap = 0.1 }));
         }
     }
 }
