@@ -87,12 +87,14 @@ namespace Rendario.Applications.Perseus.Project
         public int RegistrationChannelIndex { get; set; } = -1;
 
         /// <summary>A registered or aligned tile's position, any other tile's grid cell.</summary>
-        public PointD CenterOf(Tile tile) => tile.Registered ? tile.Position
-            : new PointD(Origin.X + tile.Column * TileWidth * (1 - HorizontalOverlap), Origin.Y + tile.Row * TileHeight * (1 - VerticalOverlap));
+        public PointD CenterOf(Tile tile) => tile.Registered ? tile.Position : new PointD(
+            Origin.X + tile.Column * TileWidth * (1 - HorizontalOverlap), Origin.Y + tile.Row * TileHeight * (1 - VerticalOverlap));
 
         /// <summary>The tiles that have an image, as the image layers a viewer draws.</summary>
-        public IEnumerable<ImageLayer> TileImages() => Tiles.Where(t => t.ImagePath != null)
-            .Select(t => new ImageLayer { ImagePath = t.ImagePath, Position = CenterOf(t), Size = new SizeLength(TileWidth, TileHeight, LinearUnit.Meters) });
+        public IEnumerable<ImageLayer> TileImages() => Tiles.Where(t => t.ImagePath != null).Select(t => new ImageLayer
+        {
+            ImagePath = t.ImagePath, Position = CenterOf(t), Size = new SizeLength(TileWidth, TileHeight, LinearUnit.Meters)
+        });
     }
 
     public class TileLayerSelection

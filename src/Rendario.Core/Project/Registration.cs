@@ -19,7 +19,8 @@ namespace Rendario.Applications.Perseus.Interfaces.Registration
         /// Queues a registration job for the layer; channelIndex -1 means the layer's reference channel, planeIndex -1 all planes,
         /// tiles null all tiles.
         /// </summary>
-        void QueueRegistrationTiles(TileLayer tileLayer, StitchingProfile profile, int channelIndex, int planeIndex = 0, IList<Tile> tiles = null);
+        void QueueRegistrationTiles(TileLayer tileLayer, StitchingProfile profile, int channelIndex, int planeIndex = 0,
+            IList<Tile> tiles = null);
     }
 
     /// <summary>
@@ -69,7 +70,9 @@ namespace Rendario.Applications.Perseus.Interfaces.Registration
                     cancellationToken.ThrowIfCancellationRequested();
                     var a = layer.Tiles[i];
                     var image = Read(a);
-                    foreach (var b in layer.Tiles.Where(t => image != null && (t.Row == a.Row && t.Column == a.Column + 1 || t.Column == a.Column && t.Row == a.Row + 1)))
+                    var neighbours = layer.Tiles.Where(t => t.Row == a.Row && t.Column == a.Column + 1
+                        || t.Column == a.Column && t.Row == a.Row + 1);
+                    foreach (var b in image == null ? new Tile[0] : neighbours)
                     {
                         var shift = Shift(image, Read(b), start[b].X - start[a].X, start[b].Y - start[a].Y);
                         if (shift != null)
@@ -89,11 +92,13 @@ namespace Rendario.Applications.Perseus.Interfaces.Registration
                     while (queue.Count > 0)
                     {
                         var a = queue.Dequeue();
-                        foreach (var link in links.Where(l => l.Item1 == a && !placed.ContainsKey(l.Item2) || l.Item2 == a && !placed.ContainsKey(l.Item1)))
+                        foreach (var link in links.Where(l => l.Item1 == a && !placed.ContainsKey(l.Item2)
+                            || l.Item2 == a && !placed.ContainsKey(l.Item1)))
                         {
                             var b = link.Item1 == a ? link.Item2 : link.Item1;
                             var sign = link.Item1 == a ? 1 : -1;
-                            placed[b] = Tiles.Contains(b) ? new PointD(placed[a].X + sign * link.Item3.X, placed[a].Y + sign * link.Item3.Y) : start[b];
+                            placed[b] = Tiles.Contains(b)
+                                ? new PointD(placed[a].X + sign * link.Item3.X, placed[a].Y + sign * link.Item3.Y) : start[b];
                             queue.Enqueue(b);
                         }
                     }
@@ -162,7 +167,10 @@ namespace Rendario.Applications.Perseus.Interfaces.Registration
             return Match(a, b, ref dx, ref dy, radius) < MinCorrelation ? (PointD?)null : new PointD(dx * sizeX, dy * sizeY);
         }
 
-        /// <summary>Moves (dx, dy), the place of b's corner in a, to the shift within radius whose overlap correlates best; returns that correlation.</summary>
+        /// <summary>
+        /// Moves (dx, dy), the place of b's corner in a, to the shift within radius whose overlap correlates best;
+        /// returns that correlation.
+        /// </summary>
         private static double Match(double[,] a, double[,] b, ref int dx, ref int dy, int radius)
         {
             var minArea = Overlap(a, b, dx, dy) / 2;
@@ -188,7 +196,8 @@ namespace Rendario.Applications.Perseus.Interfaces.Registration
         }
 
         private static int Overlap(double[,] a, double[,] b, int dx, int dy) =>
-            Math.Max(0, Math.Min(a.GetLength(1), dx + b.GetLength(1)) - Math.Max(0, dx)) * Math.Max(0, Math.Min(a.GetLength(0), dy + b.GetLength(0)) - Math.Max(0, dy));
+            Math.Max(0, Math.Min(a.GetLength(1), dx + b.GetLength(1)) - Math.Max(0, dx))
+            * Math.Max(0, Math.Min(a.GetLength(0), dy + b.GetLength(0)) - Math.Max(0, dy));
 
         private static double Correlation(double[,] a, double[,] b, int dx, int dy)
         {
@@ -239,10 +248,11 @@ namespace Rendario.Applications.Perseus.Interfaces.Registration
             return tileLayer.HorizontalOverlap > 0 && tileLayer.VerticalOverlap > 0;
         }
 
-        /// <summary>Reads a tile image's grey pixels [row, column] for a plane (-1: the brightest over all); given by the program.</summary>
+        /// <summary>Reads a tile image's grey pixels [row, column] in a plane (-1: the brightest over all); set by the program.</summary>
         public Func<string, int, double[,]> ReadPixels { get; set; }
 
-        public void QueueRegistrationTiles(TileLayer tileLayer, StitchingProfile profile, int channelIndex, int planeIndex = 0, IList<Tile> tiles = null)
+        public void QueueRegistrationTiles(TileLayer tileLayer, StitchingProfile profile, int channelIndex, int planeIndex = 0,
+            IList<Tile> tiles = null)
         {
             if (!IsPositiveOverlaps(tileLayer))
             {

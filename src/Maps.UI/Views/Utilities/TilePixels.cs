@@ -5,7 +5,7 @@ using System.Windows.Media.Imaging;
 
 namespace Maps.UI.Views.Utilities
 {
-    /// <summary>Decodes a tile image for the registration job: its grey pixels [row, column] in one plane, or for plane -1 the brightest over all.</summary>
+    /// <summary>Decodes a tile image for the registration job: its grey pixels [row, column] in a plane, or for -1 the brightest over all.</summary>
     public static class TilePixels
     {
         public static double[,] Read(string path, int planeIndex)
