@@ -73,20 +73,10 @@ namespace Maps.Plugins.Services
         }
 
         /// <summary>What the viewers draw: the visible image layers and every tile that has an image, at its place.</summary>
-        public IEnumerable<IVisibleLayer> VisibleLayers
-        {
-            get
-            {
-                var project = projectService.CurrentProject;
-                var tiles = project?.TileLayers.SelectMany(layer => layer.Tiles.Where(t => t.ImagePath != null).Select(t => new ImageLayer
-                {
-                    ImagePath = t.ImagePath, Color = layer.Color, Position = layer.TileCenter(t),
-                    Size = new SizeLength(layer.TileWidth, layer.TileHeight, LinearUnit.Meters)
-                }));
-                return project?.Layers.OfType<IVisibleLayer>().Where(l => l.Visible).Concat(tiles).ToList()
-                    ?? new List<IVisibleLayer>();
-            }
-        }
+        public IEnumerable<IVisibleLayer> VisibleLayers =>
+            projectService.CurrentProject?.Layers.OfType<IVisibleLayer>().Where(l => l.Visible)
+                .Concat(projectService.CurrentProject.TileLayers.SelectMany(l => l.TileImages())).ToList()
+            ?? new List<IVisibleLayer>();
     }
 
     public class ViewerService : IViewerService

@@ -10,6 +10,7 @@ using Maps.Common.Services;
 using Rendario.Applications.Perseus.App;
 using Rendario.Applications.Perseus.Configuration;
 using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Interfaces.Registration;
 using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
 using Rendario.Applications.Perseus.Plugin.Services;
 using Rendario.Applications.Perseus.Project;
@@ -31,6 +32,7 @@ namespace Rendario.Applications.Perseus.ViewModels
         {
             var services = MapsServices.Current;
             PerseusApplication = new PerseusApplication(services, false);
+            services.GetService<RegistrationService>().ReadPixels = Maps.UI.Views.Utilities.TilePixels.Read;
             ProjectManager = services.GetService<IProjectManager>();
             configuration = new ConfigurationService(PerseusApplicationVersionHelper.GetVersion());
             layoutService = new LayoutService(this);

@@ -124,6 +124,12 @@ namespace Rendario.Applications.Perseus.Project
         /// <summary>A registered tile sits at its position, any other at its grid cell (the origin is the centre of tile 0,0).</summary>
         public PointD TileCenter(Tile tile) => tile.Registered ? tile.Position
             : new PointD(Origin.X + tile.Column * TileWidth * (1 - HorizontalOverlap), Origin.Y + tile.Row * TileHeight * (1 - VerticalOverlap));
+
+        /// <summary>The tiles that have an image, as the image layers a viewer draws, in the tile set's color.</summary>
+        public IEnumerable<ImageLayer> TileImages() => Tiles.Where(t => t.ImagePath != null).Select(t => new ImageLayer
+        {
+            ImagePath = t.ImagePath, Color = Color, Position = TileCenter(t), Size = new SizeLength(TileWidth, TileHeight, LinearUnit.Meters)
+        });
     }
 
     public class TileLayerSelection
