@@ -2,8 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Controls;
 using System.Windows.Input;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 using Maps.Plugins.ViewModels;
@@ -17,31 +15,20 @@ namespace Maps.Plugins.Views.Services.DialogFactoryService.Dialogs
     /// The result is the pressed button's; closing the window gives Cancel; a content that closes the dialog
     /// itself gives its IDialogResultAware.DialogResult (Ok without it).
     /// </summary>
-    internal class DialogHost : TranslationModal, ICloseableView
+    internal partial class DialogHost : TranslationModal, ICloseableView
     {
         private const string AutomationPrefix = "MapsUIMapsUIIdentifiersDialog";
-        private readonly StackPanel buttonRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(8) };
         private readonly bool canClose;
         private bool closingAllowed;
         private bool isClosed;
 
         public DialogHost(string title, object content, object contentViewModel, bool canClose)
         {
+            InitializeComponent();
             this.canClose = canClose;
             ContentViewModel = contentViewModel;
             Title = TitleText.FromKey(title);
-            SizeToContent = SizeToContent.WidthAndHeight;
-            MinWidth = 320;
-            MaxWidth = SystemParameters.WorkArea.Width;
-            MaxHeight = SystemParameters.WorkArea.Height;
-            ShowInTaskbar = false;
-            var panel = new DockPanel();
-            DockPanel.SetDock(buttonRow, Dock.Bottom);
-            panel.Children.Add(buttonRow);
-            panel.Children.Add(new ContentPresenter { Content = content, Margin = new Thickness(8) });
-            Content = panel;
-            Closing += OnClosing;
-            Closed += (s, e) => isClosed = true;
+            Body.Content = content;
         }
 
         public object ContentViewModel { get; }
@@ -49,20 +36,19 @@ namespace Maps.Plugins.Views.Services.DialogFactoryService.Dialogs
 
         public HorizontalAlignment ButtonAlignment
         {
-            get { return buttonRow.HorizontalAlignment; }
-            set { buttonRow.HorizontalAlignment = value; }
+            get { return ButtonRow.HorizontalAlignment; }
+            set { ButtonRow.HorizontalAlignment = value; }
         }
 
         public void AddButton(string text, ICommand command, Result? result, bool isDefault, bool isCancel, bool closes, string toolTip, string automationId)
         {
-            var button = new Button
+            ButtonRow.Items.Add(new DialogButton
             {
-                Content = text,
+                Text = text,
                 IsDefault = isDefault,
                 IsCancel = isCancel,
-                MinWidth = 80,
-                Margin = new Thickness(4, 0, 4, 0),
                 ToolTip = toolTip,
+                AutomationId = automationId,
                 Command = new UiRelayCommand(
                     p =>
                     {
@@ -78,13 +64,7 @@ namespace Maps.Plugins.Views.Services.DialogFactoryService.Dialogs
                         }
                     },
                     p => command == null || command.CanExecute(p)),
-            };
-            if (!string.IsNullOrEmpty(automationId))
-            {
-                AutomationProperties.SetAutomationId(button, automationId);
-            }
-
-            buttonRow.Children.Add(button);
+            });
         }
 
         public void AddPresetButtons(ButtonPreset preset)
@@ -192,6 +172,22 @@ namespace Maps.Plugins.Views.Services.DialogFactoryService.Dialogs
                 e.Cancel = true;
             }
         }
+
+        private void OnClosed(object sender, EventArgs e)
+        {
+            isClosed = true;
+        }
+    }
+
+    /// <summary>A button of the DialogHost's button row.</summary>
+    internal class DialogButton
+    {
+        public string Text { get; set; }
+        public ICommand Command { get; set; }
+        public bool IsDefault { get; set; }
+        public bool IsCancel { get; set; }
+        public string ToolTip { get; set; }
+        public string AutomationId { get; set; }
     }
 
     /// <summary>A preset's buttons from left to right: the first is the default button, the last the cancel button.</summary>

@@ -4,8 +4,6 @@ using System.Drawing;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media.Imaging;
@@ -19,7 +17,6 @@ using Maps.Plugins.Services;
 using Maps.Plugins.ViewModels;
 using Maps.Plugins.ViewModels.Interfaces;
 using Maps.Plugins.Views.Services.DialogFactoryService.Dialogs;
-using Image = System.Windows.Controls.Image;
 
 namespace Maps.Plugins.Views.Services.DialogService
 {
@@ -28,13 +25,13 @@ namespace Maps.Plugins.Views.Services.DialogService
     {
         public Result ShowMessage(string title, string message, ButtonPreset buttons, DialogIcon icon)
         {
-            return Show(title, () => MessageContent(message, icon, null), null, true, buttons, HorizontalAlignment.Right, false);
+            return Show(title, () => new MessageView(message, icon, null), null, true, buttons, HorizontalAlignment.Right, false);
         }
 
         public void ShowUnexpectedError(string message, Exception exception, bool topmost)
         {
             var text = exception == null ? message : message + Environment.NewLine + Environment.NewLine + exception.Message;
-            Show("Unexpected Error", () => MessageContent(text, DialogIcon.Error, exception), null, true, ButtonPreset.OkOnly, HorizontalAlignment.Right, topmost);
+            Show("Unexpected Error", () => new MessageView(text, DialogIcon.Error, exception), null, true, ButtonPreset.OkOnly, HorizontalAlignment.Right, topmost);
         }
 
         /// <summary>A content that can close itself (IViewAware) gets no buttons; any other gets OK and Cancel.</summary>
@@ -76,29 +73,6 @@ namespace Maps.Plugins.Views.Services.DialogService
             }
 
             return (object)view ?? viewModel;
-        }
-
-        private static UIElement MessageContent(string message, DialogIcon icon, Exception details)
-        {
-            var panel = new DockPanel { MaxWidth = 560 };
-            if (details != null)
-            {
-                var box = new TextBox { Text = details.ToString(), IsReadOnly = true, MaxHeight = 240, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-                var expander = new Expander { Header = "Details", Margin = new Thickness(0, 8, 0, 0), Content = box };
-                DockPanel.SetDock(expander, Dock.Bottom);
-                panel.Children.Add(expander);
-            }
-
-            var systemIcon = icon == DialogIcon.Error ? SystemIcons.Error : icon == DialogIcon.Warning ? SystemIcons.Warning
-                : icon == DialogIcon.Question ? SystemIcons.Question : icon == DialogIcon.Information ? SystemIcons.Information : null;
-            if (systemIcon != null)
-            {
-                var source = Imaging.CreateBitmapSourceFromHIcon(systemIcon.Handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
-                panel.Children.Add(new Image { Source = source, Width = 32, Height = 32, Margin = new Thickness(0, 0, 12, 0), VerticalAlignment = VerticalAlignment.Top });
-            }
-
-            panel.Children.Add(new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center });
-            return panel;
         }
     }
 }
@@ -226,12 +200,7 @@ namespace Maps.Plugins.Views.Services.DialogFactoryService.Dialogs
                 return;
             }
 
-            var panel = new StackPanel { Width = 360 };
-            panel.Children.Add(new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) });
-            var bar = new ProgressBar { Height = 18 };
-            bar.SetBinding(RangeBase.ValueProperty, new Binding(nameof(content.Progress)) { Source = content, Mode = BindingMode.OneWay });
-            panel.Children.Add(bar);
-            host = new DialogHost(title, panel, null, true) { ButtonAlignment = HorizontalAlignment.Right };
+            host = new DialogHost(title, new ProgressView(message, content), null, true) { ButtonAlignment = HorizontalAlignment.Right };
             host.AddButton("Cancel", null, Result.Cancel, false, true, true, null, "MapsUIMapsUIIdentifiersDialogCancelButton");
             host.Closed += (s, e) =>
             {
@@ -241,6 +210,45 @@ namespace Maps.Plugins.Views.Services.DialogFactoryService.Dialogs
                 }
             };
             host.ShowModal(false);
+        }
+    }
+
+    /// <summary>A message beside the icon's image, with the exception's details in an expander when there is one.</summary>
+    internal partial class MessageView : UserControl
+    {
+        public MessageView(string message, DialogIcon icon, Exception details)
+        {
+            InitializeComponent();
+            Message.Text = message;
+            if (details != null)
+            {
+                DetailsText.Text = details.ToString();
+            }
+            else
+            {
+                Details.Visibility = Visibility.Collapsed;
+            }
+
+            var systemIcon = icon == DialogIcon.Error ? SystemIcons.Error : icon == DialogIcon.Warning ? SystemIcons.Warning
+                : icon == DialogIcon.Question ? SystemIcons.Question : icon == DialogIcon.Information ? SystemIcons.Information : null;
+            if (systemIcon != null)
+            {
+                IconImage.Source = Imaging.CreateBitmapSourceFromHIcon(systemIcon.Handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+            }
+            else
+            {
+                IconImage.Visibility = Visibility.Collapsed;
+            }
+        }
+    }
+
+    internal partial class ProgressView : UserControl
+    {
+        public ProgressView(string message, ProgressDialogContent content)
+        {
+            InitializeComponent();
+            Message.Text = message;
+            DataContext = content;
         }
     }
 }

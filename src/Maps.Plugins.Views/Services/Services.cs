@@ -47,36 +47,42 @@ namespace Maps.Plugins.Views.Services
 
         private static void Show(string message)
         {
-            var popup = new Window
-            {
-                WindowStyle = WindowStyle.None,
-                ResizeMode = ResizeMode.NoResize,
-                ShowInTaskbar = false,
-                ShowActivated = false,
-                Topmost = true,
-                SizeToContent = SizeToContent.WidthAndHeight,
-                Background = SystemColors.InfoBrush,
-                BorderBrush = SystemColors.ActiveBorderBrush,
-                BorderThickness = new Thickness(1),
-                Content = new TextBlock { Text = message, Margin = new Thickness(12, 8, 12, 8), Foreground = SystemColors.InfoTextBrush },
-                WindowStartupLocation = WindowStartupLocation.Manual,
-            };
+            var popup = new NotificationPopup(message);
             if (Application.Current?.MainWindow?.IsVisible == true)
             {
                 popup.Owner = Application.Current.MainWindow;
             }
 
-            popup.Loaded += (s, e) =>
-            {
-                popup.Left = SystemParameters.WorkArea.Right - popup.ActualWidth - 24;
-                popup.Top = SystemParameters.WorkArea.Bottom - popup.ActualHeight - 48;
-            };
-            var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(4) };
-            timer.Tick += (s, e) => popup.Close();
-            popup.Closed += (s, e) => timer.Stop();
-            popup.MouseDown += (s, e) => popup.Close();
             popup.Show();
-            timer.Start();
+            popup.Timer.Start();
+        }
+    }
+
+    internal partial class NotificationPopup : Window
+    {
+        public NotificationPopup(string message)
+        {
+            InitializeComponent();
+            Message.Text = message;
+            Timer.Tick += (s, e) => Close();
+        }
+
+        public DispatcherTimer Timer { get; } = new DispatcherTimer { Interval = TimeSpan.FromSeconds(4) };
+
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            Left = SystemParameters.WorkArea.Right - ActualWidth - 24;
+            Top = SystemParameters.WorkArea.Bottom - ActualHeight - 48;
+        }
+
+        private void Window_Closed(object sender, EventArgs e)
+        {
+            Timer.Stop();
+        }
+
+        private void Window_MouseDown(object sender, MouseButtonEventArgs e)
+        {
+            Close();
         }
     }
 
