@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Data;
 using System.Windows.Input;
 using Rendario.Applications.Perseus.Plugin.Interfaces;
 
@@ -102,35 +101,29 @@ namespace Rendario.Applications.Perseus.Common.Views
     }
 
     /// <summary>Asks for one line of text, bound to the DataContext's EnteredText; OK sets DialogResult true.</summary>
-    public class SimplePromptDialog : WindowBase
+    public partial class SimplePromptDialog : WindowBase
     {
-        private readonly TextBlock prompt = new TextBlock { Margin = new Thickness(0, 0, 0, 6), MaxWidth = 400, TextWrapping = TextWrapping.Wrap };
-
         public SimplePromptDialog()
         {
-            SizeToContent = SizeToContent.WidthAndHeight;
-            ResizeMode = ResizeMode.NoResize;
-            ShowInTaskbar = false;
+            InitializeComponent();
             PlaceOver(MainWindowIfShown());
-
-            var text = new TextBox { MinWidth = 300 };
-            text.SetBinding(TextBox.TextProperty, new Binding("EnteredText") { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
-            var ok = new Button { Content = "OK", IsDefault = true, MinWidth = 75, Margin = new Thickness(0, 0, 6, 0) };
-            ok.Click += (s, e) => DialogResult = true;
-            var cancel = new Button { Content = "Cancel", IsCancel = true, MinWidth = 75 };
-            var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 10, 0, 0), Children = { ok, cancel } };
-            Content = new StackPanel { Margin = new Thickness(10), Children = { prompt, text, buttons } };
-            Loaded += (s, e) =>
-            {
-                text.Focus();
-                text.SelectAll();
-            };
         }
 
         public string PromptText
         {
-            get { return prompt.Text; }
-            set { prompt.Text = value; }
+            get { return Prompt.Text; }
+            set { Prompt.Text = value; }
+        }
+
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            EnteredTextBox.Focus();
+            EnteredTextBox.SelectAll();
+        }
+
+        private void Ok_Click(object sender, RoutedEventArgs e)
+        {
+            DialogResult = true;
         }
     }
 

@@ -135,77 +135,74 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             return (IProgressDialog)dispatcherService.Invoke(new Func<IProgressDialog>(() =>
                 new ProgressWindow(caption, text, cancellable, showProgress, cancelled)));
         }
+    }
 
-        /// <summary>
-        /// Stays open until its owner calls Close. Cancel (or the close button) calls the cancel
-        /// handler once; the work it cancels then closes the window.
-        /// </summary>
-        private sealed class ProgressWindow : WindowBase, IProgressDialog
+    /// <summary>
+    /// Stays open until its owner calls Close. Cancel (or the close button) calls the cancel
+    /// handler once; the work it cancels then closes the window.
+    /// </summary>
+    internal sealed partial class ProgressWindow : WindowBase, IProgressDialog
+    {
+        private readonly EventHandler cancelled;
+        private bool closedByOwner;
+
+        public ProgressWindow(string caption, string text, bool cancellable, bool showProgress, EventHandler cancelled)
         {
-            private readonly TextBlock message = new TextBlock { Margin = new Thickness(0, 0, 0, 6), TextWrapping = TextWrapping.Wrap };
-            private readonly ProgressBar progressBar = new ProgressBar { Height = 18, Maximum = 100 };
-            private readonly Button cancelButton = new Button { Content = "Cancel", MinWidth = 75, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 10, 0, 0) };
-            private readonly EventHandler cancelled;
-            private bool closedByOwner;
+            InitializeComponent();
+            this.cancelled = cancelled;
+            Title = caption;
+            message.Text = text;
+            progressBar.IsIndeterminate = !showProgress;
+            cancelButton.Visibility = cancellable ? Visibility.Visible : Visibility.Collapsed;
+            PlaceOver(MainWindowIfShown());
+            Show();
+        }
 
-            public ProgressWindow(string caption, string text, bool cancellable, bool showProgress, EventHandler cancelled)
-            {
-                this.cancelled = cancelled;
-                Title = caption;
-                Width = 380;
-                SizeToContent = SizeToContent.Height;
-                ResizeMode = ResizeMode.NoResize;
-                ShowInTaskbar = false;
-                message.Text = text;
-                progressBar.IsIndeterminate = !showProgress;
-                cancelButton.Visibility = cancellable ? Visibility.Visible : Visibility.Collapsed;
-                cancelButton.Click += (s, e) => RequestCancel();
-                Content = new StackPanel { Margin = new Thickness(10), Children = { message, progressBar, cancelButton } };
-                PlaceOver(MainWindowIfShown());
-                Show();
-            }
+        public void UpdateProgress(int percent)
+        {
+            Dispatcher.BeginInvoke(new Action(() => progressBar.Value = percent));
+        }
 
-            public void UpdateProgress(int percent)
-            {
-                Dispatcher.BeginInvoke(new Action(() => progressBar.Value = percent));
-            }
+        public void UpdateText(string text)
+        {
+            Dispatcher.BeginInvoke(new Action(() => message.Text = text));
+        }
 
-            public void UpdateText(string text)
-            {
-                Dispatcher.BeginInvoke(new Action(() => message.Text = text));
-            }
-
-            void IProgressDialog.Close()
-            {
-                Dispatcher.BeginInvoke(new Action(() =>
-                {
-                    if (!closedByOwner)
-                    {
-                        closedByOwner = true;
-                        Close();
-                    }
-                }));
-            }
-
-            protected override void OnClosing(CancelEventArgs e)
+        void IProgressDialog.Close()
+        {
+            Dispatcher.BeginInvoke(new Action(() =>
             {
                 if (!closedByOwner)
                 {
-                    e.Cancel = true;
-                    RequestCancel();
+                    closedByOwner = true;
+                    Close();
                 }
+            }));
+        }
 
-                base.OnClosing(e);
-            }
-
-            private void RequestCancel()
+        protected override void OnClosing(CancelEventArgs e)
+        {
+            if (!closedByOwner)
             {
-                if (cancelButton.Visibility == Visibility.Visible && cancelButton.IsEnabled)
-                {
-                    cancelButton.IsEnabled = false;
-                    cancelled?.Invoke(this, EventArgs.Empty);
-                }
+                e.Cancel = true;
+                RequestCancel();
             }
+
+            base.OnClosing(e);
+        }
+
+        private void RequestCancel()
+        {
+            if (cancelButton.Visibility == Visibility.Visible && cancelButton.IsEnabled)
+            {
+                cancelButton.IsEnabled = false;
+                cancelled?.Invoke(this, EventArgs.Empty);
+            }
+        }
+
+        private void CancelButton_Click(object sender, RoutedEventArgs e)
+        {
+            RequestCancel();
         }
     }
 }
