@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using System.Windows.Shapes;
 using System.Windows.Threading;
 using Maps.Plugins.Interfaces.Controls;
 using Maps.Plugins.Interfaces.Services;
@@ -15,43 +14,38 @@ using PerseusMicroscopeControl = Rendario.Applications.Perseus.Plugin.Interfaces
 namespace Microscope.Simulator
 {
     /// <summary>The microscope panel: stage position, move to X/Y in mm, a live start/stop button, the latest frame.</summary>
-    public class MicroscopePanel : UserControl, MapsMicroscopeControl, PerseusMicroscopeControl
+    public partial class MicroscopePanel : UserControl, MapsMicroscopeControl, PerseusMicroscopeControl
     {
         private readonly SimulatedMicroscope microscope;
-        private readonly TextBlock position = new TextBlock(), message = new TextBlock { Foreground = Brushes.Firebrick };
-        private readonly TextBox xBox = new TextBox { Width = 60 }, yBox = new TextBox { Width = 60 };
-        private readonly Button live = new Button { Width = 80 };
-        private readonly Image preview = new Image { Width = 128, Height = 128 };
         private readonly DispatcherTimer refresh = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
 
         public MicroscopePanel(SimulatedMicroscope microscope)
         {
+            InitializeComponent();
             this.microscope = microscope;
-            var move = new Button { Content = "Move", Margin = new Thickness(4, 0, 0, 0) };
-            move.Click += (s, e) => Move();
-            live.Click += (s, e) =>
-            {
-                (microscope.IsLive ? (Action)microscope.StopLive : microscope.StartLive)();
-                Update();
-            };
-            Content = MicroscopeConnectionControl.Stack(Orientation.Vertical, position,
-                MicroscopeConnectionControl.Stack(Orientation.Horizontal, new TextBlock { Text = "X (mm) " }, xBox, new TextBlock { Text = "  Y (mm) " }, yBox, move),
-                message, live, preview);
             refresh.Tick += (s, e) => Update();
-            Loaded += (s, e) =>
-            {
-                microscope.LiveFrameReceived += Microscope_LiveFrameReceived;
-                refresh.Start();
-                Update();
-            };
-            Unloaded += (s, e) =>
-            {
-                microscope.LiveFrameReceived -= Microscope_LiveFrameReceived;
-                refresh.Stop();
-            };
         }
 
-        private void Move()
+        private void UserControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            microscope.LiveFrameReceived += Microscope_LiveFrameReceived;
+            refresh.Start();
+            Update();
+        }
+
+        private void UserControl_Unloaded(object sender, RoutedEventArgs e)
+        {
+            microscope.LiveFrameReceived -= Microscope_LiveFrameReceived;
+            refresh.Stop();
+        }
+
+        private void Live_Click(object sender, RoutedEventArgs e)
+        {
+            (microscope.IsLive ? (Action)microscope.StopLive : microscope.StartLive)();
+            Update();
+        }
+
+        private void Move_Click(object sender, RoutedEventArgs e)
         {
             if (double.TryParse(xBox.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out var x)
                 && double.TryParse(yBox.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out var y))
@@ -80,24 +74,12 @@ namespace Microscope.Simulator
         }
     }
 
-    public class MicroscopeConnectionControl : UserControl, IStatusBarMicroscopeConnectionControl, Rendario.Applications.Perseus.Plugin.Interfaces.IStatusBarControl
+    public partial class MicroscopeConnectionControl : UserControl, IStatusBarMicroscopeConnectionControl, Rendario.Applications.Perseus.Plugin.Interfaces.IStatusBarControl
     {
         // The simulator is connected from its creation on and never loses the connection.
         public MicroscopeConnectionControl()
         {
-            Content = Stack(Orientation.Horizontal, new Ellipse { Width = 10, Height = 10, Margin = new Thickness(0, 0, 4, 0), Fill = Brushes.LimeGreen },
-                new TextBlock { Text = "Connected", VerticalAlignment = VerticalAlignment.Center });
-        }
-
-        internal static StackPanel Stack(Orientation orientation, params UIElement[] children)
-        {
-            var stack = new StackPanel { Orientation = orientation, Margin = new Thickness(0, 4, 0, 0) };
-            foreach (var child in children)
-            {
-                stack.Children.Add(child);
-            }
-
-            return stack;
+            InitializeComponent();
         }
     }
 }

@@ -65,14 +65,28 @@ namespace Maps.UI.Views
             // The content, not the control: the window binds the control's Visibility to the layout.
             ((UIElement)Content).Visibility = jobs.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
             JobsText.Text = jobs.Count == 1 ? "1 job" : jobs.Count + " jobs";
-            JobsPanel.Children.Clear();
-            foreach (var job in jobs)
-            {
-                var bar = new ProgressBar { Width = 80, Height = 12, Margin = new Thickness(2, 0, 2, 0), ToolTip = job.GetType().Name };
-                bar.Value = (job as Rendario.Applications.Common.BackgroundProcess)?.ProgressPercentage ?? 0;
-                job.ProgressChanged += (s, e) => bar.Dispatcher.BeginInvoke((Action)(() => bar.Value = e.ProgressPercentage));
-                JobsPanel.Children.Add(bar);
-            }
+            JobsPanel.ItemsSource = jobs.Select(job => new JobProgress(job)).ToList();
+        }
+    }
+
+    /// <summary>A job's name and progress, for its bar in the StatusBarJobControl.</summary>
+    public class JobProgress : Maps.Plugins.ViewModels.Notifier
+    {
+        private int progress;
+
+        public JobProgress(Rendario.Applications.Common.IBackgroundProcess job)
+        {
+            Name = job.GetType().Name;
+            progress = (job as Rendario.Applications.Common.BackgroundProcess)?.ProgressPercentage ?? 0;
+            job.ProgressChanged += (s, e) => Progress = e.ProgressPercentage;
+        }
+
+        public string Name { get; }
+
+        public int Progress
+        {
+            get { return progress; }
+            set { Set(ref progress, value); }
         }
     }
 
