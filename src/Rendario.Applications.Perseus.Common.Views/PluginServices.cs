@@ -114,7 +114,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
         {
             dispatcherService.Invoke(new Action(() =>
             {
-                var window = new WindowBase { Title = caption, Content = view, SizeToContent = SizeToContent.WidthAndHeight, ShowInTaskbar = false };
+                var window = new CustomDialogWindow { Title = caption, Content = view };
                 window.PlaceOver(WindowBase.MainWindowIfShown());
                 var viewDone = view.GetType().GetEvent("ViewDone");
                 EventHandler close = (s, e) => window.Close();
@@ -134,6 +134,14 @@ namespace Rendario.Applications.Perseus.Plugin.Services
         {
             return (IProgressDialog)dispatcherService.Invoke(new Func<IProgressDialog>(() =>
                 new ProgressWindow(caption, text, cancellable, showProgress, cancelled)));
+        }
+    }
+
+    internal partial class CustomDialogWindow : WindowBase
+    {
+        public CustomDialogWindow()
+        {
+            InitializeComponent();
         }
     }
 

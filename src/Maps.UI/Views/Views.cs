@@ -70,24 +70,16 @@ namespace Maps.UI.Views
     }
 
     /// <summary>A job's name and progress, for its bar in the StatusBarJobControl.</summary>
-    public class JobProgress : Maps.Plugins.ViewModels.Notifier
+    public class JobProgress : Maps.Plugins.Views.Services.DialogFactoryService.Dialogs.ProgressDialogContent
     {
-        private int progress;
-
         public JobProgress(Rendario.Applications.Common.IBackgroundProcess job)
         {
             Name = job.GetType().Name;
-            progress = (job as Rendario.Applications.Common.BackgroundProcess)?.ProgressPercentage ?? 0;
+            Progress = (job as Rendario.Applications.Common.BackgroundProcess)?.ProgressPercentage ?? 0;
             job.ProgressChanged += (s, e) => Progress = e.ProgressPercentage;
         }
 
         public string Name { get; }
-
-        public int Progress
-        {
-            get { return progress; }
-            set { Set(ref progress, value); }
-        }
     }
 
     /// <summary>
