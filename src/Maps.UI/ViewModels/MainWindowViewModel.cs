@@ -431,7 +431,18 @@ namespace Maps.UI.ViewModels
 
         public ICommand SelectToolCommand { get; }
 
-        public ViewerTool SelectedTool { get => selectedTool; set { if (Set(ref selectedTool, value)) Measuring = null; } }
+        public ViewerTool SelectedTool
+        {
+            get => selectedTool;
+            set
+            {
+                if (Set(ref selectedTool, value))
+                {
+                    Measuring = null;
+                }
+            }
+        }
+
         public ViewerControlViewModel ViewerControlViewModel { get; set; }
 
         /// <summary>The line or angle being made, drawn by the viewer until it is complete.</summary>
