@@ -136,7 +136,8 @@ namespace Rendario.Applications.Perseus.Interfaces.Registration
         /// <summary>
         /// The stage offset (metres) of b from a that best matches their images, searched within a tenth of a tile around the
         /// current offset. Standard searches images of up to 256 pixels at full size, Fast images reduced at least four times
-        /// to 128 pixels; a reduced search is refined at full size. Null without a usable match.
+        /// to 128 pixels; a reduced search is refined at full size. Image rows run down, stage Y up (as the viewer draws
+        /// images). Null without a usable match.
         /// </summary>
         private PointD? Shift(double[,] a, double[,] b, double x, double y)
         {
@@ -147,7 +148,7 @@ namespace Rendario.Applications.Perseus.Interfaces.Registration
 
             var sizeX = TileLayer.TileWidth / a.GetLength(1);
             var sizeY = TileLayer.TileHeight / a.GetLength(0);
-            int dx = (int)Math.Round(x / sizeX), dy = (int)Math.Round(y / sizeY), radius = Math.Max(a.GetLength(0), a.GetLength(1)) / 10;
+            int dx = (int)Math.Round(x / sizeX), dy = (int)Math.Round(-y / sizeY), radius = Math.Max(a.GetLength(0), a.GetLength(1)) / 10;
             var fast = Profile?.Name == "Fast";
             var f = fast ? 4 : 1;
             while (Math.Max(a.GetLength(0), a.GetLength(1)) / f > (fast ? 128 : 256))
@@ -164,7 +165,7 @@ namespace Rendario.Applications.Perseus.Interfaces.Registration
                 radius = f;
             }
 
-            return Match(a, b, ref dx, ref dy, radius) < MinCorrelation ? (PointD?)null : new PointD(dx * sizeX, dy * sizeY);
+            return Match(a, b, ref dx, ref dy, radius) < MinCorrelation ? (PointD?)null : new PointD(dx * sizeX, -dy * sizeY);
         }
 
         /// <summary>

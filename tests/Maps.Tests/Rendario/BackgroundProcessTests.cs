@@ -130,10 +130,11 @@ namespace Maps.Tests.Rendario
         [Fact]
         public void RegistrationPlacesTilesFromTheirImagesAndItsWatcherFinishesAfterIt()
         {
-            // One synthetic image of soft spots; 64 x 64 pixel tiles (1 um pixels) cut from it at known corners.
+            // One synthetic image of soft spots; 64 x 64 pixel tiles (1 um pixels) cut from it at known corners; its rows run
+            // down, the stage's Y up.
             var random = new Random(7);
             var spots = Enumerable.Range(0, 80).Select(i => new[] { random.Next(160), random.Next(160), random.NextDouble() }).ToList();
-            var corners = new Dictionary<string, int[]> { ["a"] = new[] { 20, 20 }, ["b"] = new[] { 71, 23 }, ["c"] = new[] { 8, 64 } };
+            var corners = new Dictionary<string, int[]> { ["a"] = new[] { 20, 20 }, ["b"] = new[] { 71, 17 }, ["c"] = new[] { 8, -24 } };
             var service = new RegistrationService { ReadPixels = (path, plane) =>
             {
                 var pixels = new double[64, 64];
