@@ -268,7 +268,12 @@ namespace Rendario.Applications.Perseus.ViewModels
         private Dictionary<Tile, Tuple<PointD, bool>> original = new Dictionary<Tile, Tuple<PointD, bool>>();
         private TileLayer tileLayer;
 
-        public TileAlignmentViewModel(LayersViewModel layers) : base(layers) { }
+        public TileAlignmentViewModel(LayersViewModel layers) : base(layers)
+        {
+            // The chosen plane is for this alignment only; the Z-stack layout shows its mini viewer at the first plane.
+            Finished += (s, e) => ViewerViewModel.Plane = 0;
+            Cancelled += (s, e) => ViewerViewModel.Plane = 0;
+        }
 
         public ViewerControlViewModel ViewerViewModel { get; } = new ViewerControlViewModel();
         public ObservableCollection<Tile> Tiles { get; } = new ObservableCollection<Tile>();
