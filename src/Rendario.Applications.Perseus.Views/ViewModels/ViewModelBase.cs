@@ -1,8 +1,5 @@
 using System;
-using System.Collections.Generic;
-using System.ComponentModel;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Input;
 using Rendario.Applications.Perseus.Project;
@@ -11,10 +8,8 @@ using Rendario.Common;
 namespace Rendario.Applications.Perseus.ViewModels
 {
     /// <summary>Base of the view models and the static bus through which they ask the main window for UI (on the UI thread).</summary>
-    public abstract class ViewModelBase : INotifyPropertyChanged
+    public abstract class ViewModelBase : Maps.Plugins.ViewModels.Notifier
     {
-        public event PropertyChangedEventHandler PropertyChanged;
-
         public static SplashScreenViewModel SplashScreen { get; set; }
 
         public static bool UseTopMostDialogs => Maps.UI.ViewModels.ViewModelBase.UseTopMostDialogs;
@@ -67,23 +62,6 @@ namespace Rendario.Applications.Perseus.ViewModels
         public static event EventHandler<AlignTilesEventArgs> RequestAlignTiles;
         public static event EventHandler RequestShowZStackBrowser;
         public static event EventHandler<AlignLayerEventArgs> RequestAlignLayer;
-
-        protected void OnPropertyChanged([CallerMemberName] string propertyName = null)
-        {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-        }
-
-        protected bool Set<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
-        {
-            if (EqualityComparer<T>.Default.Equals(field, value))
-            {
-                return false;
-            }
-
-            field = value;
-            OnPropertyChanged(propertyName);
-            return true;
-        }
 
         public static void OnUIThread(Action action)
         {
