@@ -14,7 +14,8 @@ namespace Rendario.Applications.Perseus.ViewModels
 {
     public static class LayerTransform
     {
-        /// <summary>Applies m (a similarity: scale and turn about the stage origin, then shift) to every layer.</summary>
+        /// <summary>Applies m (a similarity: scale and turn about the stage origin, then shift) to every layer.
+        /// m turns anticlockwise on the stage; a positive Rotation is drawn clockwise, so it takes the turn negated.</summary>
         public static void Apply(IEnumerable<ILayer> layers, Matrix m)
         {
             var scale = Math.Sqrt(Math.Abs(m.Determinant));
@@ -27,7 +28,7 @@ namespace Rendario.Applications.Perseus.ViewModels
                     var size = visible.Size;
                     visible.Position = new PointD(p.X, p.Y);
                     visible.Size = new SizeLength(size.Width * scale, size.Height * scale, LinearUnit.Meters);
-                    visible.Rotation = Angle.FromDegrees(visible.Rotation.Degrees + degrees);
+                    visible.Rotation = Angle.FromDegrees(visible.Rotation.Degrees - degrees);
                 }
 
                 if (layer is TileLayer tiles)
