@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
@@ -431,8 +432,9 @@ using WpfTranslationLibrary;
         {
             if (File.Exists(arg))
             {
-                projectFolderPath = Path.GetDirectoryName(arg);
-                // A bare file name yields an empty directory name, which is treated as failure.
+                // Made absolute here, before the working directory changes to the app folder.
+                projectFolderPath = Path.GetDirectoryName(Path.GetFullPath(arg));
+                // A root path yields no directory name, which is treated as failure.
                 return !string.IsNullOrEmpty(projectFolderPath);
             }
 
@@ -468,7 +470,10 @@ using WpfTranslationLibrary;
                         // startup thread after the wait, so it reaches the initialization catch
                         // block.
                         splashscreenEx = ex;
-                        splashscreenWaitEvent.Set();
+                        if (!splashscreenWaitEvent.SafeWaitHandle.IsClosed)
+                        {
+                            splashscreenWaitEvent.Set();
+                        }
                     }
                 });
                 splashScreenThread.SetApartmentState(ApartmentState.STA);
@@ -505,9 +510,9 @@ using WpfTranslationLibrary;
                     }
                 }));
                 splashScreen = null;
-                splashScreenPerfLog?.Dispose();
-                splashScreenPerfLog = null;
             }
+            splashScreenPerfLog?.Dispose();
+            splashScreenPerfLog = null;
         }
 
         private IDialogService DialogService =>
@@ -555,17 +560,32 @@ using WpfTranslationLibrary;
             var curProcess = Process.GetCurrentProcess();
             
             // Only processes with the same name, a different id, and a file description containing
-            // either brand string count; reading MainModule can throw for processes this one
-            // cannot access.
+            // either brand string count; one whose MainModule this one cannot read does not.
             var curprocs = Process.GetProcesses().
                 Where(x => x.Id != curProcess.Id && 
                            x.ProcessName.Equals(curProcess.ProcessName, StringComparison.InvariantCultureIgnoreCase) &&
-                           (x.MainModule.FileVersionInfo.FileDescription.ToLower().Contains("brimerel") ||
-                            x.MainModule.FileVersionInfo.FileDescription.ToLower().Contains("rendario")));
+                           (FileDescriptionOf(x).Contains("brimerel") ||
+                            FileDescriptionOf(x).Contains("rendario")));
            
             var firstCurProc = curprocs.FirstOrDefault();
 
             return firstCurProc;
+        }
+
+        /// <summary>
+        /// The lower-cased file description of the process's main module; empty when it has none
+        /// or cannot be read (a process of another account, or one that has exited).
+        /// </summary>
+        private static string FileDescriptionOf(Process process)
+        {
+            try
+            {
+                return process.MainModule.FileVersionInfo.FileDescription?.ToLower() ?? string.Empty;
+            }
+            catch (Exception ex) when (ex is Win32Exception || ex is InvalidOperationException)
+            {
+                return string.Empty;
+            }
         }
 
         /// <summary>

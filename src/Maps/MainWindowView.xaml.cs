@@ -18,6 +18,7 @@ using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Interfaces.Registration;
 using Rendario.Applications.Perseus.MainWindow;
 using Rendario.Applications.Perseus.Project;
+using Rendario.Common;
 using Rendario.Stitching.Types;
 using Rendario.Types;
 using Maps.Common.Extensions;
@@ -208,7 +209,7 @@ namespace Maps
     {
       // The restart rebuilds its command line from this process's arguments. The first element is
       // taken as the executable; the rest, followed by any extra arguments from the request, are
-      // joined with single spaces. Arguments with spaces are not re-quoted.
+      // quoted where needed and joined with single spaces, so each arrives as one argument.
       ViewModelBase.RequestRestart += (o, args) =>
       {
         // The window is closed before the new process starts, so two instances never run the same
@@ -223,7 +224,7 @@ namespace Maps
             executableFileName = arg;
           else
           {
-            constructedArgs += arg;
+            constructedArgs += CommandLineArgument.Quote(arg);
             constructedArgs += " ";
           }
         }
@@ -232,7 +233,7 @@ namespace Maps
         {
           foreach (var arg in args.CommandLineArgs)
           {
-            constructedArgs += arg;
+            constructedArgs += CommandLineArgument.Quote(arg);
             constructedArgs += " ";
           }
         }

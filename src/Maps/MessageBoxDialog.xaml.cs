@@ -30,12 +30,12 @@ namespace Maps
 		}
 
 		/// <summary>
-		/// One-shot: the timer stops itself and hides the dialog once the timeout has passed.
+		/// One-shot: the timer stops itself and closes the dialog once the timeout has passed.
 		/// </summary>
 		void timer_Tick(object sender, EventArgs e)
 		{
 			timer.Stop();
-			Hide(); 
+			Close();
 		}
 
 		private void MessageBoxView_ViewDone(object sender, EventArgs e)

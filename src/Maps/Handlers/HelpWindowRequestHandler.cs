@@ -37,8 +37,8 @@ namespace Maps.Handlers
 
         public CefReturnValue OnBeforeResourceLoad(IWebBrowser browserControl, IBrowser browser, IFrame frame, IRequest request, IRequestCallback callback)
         {
-            // Lower-cased so the scheme and extension tests ignore case; the lower-cased URL is
-            // also what gets launched.
+            // Lower-cased so the scheme and extension tests ignore case; the URL as requested is
+            // what gets launched.
             string url = request.Url.ToLower();
 
             if (url.StartsWith("mailto:"))
@@ -46,7 +46,7 @@ namespace Maps.Handlers
                 Uri mailUri;
                 if (Uri.TryCreate(url, UriKind.Absolute, out mailUri) && mailUri.Scheme == Uri.UriSchemeMailto)
                 {
-                    Process.Start(url);
+                    Process.Start(request.Url);
                 }
                 // Mail links are always cancelled in the browser, launched externally only when
                 // they parse as a mailto URI.
@@ -58,8 +58,11 @@ namespace Maps.Handlers
                 {
                     // Remember this browser's window so OnRenderViewReady can close the blank
                     // window left behind.
-                    browsersToClose.Add(browser.GetHost().GetWindowHandle());
-                    Process.Start(url);
+                    lock (browsersToClose)
+                    {
+                        browsersToClose.Add(browser.GetHost().GetWindowHandle());
+                    }
+                    Process.Start(request.Url);
                 }
                 // Any ".pdf" URL is cancelled even when it fails the document check and is not
                 // opened.
@@ -127,12 +130,16 @@ namespace Maps.Handlers
             {
                 var windowHandle = browser.GetHost().GetWindowHandle();
 
-                // Runs on a thread-pool task, so the list is read and changed off the CEF thread
-                // without locking.
-                if (browsersToClose.Contains(windowHandle))
+                // Runs on a thread-pool task, off the CEF thread that adds to the list, so both lock
+                // it; the window is closed outside the lock, as its thread may be waiting for it.
+                bool toClose;
+                lock (browsersToClose)
+                {
+                    toClose = browsersToClose.Remove(windowHandle);
+                }
+                if (toClose)
                 {
                     WinProc.NativeMethods.SendMessage(windowHandle, WinProc.NativeMethods.WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
-                    browsersToClose.Remove(windowHandle);
                 }
             });
         }

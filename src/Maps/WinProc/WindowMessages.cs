@@ -29,8 +29,10 @@ namespace Maps.WinProc
 				{
 					var perseusStruct = (PerseusStruct)Marshal.PtrToStructure(copyData.lpData, typeof(PerseusStruct));
 
-					// Strips the 9-character prefix, so "-project Folder1" gives "Folder1".
-					projectFolderPath = perseusStruct.ProjectFolderArgument.Remove(0, projectArg.Count());
+					// Strips the 9-character prefix where it starts the text, so "-project Folder1"
+					// gives "Folder1"; any other text gives no path.
+					projectFolderPath = perseusStruct.ProjectFolderArgument.StartsWith(projectArg, StringComparison.Ordinal)
+						? perseusStruct.ProjectFolderArgument.Remove(0, projectArg.Count()) : string.Empty;
 
 
 					// Returns true only when the prefix is present and a path remains. handled is

@@ -190,15 +190,19 @@ namespace Rendario.Applications.Perseus.MainWindow
 
         private void ShowSplashScreen(ViewModels.SplashScreenViewModel splashScreenViewModel)
         {
+            // Startup waits until the splash thread has set the field, so CloseSplashScreen finds it.
+            var splashScreenSet = new System.Threading.ManualResetEventSlim();
             System.Threading.Thread thread = new System.Threading.Thread(new System.Threading.ThreadStart(() =>
                 {
                     Views.SplashScreen splashScreen = new Views.SplashScreen();
                     splashScreen.DataContext = splashScreenViewModel;
                     this.splashScreen = splashScreen;
+                    splashScreenSet.Set();
                     splashScreen.ShowDialog();
                 }));
             thread.SetApartmentState(System.Threading.ApartmentState.STA);
             thread.Start();
+            splashScreenSet.Wait();
         }
 
         #endregion // ShowSplashScreen

@@ -12,7 +12,7 @@ namespace Rendario.Applications.Perseus.MainWindow
     {
         #region Member Variables
         /// <summary>
-        /// A Forms timer ticks on the UI thread, so its handler can call Hide directly.
+        /// A Forms timer ticks on the UI thread, so its handler can call Close directly.
         /// </summary>
         private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
         #endregion
@@ -23,18 +23,19 @@ namespace Rendario.Applications.Perseus.MainWindow
             this.Topmost = ViewModelBase.UseTopMostDialogs;
             InitializeComponent();
             timer.Tick += timer_Tick;
+            Closed += (o, e) => timer.Dispose();
         }
         #endregion
 
         #region Event Handlers
         /// <summary>
-        /// Hiding the dialog ends the modal ShowDialog loop, so Show returns viewModel.Result as it
+        /// Closing the dialog ends the modal ShowDialog loop, so Show returns viewModel.Result as it
         /// stood when the timer fired.
         /// </summary>
         private void timer_Tick(object sender, EventArgs e)
         {
             timer.Stop();
-            Hide();
+            Close();
         }
 
         private void MessageBoxView_ViewDone(object sender, EventArgs e)
@@ -52,7 +53,7 @@ namespace Rendario.Applications.Perseus.MainWindow
         }
         
         /// <summary>
-        /// A zero timeSpan leaves the box open until the user closes it. Any other timeSpan hides
+        /// A zero timeSpan leaves the box open until the user closes it. Any other timeSpan closes
         /// it once that time has passed.
         /// </summary>
         public static ShowMessageResult Show(Window owner, string message, string caption, ShowMessageButtons buttons, ShowMessageImage image, string customImageSource, TimeSpan timeSpan, IList<MessageBoxViewButton> customMessageButtons = null)
@@ -121,7 +122,7 @@ namespace Rendario.Applications.Perseus.MainWindow
                 timer.Start();
             }
 
-            // This call blocks until the dialog is closed or hidden by the timer.
+            // This call blocks until the dialog is closed, by the user or by the timer.
             ShowDialog();
         }
     }

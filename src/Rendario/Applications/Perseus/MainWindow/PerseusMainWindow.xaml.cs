@@ -251,7 +251,7 @@ namespace Rendario.Applications.Perseus.MainWindow
             ViewModelBase.RequestClose += (object sender, EventArgs e) => AppClose();
             // Restart passes along every original argument except the executable path (the first
             // one), adds the requested extra arguments, and starts a new process. Arguments are
-            // joined with spaces and no quoting, so arguments that contain spaces are split.
+            // quoted where needed and joined with spaces, so each arrives as one argument.
             ViewModelBase.RequestRestart += delegate(object o, RestartEventArgs args)
             {
                 // The window is closed first, so its position is saved and the view model disposed
@@ -270,14 +270,14 @@ namespace Rendario.Applications.Perseus.MainWindow
                         commandAndArgs = arg;
                         continue;
                     }
-                    args2 += arg;
+                    args2 += CommandLineArgument.Quote(arg);
                     args2 += " ";
                 }
 
                 if (args != null && args.CommandLineArgs != null)
                     foreach (var arg in args.CommandLineArgs)
                     {
-                        args2 += arg;
+                        args2 += CommandLineArgument.Quote(arg);
                         args2 += " ";
                     }
                 Process.Start(commandAndArgs, args2);

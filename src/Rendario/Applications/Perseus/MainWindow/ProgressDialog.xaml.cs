@@ -13,9 +13,16 @@ namespace Rendario.Applications.Perseus.MainWindow
         {
             this.Topmost = ViewModelBase.UseTopMostDialogs;
             InitializeComponent();
-            // The handler is attached again on every DataContext change. An earlier view model
-            // keeps its subscription until it raises CloseRequested itself.
-            DataContextChanged += (o, e) => HookToDataContext();
+            // The handler moves to the new view model on every DataContext change, so an earlier
+            // view model's close request no longer closes the dialog.
+            DataContextChanged += (o, e) =>
+            {
+                if (e.OldValue is WorkingAndProgressViewModel oldViewModel)
+                {
+                    oldViewModel.CloseRequested -= viewModel_Close;
+                }
+                HookToDataContext();
+            };
             this.Loaded += ProgressDialog_Loaded;
         }
         #endregion

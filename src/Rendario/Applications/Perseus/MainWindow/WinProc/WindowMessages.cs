@@ -19,7 +19,7 @@ namespace Rendario.Applications.Perseus.MainWindow.WinProc
 
 		/// <summary>
 		/// Reads a project folder path sent by another instance through WM_COPYDATA. It returns
-		/// true only for a payload of exactly PerseusStruct's size that contains the prefix and has
+		/// true only for a payload of exactly PerseusStruct's size that starts with the prefix and has
 		/// a non-empty remainder. The path stays empty whenever it returns false.
 		/// </summary>
 		public static bool TryGetMessageFrom(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled, out string projectFolderPath)
@@ -32,9 +32,10 @@ namespace Rendario.Applications.Perseus.MainWindow.WinProc
 				if (cOPYDATASTRUCT.cbData == Marshal.SizeOf(typeof(PerseusStruct)))
 				{
 					PerseusStruct perseusStruct = (PerseusStruct)Marshal.PtrToStructure(cOPYDATASTRUCT.lpData, typeof(PerseusStruct));
-					// Removes the prefix length from the start before checking that the prefix is
-					// present. For "-project C:\data", the path is "C:\data".
-					projectFolderPath = perseusStruct.ProjectFolderArgument.Remove(0, WindowMessages.projectArg.Count<char>());
+					// Removes the prefix from the start, where it must stand; otherwise the path stays
+					// empty. For "-project C:\data", the path is "C:\data".
+					projectFolderPath = perseusStruct.ProjectFolderArgument.StartsWith(WindowMessages.projectArg, StringComparison.Ordinal)
+						? perseusStruct.ProjectFolderArgument.Remove(0, WindowMessages.projectArg.Count<char>()) : string.Empty;
 					if (perseusStruct.ProjectFolderArgument.Contains(WindowMessages.projectArg) && !string.IsNullOrEmpty(projectFolderPath))
 					{
 						return true;
