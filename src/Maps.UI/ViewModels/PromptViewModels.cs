@@ -392,7 +392,9 @@ namespace Maps.UI.ViewModels
             language = configuration.GetSettings<ILanguageSettings>();
             viewer = configuration.GetSettings<IViewerSettings>();
             startLanguage = language.Language;
-            RestartCommand = new UiRelayCommand(() => RaiseRestart(this, new[] { "-waitforotherprocess" }), () => language.Language != startLanguage);
+            // Restart closes Maps without the quit prompt, so it waits, as quitting does, until no job runs.
+            RestartCommand = new UiRelayCommand(() => RaiseRestart(this, new[] { "-waitforotherprocess" }),
+                () => language.Language != startLanguage && !JobMonitor.IsAnyRunning);
         }
 
         public static ApplicationSettingsViewModel Create(IPerseusApplication app) => new ApplicationSettingsViewModel(app.ServiceContainer.GetService<IConfigurationService>());

@@ -176,7 +176,7 @@ namespace Rendario.Applications.Perseus.MainWindow
         {
             if ( System.IO.File.Exists( arg ) )
             {
-                projectFolderPath = System.IO.Path.GetDirectoryName( arg );
+                projectFolderPath = System.IO.Path.GetDirectoryName( System.IO.Path.GetFullPath( arg ) );
                 return !string.IsNullOrEmpty( projectFolderPath );
             }
             else

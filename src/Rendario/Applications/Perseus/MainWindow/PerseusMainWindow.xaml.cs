@@ -1098,6 +1098,8 @@ namespace Rendario.Applications.Perseus.MainWindow
                     };
                     saver.Finished += delegate(object s, BackgroundProcessFinishedEventArgs e) {
                         pd.Close();
+                        if (e.Error != null)
+                            MessageBoxDialog.Show(this, e.Error.Message, "Saving selection", ShowMessageButtons.OK, ShowMessageImage.Error);
                     };
                     saver.Run();
                 }
