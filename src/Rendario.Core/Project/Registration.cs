@@ -165,7 +165,7 @@ namespace Rendario.Applications.Perseus.Interfaces.Registration
                 radius = f;
             }
 
-            return Match(a, b, ref dx, ref dy, radius) < MinCorrelation ? (PointD?)null : new PointD(dx * sizeX, -dy * sizeY);
+            return Match(a, b, ref dx, ref dy, radius) < MinCorrelation ? null : new PointD(dx * sizeX, -dy * sizeY);
         }
 
         /// <summary>
