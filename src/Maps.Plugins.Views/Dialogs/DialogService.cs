@@ -72,7 +72,7 @@ namespace Maps.Plugins.Views.Services.DialogService
                 Log.Warning("No view registered for " + viewModel.GetType().FullName + ".");
             }
 
-            return (object)view ?? viewModel;
+            return view ?? viewModel;
         }
     }
 }
