@@ -115,7 +115,7 @@ namespace Maps.Plugins.Services.PerformanceLoggingService
 
             public void Dispose()
             {
-                global::Maps.LoggingService.LoggingService.Instance.Write(
+                Maps.LoggingService.LoggingService.Instance.Write(
                     "Performance", entry + " took " + stopwatch.ElapsedMilliseconds + " ms");
             }
         }
