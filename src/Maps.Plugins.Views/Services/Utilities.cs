@@ -128,7 +128,7 @@ namespace Rendario.Applications.Perseus.Configuration.InputsProfiles
             }
             catch (Exception ex) when (ex is NotSupportedException || ex is ArgumentException)
             {
-                Maps.Plugins.Services.Log.Warning("Input gesture '" + gesture + "' cannot be bound: " + ex.Message);
+                Log.Warning("Input gesture '" + gesture + "' cannot be bound: " + ex.Message);
             }
         }
     }
