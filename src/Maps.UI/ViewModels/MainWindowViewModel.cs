@@ -164,7 +164,7 @@ namespace Maps.UI.ViewModels
 
         public static bool IsAnyRunning => Jobs.Count > 0;
 
-        /// <summary>The jobs running now (added for the status bar's job control).</summary>
+        /// <summary>The jobs running now (shown by the status bar's job control).</summary>
         public static IList<IBackgroundProcess> Jobs
         {
             get
