@@ -151,7 +151,7 @@ namespace Maps.UI.ViewModels
         public void Dispose()
         {
             LiveImagingViewModel.StopLiveImaging();
-            JobMonitor.StopAllAsync();
+            _ = JobMonitor.StopAllAsync();
         }
     }
 
@@ -268,7 +268,7 @@ namespace Maps.UI.ViewModels
             var quit = QuitEnabled || Dialogs.ShowMessage("Quit Maps", "Jobs are still running. Stop them and quit?", ButtonPreset.YesNo, DialogIcon.Warning) == Result.Yes;
             if (quit)
             {
-                JobMonitor.StopAllAsync();
+                _ = JobMonitor.StopAllAsync();
             }
 
             return quit;
