@@ -307,14 +307,14 @@ namespace Maps.UI.ViewModels
             get
             {
                 var results = PresetButtons.Of(Buttons);
-                var added = custom.Count > 0 ? Enumerable.Reverse(custom).ToList()
+                var buttons = custom.Count > 0 ? Enumerable.Reverse(custom).ToList()
                     : results.Select((r, i) => new MessageBoxViewButton(PresetButtons.Text(r), r, i == 0, i == results.Length - 1)).ToList();
-                added.ForEach(b => b.Command = new UiRelayCommand(() =>
+                buttons.ForEach(b => b.Command = new UiRelayCommand(() =>
                 {
                     DialogResult = b.Result;
                     CloseRequested?.Invoke(this, EventArgs.Empty);
                 }));
-                return added;
+                return buttons;
             }
         }
     }
