@@ -456,7 +456,7 @@ namespace Maps.UI.Views
             base.OnMouseLeftButtonDown(e);
             Focus();
             dragStart = e.GetPosition(this);
-            region = ToolBox != null && ToolBox.SelectedTool != ViewerTool.MoveAndResize ? new Rect(dragStart.Value, dragStart.Value) : (Rect?)null;
+            region = ToolBox != null && ToolBox.SelectedTool != ViewerTool.MoveAndResize ? new Rect(dragStart.Value, dragStart.Value) : null;
             CaptureMouse();
         }
 
