@@ -151,7 +151,7 @@ namespace Maps.UI.ViewModels
         public void Dispose()
         {
             LiveImagingViewModel.StopLiveImaging();
-            JobMonitor.StopAllAsync();
+            _ = JobMonitor.StopAllAsync();
         }
     }
 
@@ -164,7 +164,7 @@ namespace Maps.UI.ViewModels
 
         public static bool IsAnyRunning => Jobs.Count > 0;
 
-        /// <summary>The jobs running now (added for the status bar's job control).</summary>
+        /// <summary>The jobs running now (shown by the status bar's job control).</summary>
         public static IList<IBackgroundProcess> Jobs
         {
             get
@@ -268,7 +268,7 @@ namespace Maps.UI.ViewModels
             var quit = QuitEnabled || Dialogs.ShowMessage("Quit Maps", "Jobs are still running. Stop them and quit?", ButtonPreset.YesNo, DialogIcon.Warning) == Result.Yes;
             if (quit)
             {
-                JobMonitor.StopAllAsync();
+                _ = JobMonitor.StopAllAsync();
             }
 
             return quit;
