@@ -33,8 +33,8 @@ namespace Rendario.Applications.Perseus.ViewModels
 
         public static Rect TileBounds(TileLayer layer, Tile tile)
         {
-            var centre = layer.TileCenter(tile);
-            return new Rect(centre.X - layer.TileWidth / 2, centre.Y - layer.TileHeight / 2, layer.TileWidth, layer.TileHeight);
+            var center = layer.TileCenter(tile);
+            return new Rect(center.X - layer.TileWidth / 2, center.Y - layer.TileHeight / 2, layer.TileWidth, layer.TileHeight);
         }
     }
 
@@ -200,7 +200,6 @@ namespace Rendario.Applications.Perseus.ViewModels
                 Changed();
             }
         }
-
 
         private void MoveToGroup()
         {

@@ -8,7 +8,7 @@ namespace Rendario.Applications.Perseus.MainWindow
     /// </summary>
     public partial class AboutDialog
     {
-        #region Dependency Properities
+        #region Dependency Properties
         public static readonly DependencyProperty ScaleProperty = DependencyProperty.Register(
             "Scale",
             typeof(double),
@@ -55,8 +55,8 @@ namespace Rendario.Applications.Perseus.MainWindow
             // vector is transformed.
             transformFromDevice.Invert();
 
-            var vector = new Size(1, 1);
-            var unitCoords = (Size)transformFromDevice.Transform((Vector)vector);
+            var vector = new Vector(1, 1);
+            var unitCoords = (Size)transformFromDevice.Transform(vector);
 
             Scale = unitCoords.Width;
         }
