@@ -25,7 +25,7 @@ namespace Rendario.Applications.Perseus.MainWindow.ApplicationStates
             appService.AddStateSequence(new FineAlignmentSequence(application, mainWindowViewModel));
             appService.AddStateSequence(new ManualStitchAlignmentSequence(application, mainWindowViewModel));
             appService.AddStateSequence(new HolderAlignmentSequence(application, mainWindowViewModel));
-            appService.AddStateSequence(new ZStackSeqeunce(application, mainWindowViewModel));
+            appService.AddStateSequence(new ZStackSequence(application, mainWindowViewModel));
         }
     }
 }

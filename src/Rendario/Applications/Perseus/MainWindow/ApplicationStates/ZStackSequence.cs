@@ -9,10 +9,10 @@ namespace Rendario.Applications.Perseus.MainWindow.ApplicationStates
   /// <summary>
   /// Sequence with a single state that shows the image stack browser.
   /// </summary>
-  class ZStackSeqeunce : ApplicationStateSequence
+  class ZStackSequence : ApplicationStateSequence
   {
     #region Constructors
-    public ZStackSeqeunce(IPerseusApplication application, MainWindowViewModel mainWindowViewModel)
+    public ZStackSequence(IPerseusApplication application, MainWindowViewModel mainWindowViewModel)
     {
       this.States = new List<IApplicationState>() 
       {         
