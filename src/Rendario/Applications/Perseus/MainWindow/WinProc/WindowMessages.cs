@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
@@ -28,14 +27,14 @@ namespace Rendario.Applications.Perseus.MainWindow.WinProc
 			Message message = Message.Create(hwnd, msg, wParam, lParam);
 			if (message.Msg == WindowMessages.WM_COPYDATA)
 			{
-				COPYDATASTRUCT cOPYDATASTRUCT = (COPYDATASTRUCT)message.GetLParam(typeof(COPYDATASTRUCT));
-				if (cOPYDATASTRUCT.cbData == Marshal.SizeOf(typeof(PerseusStruct)))
+				COPYDATASTRUCT copyData = (COPYDATASTRUCT)message.GetLParam(typeof(COPYDATASTRUCT));
+				if (copyData.cbData == Marshal.SizeOf(typeof(PerseusStruct)))
 				{
-					PerseusStruct perseusStruct = (PerseusStruct)Marshal.PtrToStructure(cOPYDATASTRUCT.lpData, typeof(PerseusStruct));
+					PerseusStruct perseusStruct = (PerseusStruct)Marshal.PtrToStructure(copyData.lpData, typeof(PerseusStruct));
 					// Removes the prefix from the start, where it must stand; otherwise the path stays
 					// empty. For "-project C:\data", the path is "C:\data".
 					projectFolderPath = perseusStruct.ProjectFolderArgument.StartsWith(WindowMessages.projectArg, StringComparison.Ordinal)
-						? perseusStruct.ProjectFolderArgument.Remove(0, WindowMessages.projectArg.Count<char>()) : string.Empty;
+						? perseusStruct.ProjectFolderArgument.Remove(0, WindowMessages.projectArg.Length) : string.Empty;
 					if (perseusStruct.ProjectFolderArgument.Contains(WindowMessages.projectArg) && !string.IsNullOrEmpty(projectFolderPath))
 					{
 						return true;
@@ -53,28 +52,26 @@ namespace Rendario.Applications.Perseus.MainWindow.WinProc
 		{
 			PerseusStruct perseusStruct;
 			perseusStruct.ProjectFolderArgument = string.Format("{0}{1}", WindowMessages.projectArg, projectFolderPath);
-			int num = Marshal.SizeOf(perseusStruct);
+			int size = Marshal.SizeOf(perseusStruct);
 			// The unmanaged buffer is freed in finally, whether the send succeeds or throws.
-			IntPtr intPtr = Marshal.AllocHGlobal(num);
+			IntPtr buffer = Marshal.AllocHGlobal(size);
 			try
 			{
-				Marshal.StructureToPtr(perseusStruct, intPtr, true);
-				COPYDATASTRUCT cOPYDATASTRUCT;
-				cOPYDATASTRUCT = default(COPYDATASTRUCT);
-				cOPYDATASTRUCT.cbData = num;
-				cOPYDATASTRUCT.lpData = intPtr;
-				NativeMethod.SendMessage(hTargetWnd, 74, default(IntPtr), ref cOPYDATASTRUCT);
+				Marshal.StructureToPtr(perseusStruct, buffer, true);
+				COPYDATASTRUCT copyData = default(COPYDATASTRUCT);
+				copyData.cbData = size;
+				copyData.lpData = buffer;
+				NativeMethod.SendMessage(hTargetWnd, WindowMessages.WM_COPYDATA, IntPtr.Zero, ref copyData);
 				// Success depends only on the last Win32 error; SendMessage's return value is
 				// ignored.
-				int lastWin32Error = Marshal.GetLastWin32Error();
-				if (lastWin32Error != 0)
+				if (Marshal.GetLastWin32Error() != 0)
 				{
 					return false;
 				}
 			}
 			finally
 			{
-				Marshal.FreeHGlobal(intPtr);
+				Marshal.FreeHGlobal(buffer);
 			}
 			return true;
 		}
