@@ -32,9 +32,6 @@ using Rendario.Applications.Perseus.Plugin.Services;
 using Rendario.Applications.Perseus.Plugin.Adapters;
 using Rendario.Applications.Perseus.Views.Interfaces;
 using Rendario.Applications.Perseus.Common.Project;
-using System.Windows.Interop;
-using System.Windows.Input;
-using System.Windows.Media;
 
 namespace Rendario.Applications.Perseus.MainWindow
 {
@@ -258,29 +255,26 @@ namespace Rendario.Applications.Perseus.MainWindow
                 // before the new process starts.
                 AppClose();
 
-                var thisProc = Process.GetCurrentProcess();
-                var thisApp = Application.Current;
-
-                string commandAndArgs = "";
-                string args2 = "";
+                string command = "";
+                string arguments = "";
                 foreach (var arg in Environment.GetCommandLineArgs())
                 {
-                    if (commandAndArgs == "")
+                    if (command == "")
                     {
-                        commandAndArgs = arg;
+                        command = arg;
                         continue;
                     }
-                    args2 += CommandLineArgument.Quote(arg);
-                    args2 += " ";
+                    arguments += CommandLineArgument.Quote(arg);
+                    arguments += " ";
                 }
 
                 if (args != null && args.CommandLineArgs != null)
                     foreach (var arg in args.CommandLineArgs)
                     {
-                        args2 += CommandLineArgument.Quote(arg);
-                        args2 += " ";
+                        arguments += CommandLineArgument.Quote(arg);
+                        arguments += " ";
                     }
-                Process.Start(commandAndArgs, args2);
+                Process.Start(command, arguments);
                 return;
             };
             ViewModelBase.RequestShowNewProject += delegate(object o, ShowEventArgs e)
@@ -604,7 +598,7 @@ namespace Rendario.Applications.Perseus.MainWindow
         {
             APPBARDATA appBarData = new APPBARDATA();
             appBarData.cbSize = Marshal.SizeOf(appBarData);
-            IntPtr taskbarhWnd = SHAppBarMessage((int)ABM_GETTASKBARPOS, ref appBarData);
+            IntPtr taskbarhWnd = SHAppBarMessage(ABM_GETTASKBARPOS, ref appBarData);
             bool findpos = (taskbarhWnd != IntPtr.Zero);
         }
 
@@ -726,10 +720,10 @@ namespace Rendario.Applications.Perseus.MainWindow
 
         void ViewModelBase_ZPlaneSelectDialogPrompted(object sender, ViewModelBase.ZPlaneSelectEventArgs e)
         {
-            var stitchingOptionsDialog = new ZPlaneSelectDialog();
-            stitchingOptionsDialog.DataContext = e.ViewModel;
-            stitchingOptionsDialog.Owner = this;
-            var result = stitchingOptionsDialog.ShowDialog();
+            var zPlaneSelectDialog = new ZPlaneSelectDialog();
+            zPlaneSelectDialog.DataContext = e.ViewModel;
+            zPlaneSelectDialog.Owner = this;
+            var result = zPlaneSelectDialog.ShowDialog();
             if (result.HasValue && result.Value == true)
             {
                 e.PromptResult = PromptResult.Ok;
@@ -873,7 +867,7 @@ namespace Rendario.Applications.Perseus.MainWindow
         {
             if (!Dispatcher.CheckAccess())
             {
-                Dispatcher.Invoke((System.Action)(() => ViewModelBase_MessagePrompted(sender, e)));
+                Dispatcher.Invoke(() => ViewModelBase_MessagePrompted(sender, e));
                 return;
             }
 
