@@ -21,7 +21,7 @@ namespace Rendario.Applications.Perseus.MainWindow
 		/// </summary>
 		private void OkButton_Click(object sender, RoutedEventArgs e)
 		{
-			base.DialogResult = new bool?(true);
+			base.DialogResult = true;
 			base.Close();
 		}
 	}

@@ -20,9 +20,8 @@ namespace Rendario.Applications.Perseus.MainWindow
 		private void Window_KeyDown(object sender, KeyEventArgs e)
 		{
 			if (e.Key == Key.Escape)
-				{
+			{
 				base.Close();
-				return;
 			}
 		}
 

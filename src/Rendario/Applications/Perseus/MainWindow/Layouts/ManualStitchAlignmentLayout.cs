@@ -26,7 +26,7 @@ namespace Rendario.Applications.Perseus.MainWindow.Layouts
 
 		public ManualStitchAlignmentLayout(IPerseusApplication application, MainWindowViewModel mainWindowViewModel, PerseusMainWindow mainWindow)
 		{
-			this.dispatcherService = ((IServiceFactory)application.ServiceContainer).GetService<IDispatcherService>(new object[0]);
+			this.dispatcherService = ((IServiceFactory)application.ServiceContainer).GetService<IDispatcherService>();
 			this.mainWindow = mainWindow;
 			this.mainWindowViewModel = mainWindowViewModel;
 			this.microscopePanelPreviouslyExpanded = false;
@@ -67,7 +67,7 @@ namespace Rendario.Applications.Perseus.MainWindow.Layouts
 					panelSwitcher.MicroscopePanelIsExpanded = false;
 					// Project switching is blocked while this layout is active.
 					panelSwitcher.CanChangeProject = false;
-				}), new object[0]);
+				}));
 		}
 
 		/// <summary>
