@@ -18,7 +18,7 @@ namespace Rendario.Applications.Perseus.MainWindow
         }
         #endregion
 
-        private void ProjectProjectView_ViewDone(object sender, EventArgs e)
+        private void ProjectPropertiesView_ViewDone(object sender, EventArgs e)
         {
             Close();
         }
