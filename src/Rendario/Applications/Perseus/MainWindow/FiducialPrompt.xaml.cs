@@ -12,7 +12,7 @@ namespace Rendario.Applications.Perseus.MainWindow
     /// <summary>
     /// Constructor
     /// </summary>
-    /// <param name="retryPrompt">if this is a second chance prompt after a failed fiduical</param>
+    /// <param name="retryPrompt">if this is a second chance prompt after a failed fiducial</param>
     /// <param name="infoText">information text to show in the dialog</param>
     public FiducialPrompt(bool retryPrompt, string infoText)
     {

@@ -34,7 +34,7 @@ namespace Rendario.Applications.Perseus.MainWindow.ApplicationStates
 
     #region Event Handlers
     /// <summary>
-    /// Proform fine alignment
+    /// Perform fine alignment
     /// </summary>
     /// <param name="sender"></param>
     /// <param name="e"></param>

@@ -35,7 +35,7 @@ namespace Rendario.Applications.Perseus.MainWindow.ApplicationStates
 
     #region Event Handlers
     /// <summary>
-    /// Method called to proform global alignment
+    /// Method called to perform global alignment
     /// </summary>
     /// <param name="sender"></param>
     /// <param name="e"></param>

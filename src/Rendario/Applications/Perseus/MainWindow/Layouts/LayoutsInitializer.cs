@@ -13,7 +13,7 @@ namespace Rendario.Applications.Perseus.MainWindow.Layouts
   public static class LayoutsInitializer
   {
     /// <summary>
-    /// Main window is initialized, initialize the persepectives
+    /// Main window is initialized, initialize the layouts
     /// </summary>
     /// <param name="application"></param>
     /// <param name="mainWindowViewModel"></param>
