@@ -13,10 +13,10 @@ namespace Maps.Handlers
         /// Not synchronised, so concurrent first calls could both reach Cef.Initialize; call from
         /// one thread.
         /// </summary>
-        static bool intialized;
+        static bool initialized;
         public static void Initialize()
         {
-            if (!intialized)
+            if (!initialized)
             {
                 var settings = new CefSettings();
                 settings.SetOffScreenRenderingBestPerformanceArgs();
@@ -24,7 +24,7 @@ namespace Maps.Handlers
                 // screen.
                 settings.WindowlessRenderingEnabled = true;
                 Cef.Initialize(settings);
-                intialized = true;
+                initialized = true;
             }
         }
     }
