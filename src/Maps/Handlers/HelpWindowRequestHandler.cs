@@ -43,8 +43,7 @@ namespace Maps.Handlers
 
             if (url.StartsWith("mailto:"))
             {
-                Uri mailUri;
-                if (Uri.TryCreate(url, UriKind.Absolute, out mailUri) && mailUri.Scheme == Uri.UriSchemeMailto)
+                if (Uri.TryCreate(url, UriKind.Absolute, out var mailUri) && mailUri.Scheme == Uri.UriSchemeMailto)
                 {
                     Process.Start(request.Url);
                 }
@@ -76,8 +75,7 @@ namespace Maps.Handlers
 
         private static bool IsPdfDocumentUrl(string url)
         {
-            Uri uri;
-            if (!Uri.TryCreate(url, UriKind.Absolute, out uri))
+            if (!Uri.TryCreate(url, UriKind.Absolute, out var uri))
             {
                 return false;
             }
@@ -126,7 +124,7 @@ namespace Maps.Handlers
         /// </summary>
         public void OnRenderViewReady(IWebBrowser browserControl, IBrowser browser)
         {
-            var task = Task.Delay(TimeSpan.FromMilliseconds(delayBeforeClosingWindowInMillis)).ContinueWith(o =>
+            Task.Delay(TimeSpan.FromMilliseconds(delayBeforeClosingWindowInMillis)).ContinueWith(o =>
             {
                 var windowHandle = browser.GetHost().GetWindowHandle();
 
