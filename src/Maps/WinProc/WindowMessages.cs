@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Runtime.InteropServices;
 using Windows = System.Windows.Forms;
 
@@ -32,7 +31,7 @@ namespace Maps.WinProc
 					// Strips the 9-character prefix where it starts the text, so "-project Folder1"
 					// gives "Folder1"; any other text gives no path.
 					projectFolderPath = perseusStruct.ProjectFolderArgument.StartsWith(projectArg, StringComparison.Ordinal)
-						? perseusStruct.ProjectFolderArgument.Remove(0, projectArg.Count()) : string.Empty;
+						? perseusStruct.ProjectFolderArgument.Remove(0, projectArg.Length) : string.Empty;
 
 
 					// Returns true only when the prefix is present and a path remains. handled is
