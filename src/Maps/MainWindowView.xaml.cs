@@ -726,30 +726,30 @@ namespace Maps
     /// Clears every input binding on the window before rebinding, so switching profiles leaves no
     /// stale gestures. Bindings added elsewhere are lost too.
     /// </summary>
-    private void SetupHotkeys(InputsProfil currentInputProfil)
+    private void SetupHotkeys(InputsProfil currentInputProfile)
     {
       InputBindings.Clear();
       InputsHelper.BindCommandGesture(InputBindings, viewModel.ActionToolBoxViewModel.CenterViewCommand,
-        currentInputProfil.CenterLayerView);
+        currentInputProfile.CenterLayerView);
       InputsHelper.BindCommandGesture(InputBindings, viewModel.ActionToolBoxViewModel.ToggleGridLinesCommand,
-        currentInputProfil.ToggleGridLines);
+        currentInputProfile.ToggleGridLines);
       InputsHelper.BindCommandGesture(InputBindings, viewModel.MainMenuViewModel.OpenProjectFolderCommand,
-        currentInputProfil.OpenProjectFolder);
-      InputsHelper.BindCommandGesture(InputBindings, viewModel.ShowHelpCommand, currentInputProfil.OpenUserGuide);
+        currentInputProfile.OpenProjectFolder);
+      InputsHelper.BindCommandGesture(InputBindings, viewModel.ShowHelpCommand, currentInputProfile.OpenUserGuide);
       InputsHelper.BindCommandGesture(InputBindings, viewModel.MainMenuViewModel.SaveScreenshotCommand,
-        currentInputProfil.SaveScreenshot);
+        currentInputProfile.SaveScreenshot);
       InputsHelper.BindCommandGesture(InputBindings,
-        viewModel.ActionToolBoxViewModel.ToggleHideAllAnnotationsCommand, currentInputProfil.HideAllAnnotations);
+        viewModel.ActionToolBoxViewModel.ToggleHideAllAnnotationsCommand, currentInputProfile.HideAllAnnotations);
       InputsHelper.BindCommandGesture(InputBindings, viewModel.ActionToolBoxViewModel.ResetViewCommand,
-        currentInputProfil.ViewAll);
+        currentInputProfile.ViewAll);
       InputsHelper.BindCommandGesture(InputBindings, viewModel.LayerControlViewModel.DeselectItemsCommand,
-        currentInputProfil.SelectNone);
+        currentInputProfile.SelectNone);
 
       // The log viewer shortcut exists only outside the offline viewer.
       if (!viewModel.IsOfflineViewer)
       {
         InputsHelper.BindCommandGesture(InputBindings,
-          viewModel.ActionToolBoxViewModel.LaunchLogViewerCommand, currentInputProfil.OpenLogs);
+          viewModel.ActionToolBoxViewModel.LaunchLogViewerCommand, currentInputProfile.OpenLogs);
       }
     }
 
@@ -789,8 +789,7 @@ namespace Maps
 
     private void ViewModelBase_MipOptionsPrompted(object sender, ViewModelBase.MipOptionssEventArgs e)
     {
-      var viewModel = e.ViewModel;
-      if (dialogService.ShowCustomContentDialog("MIP Creating Options", viewModel, ButtonPreset.OkCancel,
+      if (dialogService.ShowCustomContentDialog("MIP Creating Options", e.ViewModel, ButtonPreset.OkCancel,
         HorizontalAlignment.Center) == Result.Ok)
       {
         e.PromptResult = PromptResult.Accepted;
@@ -1501,8 +1500,7 @@ namespace Maps
     {
       if (msg == WM_COPYDATA)
       {
-        string receivedMessage;
-        if (WindowMessages.TryGetMessageFrom(hwnd, msg, wParam, lParam, ref handled, out receivedMessage))
+        if (WindowMessages.TryGetMessageFrom(hwnd, msg, wParam, lParam, ref handled, out var receivedMessage))
         {
           // A handed-over project is loaded or imported only while quitting is allowed; otherwise
           // the message is still marked handled and the user is told why nothing opened.
