@@ -412,17 +412,17 @@ using WpfTranslationLibrary;
                 CloseSplashScreen(500);
                 MouseHookSingleton.MouseHook.SetHook();
             }
-            catch(Exception exe)
+            catch(Exception ex)
             {
                 // Logging may itself fail during startup; that failure is ignored so the error
                 // message still appears.
                 try
                 {
-                    Log.Error("Initialization Exception.", exe);
+                    Log.Error("Initialization Exception.", ex);
                 }
                 catch
                 { }
-                ShowErrorMessage(exe);
+                ShowErrorMessage(ex);
                 // Exit code 1 is used for any startup exception.
                 Environment.Exit(ExitCodes.UnknownStartupError);
             }
@@ -561,15 +561,13 @@ using WpfTranslationLibrary;
             
             // Only processes with the same name, a different id, and a file description containing
             // either brand string count; one whose MainModule this one cannot read does not.
-            var curprocs = Process.GetProcesses().
+            var otherProcesses = Process.GetProcesses().
                 Where(x => x.Id != curProcess.Id && 
                            x.ProcessName.Equals(curProcess.ProcessName, StringComparison.InvariantCultureIgnoreCase) &&
                            (FileDescriptionOf(x).Contains("brimerel") ||
                             FileDescriptionOf(x).Contains("rendario")));
-           
-            var firstCurProc = curprocs.FirstOrDefault();
 
-            return firstCurProc;
+            return otherProcesses.FirstOrDefault();
         }
 
         /// <summary>
