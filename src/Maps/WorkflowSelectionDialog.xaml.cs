@@ -20,7 +20,7 @@ namespace Maps
 		{
 			// Runs the start command with a null parameter, and only when the Control above the
 			// click source is a ContentControl bound to an IWorkflow.
-			if (((DependencyObject)e.OriginalSource).GetVisualAncestor<Control>() is System.Windows.Controls.ContentControl control && control.DataContext is IWorkflow)
+			if (((DependencyObject)e.OriginalSource).GetVisualAncestor<Control>() is ContentControl control && control.DataContext is IWorkflow)
 			{
 				StartWorkflowButton.Command.Execute(null);
 			}
