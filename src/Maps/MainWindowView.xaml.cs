@@ -679,9 +679,9 @@ namespace Maps
         // and the first layout is done.
         Dispatcher.BeginInvoke(new VoidDelegate(OnMainWindowLoaded), DispatcherPriority.Normal);
 
-        if (FindName("menuBar") is Menu mb1)
+        if (FindName("menuBar") is Menu menu)
         {
-          PerseusMenuProcessor.ProcessMenu(mb1);
+          PerseusMenuProcessor.ProcessMenu(menu);
         }
 
         // Expects a tree named treeViewLayers inside the layer control. If it is missing, the
@@ -1148,9 +1148,9 @@ namespace Maps
 
       if (!e.Cancel)
       {
-        if (FindName("menuBar") is Menu mb1)
+        if (FindName("menuBar") is Menu menu)
         {
-          PerseusMenuProcessor.UnprocessMenu(mb1);
+          PerseusMenuProcessor.UnprocessMenu(menu);
         }
 
         if (microscopeControls != null)
@@ -1540,7 +1540,7 @@ namespace Maps
       var captionButtonPanel = this.FindChild<StackPanel>("PART_CaptionButtonPanel");
       if (captionButtonPanel != null)
       {
-        var bt = new Button
+        var updateButton = new Button
         {
           Content = new ContentControl
           {
@@ -1556,14 +1556,14 @@ namespace Maps
         visibilityBinding.Mode = BindingMode.OneWay;
         visibilityBinding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
         visibilityBinding.Converter = new VisibilityConverter();
-        BindingOperations.SetBinding(bt, VisibilityProperty, visibilityBinding);
+        BindingOperations.SetBinding(updateButton, VisibilityProperty, visibilityBinding);
         var commandBinding = new Binding();
         commandBinding.Path = new PropertyPath("UpdateCommand");
         commandBinding.Mode = BindingMode.OneWay;
         commandBinding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
-        BindingOperations.SetBinding(bt, ButtonBase.CommandProperty, commandBinding);
+        BindingOperations.SetBinding(updateButton, ButtonBase.CommandProperty, commandBinding);
 
-        captionButtonPanel.Children.Add(bt);
+        captionButtonPanel.Children.Add(updateButton);
       }
     }
 
