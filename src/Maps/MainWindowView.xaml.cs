@@ -1110,7 +1110,7 @@ namespace Maps
 
       if (owner == null)
       {
-        Application.Current.Shutdown(1);
+        Application.Current.Shutdown(App.ExitCodes.UnknownStartupError);
       }
     }
 
