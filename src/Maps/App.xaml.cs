@@ -673,7 +673,7 @@ using WpfTranslationLibrary;
     {
         /// <summary>
         /// The core dialog service implementation knows about things defined in the Maps exe,
-        /// such as input dialog view models.  This allows dialog AvailableServices in WPF pluings
+        /// such as input dialog view models.  This allows dialog services in WPF plugins
         /// to launch Maps-specific dialogs, even though they cannot directly reference Maps code.
         /// </summary>
         public CoreDialogService(IViewLookupService viewLookupService)

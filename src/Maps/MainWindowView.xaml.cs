@@ -1332,7 +1332,7 @@ namespace Maps
     /// </summary>
     private void OnMouseDown(object sender, MouseEventArgs e)
     {
-      // This is intentially left empty to prevent these events from arriving at the viewer control.
+      // This is intentionally left empty to prevent these events from arriving at the viewer control.
       e.Handled = true;
     }
 
