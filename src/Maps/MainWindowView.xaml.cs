@@ -679,9 +679,9 @@ namespace Maps
         // and the first layout is done.
         Dispatcher.BeginInvoke(new VoidDelegate(OnMainWindowLoaded), DispatcherPriority.Normal);
 
-        if (FindName("menuBar") is Menu mb1)
+        if (FindName("menuBar") is Menu menu)
         {
-          PerseusMenuProcessor.ProcessMenu(mb1);
+          PerseusMenuProcessor.ProcessMenu(menu);
         }
 
         // Expects a tree named treeViewLayers inside the layer control. If it is missing, the
@@ -726,30 +726,30 @@ namespace Maps
     /// Clears every input binding on the window before rebinding, so switching profiles leaves no
     /// stale gestures. Bindings added elsewhere are lost too.
     /// </summary>
-    private void SetupHotkeys(InputsProfil currentInputProfil)
+    private void SetupHotkeys(InputsProfil currentInputProfile)
     {
       InputBindings.Clear();
       InputsHelper.BindCommandGesture(InputBindings, viewModel.ActionToolBoxViewModel.CenterViewCommand,
-        currentInputProfil.CenterLayerView);
+        currentInputProfile.CenterLayerView);
       InputsHelper.BindCommandGesture(InputBindings, viewModel.ActionToolBoxViewModel.ToggleGridLinesCommand,
-        currentInputProfil.ToggleGridLines);
+        currentInputProfile.ToggleGridLines);
       InputsHelper.BindCommandGesture(InputBindings, viewModel.MainMenuViewModel.OpenProjectFolderCommand,
-        currentInputProfil.OpenProjectFolder);
-      InputsHelper.BindCommandGesture(InputBindings, viewModel.ShowHelpCommand, currentInputProfil.OpenUserGuide);
+        currentInputProfile.OpenProjectFolder);
+      InputsHelper.BindCommandGesture(InputBindings, viewModel.ShowHelpCommand, currentInputProfile.OpenUserGuide);
       InputsHelper.BindCommandGesture(InputBindings, viewModel.MainMenuViewModel.SaveScreenshotCommand,
-        currentInputProfil.SaveScreenshot);
+        currentInputProfile.SaveScreenshot);
       InputsHelper.BindCommandGesture(InputBindings,
-        viewModel.ActionToolBoxViewModel.ToggleHideAllAnnotationsCommand, currentInputProfil.HideAllAnnotations);
+        viewModel.ActionToolBoxViewModel.ToggleHideAllAnnotationsCommand, currentInputProfile.HideAllAnnotations);
       InputsHelper.BindCommandGesture(InputBindings, viewModel.ActionToolBoxViewModel.ResetViewCommand,
-        currentInputProfil.ViewAll);
+        currentInputProfile.ViewAll);
       InputsHelper.BindCommandGesture(InputBindings, viewModel.LayerControlViewModel.DeselectItemsCommand,
-        currentInputProfil.SelectNone);
+        currentInputProfile.SelectNone);
 
       // The log viewer shortcut exists only outside the offline viewer.
       if (!viewModel.IsOfflineViewer)
       {
         InputsHelper.BindCommandGesture(InputBindings,
-          viewModel.ActionToolBoxViewModel.LaunchLogViewerCommand, currentInputProfil.OpenLogs);
+          viewModel.ActionToolBoxViewModel.LaunchLogViewerCommand, currentInputProfile.OpenLogs);
       }
     }
 
@@ -789,8 +789,7 @@ namespace Maps
 
     private void ViewModelBase_MipOptionsPrompted(object sender, ViewModelBase.MipOptionssEventArgs e)
     {
-      var viewModel = e.ViewModel;
-      if (dialogService.ShowCustomContentDialog("MIP Creating Options", viewModel, ButtonPreset.OkCancel,
+      if (dialogService.ShowCustomContentDialog("MIP Creating Options", e.ViewModel, ButtonPreset.OkCancel,
         HorizontalAlignment.Center) == Result.Ok)
       {
         e.PromptResult = PromptResult.Accepted;
@@ -1111,7 +1110,7 @@ namespace Maps
 
       if (owner == null)
       {
-        Application.Current.Shutdown(1);
+        Application.Current.Shutdown(App.ExitCodes.UnknownStartupError);
       }
     }
 
@@ -1149,9 +1148,9 @@ namespace Maps
 
       if (!e.Cancel)
       {
-        if (FindName("menuBar") is Menu mb1)
+        if (FindName("menuBar") is Menu menu)
         {
-          PerseusMenuProcessor.UnprocessMenu(mb1);
+          PerseusMenuProcessor.UnprocessMenu(menu);
         }
 
         if (microscopeControls != null)
@@ -1333,7 +1332,7 @@ namespace Maps
     /// </summary>
     private void OnMouseDown(object sender, MouseEventArgs e)
     {
-      // This is intentially left empty to prevent these events from arriving at the viewer control.
+      // This is intentionally left empty to prevent these events from arriving at the viewer control.
       e.Handled = true;
     }
 
@@ -1501,8 +1500,7 @@ namespace Maps
     {
       if (msg == WM_COPYDATA)
       {
-        string receivedMessage;
-        if (WindowMessages.TryGetMessageFrom(hwnd, msg, wParam, lParam, ref handled, out receivedMessage))
+        if (WindowMessages.TryGetMessageFrom(hwnd, msg, wParam, lParam, ref handled, out var receivedMessage))
         {
           // A handed-over project is loaded or imported only while quitting is allowed; otherwise
           // the message is still marked handled and the user is told why nothing opened.
@@ -1542,7 +1540,7 @@ namespace Maps
       var captionButtonPanel = this.FindChild<StackPanel>("PART_CaptionButtonPanel");
       if (captionButtonPanel != null)
       {
-        var bt = new Button
+        var updateButton = new Button
         {
           Content = new ContentControl
           {
@@ -1558,14 +1556,14 @@ namespace Maps
         visibilityBinding.Mode = BindingMode.OneWay;
         visibilityBinding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
         visibilityBinding.Converter = new VisibilityConverter();
-        BindingOperations.SetBinding(bt, VisibilityProperty, visibilityBinding);
+        BindingOperations.SetBinding(updateButton, VisibilityProperty, visibilityBinding);
         var commandBinding = new Binding();
         commandBinding.Path = new PropertyPath("UpdateCommand");
         commandBinding.Mode = BindingMode.OneWay;
         commandBinding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
-        BindingOperations.SetBinding(bt, ButtonBase.CommandProperty, commandBinding);
+        BindingOperations.SetBinding(updateButton, ButtonBase.CommandProperty, commandBinding);
 
-        captionButtonPanel.Children.Add(bt);
+        captionButtonPanel.Children.Add(updateButton);
       }
     }
 
