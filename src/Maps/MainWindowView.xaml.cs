@@ -726,7 +726,7 @@ namespace Maps
     /// Clears every input binding on the window before rebinding, so switching profiles leaves no
     /// stale gestures. Bindings added elsewhere are lost too.
     /// </summary>
-    private void SetupHotkeys(InputsProfil currentInputProfile)
+    private void SetupHotkeys(InputsProfile currentInputProfile)
     {
       InputBindings.Clear();
       InputsHelper.BindCommandGesture(InputBindings, viewModel.ActionToolBoxViewModel.CenterViewCommand,
@@ -787,7 +787,7 @@ namespace Maps
       }
     }
 
-    private void ViewModelBase_MipOptionsPrompted(object sender, ViewModelBase.MipOptionssEventArgs e)
+    private void ViewModelBase_MipOptionsPrompted(object sender, ViewModelBase.MipOptionsEventArgs e)
     {
       if (dialogService.ShowCustomContentDialog("MIP Creating Options", e.ViewModel, ButtonPreset.OkCancel,
         HorizontalAlignment.Center) == Result.Ok)

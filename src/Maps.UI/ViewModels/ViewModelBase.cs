@@ -44,7 +44,7 @@ namespace Maps.UI.ViewModels
         public static event EventHandler<EventArgs<TileSetTemplate>> CreateTemplate;
         public static event EventHandler<ShowStitchingOptionsEventArgs> StitchingOptionsPrompted;
         public static event EventHandler<CreateAnnotationEventArgs> CreateAnnotationPrompted;
-        public static event EventHandler<MipOptionssEventArgs> MipOptionsPrompted;
+        public static event EventHandler<MipOptionsEventArgs> MipOptionsPrompted;
         public static event EventHandler<ZPlaneSelectEventArgs> ZPlaneSelectDialogPrompted;
         public static event EventHandler<FiducialPromptEventArgs> FiducialPrompt;
         public static event EventHandler<ScreenshotRequestEventArgs> RequestScreenshot;
@@ -76,7 +76,7 @@ namespace Maps.UI.ViewModels
             Raise(StitchingOptionsPrompted, sender, new ShowStitchingOptionsEventArgs(vm)).PromptResult;
         internal static PromptResult PromptCreateAnnotation(object sender, CreateAnnotationViewModel vm) =>
             Raise(CreateAnnotationPrompted, sender, new CreateAnnotationEventArgs(vm)).PromptResult;
-        internal static PromptResult PromptMipOptions(object sender, MipViewModel vm) => Raise(MipOptionsPrompted, sender, new MipOptionssEventArgs(vm)).PromptResult;
+        internal static PromptResult PromptMipOptions(object sender, MipViewModel vm) => Raise(MipOptionsPrompted, sender, new MipOptionsEventArgs(vm)).PromptResult;
         internal static PromptResult PromptZPlane(object sender, ZPlaneSelectViewModel vm) => Raise(ZPlaneSelectDialogPrompted, sender, new ZPlaneSelectEventArgs(vm)).PromptResult;
 
         private static T Raise<T>(EventHandler<T> handler, object sender, T e)
@@ -112,9 +112,9 @@ namespace Maps.UI.ViewModels
             }
         }
 
-        public class MipOptionssEventArgs : PromptEventArgs<MipViewModel>
+        public class MipOptionsEventArgs : PromptEventArgs<MipViewModel>
         {
-            public MipOptionssEventArgs(MipViewModel vm)
+            public MipOptionsEventArgs(MipViewModel vm)
                 : base(vm)
             {
             }

@@ -185,7 +185,7 @@ namespace Rendario.Applications.Perseus.ViewModels.LayerControlViewModels
             var source = TileLayer;
             var count = ImagePlanes.Count(ImagePlanes.PathOf(source));
             var options = new MipOptionsViewModel { PlaneCount = count, LastPlane = count, Name = source.DisplayName + " MIP" };
-            if (!PromptOptions(nameof(MipOptionsPrompted), new MipOptionssEventArgs { ViewModel = options }))
+            if (!PromptOptions(nameof(MipOptionsPrompted), new MipOptionsEventArgs { ViewModel = options }))
             {
                 return;
             }

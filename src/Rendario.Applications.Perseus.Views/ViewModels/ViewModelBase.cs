@@ -42,7 +42,7 @@ namespace Rendario.Applications.Perseus.ViewModels
         public static event EventHandler RequestHolderSelection;
         public static event EventHandler RequestFiducialList;
         public static event EventHandler<ShowStitchingOptionsEventArgs> StitchingOptionsPrompted;
-        public static event EventHandler<MipOptionssEventArgs> MipOptionsPrompted;
+        public static event EventHandler<MipOptionsEventArgs> MipOptionsPrompted;
         public static event EventHandler<ZPlaneSelectEventArgs> ZPlaneSelectDialogPrompted;
         public static event EventHandler<ShowAlignmentQuestionEventArgs> AlignmentQuestionPrompted;
         public static event EventHandler<ImageSelectionOptionsEventArgs> ImageSelectionOptionsPrompted;
@@ -169,7 +169,7 @@ namespace Rendario.Applications.Perseus.ViewModels
 
         public class ShowStitchingOptionsEventArgs : OptionsPromptEventArgs { }
 
-        public class MipOptionssEventArgs : OptionsPromptEventArgs { }
+        public class MipOptionsEventArgs : OptionsPromptEventArgs { }
 
         public class ZPlaneSelectEventArgs : OptionsPromptEventArgs { }
 

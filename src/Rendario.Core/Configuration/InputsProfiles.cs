@@ -7,7 +7,7 @@ using Rendario.Logging;
 namespace Rendario.Applications.Perseus.Configuration.InputsProfiles
 {
     /// <summary>The key gestures of one input profile, written like "Ctrl+Shift+C".</summary>
-    public class InputsProfil
+    public class InputsProfile
     {
         public string Name { get; set; }
         public string CenterLayerView { get; set; }
@@ -24,7 +24,7 @@ namespace Rendario.Applications.Perseus.Configuration.InputsProfiles
     /// <summary>The input profiles shipped beside the exe in InputsProfiles.xml, by name.</summary>
     public class InputsSettings
     {
-        public IDictionary<string, InputsProfil> StandardInputs { get; } = new Dictionary<string, InputsProfil>();
+        public IDictionary<string, InputsProfile> StandardInputs { get; } = new Dictionary<string, InputsProfile>();
 
         public static InputsSettings Load()
         {
@@ -44,10 +44,10 @@ namespace Rendario.Applications.Perseus.Configuration.InputsProfiles
                 var result = new InputsSettings();
                 foreach (var element in XDocument.Load(path).Root.Elements("Profile"))
                 {
-                    var profile = new InputsProfil();
+                    var profile = new InputsProfile();
                     foreach (var attribute in element.Attributes())
                     {
-                        typeof(InputsProfil).GetProperty(attribute.Name.LocalName)?.SetValue(profile, attribute.Value);
+                        typeof(InputsProfile).GetProperty(attribute.Name.LocalName)?.SetValue(profile, attribute.Value);
                     }
 
                     result.StandardInputs[profile.Name] = profile;

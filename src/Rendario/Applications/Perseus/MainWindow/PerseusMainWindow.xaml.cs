@@ -702,7 +702,7 @@ namespace Rendario.Applications.Perseus.MainWindow
                 e.PromptResult = PromptResult.Cancel;
             }
         }
-        void ViewModelBase_MipOptionsPrompted(object sender, ViewModelBase.MipOptionssEventArgs e)
+        void ViewModelBase_MipOptionsPrompted(object sender, ViewModelBase.MipOptionsEventArgs e)
         {
             var mipOptionsDialog = new MipOptionsDialog();
             mipOptionsDialog.DataContext = e.ViewModel;
