@@ -16,7 +16,7 @@ namespace Maps.Tests.Rendario
 
             Assert.Same(service, container.GetService<IRegistrationService>());
             Assert.Same(service, container.GetService<RegistrationService>());
-            Assert.Same(service, ((IServiceFactory)container).GetService<IRegistrationService>(new object[0]));
+            Assert.Same(service, ((IServiceFactory)container).GetService<IRegistrationService>());
             Assert.Null(container.GetService<ApplicationService>());
         }
     }
