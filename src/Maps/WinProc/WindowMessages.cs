@@ -34,9 +34,9 @@ namespace Maps.WinProc
 						? perseusStruct.ProjectFolderArgument.Remove(0, projectArg.Length) : string.Empty;
 
 
-					// Returns true only when the prefix is present and a path remains. handled is
+					// Returns true only when a path remains after the prefix. handled is
 					// never set here.
-					if (perseusStruct.ProjectFolderArgument.Contains(projectArg) && !string.IsNullOrEmpty(projectFolderPath))
+					if (!string.IsNullOrEmpty(projectFolderPath))
 					{
 						return true;
 					}

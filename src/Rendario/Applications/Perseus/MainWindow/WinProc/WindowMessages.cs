@@ -35,7 +35,7 @@ namespace Rendario.Applications.Perseus.MainWindow.WinProc
 					// empty. For "-project C:\data", the path is "C:\data".
 					projectFolderPath = perseusStruct.ProjectFolderArgument.StartsWith(WindowMessages.projectArg, StringComparison.Ordinal)
 						? perseusStruct.ProjectFolderArgument.Remove(0, WindowMessages.projectArg.Length) : string.Empty;
-					if (perseusStruct.ProjectFolderArgument.Contains(WindowMessages.projectArg) && !string.IsNullOrEmpty(projectFolderPath))
+					if (!string.IsNullOrEmpty(projectFolderPath))
 					{
 						return true;
 					}
