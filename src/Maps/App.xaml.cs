@@ -564,8 +564,8 @@ using WpfTranslationLibrary;
             var otherProcesses = Process.GetProcesses().
                 Where(x => x.Id != curProcess.Id && 
                            x.ProcessName.Equals(curProcess.ProcessName, StringComparison.InvariantCultureIgnoreCase) &&
-                           (FileDescriptionOf(x).Contains("brimerel") ||
-                            FileDescriptionOf(x).Contains("rendario")));
+                           FileDescriptionOf(x) is var description &&
+                           (description.Contains("brimerel") || description.Contains("rendario")));
 
             return otherProcesses.FirstOrDefault();
         }
